@@ -55,17 +55,17 @@ namespace bella_rhino
 			_settings = _scene?.rhCreateNode("settings");
 			_beautyPass = _scene?.rhCreateNode("beautyPass");
 			// create extra inputs
-			var startRenderingInput = _beautyPass.createInput("startRendering", bella.AttrType.BOOL);
+			var startRenderingInput = _beautyPass.createInput("startRendering", bella.AttrType.Bool);
 			startRenderingInput.setDefaultVal(true);
 			startRenderingInput.setHelp("Controls whether Bella GUI starts rendering when it comes up.");
-			var strictExportInput = _settings.createInput("strictExport", bella.AttrType.BOOL);
+			var strictExportInput = _settings.createInput("strictExport", bella.AttrType.Bool);
 			strictExportInput.setDefaultVal(true);
 			strictExportInput.setHelp("Controls whether exports skip bad paths.");
 			// recreate defaultMaterial and overrideMaterial as node inputs accepting materials
 			_settings.removeInput("defaultMaterial");
-			_settings.createInput("defaultMaterial", bella.AttrType.NODE).setAccepted(new bella.StringVector { "material" });
+			_settings.createInput("defaultMaterial", bella.AttrType.Node).setAccepted(new bella.StringVector { "material" });
 			_settings.removeInput("overrideMaterial");
-			_settings.createInput("overrideMaterial", bella.AttrType.NODE).setAccepted(new bella.StringVector { "material" });
+			_settings.createInput("overrideMaterial", bella.AttrType.Node).setAccepted(new bella.StringVector { "material" });
 			_settings["iprSubdivLevel"].setLabel("IPR Subd Level");
 
 			// light multipliers are by light type, not light node
@@ -73,7 +73,7 @@ namespace bella_rhino
 			{
 				// One input per light type, named like "areaMultiplier". ApplyChangeToModel and
 				// WriteScene build the same names from lightsMultipliers.
-				var input = _beautyPass.createInput($"{lightType}Multiplier", bella.AttrType.FLOAT);
+				var input = _beautyPass.createInput($"{lightType}Multiplier", bella.AttrType.Real);
 				input.setDefaultVal(1.0);
 				input.setHardMin(0);
 				// The hard range allows very large values, while the slider's soft range stays 0
@@ -443,17 +443,17 @@ namespace bella_rhino
 			// The target scene may not have been built from the shared definitions, so the custom
 			// input is created before it is written. Otherwise the indexer would find no such
 			// input.
-			if (!settings.hasInput("strictExport", bella.AttrType.BOOL)) settings.createInput("strictExport", bella.AttrType.BOOL).setDefaultVal(true);
+			if (!settings.hasInput("strictExport", bella.AttrType.Bool)) settings.createInput("strictExport", bella.AttrType.Bool).setDefaultVal(true);
 			ud.SetInput(settings["strictExport"]);
 
 			// get beauty pass inputs
 			bella.Node beautyPass = scene.beautyPass();
-			if (!beautyPass.hasInput("startRendering", bella.AttrType.BOOL)) beautyPass.createInput("startRendering", bella.AttrType.BOOL).setDefaultVal(true);
+			if (!beautyPass.hasInput("startRendering", bella.AttrType.Bool)) beautyPass.createInput("startRendering", bella.AttrType.Bool).setDefaultVal(true);
 			ud.SetInput(beautyPass["startRendering"]);
 			foreach (var light in lightsMultipliers)
 			{
 				// Missing multipliers default to 1.0, which leaves light power unchanged.
-				if (!beautyPass.hasInput(light + "Multiplier", bella.AttrType.FLOAT)) beautyPass.createInput(light + "Multiplier", bella.AttrType.FLOAT).setDefaultVal(1.0);
+				if (!beautyPass.hasInput(light + "Multiplier", bella.AttrType.Real)) beautyPass.createInput(light + "Multiplier", bella.AttrType.Real).setDefaultVal(1.0);
 				ud.SetInput(beautyPass[light + "Multiplier"]);
 			}
 

@@ -123,7 +123,7 @@ namespace bella_rhino
       tonemapping.addEnumItem("filmicHable", "Filmic Hable");
 
       // Typed values may go from 0 to 1000. The slider covers only 0.25 to 2.
-      Input exposureBias = _sensor.createInput("exposureBias", AttrType.Float);
+      Input exposureBias = _sensor.createInput("exposureBias", AttrType.Real);
       exposureBias.set(1.0);
       exposureBias.setDefaultVal(1.0);
       exposureBias.setHardMin(0.0);
@@ -146,7 +146,7 @@ namespace bella_rhino
         "Manual mode allows setting focus distance directly, and Objects mode accepts a selection of object IDs, which will " +
         "be used to determine the near/far focus distances.\n\nIn Objects mode, the Distance value is used as a percentage to shift focus between the near & far distances.");
 
-      Input focusDist = _camera.createInput("focusDist", AttrType.Float);
+      Input focusDist = _camera.createInput("focusDist", AttrType.Real);
       focusDist.setLabel("Distance");
       focusDist.setDefaultVal(0.0);
       focusDist.set(0.0);
@@ -178,10 +178,10 @@ namespace bella_rhino
       // All four region inputs share the same percentage range, 0 to 100.
       foreach (Input input in new InputVector
         {
-          _camera.createInput("regionLeft", AttrType.Float),
-          _camera.createInput("regionTop", AttrType.Float),
-          _camera.createInput("regionWidth", AttrType.Float),
-          _camera.createInput("regionHeight", AttrType.Float),
+          _camera.createInput("regionLeft", AttrType.Real),
+          _camera.createInput("regionTop", AttrType.Real),
+          _camera.createInput("regionWidth", AttrType.Real),
+          _camera.createInput("regionHeight", AttrType.Real),
         })
       {
         // "regionLeft" becomes "Left", and the same for the other three.
@@ -334,10 +334,9 @@ namespace bella_rhino
               return;
             switch (layout.type())
             {
-              case LayoutType.None:
-              case LayoutType.Page:
+              case LayoutType.invalid:
                 break;
-              case LayoutType.Group:
+              case LayoutType.block:
                 if (createHeaders)
                   ui.AddHeader(layout.label(), false);
                 for (ulong i = 0; i < layout.layoutCount(); ++i)
@@ -358,11 +357,11 @@ namespace bella_rhino
                   AddLayoutUI(childAttr, childLayout);
                 }
                 break;
-              case LayoutType.Attribute:
+              case LayoutType.attributedBlock:
                 {
                   switch (input.type())
                   {
-                    case AttrType.StringArray:
+                    case AttrType.Array:
                     {
                       if (createHeaders)
                         if (input.arrayType() != AttrType.Node)
@@ -374,7 +373,7 @@ namespace bella_rhino
                       break;
                     }
                     // A compound input has no control of its own, only its children.
-                    case AttrType.Inputs:
+                    case AttrType.Object:
                     {
                       if (createHeaders)
                         ui.AddHeader(input.parent().label() + " " + input.label(), false);
@@ -390,7 +389,7 @@ namespace bella_rhino
                   }
                   break;
                 }
-              case LayoutType.Header:
+              case LayoutType.columns:
                 {
                   if (createHeaders)
                     ui.AddHeader(layout.label(), false);
@@ -407,9 +406,7 @@ namespace bella_rhino
                   }
                   break;
                 }
-              case LayoutType.Spacer:
-                break;
-              case LayoutType.Separator:
+              case LayoutType.separator:
                 ui.AddSeparator();
                 break;
             }

@@ -1287,12 +1287,12 @@ namespace bella_rhino
 
       switch (input.type())
       {
-        case bella.AttrType._object:
+        case bella.AttrType.Object:
           Header(input.name(), expand);
           for (UInt64 ii = 0ul; ii < input.inputCount(); ++ii)
             AddInput(excludes, expand, input.input(ii));
           break;
-        case bella.AttrType._array:
+        case bella.AttrType.Array:
           // Empty arrays get no header, so no empty section is shown.
           if (input.inputCount() == 0)
             return;
@@ -1349,13 +1349,13 @@ namespace bella_rhino
         case bella.LayoutType.attributedBlock:
           switch (input.type())
           {
-            case bella.AttrType._object:
+            case bella.AttrType.Object:
               Header(input.label(), layout.expand());
               for (UInt64 ii = 0ul; ii < input.inputCount(); ++ii)
                 AddLayout(excludes, node, input.input(ii), layout, level + 1, needTopLevelHeaders);
               AddNewElemButton(input);
               break;
-            case bella.AttrType._array:
+            case bella.AttrType.Array:
               Header($"{input.parent().label()} {input.label()}", layout.expand());
               for (UInt64 ii = 0ul; ii < input.inputCount(); ++ii)
                 AddLayout(excludes, node, input.input(ii), layout, level + 1, needTopLevelHeaders);

@@ -149,35 +149,23 @@ namespace bella_rhino
         {
           switch (input.type())
           {
-            case bella.AttrType.ATTR_TYPE_REFERENCE:
-            case bella.AttrType.ATTR_TYPE_ANY:
-              break;
-            case bella.AttrType.ATTR_TYPE_INT:
-            case bella.AttrType.ATTR_TYPE_INT2:
-            case bella.AttrType.ATTR_TYPE_INT3:
-            case bella.AttrType.ATTR_TYPE_INT4:
-            case bella.AttrType.ATTR_TYPE_FLOAT:
-            case bella.AttrType.ATTR_TYPE_FLOAT2:
-            case bella.AttrType.ATTR_TYPE_FLOAT3:
-            case bella.AttrType.ATTR_TYPE_FLOAT4:
-            case bella.AttrType.ATTR_TYPE_MATRIX4:
-            case bella.AttrType.ATTR_TYPE_COLOR:
-            case bella.AttrType.ATTR_TYPE_COLOR4:
-            case bella.AttrType.ATTR_TYPE_TRANSFORM:
+            case bella.AttrType.Int:
+            case bella.AttrType.Real:
+            case bella.AttrType.Vec2:
+            case bella.AttrType.Vec3:
+            case bella.AttrType.Vec4:
+            case bella.AttrType.Mat4:
+            case bella.AttrType.Rgba:
               accepted.Add("texture");
               accepted.Add("maths");
               break;
-            case bella.AttrType.ATTR_TYPE_STRING:
+            case bella.AttrType.String:
               accepted.Add("string");
               break;
-            case bella.AttrType.ATTR_TYPE_NODE:
+            case bella.AttrType.Node:
               accepted.Add("node");
               break;
-            case bella.AttrType.ATTR_TYPE_THREAD:
-              break;
-            case bella.AttrType.ATTR_TYPE_MATERIAL:
-              break;
-            case bella.AttrType.ATTR_TYPE_UNKNOWN:
+            case bella.AttrType.Unknown:
               break;
           }
         }

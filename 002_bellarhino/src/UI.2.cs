@@ -59,7 +59,7 @@ namespace bella_rhino
             var value = query.Get(key);
             switch (CameraAttrs[key])
             {
-              case AttrType.T:
+              case AttrType.Unknown:
                 break;
               case AttrType.Bool:
                 set = CommandHelpers.UserDictionary(to)?.Set(key, value.ToBool());
@@ -98,18 +98,12 @@ namespace bella_rhino
                 // platform types rather than Color4f.
                 set = CommandHelpers.UserDictionary(to)?.Set(key, value.ToColor4f().ToSys());
                 break;
-              case AttrType.File:
-                break;
-              case AttrType.Byte:
-                break;
               case AttrType.Node:
                 break;
               case AttrType.String:
                 set = CommandHelpers.UserDictionary(to)?.Set(key, value); 
                 break;
-              case AttrType.Matrix:
-                break;
-              case AttrType.Invalid:
+              case AttrType.Mat4:
                 break;
             }
 
@@ -192,7 +186,7 @@ namespace bella_rhino
       var value = ent.GetUserString(key);
       switch (type)
       {
-        case AttrType.T:
+        case AttrType.Unknown:
           return null;
         case AttrType.Bool:
           return value.ToBool(input);
@@ -216,17 +210,11 @@ namespace bella_rhino
           return value.ToPoint4d(input).ToQuat();
         case AttrType.Rgba:
           return value.ToColor4f(input).ToEto();
-        case AttrType.File:
-          return null;
-        case AttrType.Byte:
-          return null;
         case AttrType.Node:
           return null;
         case AttrType.String:
           return value;
-        case AttrType.Matrix:
-          return null;
-        case AttrType.Invalid:
+        case AttrType.Mat4:
           return null;
         default: return null;
       }
@@ -234,11 +222,11 @@ namespace bella_rhino
 
     /// <summary>
     /// Maps a CLR type to an attribute type. Long and ulong map to the same kinds as int and uint.
-    /// Any type not listed stays AttrType.T, which callers treat as unsupported.
+    /// Any type not listed stays AttrType.Unknown, which callers treat as unsupported.
     /// </summary>
     internal static AttrType GetAttrType<T>()
     {
-      var type = AttrType.T; // Invalid
+      var type = AttrType.Unknown; // Invalid
       if (typeof(T) == typeof(bool)) type = AttrType.Bool;
 
       if (typeof(T) == typeof(int)) type = AttrType.Int;
@@ -274,7 +262,7 @@ namespace bella_rhino
       if (o == null) return false;
 
       var type = GetAttrType<T>();
-      if (type == AttrType.T)
+      if (type == AttrType.Unknown)
       {
         bella.bella.logError("Could not determine Bella type for type " + typeof(T).Name + ".");
         return false;
@@ -303,7 +291,7 @@ namespace bella_rhino
       if (dict == null) return false;
 
       var type = GetAttrType<T>();
-      if (type == AttrType.T)
+      if (type == AttrType.Unknown)
       {
         bella.bella.logError("Could not determine Bella type for type " + typeof(T).Name + ".");
         return false;
@@ -353,7 +341,7 @@ namespace bella_rhino
       var id = ctrl.ID;
       switch (type)
       {
-        case AttrType.T:
+        case AttrType.Unknown:
           break;
         case AttrType.Bool:
           if (ctrl is CheckBox chk)
@@ -415,8 +403,6 @@ namespace bella_rhino
           else
             bella.bella.logError("expected {0} to be a ColorSlider.", id);
           break;
-        case AttrType.File:
-        case AttrType.Byte:
         case AttrType.Node:
           break;
         case AttrType.String:
@@ -427,9 +413,7 @@ namespace bella_rhino
           else
             bella.bella.logError("expected {0} to be a DropDown or TextControl.", id);
           break;
-        case AttrType.Matrix:
-          break;
-        case AttrType.Invalid:
+        case AttrType.Mat4:
           break;
       }
     }
@@ -444,8 +428,6 @@ namespace bella_rhino
       var ctrl = ui.Ctrl;
       switch (input.type())
       {
-        case AttrType.T:
-          break;
         case AttrType.Bool:
           if (ctrl is CheckBox chk)
           {
@@ -568,8 +550,6 @@ namespace bella_rhino
           else
             bella.bella.logError("expected {0} to be a ColorSlider.", key);
           break;
-        case AttrType.File:
-        case AttrType.Byte:
         case AttrType.Node:
           break;
         case AttrType.String:
@@ -673,9 +653,9 @@ namespace bella_rhino
             }
           }
           break;
-        case AttrType.Matrix:
+        case AttrType.Mat4:
           break;
-        case AttrType.Invalid:
+        case AttrType.Unknown:
           // The loop passes input.type() for every child, and that is Invalid again here, so the
           // call hits the empty Invalid case in the other SetValue overload.
           for (uint i = 0; i < input.inputCount(); i++)
@@ -745,7 +725,7 @@ namespace bella_rhino
 
       switch (type)
       {
-        case AttrType.T:
+        case AttrType.Unknown:
           break;
         case AttrType.Bool:
           return ss.SetUserString(key, ((bool)value).Serialize());
@@ -772,14 +752,11 @@ namespace bella_rhino
         case AttrType.Rgba:
           return ss.SetUserString(key, ((Color4f)value).Serialize());
         // Will never be serialized to a Rhino user string:
-        case AttrType.File:
-        case AttrType.Byte:
         case AttrType.Node:
           break;
         case AttrType.String:
           return ss.SetUserString(key, ((string)value).Serialize());
-        case AttrType.Matrix:
-        case AttrType.Invalid:
+        case AttrType.Mat4:
           break;
       }
       return false;

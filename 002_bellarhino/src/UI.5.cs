@@ -667,33 +667,33 @@ namespace bella_rhino
                 // and adds no rows, and the typed properties below would then fail.
                 switch (input.type())
                 {
-                    case AttrType.kAttrType_Vec2:
+                    case AttrType.Vec2:
                         var vec2 = input.asVec2();
                         _x = new NumericSlider(input) { Value = vec2.x };
                         _y = new NumericSlider(input) { Value = vec2.y };
                         break;
 
-                    case AttrType.kAttrType_Pos2:
+                    case AttrType.Pos2:
                         var pos2 = input.asPos2();
                         _x = new NumericSlider(input) { Value = pos2.x };
                         _y = new NumericSlider(input) { Value = pos2.y };
                         break;
 
-                    case AttrType.kAttrType_Vec3:
+                    case AttrType.Vec3:
                         var vec3 = input.asVec3();
                         _x = new NumericSlider(input) { Value = vec3.x };
                         _y = new NumericSlider(input) { Value = vec3.y };
                         _z = new NumericSlider(input) { Value = vec3.z };
                         break;
 
-                    case AttrType.kAttrType_Pos3:
+                    case AttrType.Pos3:
                         var pos3 = input.asPos3();
                         _x = new NumericSlider(input) { Value = pos3.x };
                         _y = new NumericSlider(input) { Value = pos3.y };
                         _z = new NumericSlider(input) { Value = pos3.z };
                         break;
 
-                    case AttrType.kAttrType_Vec4:
+                    case AttrType.Vec4:
                         var vec4 = input.asVec4();
                         _x = new NumericSlider(input) { Value = vec4.x };
                         _y = new NumericSlider(input) { Value = vec4.y };
@@ -702,7 +702,7 @@ namespace bella_rhino
                         break;
 
 
-                    case AttrType.kAttrType_Quat:
+                    case AttrType.Quat:
                         var quat = input.asQuat();
                         _x = new NumericSlider(input) { Value = quat.x };
                         _y = new NumericSlider(input) { Value = quat.y };
@@ -710,7 +710,7 @@ namespace bella_rhino
                         _w = new NumericSlider(input) { Value = quat.w };
                         break;
 					
-                    case AttrType.kAttrType_RGBA:
+                    case AttrType.Rgba:
                         // RGBA is read through the four-component vector form, and its channels
                         // share one slider range.
                         var rgba = input.asVec4();

@@ -135,33 +135,33 @@ namespace bella_rhino
                     // leaves everything unchanged.
                     switch (awd._input.type())
                     {
-                        case AttrType.kVec2:
+                        case AttrType.Vec2:
                             awd._input.setVec2(c.Vec2);
                             awd.ApplyChangeToModel(c.Vec2.ToVector2d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kPos2:
+                        case AttrType.Pos2:
                             awd._input.setPos2(c.Pos2);
                             awd.ApplyChangeToModel(c.Pos2.ToPoint2d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kVec3:
+                        case AttrType.Vec3:
                             awd._input.setVec3(c.Vec3);
                             awd.ApplyChangeToModel(c.Vec3.ToVector3d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kPos3:
+                        case AttrType.Pos3:
                             awd._input.setPos3(c.Pos3);
                             awd.ApplyChangeToModel(c.Pos3.ToPoint3d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
                         // Both four-component vectors and quaternions reach the model as Point4d.
-                        case AttrType.kVec4:
+                        case AttrType.Vec4:
                             awd._input.setVec4(c.Vec4);
                             awd.ApplyChangeToModel(c.Vec4.ToPoint4d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kQuat:
+                        case AttrType.Quat:
                             awd._input.setQuat(c.Quat);
                             awd.ApplyChangeToModel(c.Quat.ToPoint4d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
@@ -228,12 +228,12 @@ namespace bella_rhino
                     // Only 3x3 and 4x4 matrices are handled; other input types are ignored.
                     switch (attr._input.type())
                     {
-                        case AttrType.kMat3:
+                        case AttrType.Mat3:
                             attr._input.setMat3(matUI.Mat3);
                             attr.ApplyChangeToModel(matUI.Mat3, commit);
                             if (commit) attr._onChange?.Invoke(attr);
                             break;
-                        case AttrType.kMat4:
+                        case AttrType.Mat4:
                             attr._input.setMat4(matUI.Mat4);
                             attr.ApplyChangeToModel(matUI.Mat4, commit);
                             if (commit) attr._onChange?.Invoke(attr);

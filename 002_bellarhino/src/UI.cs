@@ -153,56 +153,51 @@ namespace bella_rhino
                 if (value == null) continue;
                 switch (input.type())
                 {
-                    case AttrType.AttrAny:
+                    case AttrType.Unknown:
                         break;
-                    case AttrType.AttrBool:
+                    case AttrType.Bool:
                         changed |= SetField(rc, key, (bool)value, commit, () => rc.Fields.SetValue(key, (bool)value));
                         break;
-                    case AttrType.AttrInt:
+                    case AttrType.Int:
                         changed |= SetField(rc, key, (int)value, commit, () => rc.Fields.SetValue(key, (int)value));
                         break;
-                    case AttrType.AttrEnum:
-                        changed |= SetField(rc, key, (int)value, commit, () => rc.Fields.SetValue(key, (int)value));
-                        break;
-                    case AttrType.AttrFloat:
+                    case AttrType.Real:
                         changed |= SetField(rc, key, (double)value, commit, () => rc.Fields.SetValue(key, (double)value));
                         break;
-                    case AttrType.AttrVec2:
+                    case AttrType.Vec2:
                         changed |= SetField<Rhino.Geometry.Vector2d>(rc, key, (Rhino.Geometry.Vector2d)value, commit, () => rc.Fields.SetValue(key, (Rhino.Geometry.Vector2d)value));
                         break;
-                    case AttrType.AttrPos2:
+                    case AttrType.Pos2:
                         changed |= SetField(rc, key, (Rhino.Geometry.Point2d)value, commit, () => rc.Fields.SetValue(key, (Rhino.Geometry.Point2d)value));
                         break;
-                    case AttrType.AttrVec3:
+                    case AttrType.Vec3:
                         changed |= SetField<Rhino.Geometry.Vector3d>(rc, key, (Rhino.Geometry.Vector3d)value, commit, () => rc.Fields.SetValue(key, (Rhino.Geometry.Vector3d)value));
                         break;
-                    case AttrType.AttrPos3:
+                    case AttrType.Pos3:
                         changed |= SetField<Rhino.Geometry.Point3d>(rc, key, (Rhino.Geometry.Point3d)value, commit, () => rc.Fields.SetValue(key, (Rhino.Geometry.Point3d)value));
                         break;
-                    case AttrType.AttrVec4:
-                    case AttrType.AttrQuat:
+                    case AttrType.Vec4:
+                    case AttrType.Quat:
                         changed |= SetField(rc, key, (Rhino.Geometry.Point4d)value, commit, () => rc.Fields.SetValue(key, (Rhino.Geometry.Point4d)value));
                         break;
-                    case AttrType.AttrRgba:
+                    case AttrType.Rgba:
                         // The converted colour is held in a local so the undo lambda writes
                         // exactly the value that was checked.
                         Rhino.Display.Color4f v = (Rhino.Display.Color4f)value;
                         changed |= SetField(rc, key, v, commit,
                             () => rc.Fields.SetValue(key, v));
                         break;
-                    case AttrType.AttrMat3:
+                    case AttrType.Mat3:
                         // Mat3 and Mat4 both become a Transform, because that is the only matrix
                         // type the fields hold.
                         Rhino.Geometry.Transform m2 = ((Mat3)value).ToTransform();
                         changed |= SetField(rc, key, m2, commit, () => rc.Fields.SetValue(key, m2));
                         break;
-                    case AttrType.AttrMat4:
+                    case AttrType.Mat4:
                         Rhino.Geometry.Transform m3 = ((Mat4)value).ToTransform();
                         changed |= SetField(rc, key, m3, commit, () => rc.Fields.SetValue(key, m3));
                         break;
-                    case AttrType.AttrScalarTex:
-                        break;
-                    case AttrType.AttrString:
+                    case AttrType.String:
                         string str = (string)value;
                         // Path inputs store dir, file and ext as three separate fields. Only an
                         // edit to ext carries the whole path. Edits to dir or file alone are
@@ -256,9 +251,9 @@ namespace bella_rhino
                             changed |= SetField(rc, key, str, commit, () => rc.Fields.SetValue(key, str));
                         }
                         break;
-                    case AttrType.AttrSet:
+                    case AttrType.Object:
                         break;
-                    case AttrType.AttrArray:
+                    case AttrType.Array:
                         break;
                 }
             }
@@ -272,55 +267,50 @@ namespace bella_rhino
             if (!dict.ContainsKey(key)) return null;
             switch (type)
             {
-                case AttrType.AttrAny:
+                case AttrType.Unknown:
                     return null;
-                case AttrType.AttrBool:
+                case AttrType.Bool:
                     if (dict.TryGetBool(key, out bool b)) return b;
                     break;
-                case AttrType.AttrInt:
+                case AttrType.Int:
                     if (dict.TryGetInteger(key, out int i)) return i;
                     break;
-                case AttrType.AttrEnum:
-                    if (dict.TryGetInteger(key, out int e)) return e;
-                    break;
-                case AttrType.AttrFloat:
+                case AttrType.Real:
                     if (dict.TryGetDouble(key, out double d)) return d;
                     break;
-                case AttrType.AttrVec2:
+                case AttrType.Vec2:
                     if (dict.TryGetValue(key, out object v2)) return ((Rhino.Geometry.Vector2d)v2).ToVec2();
                     break;
-                case AttrType.AttrPos2:
+                case AttrType.Pos2:
                     if (dict.TryGetValue(key, out object p2)) return ((Rhino.Geometry.Point2d)p2).ToPos2();
                     break;
-                case AttrType.AttrVec3:
+                case AttrType.Vec3:
                     if (dict.TryGetValue(key, out object v3)) return ((Rhino.Geometry.Vector3d)v3).ToVec3();
                     break;
-                case AttrType.AttrPos3:
+                case AttrType.Pos3:
                     if (dict.TryGetValue(key, out object p3)) return ((Rhino.Geometry.Point3d)p3).ToPos3();
                     break;
-                case AttrType.AttrVec4:
+                case AttrType.Vec4:
                     if (dict.TryGetValue(key, out object v4)) return ((Rhino.Geometry.Point4d)v4).ToVec4();
                     break;
-                case AttrType.AttrQuat:
+                case AttrType.Quat:
                     if (dict.TryGetValue(key, out object q4)) return ((Rhino.Geometry.Point4d)q4).ToQuat();
                     break;
-                case AttrType.AttrRgba:
+                case AttrType.Rgba:
                     if (dict.TryGetValue(key, out object rgba)) return ((Rhino.Display.Color4f)rgba).ToEto();
                     break;
-                case AttrType.AttrMat3:
+                case AttrType.Mat3:
                     if (dict.TryGetValue(key, out object m3)) return ((Rhino.Geometry.Transform)m3).ToMat3();
                     break;
-                case AttrType.AttrMat4:
+                case AttrType.Mat4:
                     if (dict.TryGetValue(key, out object m4)) return ((Rhino.Geometry.Transform)m4).ToMat4();
                     break;
-                case AttrType.AttrScalarTex:
-                    return null;
-                case AttrType.AttrString:
+                case AttrType.String:
                     if (dict.TryGetString(key, out string s)) return s;
                     break;
-                case AttrType.AttrSet:
+                case AttrType.Object:
                     return null;
-                case AttrType.AttrArray:
+                case AttrType.Array:
                     return null;
             }
             return null;
@@ -350,9 +340,9 @@ namespace bella_rhino
             string key = Types.UserStringKey(input);
             switch (input.type())
             {
-                case AttrType.AttrAny:
+                case AttrType.Unknown:
                     break;
-                case AttrType.AttrBool:
+                case AttrType.Bool:
                     if (ctrl is CheckBox chk)
                     {
                         if (!dict.TryGetBool(key, out bool boolVal))
@@ -362,8 +352,7 @@ namespace bella_rhino
                     }
                     else bella.bella.logError("expected {0} to be a CheckBox.", key);
                     break;
-                case AttrType.AttrInt:
-                case AttrType.AttrEnum:
+                case AttrType.Int:
                     // Int and Enum inputs share this path. isEnum picks a dropdown over a slider.
                     if (input.isEnum())
                     {
@@ -391,7 +380,7 @@ namespace bella_rhino
                         else bella.bella.logError("expected {0} to be a NumericSlider.", key);
                     }
                     break;
-                case AttrType.AttrFloat:
+                case AttrType.Real:
                     if (input.isEnum())
                     {
                         if (ctrl is DropDown dd)
@@ -417,12 +406,12 @@ namespace bella_rhino
                         else bella.bella.logError("expected {0} to be a NumericSlider.", key);
                     }
                     break;
-                case AttrType.AttrVec2:
-                case AttrType.AttrVec3:
-                case AttrType.AttrVec4:
-                case AttrType.AttrPos2:
-                case AttrType.AttrPos3:
-                case AttrType.AttrQuat:
+                case AttrType.Vec2:
+                case AttrType.Vec3:
+                case AttrType.Vec4:
+                case AttrType.Pos2:
+                case AttrType.Pos3:
+                case AttrType.Quat:
                     // All vector, point and quaternion types use one TupleUI. A control of another
                     // kind is logged once here, before the type-specific branch.
                     if (!(ctrl is TupleUI tup))
@@ -432,7 +421,7 @@ namespace bella_rhino
                     }
                     switch (input.type())
                     {
-                        case AttrType.AttrVec2:
+                        case AttrType.Vec2:
                             // A missing value is turned into the stored Rhino type first, so
                             // stored and default values take the same conversion path.
                             if (!dict.TryGetValue(key, out object vec2))
@@ -441,35 +430,35 @@ namespace bella_rhino
                             if (tup.Vec2 != v2)
                                 tup.Vec2 = v2;
                             break;
-                        case AttrType.AttrPos2:
+                        case AttrType.Pos2:
                             if (!dict.TryGetValue(key, out object pos2))
                                 pos2 = input.defaultVal(bella.Pos2.Zero).ToPoint2d();
                             bella.Pos2 p2 = ((Rhino.Geometry.Point2d)pos2).ToPos2();
                             if (tup.Pos2 != p2)
                                 tup.Pos2 = p2;
                             break;
-                        case AttrType.AttrVec3:
+                        case AttrType.Vec3:
                             if (!dict.TryGetValue(key, out object vec3))
                                 vec3 = input.defaultVal(bella.Vec3.Zero).ToVector3d();
                             bella.Vec3 v3 = ((Rhino.Geometry.Vector3d)vec3).ToVec3();
                             if (tup.Vec3 != v3)
                                 tup.Vec3 = v3;
                             break;
-                        case AttrType.AttrPos3:
+                        case AttrType.Pos3:
                             if (!dict.TryGetValue(key, out object pos3))
                                 pos3 = input.defaultVal(bella.Pos3.Zero).ToPoint3d();
                             bella.Pos3 p3 = ((Rhino.Geometry.Point3d)pos3).ToPos3();
                             if (tup.Pos3 != p3)
                                 tup.Pos3 = p3;
                             break;
-                        case AttrType.AttrVec4:
+                        case AttrType.Vec4:
                             if (!dict.TryGetValue(key, out object vec4))
                                 vec4 = input.defaultVal(bella.Vec4.Zero).ToPoint4d();
                             bella.Vec4 v4 = ((Rhino.Geometry.Point4d)vec4).ToVec4();
                             if (tup.Vec4 != v4)
                                 tup.Vec4 = v4;
                             break;
-                        case AttrType.AttrQuat:
+                        case AttrType.Quat:
                             if (!dict.TryGetValue(key, out object quat))
                                 quat = input.defaultVal(bella.Quat.Zero).ToPoint4d();
                             bella.Quat q = ((Rhino.Geometry.Point4d)quat).ToQuat();
@@ -478,7 +467,7 @@ namespace bella_rhino
                             break;
                     }
                     break;
-                case AttrType.AttrRgba:
+                case AttrType.Rgba:
                     if (ctrl is ColorSlider csl)
                     {
                         if (!dict.TryGetValue(key, out object rgba))
@@ -489,7 +478,7 @@ namespace bella_rhino
                     }
                     else bella.bella.logError("expected {0} to be a ColorSlider.", key);
                     break;
-                case AttrType.AttrMat3:
+                case AttrType.Mat3:
                     if (ctrl is MatUI m3)
                     {
                         if (!dict.TryGetValue(key, out object mat3))
@@ -500,7 +489,7 @@ namespace bella_rhino
                     }
                     else bella.bella.logError("expected {0} to be a MatUI.", key);
                     break;
-                case AttrType.AttrMat4:
+                case AttrType.Mat4:
                     if (ctrl is MatUI m4)
                     {
                         if (!dict.TryGetValue(key, out object mat4))
@@ -511,9 +500,7 @@ namespace bella_rhino
                     }
                     else bella.bella.logError("expected {0} to be a MatUI.", key);
                     break;
-                case AttrType.AttrScalarTex:
-                    break;
-                case AttrType.AttrString:
+                case AttrType.String:
                     if (input.isEnum())
                     {
                         if (ctrl is DropDown dd)
@@ -579,9 +566,9 @@ namespace bella_rhino
                         }
                     }
                     break;
-                case AttrType.AttrSet:
+                case AttrType.Object:
                     break;
-                case AttrType.AttrArray:
+                case AttrType.Array:
                     break;
             }
         }
@@ -595,9 +582,9 @@ namespace bella_rhino
             bool changed = false;
             switch (type)
             {
-                case AttrType.AttrAny:
+                case AttrType.Unknown:
                     break;
-                case AttrType.AttrBool:
+                case AttrType.Bool:
                     // A bool input also accepts the integral types listed here, where nonzero
                     // means true. Any other value type leaves the entry unchanged and returns
                     // false.
@@ -612,8 +599,7 @@ namespace bella_rhino
                     else if (value is ulong)
                         changed = dict.Set(key, (ulong)value != 0);
                     break;
-                case AttrType.AttrInt:
-                case AttrType.AttrEnum:
+                case AttrType.Int:
                     // Each integral type keeps its own width, except ulong, which is stored as
                     // Int64. Convert.ToInt64 throws OverflowException for a ulong above
                     // long.MaxValue. Any other value type changes nothing.
@@ -626,37 +612,35 @@ namespace bella_rhino
                     else if (value is ulong)
                         changed = dict.Set(key, Convert.ToInt64(value));
                     break;
-                case AttrType.AttrFloat:
+                case AttrType.Real:
                     changed = dict.Set(key, Convert.ToDouble(value));
                     break;
-                case AttrType.AttrVec2:
+                case AttrType.Vec2:
                     changed = dict.Set(key, (Rhino.Geometry.Vector2d)value);
                     break;
-                case AttrType.AttrPos2:
+                case AttrType.Pos2:
                     changed = dict.Set(key, (Rhino.Geometry.Point2d)value);
                     break;
-                case AttrType.AttrVec3:
+                case AttrType.Vec3:
                     changed = dict.Set(key, (Rhino.Geometry.Vector3d)value);
                     break;
-                case AttrType.AttrPos3:
+                case AttrType.Pos3:
                     changed = dict.Set(key, (Rhino.Geometry.Point3d)value);
                     break;
-                case AttrType.AttrVec4:
-                case AttrType.AttrQuat:
+                case AttrType.Vec4:
+                case AttrType.Quat:
                     changed = dict.Set(key, (Rhino.Geometry.Point4d)value);
                     break;
-                case AttrType.AttrRgba:
+                case AttrType.Rgba:
                     // Colours are stored as a System.Drawing colour, since the dictionary does not
                     // hold Color4f.
                     changed = dict.Set(key, ((Rhino.Display.Color4f)value).ToSys());
                     break;
-                case AttrType.AttrMat3:
+                case AttrType.Mat3:
                     break;
-                case AttrType.AttrMat4:
+                case AttrType.Mat4:
                     break;
-                case AttrType.AttrScalarTex:
-                    break;
-                case AttrType.AttrString:
+                case AttrType.String:
                     // Null, empty or whitespace text removes the key instead of storing it.
                     // changed then reports whether an entry was actually removed.
                     if (string.IsNullOrWhiteSpace(value as string))
@@ -664,9 +648,9 @@ namespace bella_rhino
                     else
                         changed = dict.Set(key, value as string);
                     break;
-                case AttrType.AttrSet:
+                case AttrType.Object:
                     break;
-                case AttrType.AttrArray:
+                case AttrType.Array:
                     break;
             }
             return changed;
@@ -711,53 +695,48 @@ namespace bella_rhino
                         bool? success = null;
                         switch (CameraAttrs[key])
                         {
-                            case AttrType.AttrAny:
+                            case AttrType.Unknown:
                                 break;
-                            case AttrType.AttrBool:
+                            case AttrType.Bool:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToBool());
                                 break;
-                            case AttrType.AttrInt:
+                            case AttrType.Int:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToInt());
                                 break;
-                            case AttrType.AttrEnum:
-                                success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToUInt());
-                                break;
-                            case AttrType.AttrFloat:
+                            case AttrType.Real:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToDouble());
                                 break;
-                            case AttrType.AttrVec2:
+                            case AttrType.Vec2:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToVector2d());
                                 break;
-                            case AttrType.AttrPos2:
+                            case AttrType.Pos2:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToPoint2d());
                                 break;
-                            case AttrType.AttrVec3:
+                            case AttrType.Vec3:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToVector3d());
                                 break;
-                            case AttrType.AttrPos3:
+                            case AttrType.Pos3:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToPoint3d());
                                 break;
-                            case AttrType.AttrVec4:
+                            case AttrType.Vec4:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToPoint4d());
                                 break;
-                            case AttrType.AttrQuat:
+                            case AttrType.Quat:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToPoint4d());
                                 break;
-                            case AttrType.AttrRgba:
+                            case AttrType.Rgba:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val.ToColor4f().ToSys());
                                 break;
-                            case AttrType.AttrMat3:
+                            case AttrType.Mat3:
                                 break;
-                            case AttrType.AttrMat4:
+                            case AttrType.Mat4:
                                 break;
-                            case AttrType.AttrScalarTex:
-                                break;
-                            case AttrType.AttrString:
+                            case AttrType.String:
                                 success = CommandHelpers.UserDictionary(to)?.Set(key, val);
                                 break;
-                            case AttrType.AttrSet:
+                            case AttrType.Object:
                                 break;
-                            case AttrType.AttrArray:
+                            case AttrType.Array:
                                 break;
                         }
                         // success has a value only when the user dictionary existed and the type

@@ -39,9 +39,9 @@ namespace bella_rhino
         // Normal attr
         switch (_input.type())
         {
-          case bella.AttrType.ATTR_UNKNOWN:
+          case bella.AttrType.Unknown:
             break;
-          case bella.AttrType.ATTR_BOOL:
+          case bella.AttrType.Bool:
             _ctrl = new CheckBox { Checked = _input.asBool(), Height = ControlHeight };
             ((CheckBox)_ctrl).CheckedChanged += (s, e) =>
             {
@@ -55,7 +55,7 @@ namespace bella_rhino
             _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
 
             break;
-          case bella.AttrType.ATTR_INT:
+          case bella.AttrType.Int:
             // ValueChanging sends live updates with commit false while the slider is dragged.
             // ValueChanged sends the final value with commit true.
             _ctrl = new NumericSlider(_input) { Value = (int)_input.asInt(), Height = ControlHeight };
@@ -67,7 +67,7 @@ namespace bella_rhino
             _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
 
             break;
-          case bella.AttrType.ATTR_UINT:
+          case bella.AttrType.UInt:
             // The value is cast to int for display, so a UInt above int.MaxValue does not keep its
             // value.
             _ctrl = new NumericSlider(_input) { Value = (int)_input.asUInt(), Height = ControlHeight };
@@ -79,7 +79,7 @@ namespace bella_rhino
             _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
 
             break;
-          case bella.AttrType.ATTR_FLOAT:
+          case bella.AttrType.Real:
             // An ATTR_FLOAT named "map" shows only the link button, so it can take only a texture
             // connection and has no slider.
             if (_input.name() == "map")
@@ -98,12 +98,12 @@ namespace bella_rhino
             _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, isLink: true); };
 
             break;
-          case bella.AttrType.ATTR_VEC2:
-          case bella.AttrType.ATTR_VEC3:
-          case bella.AttrType.ATTR_VEC4:
-          case bella.AttrType.ATTR_POS2:
-          case bella.AttrType.ATTR_POS3:
-          case bella.AttrType.ATTR_QUAT:
+          case bella.AttrType.Vec2:
+          case bella.AttrType.Vec3:
+          case bella.AttrType.Vec4:
+          case bella.AttrType.Pos2:
+          case bella.AttrType.Pos3:
+          case bella.AttrType.Quat:
           
             // Attributes with these names are link-only and show no tuple editor. OnInputChanged
             // returns false for the same names, so both lists must be kept in step.
@@ -124,7 +124,7 @@ namespace bella_rhino
 
             break;
 
-          case bella.AttrType.ATTR_RGBA:
+          case bella.AttrType.Rgba:
             _ctrl = new ColorSlider { Value = _input.asRgba().LinearToSrgb(), Height = ControlHeight };
             ((ColorSlider)_ctrl).ValueChanging += (s, e) => { _input.setRgba(((ColorSlider)_ctrl).Value.SrgbToLinear()); ApplyChangeToModel(true, commit: false); _onChange?.Invoke(this); };
             ((ColorSlider)_ctrl).ValueChanged  += (s, e) => { _input.setRgba(((ColorSlider)_ctrl).Value.SrgbToLinear()); ApplyChangeToModel(true, commit: true ); _onChange?.Invoke(this); };
@@ -134,14 +134,14 @@ namespace bella_rhino
             _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, isLink: true); };
 
             break;
-          case bella.AttrType.ATTR_MAT3:
-          case bella.AttrType.ATTR_MAT4:
+          case bella.AttrType.Mat3:
+          case bella.AttrType.Mat4:
             _ctrl = new MatUI(_input);
             ((MatUI)_ctrl).ValueChanging += (s, e) => { ApplyChangeToModel(((MatUI)_ctrl).Value, commit: false); _onChange?.Invoke(this); };
             ((MatUI)_ctrl).ValueChanged  += (s, e) => { ApplyChangeToModel(((MatUI)_ctrl).Value, commit: true ); _onChange?.Invoke(this); };
             break;
 
-          case bella.AttrType.ATTR_NODE:
+          case bella.AttrType.Node:
             _ctrl = _link;
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
@@ -149,7 +149,7 @@ namespace bella_rhino
             _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material | RenderContentKind.Texture, isLink: true); };
 
             break;
-          case bella.AttrType.ATTR_STRING:
+          case bella.AttrType.String:
             // When _isRcLink is set, a string attribute links to render content, with no content
             // kind filter, instead of being edited as text.
             if (_isRcLink)
@@ -237,9 +237,6 @@ namespace bella_rhino
 
             break;
 
-          case bella.AttrType.ATTR_VECI2:
-          case bella.AttrType.ATTR_VECI3:
-            break;
 
           default:
             break;
@@ -310,24 +307,24 @@ namespace bella_rhino
             var item = _input.enumItem(i);
             switch (_input.type())
             {
-              case bella.AttrType.ATTR_INT:
+              case bella.AttrType.Int:
                 combo.Items.Add(item.label(), item.intValue().ToString());
                 if (item.intValue() == _input.asInt())
                   combo.SelectedKey = item.intValue().ToString();
                 break;
-              case bella.AttrType.ATTR_UINT:
+              case bella.AttrType.UInt:
                 combo.Items.Add(item.label(), item.intValue().ToString());
                 if (item.intValue() == (long)_input.asUInt())
                   combo.SelectedKey = item.intValue().ToString();
                 break;
-              case bella.AttrType.ATTR_FLOAT:
+              case bella.AttrType.Real:
                 combo.Items.Add(item.label(), item.realValue().ToString());
                 // Real values are matched with exact equality, so a stored value that differs only
                 // by rounding selects nothing.
                 if (item.realValue() == _input.asReal())
                   combo.SelectedKey = item.realValue().ToString();
                 break;
-              case bella.AttrType.ATTR_STRING:
+              case bella.AttrType.String:
                 combo.Items.Add(item.label(), item.strValue());
                 if (item.strValue() == _input.asString())
                   combo.SelectedKey = item.strValue();
@@ -345,22 +342,22 @@ namespace bella_rhino
             var item = _input.enumItem((ulong)combo.SelectedIndex);
             switch (_input.type())
             {
-              case bella.AttrType.ATTR_INT:
+              case bella.AttrType.Int:
                 _input.setInt(item.intValue());
                 ApplyChangeToModel((int)item.intValue(), commit: true);
                 _onChange?.Invoke(this);
                 break;
-              case bella.AttrType.ATTR_UINT:
+              case bella.AttrType.UInt:
                 _input.setUInt((ulong)item.intValue());
                 ApplyChangeToModel((int)item.intValue(), commit: true);
                 _onChange?.Invoke(this);
                 break;
-              case bella.AttrType.ATTR_FLOAT:
+              case bella.AttrType.Real:
                 _input.setReal(item.realValue());
                 ApplyChangeToModel(item.realValue(), commit: true);
                 _onChange?.Invoke(this);
                 break;
-              case bella.AttrType.ATTR_STRING:
+              case bella.AttrType.String:
                 _input.setString(item.strValue());
                 ApplyChangeToModel(item.strValue(), commit: true);
                 _onChange?.Invoke(this);
@@ -427,9 +424,9 @@ namespace bella_rhino
         {
           switch (_input.type())
           {
-            case bella.AttrType.ATTR_UNKNOWN:
+            case bella.AttrType.Unknown:
               break;
-            case bella.AttrType.ATTR_BOOL:
+            case bella.AttrType.Bool:
               if (_ctrl is CheckBox cb1)
               {
                 // Each control is assigned only when its value differs from the attribute, so an
@@ -439,7 +436,7 @@ namespace bella_rhino
                 return true;
               }
               break;
-            case bella.AttrType.ATTR_INT:
+            case bella.AttrType.Int:
               if (_ctrl is NumericSlider ns1)
               {
                 if (ns1.Value != _input.asInt())
@@ -447,7 +444,7 @@ namespace bella_rhino
                 return true;
               }
               break;
-            case bella.AttrType.ATTR_UINT:
+            case bella.AttrType.UInt:
               if (_ctrl is NumericSlider ns2)
               {
                 if (ns2.Value != _input.asUInt())
@@ -455,7 +452,7 @@ namespace bella_rhino
                 return true;
               }
               break;
-            case bella.AttrType.ATTR_FLOAT:
+            case bella.AttrType.Real:
               if (_ctrl is NumericSlider ns3)
               {
                 if (ns3.Value != _input.asReal())
@@ -463,12 +460,12 @@ namespace bella_rhino
                 return true;
               }
               break;
-            case bella.AttrType.ATTR_VEC2:
-            case bella.AttrType.ATTR_VEC3:
-            case bella.AttrType.ATTR_VEC4:
-            case bella.AttrType.ATTR_POS2:
-            case bella.AttrType.ATTR_POS3:
-            case bella.AttrType.ATTR_QUAT:
+            case bella.AttrType.Vec2:
+            case bella.AttrType.Vec3:
+            case bella.AttrType.Vec4:
+            case bella.AttrType.Pos2:
+            case bella.AttrType.Pos3:
+            case bella.AttrType.Quat:
               {
                 if (_input.name() == "uvCoord" || _input.name() == "normal" || _input.name() == "map")
                 {
@@ -479,27 +476,27 @@ namespace bella_rhino
                 {
                   switch (_input.type())
                   {
-                    case bella.AttrType.ATTR_VEC2:
+                    case bella.AttrType.Vec2:
                       if (tctrl.Vec2 != _input.asVec2())
                         tctrl.Vec2 = Input.asVec2();
                       return true;
-                    case bella.AttrType.ATTR_POS2:
+                    case bella.AttrType.Pos2:
                       if (tctrl.Pos2 != _input.asPos2())
                         tctrl.Pos2 = Input.asPos2();
                       return true;
-                    case bella.AttrType.ATTR_VEC3:
+                    case bella.AttrType.Vec3:
                       if (tctrl.Vec3 != _input.asVec3())
                         tctrl.Vec3 = Input.asVec3();
                       return true;
-                    case bella.AttrType.ATTR_POS3:
+                    case bella.AttrType.Pos3:
                       if (tctrl.Pos3 != _input.asPos3())
                         tctrl.Pos3 = Input.asPos3();
                       return true;
-                    case bella.AttrType.ATTR_VEC4:
+                    case bella.AttrType.Vec4:
                       if (tctrl.Vec4 != _input.asVec4())
                         tctrl.Vec4 = Input.asVec4();
                       return true;
-                    case bella.AttrType.ATTR_QUAT:
+                    case bella.AttrType.Quat:
                       if (tctrl.Quat != _input.asQuat())
                         tctrl.Quat = Input.asQuat();
                       return true;
@@ -509,7 +506,7 @@ namespace bella_rhino
                 }
               }
               break;
-            case bella.AttrType.ATTR_RGBA:
+            case bella.AttrType.Rgba:
               if (_ctrl is ColorSlider cs)
               {
                 var rgba = _input.asRgba().LinearToSrgb();
@@ -518,17 +515,17 @@ namespace bella_rhino
                 return true;
               }
               break;
-            case bella.AttrType.ATTR_MAT3:
-            case bella.AttrType.ATTR_MAT4:
+            case bella.AttrType.Mat3:
+            case bella.AttrType.Mat4:
               if (_ctrl is MatUI mat)
               {
                 switch (_input.type())
                 {
-                  case bella.AttrType.ATTR_MAT3:
+                  case bella.AttrType.Mat3:
                     if (mat.Mat3 != _input.asMat3())
                       mat.Mat3 = _input.asMat3();
                     return true;
-                  case bella.AttrType.ATTR_MAT4:
+                  case bella.AttrType.Mat4:
                     if (mat.Mat4 != _input.asMat4())
                       mat.Mat4 = _input.asMat4();
                     return true;
@@ -539,12 +536,12 @@ namespace bella_rhino
               break;
 
             // A node attribute is refreshed by relinking to whatever node it now holds.
-            case bella.AttrType.ATTR_NODE:
+            case bella.AttrType.Node:
 
               LinkTo(_input.asNode());
 
               return true;
-            case bella.AttrType.ATTR_STRING:
+            case bella.AttrType.String:
 
               if (_isRcLink)
               {
@@ -582,9 +579,6 @@ namespace bella_rhino
                     combo.SelectedIndex = (int)index;
                 return true;
               }
-              break;
-            case bella.AttrType.ATTR_VECI2:
-            case bella.AttrType.ATTR_VECI3:
               break;
             default:
               break;

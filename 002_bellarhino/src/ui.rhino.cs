@@ -575,9 +575,9 @@ namespace bella_rhino
 
                     Eto.Forms.Control ctl = aUI.Ctrl;
                     switch (input.type()) {
-                        case bella.AttrType.ATTR_UNDEFINED:
+                        case bella.AttrType.Unknown:
                             break;
-                        case bella.AttrType.ATTR_BOOL: {
+                        case bella.AttrType.Bool: {
                             var checkbox = ctl as CheckBox;
                             if (checkbox == null) {
                                 bella.bella.logError("expected {0} to be a CheckBox.", checkbox);
@@ -590,8 +590,7 @@ namespace bella_rhino
                                checkbox.Checked = value;
                             break;
                         }
-                        case bella.AttrType.ATTR_INT:
-                        case bella.AttrType.ATTR_ENUM: {
+                        case bella.AttrType.Int: {
                             if (input.isEnum()) {
                                 var dropdown = ctl as DropDown;
                                 if (dropdown == null) {
@@ -618,7 +617,7 @@ namespace bella_rhino
 
                             break;
                         }
-                        case bella.AttrType.ATTR_FLOAT: {
+                        case bella.AttrType.Real: {
                             // Attributes keyed "map" are left alone here and in the vector case
                             // below, so these controls are never refreshed from field values.
                             if (attrKey == "map")
@@ -648,12 +647,12 @@ namespace bella_rhino
 
                             break;
                         }
-                        case bella.AttrType.ATTR_VEC2I:
-                        case bella.AttrType.ATTR_VEC3I:
-                        case bella.AttrType.ATTR_VEC4I:
-                        case bella.AttrType.ATTR_VEC2:
-                        case bella.AttrType.ATTR_VEC3:
-                        case bella.AttrType.ATTR_VEC4: {
+                        case bella.AttrType.Vec2:
+                        case bella.AttrType.Vec3:
+                        case bella.AttrType.Vec4:
+                        case bella.AttrType.Pos2:
+                        case bella.AttrType.Pos3:
+                        case bella.AttrType.Quat: {
                             // These keys are excluded from vector refresh, together with "map".
                             if (attrKey == "uvCoord" || attrKey == "normal" || attrKey == "map")
                                 break;
@@ -665,32 +664,32 @@ namespace bella_rhino
                             }
 
                             switch (input.type()) {
-                                case bella.AttrType.ATTR_VEC2I:
+                                case bella.AttrType.Vec2:
                                     if (ShouldUpdateUI(selection, attrKey, tupleUI.Vec2.ToVector2d(),
                                             out Rhino.Geometry.Vector2d v))
                                         tupleUI.Vec2 = v.ToVec2();
                                     break;
-                                case bella.AttrType.ATTR_VEC2:
+                                case bella.AttrType.Pos2:
                                     if (ShouldUpdateUI(selection, attrKey, tupleUI.Pos2.ToPoint2d(),
                                             out Rhino.Geometry.Point2d p2))
                                         tupleUI.Pos2 = p2.ToPos2();
                                     break;
-                                case bella.AttrType.ATTR_VEC3I:
+                                case bella.AttrType.Vec3:
                                     if (ShouldUpdateUI(selection, attrKey, tupleUI.Vec3.ToVector3d(),
                                             out Rhino.Geometry.Vector3d vec3))
                                         tupleUI.Vec3 = vec3.ToVec3();
                                     break;
-                                case bella.AttrType.ATTR_VEC3:
+                                case bella.AttrType.Pos3:
                                     if (ShouldUpdateUI(selection, attrKey, tupleUI.Pos3.ToPoint3d(),
                                             out Rhino.Geometry.Point3d p3))
                                         tupleUI.Pos3 = p3.ToPos3();
                                     break;
-                                case bella.AttrType.ATTR_VEC4I:
+                                case bella.AttrType.Vec4:
                                     if (ShouldUpdateUI(selection, attrKey, tupleUI.Vec4.ToPoint4d(),
                                             out Rhino.Geometry.Point4d pt2))
                                         tupleUI.Vec4 = pt2.ToVec4();
                                     break;
-                                case bella.AttrType.ATTR_VEC4:
+                                case bella.AttrType.Quat:
                                     if (ShouldUpdateUI(selection, attrKey, tupleUI.Quat.ToPoint4d(),
                                             out Rhino.Geometry.Point4d pt) )
                                         tupleUI.Quat = pt.ToQuat();
@@ -699,7 +698,7 @@ namespace bella_rhino
 
                             break;
                         }
-                        case bella.AttrType.ATTR_RGBA: {
+                        case bella.AttrType.Rgba: {
                             var cUI = ctl as ColorSlider;
                             if (cUI == null) {
                                 bella.bella.logError("expected {0} to be a ColorSlider.", cUI);
@@ -710,7 +709,7 @@ namespace bella_rhino
                                 cUI.Value = newValue;
                             break;
                         }
-                        case bella.AttrType.ATTR_MAT3: {
+                        case bella.AttrType.Mat3: {
                             var matUI = ctl as MatUI;
                             if (matUI == null) {
                                 bella.bella.logError("expected {0} to be a MatUI.", matUI);
@@ -721,7 +720,7 @@ namespace bella_rhino
                                 matUI.Mat3 = value.ToMat3();
                             break;
                         }
-                        case bella.AttrType.ATTR_MAT4: {
+                        case bella.AttrType.Mat4: {
                             var matUI = ctl as MatUI;
                             if (matUI == null) {
                                 bella.bella.logError("expected {0} to be a MatUI.", matUI);
@@ -732,9 +731,7 @@ namespace bella_rhino
                                 matUI.Mat4 = value.ToMat4();
                             break;
                         }
-                        case bella.AttrType.ATTR_STRUCT:
-                            break;
-                        case bella.AttrType.ATTR_STRING: {
+                        case bella.AttrType.String: {
                             if (input.isEnum()) {
                                 // NOTE: enum strings can be either DropDowns or Text/FileUI.
                                 var tctl = ctl as TextBox;
@@ -820,11 +817,9 @@ namespace bella_rhino
                             }
                             break;
                         }
-                        case bella.AttrType.ATTR_COMMAND:
-                            break; // Execute only, no value.
-                        case bella.AttrType.ATTR_OBJECT_ARRAY:
+                        case bella.AttrType.Array:
                             break; // Handled separately.
-                        case bella.AttrType.ATTR_OBJECT: {
+                        case bella.AttrType.Object: {
                             // Object members are refreshed without a count, so none of them are
                             // limited.
                             for (uint i = 0; i < input.inputCount(); ++i)
