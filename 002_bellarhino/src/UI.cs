@@ -215,7 +215,7 @@ namespace bella_rhino
                                 if (string.IsNullOrEmpty(dir) && string.IsNullOrEmpty(file))
                                     ext = "";
 
-                                string dirKey = "dir".ContentKey(), fileKey = "file".ContentKey(), extKey = "ext".ContentKey();
+                                string dirKey = Types.ContentKey("dir"), fileKey = Types.ContentKey("file"), extKey = Types.ContentKey("ext");
                                 // Each part is written only if its field exists and the value
                                 // differs, so unchanged parts are not rewritten.
                                 bool set0 = rc.Fields.TryGetValue(dirKey, out string val0) && dir != val0;
@@ -234,6 +234,8 @@ namespace bella_rhino
                                             rc.Fields.SetValue(fileKey, file);
                                         if (set2)
                                             rc.Fields.SetValue(extKey, ext);
+                                        if (input.node().isTypeOf("pbr") && rc is BellaMaterial mat)
+                                            mat.SetPbrPath(str);
                                     }
                                 );
                             }

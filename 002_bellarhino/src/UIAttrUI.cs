@@ -114,8 +114,8 @@ namespace bella_rhino
             else
             {
               _ctrl = new TupleUI(_input);
-              ((TupleUI)_ctrl).ValueChanging += (s, e) => { ApplyChangeToModel(((TupleUI)_ctrl).Value, commit: false); _onChange?.Invoke(this); };
-              ((TupleUI)_ctrl).ValueChanged  += (s, e) => { ApplyChangeToModel(((TupleUI)_ctrl).Value, commit: true ); _onChange?.Invoke(this); };
+              var tj = new jk { awd = this, c = (TupleUI)_ctrl };
+              ((TupleUI)_ctrl).ValueChanging += tj.OnChanging; ((TupleUI)_ctrl).ValueChanged += tj.OnCommit;
             }
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
@@ -126,8 +126,8 @@ namespace bella_rhino
 
           case bella.AttrType.Rgba:
             _ctrl = new ColorSlider { Value = _input.asRgba().LinearToSrgb(), Height = ControlHeight };
-            ((ColorSlider)_ctrl).ValueChanging += (s, e) => { _input.setRgba(((ColorSlider)_ctrl).Value.SrgbToLinear()); ApplyChangeToModel(true, commit: false); _onChange?.Invoke(this); };
-            ((ColorSlider)_ctrl).ValueChanged  += (s, e) => { _input.setRgba(((ColorSlider)_ctrl).Value.SrgbToLinear()); ApplyChangeToModel(true, commit: true ); _onChange?.Invoke(this); };
+            var csc = new ColorSliderChange { slider = (ColorSlider)_ctrl, attr = this };
+            ((ColorSlider)_ctrl).ValueChanging += csc.OnChanging; ((ColorSlider)_ctrl).ValueChanged += csc.OnCommit;
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture); };
@@ -137,8 +137,8 @@ namespace bella_rhino
           case bella.AttrType.Mat3:
           case bella.AttrType.Mat4:
             _ctrl = new MatUI(_input);
-            ((MatUI)_ctrl).ValueChanging += (s, e) => { ApplyChangeToModel(((MatUI)_ctrl).Value, commit: false); _onChange?.Invoke(this); };
-            ((MatUI)_ctrl).ValueChanged  += (s, e) => { ApplyChangeToModel(((MatUI)_ctrl).Value, commit: true ); _onChange?.Invoke(this); };
+            var mc = new MatChange { matUI = (MatUI)_ctrl, attr = this };
+            ((MatUI)_ctrl).ValueChanging += mc.OnChanging; ((MatUI)_ctrl).ValueChanged += mc.OnCommit;
             break;
 
           case bella.AttrType.Node:
