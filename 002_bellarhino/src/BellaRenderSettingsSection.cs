@@ -148,7 +148,7 @@ namespace bella_rhino
 			// On Rhino 8 and later the main groups start expanded.
 			bool IsExpanded = RhinoApp.Version.Major > 7;
 
-			outputUI = new UIExpander("Output", isExpanded: IsExpanded);
+			outputUI = new UIExpander("Output") { IsExpanded = IsExpanded };
 			_layout.Rows.Add(outputUI);
 			nj(outputUI, _settings["outputName"]);
 			nj(outputUI, _beautyPass["outputExt"]);
@@ -160,7 +160,7 @@ namespace bella_rhino
 			nj(outputUI, _beautyPass["startRendering"]);
 			nj(outputUI, _settings["strictExport"]);
 
-			solverUI = new UIExpander("Solver", isExpanded: IsExpanded);
+			solverUI = new UIExpander("Solver") { IsExpanded = IsExpanded };
 			_layout.Rows.Add(solverUI);
 			nj(solverUI, _beautyPass["solver"]);
 			nj(solverUI, _beautyPass["targetLevel"]);
@@ -169,7 +169,7 @@ namespace bella_rhino
 			nj(solverUI, _settings["threads"]);
 			nj(solverUI, _settings["useGpu"]);
 
-			overridesUI = new UIExpander("Defaults & Overrides", isExpanded: IsExpanded);
+			overridesUI = new UIExpander("Defaults & Overrides") { IsExpanded = IsExpanded };
 			_layout.Rows.Add(overridesUI);
 			nj(overridesUI, _settings["overrideMaterial"]);
 			overridesUI.AddSeparator();
@@ -182,7 +182,7 @@ namespace bella_rhino
 
 			// The light group starts in the opposite state to the other groups: collapsed on Rhino
 			// 8 and later, expanded before.
-			lightsUI = new UIExpander("Light Multipliers", isExpanded: IsExpanded) { IsExpanded = !IsExpanded };
+			lightsUI = new UIExpander("Light Multipliers") { IsExpanded = !IsExpanded };
 			_layout.Rows.Add(lightsUI);
 			nj(lightsUI, _beautyPass["allMultiplier"]);
 			nj(lightsUI, _beautyPass["areaMultiplier"]);
@@ -505,7 +505,7 @@ namespace bella_rhino
 		{
 			// Every control goes into _ctrls. OnDataChanged, ApplyChangeToModel and the height
 			// calculation all walk that list.
-			var c = new UIAttrUI(input, onBrowse: onBrowse, settingsUI: this);
+			var c = new UIAttrUI(input, onBrowse: onBrowse, rsUI: this);
 			_ctrls.Add(c);
 			expander.CurrentRows.Add(c.Row);
 		}

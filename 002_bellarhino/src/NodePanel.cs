@@ -887,7 +887,7 @@ namespace bella_rhino
       if (!expanded && !bella_rhino.PlugIn.HaveExpanderState(key))
         bella_rhino.PlugIn.SetExpanderExpanded(key, false);
 
-      var header = new UI.Expander(text, onDelete, canDeleteAll: true, canDeleteOne: false);
+      var header = new UI.Expander(text, onDelete);
 
       // A saved state wins. Without one, the sections "Common", "UV Space" and "Filter" start
       // collapsed.
@@ -1059,7 +1059,7 @@ namespace bella_rhino
         return true;
       }
 
-      attrUI = new UI.AttrUI(input, this, tooltip: $"Browse (hold CTRL to show incompatible nodes)", nodeMenuItems: browseUI =>
+      attrUI = new UI.AttrUI(input, this, tooltip: $"Browse (hold CTRL to show incompatible nodes)", onBrowse: browseUI =>
       {
         ContextMenu menu = null;
 

@@ -56,7 +56,7 @@ namespace bella_rhino
             /// of owning UI: a custom browse callback, a Bella node input shown in the Rhino UI,
             /// linked Rhino content, or the content chooser.
             /// </summary>
-            private void BrowseContent(Rhino.Render.RenderContentKind kind, bool open)
+            private void BrowseContent(Rhino.Render.RenderContentKind kind, bool open = false)
             {
                 // A disposed control may still receive a click, so nothing is touched after
                 // disposal.

@@ -52,7 +52,7 @@ namespace bella_rhino
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material); };
-            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
+            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, open: true); };
 
             break;
           case bella.AttrType.Int:
@@ -64,7 +64,7 @@ namespace bella_rhino
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material); };
-            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
+            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, open: true); };
 
             break;
           case bella.AttrType.UInt:
@@ -76,7 +76,7 @@ namespace bella_rhino
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material); };
-            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
+            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, open: true); };
 
             break;
           case bella.AttrType.Real:
@@ -95,7 +95,7 @@ namespace bella_rhino
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture); };
-            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, isLink: true); };
+            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, open: true); };
 
             break;
           case bella.AttrType.Vec2:
@@ -120,7 +120,7 @@ namespace bella_rhino
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture); };
-            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, isLink: true); };
+            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, open: true); };
 
             break;
 
@@ -131,7 +131,7 @@ namespace bella_rhino
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture); };
-            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, isLink: true); };
+            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Texture, open: true); };
 
             break;
           case bella.AttrType.Mat3:
@@ -146,7 +146,7 @@ namespace bella_rhino
 
             _clear.MouseDown += (s, e) => { ClearContent(); };
             _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material | RenderContentKind.Texture); };
-            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material | RenderContentKind.Texture, isLink: true); };
+            _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material | RenderContentKind.Texture, open: true); };
 
             break;
           case bella.AttrType.String:
@@ -158,7 +158,7 @@ namespace bella_rhino
 
               _clear.MouseDown += (s, e) => { ClearContent(); };
               _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.None); };
-              _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.None, isLink: true); };
+              _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.None, open: true); };
             }
             else
             {
@@ -229,7 +229,7 @@ namespace bella_rhino
               {
                 _clear.MouseDown += (s, e) => { ClearContent(); };
                 _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material); };
-                _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
+                _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, open: true); };
               }
             }
 
@@ -369,7 +369,7 @@ namespace bella_rhino
 
           _clear.MouseDown += (s, e) => { ClearContent(); };
           _browse.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material); };
-          _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, isLink: true); };
+          _link.MouseDown += (s, e) => { BrowseContent(RenderContentKind.Material, open: true); };
         }
 
         return true;
@@ -420,7 +420,7 @@ namespace bella_rhino
         // inputChanging is set for the whole refresh. Setting a control's value here fires that
         // control's change handlers, and those handlers can call back into OnInputChanged. The
         // guard above stops that re-entry, and BoolScope clears the flag even on an early return.
-        using (new BoolScope(onEnter: () => inputChanging = true, onExit: () => inputChanging = false))
+        using (new BoolScope(enter: () => inputChanging = true, exit: () => inputChanging = false))
         {
           switch (_input.type())
           {

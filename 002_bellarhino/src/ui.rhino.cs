@@ -101,14 +101,14 @@ namespace bella_rhino
 
             layout.Rows.Add(new Label { Height = 4 });
 
-            var infoSection = new Expander("Info", currRows: null, showText: false, cmdMode: false);
+            var infoSection = new Expander("Info");
             layout.Rows.Add(infoSection);
 
             infoSection.CurrentRows.Add(new Label { Height = ControlHeight, AlignRight = false, Text = $"   Build date:\t  {PlugIn.BuildDate} UTC" });
             infoSection.CurrentRows.Add(new Label { Height = ControlHeight, AlignRight = false, Text = $"   Running on:\t  {RuntimeInformation.FrameworkDescription}" });
             infoSection.CurrentRows.Add(new Label { Height = ControlHeight, AlignRight = false, Text = $"   Path:\t\t  {System.Reflection.Assembly.GetExecutingAssembly().Location}" });
 
-            var licenseSection = new Expander("License", currRows: null, showText: false, cmdMode: false);
+            var licenseSection = new Expander("License");
             layout.Rows.Add(licenseSection);
 
             // Owner and vendor rows are added only when present, while the remaining license rows
