@@ -188,8 +188,8 @@ namespace bella_rhino
                     _innerRow.Cells[0].ScaleWidth = true;
                     _outerRow = new TableRow(_label, _innerRow, _browse);
                     _outerRow.Cells[1].ScaleWidth = true;
-                    _link.Text = RenderContentLinkText();
-                    _clear.Visible = HasRenderContentLink();
+                    _link.Text = peerName();
+                    _clear.Visible = hasPeer();
                 }
                 else if (_isCustom)
                 {
@@ -223,11 +223,11 @@ namespace bella_rhino
                                 _outerRow = new TableRow(_label, _innerRow, _browse, EndSpacer);
                                 _outerRow.Cells[1].ScaleWidth = true;
                             }
-                            _link.Text = OutputLinkText();
-                            _clear.Visible = HasOutputLink();
+                            _link.Text = outputLinkName();
+                            _clear.Visible = hasOutputLink();
                             if (_input.SupportsOutputDisable())
                             {
-                                _disableOutput.Visible = HasOutputLink();
+                                _disableOutput.Visible = hasOutputLink();
                                 _disableOutput.OutputDisabled = _input.outputDisabled();
                                 // Toggles the input's own disabled flag, then re-reads it so the
                                 // button shows the stored state.
@@ -235,9 +235,9 @@ namespace bella_rhino
                                 {
                                     _input.disableOutput(!_input.outputDisabled());
                                     _disableOutput.OutputDisabled = _input.outputDisabled();
-                                    _link.Text = OutputLinkText();
+                                    _link.Text = outputLinkName();
 
-                                    if (!HasOutputLink()) ShowCtrl();
+                                    if (!hasOutputLink()) ShowCtrl();
                                     else ShowLink();
 
                                     OutputDisabledChanged?.Invoke(this, EventArgs.Empty);

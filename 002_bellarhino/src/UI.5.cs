@@ -229,7 +229,7 @@ namespace bella_rhino
                             new Command
                             {
                                 Image = Images.GetImageForID("info", 32, "missing"),
-                                MenuText = StatusText.OrElse("There is not yet help for this attribute.")
+                                MenuText = StatusText.IsNullOrWhiteSpace() ? "There is not yet help for this attribute." : StatusText
                             },
                             0
                         }

@@ -145,13 +145,13 @@ namespace bella_rhino
                                 _link.Text = mnode.displayName();
                                 _link.Tag = mnode.id();
                                 _link.Enabled = true;
-                                _link.Update(UI.UpdateFlag.None);
+                                _link.Invalidate();
 
                                 // Example: for a node path "settings" and input "material", this
                                 // gives settings["material"].
                                 var inputName = string.Format("{0}[\"{1}\"]", _input.node().path(), _input.name());
                                 scene.reconnect(mnode.path(), inputName);
-                                UI.UpdateUI();
+                                NodesPanel.UpdateNodeLists();
                             }
 
                             dlg.Close();
@@ -391,7 +391,7 @@ namespace bella_rhino
                             case Rhino.Render.Utilities.ShowContentChooserResults.NewFromTypeId: // not used / tested
                                 try
                                 {
-                                    rc = Types.Create(selectedMatId);
+                                    rc = Types.Create(selectedMatId, null);
                                 }
                                 catch (Exception e)
                                 {
@@ -475,7 +475,7 @@ namespace bella_rhino
                             case Rhino.Render.Utilities.ShowContentChooserResults.NewFromTypeId: // not used / tested
                                 try
                                 {
-                                    rc = Types.Create(selectedContentId);
+                                    rc = Types.Create(selectedContentId, null);
                                 }
                                 catch (Exception e)
                                 {
@@ -660,6 +660,16 @@ namespace bella_rhino
                 return true;
             }
 
+        }
+
+        /// <summary>
+        /// Gives the node that an input links to: its node value, or the node of the output it is
+        /// connected to. Returns false when there is none.
+        /// </summary>
+        internal static bool Link(bella.Input input, out bella.Node node)
+        {
+            node = input.isNode() ? input.asNode() : input.connected() ? input.output().node() : bella.Node.Empty;
+            return (bool)node;
         }
     }
 }
