@@ -124,6 +124,9 @@ namespace bella_rhino
         {
             internal sealed partial class jk
             {
+                public UI.AttrUI awd;
+                public UI.TupleUI c;
+
                 /// <summary>
                 /// Pushes the edited value in three steps: the bella input, then the render model,
                 /// then the change callback. The callback fires only on commit, so live dragging
@@ -135,33 +138,33 @@ namespace bella_rhino
                     // leaves everything unchanged.
                     switch (awd._input.type())
                     {
-                        case AttrType.kVec2:
+                        case AttrType.Vec2:
                             awd._input.setVec2(c.Vec2);
                             awd.ApplyChangeToModel(c.Vec2.ToVector2d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kPos2:
+                        case AttrType.Pos2:
                             awd._input.setPos2(c.Pos2);
                             awd.ApplyChangeToModel(c.Pos2.ToPoint2d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kVec3:
+                        case AttrType.Vec3:
                             awd._input.setVec3(c.Vec3);
                             awd.ApplyChangeToModel(c.Vec3.ToVector3d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kPos3:
+                        case AttrType.Pos3:
                             awd._input.setPos3(c.Pos3);
                             awd.ApplyChangeToModel(c.Pos3.ToPoint3d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
                         // Both four-component vectors and quaternions reach the model as Point4d.
-                        case AttrType.kVec4:
+                        case AttrType.Vec4:
                             awd._input.setVec4(c.Vec4);
                             awd.ApplyChangeToModel(c.Vec4.ToPoint4d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
                             break;
-                        case AttrType.kQuat:
+                        case AttrType.Quat:
                             awd._input.setQuat(c.Quat);
                             awd.ApplyChangeToModel(c.Quat.ToPoint4d(), commit);
                             if (commit) awd._onChange?.Invoke(awd);
@@ -228,12 +231,12 @@ namespace bella_rhino
                     // Only 3x3 and 4x4 matrices are handled; other input types are ignored.
                     switch (attr._input.type())
                     {
-                        case AttrType.kMat3:
+                        case AttrType.Mat3:
                             attr._input.setMat3(matUI.Mat3);
                             attr.ApplyChangeToModel(matUI.Mat3, commit);
                             if (commit) attr._onChange?.Invoke(attr);
                             break;
-                        case AttrType.kMat4:
+                        case AttrType.Mat4:
                             attr._input.setMat4(matUI.Mat4);
                             attr.ApplyChangeToModel(matUI.Mat4, commit);
                             if (commit) attr._onChange?.Invoke(attr);
@@ -250,222 +253,6 @@ namespace bella_rhino
                 {
                     Apply(true);
                 }
-            }
-        }
-
-        private sealed class TextureByName
-        {
-            public TextControl text;
-            public TextureByName()
-            {
-            }
-
-            /// <summary>
-            /// Matching is by exact, case-sensitive display name, so two textures with the same
-            /// name both match.
-            /// </summary>
-            internal bool Matches(RenderTexture x)
-            {
-                return x.Name == text.Text;
-            }
-        }
-
-        /// <summary>
-        /// Holds one pending field edit. Setters read key, value and input from it, and only
-        /// SetChild sets changed.
-        /// </summary>
-        private sealed class FieldChange
-        {
-            public string key;
-            public bool changed;
-            public object value;
-            public Input input;
-            public FieldChange()
-            {
-            }
-        }
-
-        private sealed class ContentFieldSetter
-        {
-            public RenderContent rc;
-            public UI.FieldChange change;
-            public ContentFieldSetter()
-            {
-            }
-
-            /// <summary>
-            /// Each setter unboxes value to its own type, so calling one whose type differs from
-            /// the boxed value throws InvalidCastException.
-            /// </summary>
-            internal void SetBool()
-            {
-                rc.Fields.SafeSet(change.key, (bool)change.value);
-            }
-
-            internal void SetInt()
-            {
-                rc.Fields.SafeSet(change.key, (int)change.value);
-            }
-
-            /// <summary>
-            /// Does the same as SetInt.
-            /// </summary>
-            internal void SetInt2()
-            {
-                rc.Fields.SafeSet(change.key, (int)change.value);
-            }
-
-            internal void SetDouble()
-            {
-                rc.Fields.SafeSet(change.key, (double)change.value);
-            }
-
-            internal void SetVector2d()
-            {
-                rc.Fields.SafeSet(change.key, (Vector2d)change.value);
-            }
-
-            internal void SetPoint2d()
-            {
-                rc.Fields.SafeSet(change.key, (Point2d)change.value);
-            }
-
-            internal void SetVector3d()
-            {
-                rc.Fields.SafeSet(change.key, (Vector3d)change.value);
-            }
-
-            internal void SetPoint3d()
-            {
-                rc.Fields.SafeSet(change.key, (Point3d)change.value);
-            }
-
-            internal void SetPoint4d()
-            {
-                rc.Fields.SafeSet(change.key, (Point4d)change.value);
-            }
-        }
-
-        private sealed class ChildSetter
-        {
-            public RenderContent child;
-            public UI.ContentFieldSetter content;
-            public ChildSetter()
-            {
-            }
-
-            /// <summary>
-            /// On failure the error is logged and changed stays false, so callers can tell that the
-            /// child was not attached.
-            /// </summary>
-            internal void SetChild()
-            {
-                if (!content.rc.SetChild(child, content.change.key))
-                {
-                    bella.bella.logError(string.Format("RDK RenderContent.SetChild failed for {0} ({1}) at {2} in {3} ({4}).",
-                                         child.Name, child.Id, content.change.key, content.rc.Name, content.rc.Id));
-                }
-                else
-                    content.change.changed = true;
-            }
-        }
-
-        private sealed class ColorSetter
-        {
-            public Color4f v;
-            public UI.ChildSetter childSetter;
-            public ColorSetter()
-            {
-            }
-
-            internal void Set()
-            {
-                childSetter.content.rc.Fields.SafeSet(childSetter.content.change.key, v);
-            }
-        }
-
-        private sealed class TransformSetter
-        {
-            public Transform m;
-            public UI.ChildSetter childSetter;
-            public TransformSetter()
-            {
-            }
-
-            /// <summary>
-            /// TransformSetter and TransformSetter2 write the same field the same way.
-            /// </summary>
-            internal void Set()
-            {
-                childSetter.content.rc.Fields.SafeSet(childSetter.content.change.key, m);
-            }
-        }
-
-        private sealed class TransformSetter2
-        {
-            public Transform m;
-            public UI.ChildSetter childSetter;
-            public TransformSetter2()
-            {
-            }
-
-            internal void Set()
-            {
-                childSetter.content.rc.Fields.SafeSet(childSetter.content.change.key, m);
-            }
-        }
-
-        private sealed class StringSetter
-        {
-            public string str;
-            public UI.ChildSetter childSetter;
-            public StringSetter()
-            {
-            }
-
-            internal void Set()
-            {
-                childSetter.content.rc.Fields.SafeSet(childSetter.content.change.key, str);
-            }
-
-            /// <summary>
-            /// Does the same as Set.
-            /// </summary>
-            internal void Set2()
-            {
-                childSetter.content.rc.Fields.SafeSet(childSetter.content.change.key, str);
-            }
-        }
-
-        private sealed class PathSetter
-        {
-            public bool set0;
-            public string dirKey;
-            public string dir;
-            public bool set1;
-            public string fileKey;
-            public string file;
-            public bool set2;
-            public string extKey;
-            public string ext;
-            public UI.StringSetter stringSetter;
-            public PathSetter()
-            {
-            }
-
-            /// <summary>
-            /// Directory, file and extension are written only when their flags are set, so
-            /// unchanged parts keep their old field values.
-            /// </summary>
-            internal void Set()
-            {
-                if (set0) stringSetter.childSetter.content.rc.Fields.SafeSet(dirKey, dir);
-                if (set1) stringSetter.childSetter.content.rc.Fields.SafeSet(fileKey, file);
-                if (set2) stringSetter.childSetter.content.rc.Fields.SafeSet(extKey, ext);
-                // PBR nodes on a bella material also get the whole path string passed on
-                // separately, after the split fields are written.
-                if (stringSetter.childSetter.content.change.input.node().isTypeOf("pbr") && stringSetter.childSetter.content.rc is BellaMaterial mat)
-                    mat.SetPbrPath(stringSetter.str);
             }
         }
     }
