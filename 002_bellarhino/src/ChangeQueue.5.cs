@@ -195,7 +195,7 @@ namespace bella_rhino
                     node["renderAs"] = renderAs;
 
                 // Box mapping setup
-                cc cache;
+                MeshInputs cache;
                 MapType mapType = MapType.MapType_None;
                 // Picture materials keep map type None, so no box or plane mapping is applied to
                 // them.
@@ -297,7 +297,7 @@ namespace bella_rhino
                 cache.uvsInput = node["steps"][0]["uvs"];
 
 
-                if (isMeshUpToDate(ref cache))
+                if (MeshHashesUnchanged(ref cache))
                     return;
 
                 // update hashes

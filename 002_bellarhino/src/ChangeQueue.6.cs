@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using bella_gui;
 using Eto.Forms;
 using Rhino;
 using Rhino.Display;

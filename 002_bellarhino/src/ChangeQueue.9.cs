@@ -470,28 +470,28 @@ namespace bella_rhino
             //some versions don't save the amount parameters correctly..
             
             if (!rm.Fields.ContainsField(pbr_alpha_double_amount))
-              lg(rm.Xml, pbr_alpha_double_amount, pbr_alpha_amount, ref amt_alpha);
+              TryReadXmlValue(rm.Xml, pbr_alpha_double_amount, pbr_alpha_amount, ref amt_alpha);
 
             if (!rm.Fields.ContainsField(pbr_ambient_occlusion_double_amount))
-              lg(rm.Xml, pbr_ambient_occlusion_double_amount, pbr_ambient_occlusion_amount, ref amt_ao);
+              TryReadXmlValue(rm.Xml, pbr_ambient_occlusion_double_amount, pbr_ambient_occlusion_amount, ref amt_ao);
 
             if (!rm.Fields.ContainsField(pbr_base_color_double_amount))
-              lg(rm.Xml, pbr_base_color_double_amount, pbr_base_color_amount, ref amt_base);
+              TryReadXmlValue(rm.Xml, pbr_base_color_double_amount, pbr_base_color_amount, ref amt_base);
 
             if (!rm.Fields.ContainsField(pbr_metallic_double_amount))
-              lg(rm.Xml, pbr_metallic_double_amount, pbr_metallic_amount, ref amt_met);
+              TryReadXmlValue(rm.Xml, pbr_metallic_double_amount, pbr_metallic_amount, ref amt_met);
 
             if (!rm.Fields.ContainsField(pbr_roughness_double_amount))
-              lg(rm.Xml, pbr_roughness_double_amount, pbr_roughness_amount, ref amt_rog);
+              TryReadXmlValue(rm.Xml, pbr_roughness_double_amount, pbr_roughness_amount, ref amt_rog);
 
             if (!rm.Fields.ContainsField(pbr_opacity_double_amount))
-              lg(rm.Xml, pbr_opacity_double_amount, pbr_opacity_amount, ref amt_opac);
+              TryReadXmlValue(rm.Xml, pbr_opacity_double_amount, pbr_opacity_amount, ref amt_opac);
 
             if (!rm.Fields.ContainsField(pbr_bump_double_amount))
-              lg(rm.Xml, pbr_bump_double_amount, pbr_bump_amount, ref amt_bump);
+              TryReadXmlValue(rm.Xml, pbr_bump_double_amount, pbr_bump_amount, ref amt_bump);
 
             if (!rm.Fields.ContainsField(pbr_displacement_double_amount))
-              lg(rm.Xml, pbr_displacement_double_amount, pbr_displacement_amount, ref amt_disp);
+              TryReadXmlValue(rm.Xml, pbr_displacement_double_amount, pbr_displacement_amount, ref amt_disp);
 
 
             // The PBR opacity field is converted to a transmission weight: opacity 1 gives 0
@@ -633,7 +633,7 @@ namespace bella_rhino
                 UberTexture(rm, pbr_base_color, xform, "bc", basecolor["color"], "outColor");
 
                 //ATTENUATE COLOR node using basecolor["color"].input() as a source
-                li(basecolor["color"], basecol, amt_base, inverse: false);
+                BlendTexture(basecolor["color"], basecol, amt_base, scalar: false);
 
                 // Transmission color follows the attenuated base color, so transparent parts are
                 // tinted by the same texture.
@@ -687,7 +687,7 @@ namespace bella_rhino
                 UberTexture(rm, pbr_ambient_occlusion, xform, "ao", basecolor["weight"],  "outAverage"); 
                 // inverse is true because ambient occlusion lowers the base weight. Black is the
                 // value the amount fades toward.
-                li(basecolor["weight"], Rgba.Black, amt_ao, inverse: true);
+                BlendTexture(basecolor["weight"], Rgba.Black, amt_ao, scalar: true);
               }
               else
                 basecolor["weight"].disconnect();
@@ -697,7 +697,7 @@ namespace bella_rhino
               {
                 //Metallic for Base
                 UberTexture(rm, pbr_metallic, xform, "bm", basecolor["metallic"], "outAverage");
-                lj(basecolor["metallic"], basemet, amt_met);
+                BlendTextureScalar(basecolor["metallic"], basemet, amt_met);
               }
               else
                 basecolor["metallic"].disconnect();
@@ -705,7 +705,7 @@ namespace bella_rhino
               if (have_roughness && amt_rog >= 0.01)
               {
                 UberTexture(rm, pbr_roughness, xform, "mr", basecolor["metallicRoughness"],  "outAverage");
-                lj(basecolor["metallicRoughness"], baserog, amt_rog);
+                BlendTextureScalar(basecolor["metallicRoughness"], baserog, amt_rog);
               }
               else
                 basecolor["metallicRoughness"].disconnect();
@@ -716,7 +716,7 @@ namespace bella_rhino
             {
               //Metallic for Specular
               UberTexture(rm, pbr_metallic, xform, "sw", specul["weight"],  "outAverage", true);
-              lj(specul["weight"], basemet, amt_met);
+              BlendTextureScalar(specul["weight"], basemet, amt_met);
             }
             else
               specul["weight"].disconnect();
@@ -726,7 +726,7 @@ namespace bella_rhino
             if (have_roughness && amt_rog >= 0.01)
               {
                 UberTexture(rm, pbr_roughness, xform, "sr", specul["roughness"],  "outAverage");
-                lj(specul["roughness"], specrog, amt_rog);
+                BlendTextureScalar(specul["roughness"], specrog, amt_rog);
               }
               else
                 specul["roughness"].disconnect();
@@ -749,7 +749,7 @@ namespace bella_rhino
               {
               // outAverageInv is taken because PBR opacity is the inverse of transmission weight.
               UberTexture(rm, pbr_opacity, xform, "tm", trans["weight"], "outAverageInv");
-              lj(trans["weight"], opacity, amt_opac);
+              BlendTextureScalar(trans["weight"], opacity, amt_opac);
             }
               else
                 trans["weight"].disconnect();
@@ -836,8 +836,8 @@ namespace bella_rhino
       // and bump maps from the simulated standard slots.
       if (materialType != MaterialType.RhinoPbr)
       {
-          RenderMaterial realmat_simulatematerial = BellaMaterial.FindRenderMaterial(rm, renderSimulation: false, doc: _doc);
-          RenderMaterial realmat = BellaMaterial.FindRenderMaterial(rm, renderSimulation: true, doc: _doc);
+          RenderMaterial realmat_simulatematerial = BellaMaterial.FindRenderMaterial(rm, searchByName: false, doc: _doc);
+          RenderMaterial realmat = BellaMaterial.FindRenderMaterial(rm, searchByName: true, doc: _doc);
 
           RenderTexture diffTexture = null;
           string filename = string.Empty;
