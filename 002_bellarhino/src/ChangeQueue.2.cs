@@ -141,8 +141,8 @@ internal partial class ChangeQueue : global::Rhino.Render.ChangeQueue.ChangeQueu
                   if (input.name() == "ext" && dstNode.isPath()) dstNode.setPath(value as string);
                   else input.setString(value as string);
                   break;
-                case bella.AttrType.List: break;
-                case bella.AttrType.CurveArray: break;
+                case bella.AttrType.Array: break;
+                case bella.AttrType.Buffer: break;
               }
             }
             else
@@ -154,8 +154,8 @@ internal partial class ChangeQueue : global::Rhino.Render.ChangeQueue.ChangeQueu
                   if (dstNode.isPath()) dstNode.setPath(null);
                   else input.setString(null);
                   break;
-                case bella.AttrType.List: break;
-                case bella.AttrType.CurveArray: break;
+                case bella.AttrType.Array: break;
+                case bella.AttrType.Buffer: break;
               }
               input.disconnect();
             }
@@ -164,6 +164,22 @@ internal partial class ChangeQueue : global::Rhino.Render.ChangeQueue.ChangeQueu
       }
     }
     catch (Exception) { }
+  }
+
+  // Defined nowhere in the tree; written from its two callers above. The node gets the content's
+  // Bella node type and the name Builder.CreateNode gives it (so findNode(NameFromContent) finds it
+  // next time) and is filled by Builder.CopyToNode; a non-node input is linked to its first
+  // output that converts to the input's type.
+  bella.Node CreateNodeFromRC(RenderContent rc, ref bella.Input input, bella.Node dstNode)
+  {
+    string type = rc.BellaNodeType();
+    if (string.IsNullOrEmpty(type)) return bella.Node.Empty;
+    var node = Builder.CreateNode(_scene, type, rc);
+    if (!node) return node;
+    Builder.CopyToNode(rc, node, bella.Node.Empty, _doc);
+    if (!input.isNode())
+      foreach (var o in node.outputs()) if (bella.bella.canConvert(o.type(), input.type())) { input.connect(o); break; }
+    return node;
   }
 
 
