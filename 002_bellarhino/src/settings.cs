@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System;
 using System.Reflection;
 using System.Linq;
-using bella_rhino.ui.eto.activity;
 using Rhino.Render;
 using Rhino.UI.Controls;
 using Rhino.DocObjects;
@@ -79,7 +78,7 @@ namespace bella_rhino
             bool blowUp,
             bool adjustRegion,
             Rectangle renderWindowRegion)
-            : base(doc, mode, PlugIn.Instance, RenderSize(doc), "Bella", DefaultChannels, false, false)
+            : base(doc, mode, bella_rhino.PlugIn.Instance, RenderSize(doc), "Bella", DefaultChannels, false, false)
         {
             _doc = doc;
             _viewInfo = viewInfo;
@@ -284,7 +283,7 @@ namespace bella_rhino
                 // For when the bella render window is open.
 
                 var noRegion = !_ctx.DoRegionRender;
-                util.ApplyRenderSettingsToScene(_ctx.doc, scene, useDocEnv: noRegion, useDocBgColor: false);
+                util.ApplyRenderSettingsToScene(_ctx.doc, scene, adjustRegion: noRegion, inViewport: false);
                 BellaPassesSection.WriteScene(_ctx.doc.RenderSettings, scene); // << specifically writes the pass lights
                 BellaPassesSection.EnsureRenderChannels(_ctx.doc.RenderSettings);
 
@@ -413,14 +412,14 @@ namespace bella_rhino
         public RenderReturnCode RenderToWindow()
         {
             // Window renders follow the plug-in's post-effects setting.
-            _ctx.SetRenderToWindow(GetRenderWindow(PlugIn.UsePostEffects));
+            _ctx.SetRenderToWindow(GetRenderWindow(bella_rhino.PlugIn.UsePostEffects));
 
             return Render();
         }
 
         public RenderReturnCode RenderToWindow(RhinoView view, Rectangle rectangle)
         {
-            _ctx.SetRenderToWindow(GetRenderWindow(PlugIn.UsePostEffects), view, rectangle);
+            _ctx.SetRenderToWindow(GetRenderWindow(bella_rhino.PlugIn.UsePostEffects), view, rectangle);
 
             return Render();
         }
