@@ -13,12 +13,9 @@ using Rhino.UI.Controls.DataSource;
 using Eto.Forms;
 using Eto.Drawing;
 
-using bella_dotnet;
 
-using util = bella_rhino.Util;
+using util = bella_rhino.util;
 using ut = Rhino.Render.Utilities;
-using bella = bella_dotnet.core;
-using bella_proxy;
 
 namespace bella_rhino
 {
@@ -49,7 +46,7 @@ namespace bella_rhino
     public RhinoSettings RhinoSettings(bool forWrite)
     {
       if (ViewModel == null) return null;
-      return ViewModel.GetData(DataSource.ProviderIds.RhinoSettings, forWrite) as RhinoSettings;
+      return ViewModel.GetData(Rhino.UI.Controls.DataSource.ProviderIds.RhinoSettings, forWrite) as RhinoSettings;
     }
 
     public override Rhino.UI.LocalizeStringPair Caption => new Rhino.UI.LocalizeStringPair("Passes", "Passes");
@@ -149,7 +146,7 @@ namespace bella_rhino
       }
     }
 
-    void OnDataChanged(object sender, DataSource.EventArgs e)
+    void OnDataChanged(object sender, Rhino.UI.Controls.DataSource.EventArgs e)
     {
       // Skips updates while another settings section is refreshing, so the two do not overwrite
       // each other's values.
@@ -173,7 +170,7 @@ namespace bella_rhino
       }
     }
 
-    protected override void OnLoadComplete(EventArgs e)
+    protected override void OnLoadComplete(System.EventArgs e)
     {
       if (_disposed) return;
 
@@ -283,7 +280,7 @@ namespace bella_rhino
       }
     }
 
-    public void ApplyChangeToModel(global::bella_dotnet.core.Input input, object value, RhinoSettings rs = null, bool commit = true)
+    public void ApplyChangeToModel(bella.Input input, object value, RhinoSettings rs = null, bool commit = true)
     {
       if (_disposed || _changingInternal || BellaRenderSettingsSection.Updating)
         return;
@@ -293,7 +290,7 @@ namespace bella_rhino
       {
         rs = rs == null ? RhinoSettings(true) : rs;
         UI.OnApplyChangeToModel(rs, input, value);
-        ViewModel?.Commit(DataSource.ProviderIds.RhinoSettings);
+        ViewModel?.Commit(Rhino.UI.Controls.DataSource.ProviderIds.RhinoSettings);
         EnsureRenderChannels();
       });
     }
@@ -328,20 +325,20 @@ namespace bella_rhino
     {
       bella.Node node = scene?.defineNode("passes");
       foreach (string attr in PassNames)
-        node.createInput(attr, bella.AttrType.eAttrTypeBool);
+        node.createInput(attr, bella.AttrType.Bool);
     }
 
     /// <summary>
     /// Rebuilds the extra pass list from user data each time, clearing it first so passes that were
     /// switched off do not stay.
     /// </summary>
-    public static void WriteScene(RenderSettings rs, global::bella_dotnet.core.Scene scene)
+    public static void WriteScene(RenderSettings rs, bella.Scene scene)
     {
       if (rs == null) return;
       ArchivableDictionary u = rs.UserDictionary;
       if (u == null) return;
 
-      global::bella_dotnet.core.Node beauty = scene.beautyPass();
+      bella.Node beauty = scene.beautyPass();
       string ext = beauty["outputExt"].asString();
       ulong depth = beauty["outputDepth"].asUInt();
       bella.Input extra = scene.settings()["extraPasses"];
@@ -349,10 +346,10 @@ namespace bella_rhino
 
       // A throwaway scene reads the stored booleans through typed inputs without adding nodes to
       // the scene being written.
-      using (global::bella_dotnet.core.Scene ts = new global::bella_dotnet.core.Scene())
+      using (bella.Scene ts = new bella.Scene())
       {
         CreateDefs(ts);
-        global::bella_dotnet.core.Node node = ts.rhCreateNode("passes");
+        bella.Node node = ts.rhCreateNode("passes");
         foreach (string attr in PassNames)
         {
           u.SetInput(node[attr]);
@@ -360,7 +357,7 @@ namespace bella_rhino
           {
             // Each extra pass copies the extension and bit depth of the beauty pass so its output
             // files match.
-            global::bella_dotnet.core.Node n = scene.rhCreateNode(attr + "Pass");
+            bella.Node n = scene.rhCreateNode(attr + "Pass");
             n["outputExt"] = ext;
             n["outputDepth"] = depth;
             extra.appendElement().set(n);
