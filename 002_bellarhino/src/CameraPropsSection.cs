@@ -15,7 +15,6 @@ using Rhino.Runtime.InteropWrappers;
 using Rhino.UI;
 using Rhino.UI.Forms;
 
-using bella_dotnet;
 
 using Eto.Forms;
 using Eto.Drawing;

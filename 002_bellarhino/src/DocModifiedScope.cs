@@ -9,7 +9,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Rhino.Render.ChangeQueue;
 using Rhino.Commands;
-using VectorMath;
 using Rhino.Render.Fields;
 
 namespace bella_rhino

@@ -10,7 +10,6 @@ using Rhino.Geometry;
 using Rhino.UI;
 using Eto.Drawing;
 using Eto.Forms;
-using bella_dotnet;
 
 namespace bella_rhino
 {

@@ -15,7 +15,6 @@ using Rhino.Geometry;
 using Rhino.Collections;
 using Rhino.Render;
 using Rhino.PlugIns;
-using bella_dotnet;
 
 namespace bella_rhino
 {

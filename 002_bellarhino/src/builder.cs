@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 
-using bella_dotnet;
 
 using Rhino;
 using Rhino.DocObjects;
