@@ -5,9 +5,9 @@ using Rhino.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UI;
-using TableLayout = UI.TableLayout;
-using Expander = UI.Expander;
+using static bella_rhino.UI;
+using TableLayout = bella_rhino.UI.TableLayout;
+using Expander = bella_rhino.UI.Expander;
 
 namespace bella_rhino
 {
@@ -66,7 +66,7 @@ namespace bella_rhino
 
         public void AddLabel() => _currentExpander.AddSeparator(4);
 
-        public void AddFinalStretch() => _outerTable.Rows.Add(new Label());
+        public void AddFinalStretch() => _outerTable.Rows.Add(new Eto.Forms.Label());
 
         public ObjPropsSection(IObjPropsPage page, string caption, Action<ObjPropsSection> func)
         {
