@@ -7,8 +7,8 @@ namespace bella_rhino.Commands {
   public class BellaToggleSupportRenderContentUndo : BellaCommand {
     protected override Result RunCommand(RhinoDoc doc, RunMode mode) {
       // Each run flips the plug-in wide flag; the log shows the resulting state.
-      PlugIn.SupportRenderContentUndo = !PlugIn.SupportRenderContentUndo;
-      bella.bella.logInfo("RenderContent undo {0}.", PlugIn.SupportRenderContentUndo ? "enabled" : "disabled");
+      bella_rhino.PlugIn.SupportRenderContentUndo = !bella_rhino.PlugIn.SupportRenderContentUndo;
+      bella.bella.logInfo("RenderContent undo {0}.", bella_rhino.PlugIn.SupportRenderContentUndo ? "enabled" : "disabled");
       return Result.Success;
     }
   }
