@@ -68,7 +68,7 @@ namespace bella_rhino
         {
             Bitmap bmp;
             if (util.GetResBitmap("b512", sizeInPixels, out bmp, "missing"))
-                return Icon.FromHandle(bmp.GetHicon());
+                return System.Drawing.Icon.FromHandle(bmp.GetHicon());
             return null;
         }
 
