@@ -329,7 +329,7 @@ namespace bella_rhino
     public static bella.Node CreateNode(bella.Scene scene, string nodeType, RenderContent rc) {
       if (rc == null) return bella.Node.Empty;
 
-      var name = rc.NameFromContent();
+      var name = util.NameFromContent(rc);
 
       string dispName = rc.Name;
       if (string.IsNullOrWhiteSpace(dispName))
@@ -538,7 +538,7 @@ namespace bella_rhino
 
               texNode.setPath(simTex.Filename);
               texNode["interpolation"] = "bicubic";
-              ChangeQueue.TranslateTexture(texNode, texformNode, rendTex, doc.DocScale());
+              ChangeQueue.TranslateTexture(texNode, texformNode, rendTex, util.DocScale(doc));
 
               int uvChannel = rendTex.GetMappingChannel();
               // Mapping channels above 1 go through the xform's channel list. The first slot is

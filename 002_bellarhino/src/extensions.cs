@@ -1132,7 +1132,7 @@ namespace bella_rhino
       // IntensityScaleInv divides by the same factor, so applying one after the other restores the
       // original intensity.
       if (light.NeedsIntensityScaling())
-        scale *= doc.DocScale();
+        scale *= util.DocScale(doc);
 
       return scale;
     }
@@ -1141,7 +1141,7 @@ namespace bella_rhino
     {
       var scale = 1.0;
       if (light.NeedsIntensityScaling())
-        scale /= doc.DocScale();
+        scale /= util.DocScale(doc);
 
       return scale;
     }
