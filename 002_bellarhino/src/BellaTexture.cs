@@ -150,7 +150,7 @@ namespace bella_rhino
         private void InitFields()
         {
             if (_disposed) return;
-            Builder.ParseNode(_proto, Excludes, this);
+            Builder.ParseNode(_proto, Excludes, this, null);
             Fields.Add("apiVersion", "");
             
             // add that hidden parameters that are used with a particular texture type 

@@ -31,7 +31,7 @@ namespace bella_rhino
             { 
                 if (_updating) return;
 
-                var selection = ui.Selection();
+                var selection = ui.Selection(true);
                 bool change = false;
                 foreach (var rc in selection)
                 {
@@ -106,7 +106,7 @@ namespace bella_rhino
                 // Stays -1 when the selection has no channel field or the values disagree; the
                 // slider is then left as it is.
                 int v = -1;
-                var selection = ui.Selection();
+                var selection = ui.Selection(false);
                 bool first = false;
                 foreach (var rc in selection)
                 {
