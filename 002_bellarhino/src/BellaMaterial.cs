@@ -100,7 +100,7 @@ namespace bella_rhino
             {
                 _scene?.clearNodes();
                 _proto = _scene?.createNode(this._nodeType);
-                _proto.createInput("viewportShader", bella.AttrType.AttrLink);
+                _proto.createInput("viewportShader", bella.AttrType.Node);
                 _pbrProto = _scene?.createNode("pbr");
             }
 
@@ -624,7 +624,7 @@ namespace bella_rhino
 			var multiplier = 1.0;
 			var screenCoord = false;
 			var boxCoord = false;
-			if (texNode.isTypeOf("texture3d") || texNode.isTypeOf("pbr") || texNode.hasInput("projection", bella.AttrType.AttrString))
+			if (texNode.isTypeOf("texture3d") || texNode.isTypeOf("pbr") || texNode.hasInput("projection", bella.AttrType.String))
 			{
 				var projection = texNode["projection"].asString();
 
@@ -1501,7 +1501,7 @@ namespace bella_rhino
 						if (!GetDouble("ior", out specIor, si))
 							specIor = 1.35;
 					}
-					else if (node.hasInput("layer", bella.AttrType.AttrLink))
+					else if (node.hasInput("layer", bella.AttrType.Node))
 					{
 						var topCoat = node["layer"].asNode();
 						if (topCoat)

@@ -32,7 +32,7 @@ namespace bella_rhino
             Node mat = TranslateMaterial(rm, xform);
             // The material is only wired when the xform exposes a node-typed "material" input. It
             // is returned either way.
-            if (xform.hasInput("material", AttrType.AttrType_Node))
+            if (xform.hasInput("material", AttrType.Node))
             {
                 DebugOut("a) apply " + mat.name() + " to " + xform.name());
                 xform["material"] = mat;
@@ -110,16 +110,16 @@ namespace bella_rhino
         internal static bool MeshHashesUnchanged(ref MeshInputs a)
         {
             ulong polygonsHash = 0;
-            if (a.polygonsInput.meta().hasInput("_hash", AttrType.AttrType_Uint64))
+            if (a.polygonsInput.meta().hasInput("_hash", AttrType.UInt))
                 polygonsHash = a.polygonsInput.meta()["_hash"].asUInt();
             ulong pointsHash = 0;
-            if (a.pointsInput.meta().hasInput("_hash", AttrType.AttrType_Uint64))
+            if (a.pointsInput.meta().hasInput("_hash", AttrType.UInt))
                 pointsHash = a.pointsInput.meta()["_hash"].asUInt();
             ulong normalsHash = 0;
-            if (a.normalsInput.meta().hasInput("_hash", AttrType.AttrType_Uint64))
+            if (a.normalsInput.meta().hasInput("_hash", AttrType.UInt))
                 normalsHash = a.normalsInput.meta()["_hash"].asUInt();
             ulong uvsHash = 0;
-            if (a.uvsInput.meta().hasInput("_hash", AttrType.AttrType_Uint64))
+            if (a.uvsInput.meta().hasInput("_hash", AttrType.UInt))
                 uvsHash = a.uvsInput.meta()["_hash"].asUInt();
             // A stored hash of 0 means it was never recorded. In that case the mesh is always
             // treated as changed, even if the node's meta hash is also 0 or missing.

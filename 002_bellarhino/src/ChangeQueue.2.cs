@@ -142,7 +142,6 @@ internal partial class ChangeQueue : global::Rhino.Render.ChangeQueue.ChangeQueu
                   else input.setString(value as string);
                   break;
                 case bella.AttrType.Array: break;
-                case bella.AttrType.Buffer: break;
               }
             }
             else
@@ -155,7 +154,6 @@ internal partial class ChangeQueue : global::Rhino.Render.ChangeQueue.ChangeQueu
                   else input.setString(null);
                   break;
                 case bella.AttrType.Array: break;
-                case bella.AttrType.Buffer: break;
               }
               input.disconnect();
             }

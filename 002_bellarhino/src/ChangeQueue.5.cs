@@ -305,10 +305,10 @@ namespace bella_rhino
                     // Each hash is stored in the input's "_hash" meta so the next pass can detect
                     // unchanged data. WriteBox removes these, which forces a rewrite if the same
                     // id turns back into a mesh.
-                    cache.polygonsInput.meta().createInput("_hash", AttrType.uint8).set(cache.polygonsHash);
-                    cache.pointsInput.meta().createInput("_hash", AttrType.uint8).set(cache.pointsHash);
-                    cache.normalsInput.meta().createInput("_hash", AttrType.uint8).set(cache.normalsHash);
-                    cache.uvsInput.meta().createInput("_hash", AttrType.uint8).set(cache.uvsHash);
+                    cache.polygonsInput.meta().createInput("_hash", AttrType.UInt).set(cache.polygonsHash);
+                    cache.pointsInput.meta().createInput("_hash", AttrType.UInt).set(cache.pointsHash);
+                    cache.normalsInput.meta().createInput("_hash", AttrType.UInt).set(cache.normalsHash);
+                    cache.uvsInput.meta().createInput("_hash", AttrType.UInt).set(cache.uvsHash);
                 }
 
                 // update uv channels

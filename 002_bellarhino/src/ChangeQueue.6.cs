@@ -392,7 +392,7 @@ namespace bella_rhino
 
           var mchild_name = util.NameFromHash(meshID);
           var mchild = _initialGeoDone ? this.FindOrCreateNode("xform", mchild_name, "") : _scene.createNode("xform", mchild_name);
-          mchild.createInput("_objectID", bella.AttrType.STRING).set(mh);
+          mchild.createInput("_objectID", bella.AttrType.String).set(mh);
           mchild["visibility"].set("inherit");
           // The box's unit transform is applied before the instance transform;
           // ApplyDynamicObjectTransforms repeats this order.
@@ -527,7 +527,7 @@ namespace bella_rhino
             // The index array is pinned so the native pointer stays valid while set is called.
             using (var pin = bella.Util.Pin(pind))
             {
-              minput["indices"].set(new bella.BufRef((IntPtr)pin, bella.DataType.UINT32, (ulong)pind.Length, 4));
+              minput["indices"].set(new bella.BufRef((IntPtr)pin, bella.DataType.uint32, (ulong)pind.Length, 4));
             }
           }
         }

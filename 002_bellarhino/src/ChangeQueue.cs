@@ -628,7 +628,7 @@ namespace bella_rhino
                     // array input. The array is trimmed or padded with empty elements until it has
                     // exactly count elements.
                     key = key.Replace(".count", string.Empty);
-                    if (mat.hasInput(key, bella.AttrType.ARRAY))
+                    if (mat.hasInput(key, bella.AttrType.Array))
                     {
                         while (mat[key].inputCount() > (ulong)count) mat[key].removeLastInput();
                         while (mat[key].inputCount() < (ulong)count) mat[key].appendElement();

@@ -558,7 +558,7 @@ namespace bella_rhino
                 {
                     bTex.CopyToNode(texNode, xform, _doc);
                     // Where a float3 "outValue" exists it stands in for "outAverage".
-                    if (output == "outAverage" && texNode.hasOutput("outValue", bella.AttrType.Float3))
+                    if (output == "outAverage" && texNode.hasOutput("outValue", bella.AttrType.Vec3))
                         output = "outValue";
                     input.connect(texNode.output(output));
                     return true;
@@ -633,13 +633,13 @@ namespace bella_rhino
                 bella.Node rgbXformNode = FindOrCreateNode("rgbXform", satXformName);
                 rgbXformNode["saturation"] = -1.0;
                 rgbXformNode.input("map").connect(texNode.findOutput("outColor"));
-                if (output == "outAverage" && rgbXformNode.hasOutput("outValue", bella.AttrType.Float3))
+                if (output == "outAverage" && rgbXformNode.hasOutput("outValue", bella.AttrType.Vec3))
                     output = "outValue";
                 input.connect(rgbXformNode.findOutput(output));
             }
             else
             {
-                if (output == "outAverage" && texNode.hasOutput("outValue", bella.AttrType.Float3))
+                if (output == "outAverage" && texNode.hasOutput("outValue", bella.AttrType.Vec3))
                     output = "outValue";
                 input.connect(texNode.findOutput(output));
             }

@@ -528,7 +528,7 @@ namespace bella_rhino
 				if (_objects?.Count > 0)
 					foreach (var ui in _section.AttrUIs)
 						if (ui.Key == "castShadows")
-							UI.SetValue(ui.Value.Ctrl, bella.AttrType.bBool, _objects[0].Attributes.CastsShadows ? "true" : "false");
+							UI.SetValue(ui.Value.Ctrl, bella.AttrType.Bool, _objects[0].Attributes.CastsShadows ? "true" : "false");
 						else
 							UI.OnDataChanged(new UI.RhinoObjectStringStorage(_objects[0]), ui.Value);
 

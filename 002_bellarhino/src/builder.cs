@@ -83,58 +83,56 @@ namespace bella_rhino
         string key = Types.ContentKey(input);
         if (rc.Fields.ContainsField(key) == false) {
           switch (input.type()) {
-            case bella.AttrType.NONE:
+            case bella.AttrType.Unknown:
               break;
-            case bella.AttrType.BOOL:
+            case bella.AttrType.Bool:
               rc.Fields.Add(key, input.defaultVal(false), input.label());
               break;
-            case bella.AttrType.INT:
+            case bella.AttrType.Int:
               // Fields hold INT and UINT values as int, so the 64-bit defaults are narrowed by a
               // cast.
               rc.Fields.Add(key, (int)input.defaultVal(0L), input.label());
               break;
-            case bella.AttrType.UINT:
+            case bella.AttrType.UInt:
               rc.Fields.Add(key, (int)input.defaultVal(0uL), input.label());
               break;
-            case bella.AttrType.REAL:
+            case bella.AttrType.Real:
               rc.Fields.Add(key, input.defaultVal(0.0), input.label());
               break;
-            case bella.AttrType.VEC2:
+            case bella.AttrType.Vec2:
               rc.Fields.Add(key, input.defaultVal(bella.Vec2.Zero).ToVector2d(), input.label());
               break;
-            case bella.AttrType.POS2:
+            case bella.AttrType.Pos2:
               rc.Fields.Add(key, input.defaultVal(bella.Pos2.Zero).ToPoint2d(), input.label());
               break;
-            case bella.AttrType.VEC3:
+            case bella.AttrType.Vec3:
               rc.Fields.Add(key, input.defaultVal(bella.Vec3.Zero).ToVector3d(), input.label());
               break;
-            case bella.AttrType.POS3:
+            case bella.AttrType.Pos3:
               rc.Fields.Add(key, input.defaultVal(bella.Pos3.Zero).ToPoint3d(), input.label());
               break;
-            case bella.AttrType.VEC4:
-            case bella.AttrType.QUAT:
+            case bella.AttrType.Vec4:
+            case bella.AttrType.Quat:
               rc.Fields.Add(key, input.defaultVal(bella.Vec4.Zero).ToPoint4d(), input.label());
               break;
-            case bella.AttrType.RGBA:
+            case bella.AttrType.Rgba:
               // Colors are stored in sRGB for display; CopyToInput converts them back to linear.
               rc.Fields.Add(key, input.defaultVal(bella.Rgba.Black).ToColor4f().LinearToSrgb(), input.label());
               break;
-            case bella.AttrType.MAT3:
+            case bella.AttrType.Mat3:
               rc.Fields.Add(key, input.defaultVal(bella.Mat3.Identity).ToTransform(), input.label());
               break;
-            case bella.AttrType.MAT4:
+            case bella.AttrType.Mat4:
               rc.Fields.Add(key, input.defaultVal(bella.Mat3.Identity).ToTransform(), input.label());
               break;
-            case bella.AttrType.POINTER:
+            case bella.AttrType.Node:
               break;
-            case bella.AttrType.STRING:
+            case bella.AttrType.String:
               rc.Fields.Add(key, input.defaultVal(string.Empty), input.label());
               break;
-            case bella.AttrType.BELLA:
+            case bella.AttrType.Array:
               break;
-            case bella.AttrType.ARRAY:
-              break;
-            case bella.AttrType.OBJECT:
+            case bella.AttrType.Object:
               break;
             default:
               break;
@@ -159,15 +157,15 @@ namespace bella_rhino
 
     private static void AddInput(RenderContent rc, List<string> excludes, bool expand, bella.Input input, IContentUI ui) {
       switch (input.type()) {
-        case bella.AttrType.OBJECT:
+        case bella.AttrType.Object:
           // Pointer object arrays get no header; their children are listed inline.
-          if (!(input.arrayType() == bella.AttrType.POINTER))
+          if (!(input.arrayType() == bella.AttrType.Node))
             Header(ui, input.name(), expand);
           for (ulong i = 0; i < input.inputCount(); i++) AddInput(rc, excludes, expand, input.input(i), ui);
 
           AddInput(rc, excludes, expand, bella.Input.Empty, ui);
           break;
-        case bella.AttrType.ARRAY:
+        case bella.AttrType.Array:
           // Empty arrays add nothing, not even a header.
           if (input.inputCount() == 0) return;
           Header(ui, $"{input.parent().name()} {input.name()}", expand);
@@ -188,11 +186,10 @@ namespace bella_rhino
       if (excludes.Contains(input.name()) || excludes.Contains(layout.name())) return;
 
       switch (layout.type()) {
-        case bella.LayoutType.INVALID:
-        case bella.LayoutType.ROOT:
+        case bella.LayoutType.invalid:
           bella.bella.logError("invalid layout type.");
           break;
-        case bella.LayoutType.GROUP:
+        case bella.LayoutType.block:
           // Nested groups always get a header; top-level groups get one only when ParseNode asked
           // for section headers.
           if (level > 0 | needTopLevelHeaders)
@@ -215,20 +212,20 @@ namespace bella_rhino
             AddInput(rc, excludes, true, node.input("viewportShader"), ui);
 
           break;
-        case bella.LayoutType.ITEM:
+        case bella.LayoutType.attribute:
           switch (input.type()) {
-            case bella.AttrType.OBJECT:
+            case bella.AttrType.Object:
               // Records an element count of 1 under "<name>.count"; CopyToInput later reads this
               // to size the array.
               string key = input.name() + ".count";
               rc?.Fields.Add(key, 1);
               while (input.inputCount() < BELLA_MAX_BLEND_ELEMENTS) input.appendElement();
-              if (!(input.arrayType() == bella.AttrType.POINTER))
+              if (!(input.arrayType() == bella.AttrType.Node))
                 Header(ui, input.label(), layout.expand());
               for (ulong i = 0; i < input.inputCount(); i++)
                 AddLayout(rc, excludes, node, input.input(i), layout, ui, level + 1, needTopLevelHeaders);
               break;
-            case bella.AttrType.ARRAY:
+            case bella.AttrType.Array:
               Header(ui, $"{input.parent().label()} {input.label()}", layout.expand());
               for (ulong i = 0; i < input.inputCount(); i++)
                 AddLayout(rc, excludes, node, input.input(i), layout, ui, level + 1, needTopLevelHeaders);
@@ -253,7 +250,7 @@ namespace bella_rhino
           }
 
           break;
-        case bella.LayoutType.LIST:
+        case bella.LayoutType.attributedBlock:
           Header(ui, layout.label(), layout.expand());
           for (ulong i = 0; i < layout.layoutCount(); i++) {
             var l = layout.layout(i);
@@ -267,7 +264,7 @@ namespace bella_rhino
             AddLayout(rc, excludes, node, inp, l, ui, level + 1, needTopLevelHeaders);
           }
           break;
-        case bella.LayoutType.BLEND:
+        case bella.LayoutType.attributedArray:
           {
             // Same count field and padding as for object items, so each blend element can hold a
             // stored value.
@@ -298,7 +295,7 @@ namespace bella_rhino
             ui.AddNewElemButton(key);
           }
           break;
-        case bella.LayoutType.SEPARATOR:
+        case bella.LayoutType.separator:
           AddSeparator(ui);
           break;
         default:
@@ -388,59 +385,59 @@ namespace bella_rhino
 
         if (rc.Fields.ContainsField(key)) {
           switch (input.type()) {
-            case bella.AttrType.NONE:
+            case bella.AttrType.Unknown:
               break;
-            case bella.AttrType.BOOL:
+            case bella.AttrType.Bool:
               bool b;
               if (rc.Fields.TryGetValue(key, out b))
                 input.setBool(b);
               break;
-            case bella.AttrType.INT:
+            case bella.AttrType.Int:
               int i;
               if (rc.Fields.TryGetValue(key, out i))
                 input.setInt(i);
               break;
-            case bella.AttrType.UINT:
+            case bella.AttrType.UInt:
               int ui;
               if (rc.Fields.TryGetValue(key, out ui))
                 input.setUInt((uint)ui);
               break;
-            case bella.AttrType.REAL:
+            case bella.AttrType.Real:
               double d;
               if (rc.Fields.TryGetValue(key, out d))
                 input.setReal(d);
               break;
-            case bella.AttrType.VEC2:
+            case bella.AttrType.Vec2:
               Vector2d vec2;
               if (rc.Fields.TryGetValue(key, out vec2))
                 input.setVec2(vec2.ToVec2());
               break;
-            case bella.AttrType.POS2:
+            case bella.AttrType.Pos2:
               Point2d pt2;
               if (rc.Fields.TryGetValue(key, out pt2))
                 input.setPos2(pt2.ToPos2());
               break;
-            case bella.AttrType.VEC3:
+            case bella.AttrType.Vec3:
               Vector3d vec3;
               if (rc.Fields.TryGetValue(key, out vec3))
                 input.setVec3(vec3.ToVec3());
               break;
-            case bella.AttrType.POS3:
+            case bella.AttrType.Pos3:
               Point3d pt3;
               if (rc.Fields.TryGetValue(key, out pt3))
                 input.setPos3(pt3.ToPos3());
               break;
-            case bella.AttrType.VEC4:
+            case bella.AttrType.Vec4:
               Point4d pt4;
               if (rc.Fields.TryGetValue(key, out pt4))
                 input.setVec4(pt4.ToVec4());
               break;
-            case bella.AttrType.QUAT:
+            case bella.AttrType.Quat:
               Point4d quat;
               if (rc.Fields.TryGetValue(key, out quat))
                 input.setQuat(quat.ToQuat());
               break;
-            case bella.AttrType.RGBA:
+            case bella.AttrType.Rgba:
               // some nodeDices already use linear border colors - so no gamma there
               var gamma = input.name() != "borderColor";
               Color4f col;
@@ -451,19 +448,19 @@ namespace bella_rhino
                 input.setRgba(lin);
               }
               break;
-            case bella.AttrType.MAT3:
+            case bella.AttrType.Mat3:
               Transform mat3;
               if (rc.Fields.TryGetValue(key, out mat3))
                 input.setMat3(mat3.ToMat3());
               break;
-            case bella.AttrType.MAT4:
+            case bella.AttrType.Mat4:
               Transform mat4;
               if (rc.Fields.TryGetValue(key, out mat4))
                 input.setMat4(mat4.ToMat4());
               break;
-            case bella.AttrType.POINTER:
+            case bella.AttrType.Node:
               break;
-            case bella.AttrType.STRING:
+            case bella.AttrType.String:
               if (input.node().isTypeOf(new bella.StringVector() { "inputPath" })) {
                 if (input.name() == "ext") {
                   string dir, file, ext;
@@ -492,11 +489,9 @@ namespace bella_rhino
                   input.setString(value);
               }
               break;
-            case bella.AttrType.BELLA:
+            case bella.AttrType.Array:
               break;
-            case bella.AttrType.ARRAY:
-              break;
-            case bella.AttrType.OBJECT:
+            case bella.AttrType.Object:
               break;
             default:
               break;
@@ -629,9 +624,9 @@ namespace bella_rhino
             // For example, an RGBA input on a texture that has outColor uses outColor.
             List<string> outNames = new List<string>();
             switch (input.type()) {
-              case bella.AttrType.INT:
-              case bella.AttrType.UINT:
-              case bella.AttrType.REAL:
+              case bella.AttrType.Int:
+              case bella.AttrType.UInt:
+              case bella.AttrType.Real:
                 // best match numerical outputs first
                 bool hasAverage = texNode.hasOutput("outAverage");
                 bool hasAlpha = texNode.hasOutput("outAlpha") && texNode.hasInput("strictAlpha");
@@ -647,22 +642,22 @@ namespace bella_rhino
                   outNames = new List<string>() { "outThickness", "outValue", "outAverage", "outScalar", "outPercent" };
                 }
                 break;
-              case bella.AttrType.VEC2:
-              case bella.AttrType.POS2:
+              case bella.AttrType.Vec2:
+              case bella.AttrType.Pos2:
                 outNames = new List<string>() { "outUV", "outVec2", "outVec3", "outVec4", "outScalar" };
                 break;
-              case bella.AttrType.VEC3:
-              case bella.AttrType.POS3:
+              case bella.AttrType.Vec3:
+              case bella.AttrType.Pos3:
                 outNames = new List<string>() { "outNormal", "outVector", "outColor", "outVec3", "outVec4", "outVec2", "outScalar" };
                 break;
-              case bella.AttrType.VEC4:
-              case bella.AttrType.QUAT:
+              case bella.AttrType.Vec4:
+              case bella.AttrType.Quat:
                 outNames = new List<string>() { "outVec4", "outVector", "outVec3", "outColor", "outNormal", "outVec2", "outValue", "outScalar" };
                 break;
-              case bella.AttrType.RGBA:
+              case bella.AttrType.Rgba:
                 outNames = new List<string>() { "outColor", "outUV", "outVector", "outVec4", "outVec3", "outVec2", "outScalar" };
                 break;
-              case bella.AttrType.STRING:
+              case bella.AttrType.String:
                 outNames = new List<string>() { "outPath", "outFile", "outNode", "outValue" };
                 break;
               default:

@@ -898,21 +898,21 @@ namespace bella_rhino
       // type.
       switch (input.type())
       {
-        case bella.AttrType.kAttrTypeBool:
+        case bella.AttrType.Bool:
           {
             if (dict.TryGetBool(key, out bool v))
               return input.setBool(v);
           }
           break;
 
-        case bella.AttrType.kAttrTypeEnum:
+        case bella.AttrType.Int:
           {
             if (dict.TryGetInteger(key, out int v))
               return input.setInt(v);
           }
           break;
 
-        case bella.AttrType.kAttrTypeEnumFlags:
+        case bella.AttrType.UInt:
           {
             // Flags are stored as int and widened here. Outside an overflow-checked context a
             // negative int becomes a very large ulong, for example -1 becomes
@@ -922,77 +922,77 @@ namespace bella_rhino
           }
           break;
 
-        case bella.AttrType.kAttrTypeFloat:
+        case bella.AttrType.Real:
           {
             if (dict.TryGetDouble(key, out double v))
               return input.setReal(v);
           }
           break;
 
-        case bella.AttrType.kAttrTypePair:
+        case bella.AttrType.Vec2:
           {
             if (dict.TryGetValue(key, out object v))
               return input.setVec2(((Vector2d)v).ToVec2());
           }
           break;
 
-        case bella.AttrType.kAttrTypeP2:
+        case bella.AttrType.Pos2:
           {
             if (dict.TryGetValue(key, out object v))
               return input.setPos2(((Point2d)v).ToPos2());
           }
           break;
 
-        case bella.AttrType.kAttrTypeVec3:
+        case bella.AttrType.Vec3:
           {
             if (dict.TryGetValue(key, out object v))
               return input.setVec3(((Vector3d)v).ToVec3());
           }
           break;
 
-        case bella.AttrType.kAttrTypeP3:
+        case bella.AttrType.Pos3:
           {
             if (dict.TryGetValue(key, out object v))
               return input.setPos3(((Point3d)v).ToPos3());
           }
           break;
 
-        case bella.AttrType.kAttrTypeVec4:
+        case bella.AttrType.Vec4:
           {
             if (dict.TryGetValue(key, out object v))
               return input.setVec4(((Point4d)v).ToVec4());
           }
           break;
 
-        case bella.AttrType.kAttrTypeQuaternion:
+        case bella.AttrType.Quat:
           {
             if (dict.TryGetValue(key, out object v))
               return input.setQuat(((Point4d)v).ToQuat());
           }
           break;
 
-        case bella.AttrType.kAttrTypeColor:
+        case bella.AttrType.Rgba:
           {
             if (dict.TryGetValue(key, out object v))
               return input.setRgba(((Color4f)v).ToRgba());
           }
           break;
 
-        case bella.AttrType.kAttrTypeMat3:
+        case bella.AttrType.Mat3:
           {
             if (dict.TryGetValue(key, out object v))
               return input.set(((Transform)v).ToMat3());
           }
           break;
 
-        case bella.AttrType.kAttrTypeMat4:
+        case bella.AttrType.Mat4:
           {
             if (dict.TryGetValue(key, out object v))
               return input.set(((Transform)v).ToMat4());
           }
           break;
 
-        case bella.AttrType.kAttrTypeString:
+        case bella.AttrType.String:
           {
             if (dict.TryGetString(key, out string v))
               return input.setString(v);
@@ -1004,59 +1004,59 @@ namespace bella_rhino
       // declared default, with zero, black or identity as the fallback.
       switch (input.type())
       {
-        case bella.AttrType.kAttrTypeBool:
+        case bella.AttrType.Bool:
           input.set(input.defaultVal(false));
           break;
 
-        case bella.AttrType.kAttrTypeEnum:
+        case bella.AttrType.Int:
           input.set(input.defaultVal(00L));
           break;
 
-        case bella.AttrType.kAttrTypeEnumFlags:
+        case bella.AttrType.UInt:
           input.set(input.defaultVal(0ul));
           break;
 
-        case bella.AttrType.kAttrTypeFloat:
+        case bella.AttrType.Real:
           input.set(input.defaultVal(0.0));
           break;
 
-        case bella.AttrType.kAttrTypePair:
+        case bella.AttrType.Vec2:
           input.set(input.defaultVal(bella.Vec2.Zero));
           break;
 
-        case bella.AttrType.kAttrTypeP2:
+        case bella.AttrType.Pos2:
           input.set(input.defaultVal(bella.Pos2.Zero));
           break;
 
-        case bella.AttrType.kAttrTypeVec3:
+        case bella.AttrType.Vec3:
           input.set(input.defaultVal(bella.Vec3.Zero));
           break;
 
-        case bella.AttrType.kAttrTypeP3:
+        case bella.AttrType.Pos3:
           input.set(input.defaultVal(bella.Pos3.Zero));
           break;
 
-        case bella.AttrType.kAttrTypeVec4:
+        case bella.AttrType.Vec4:
           input.set(input.defaultVal(bella.Vec4.Zero));
           break;
 
-        case bella.AttrType.kAttrTypeQuaternion:
+        case bella.AttrType.Quat:
           input.set(input.defaultVal(bella.Quat.Zero));
           break;
 
-        case bella.AttrType.kAttrTypeColor:
+        case bella.AttrType.Rgba:
           input.set(input.defaultVal(bella.Rgba.Black));
           break;
 
-        case bella.AttrType.kAttrTypeMat3:
+        case bella.AttrType.Mat3:
           input.set(input.defaultVal(bella.Mat3.Identity));
           break;
 
-        case bella.AttrType.kAttrTypeMat4:
+        case bella.AttrType.Mat4:
           input.set(input.defaultVal(bella.Mat4.Identity));
           break;
 
-        case bella.AttrType.kAttrTypeString:
+        case bella.AttrType.String:
           input.set(input.defaultVal(string.Empty));
           break;
       }
