@@ -548,4 +548,22 @@ namespace bella_rhino
         #endregion
 
     }
+
+    /// <summary>
+    /// Defined nowhere in the tree; written from its callers (EnvInfo.Equals and GetHashCode).
+    /// Equals is false for a null or differently typed obj; Hash combines the values' hash codes.
+    /// </summary>
+    internal static class Impl
+    {
+        public static bool Equals<T>(T self, object obj, Func<T, T, bool> equal) where T : class
+        {
+            return obj is T other && equal(self, other);
+        }
+        public static int Hash(params object[] values)
+        {
+            int hash = 17;
+            foreach (var v in values) hash = hash * 31 + (v?.GetHashCode() ?? 0);
+            return hash;
+        }
+    }
 }
