@@ -195,7 +195,7 @@ namespace bella_rhino
                     node["renderAs"] = renderAs;
 
                 // Box mapping setup
-                cc cache;
+                MeshInputs cache;
                 MapType mapType = MapType.MapType_None;
                 // Picture materials keep map type None, so no box or plane mapping is applied to
                 // them.
@@ -297,7 +297,7 @@ namespace bella_rhino
                 cache.uvsInput = node["steps"][0]["uvs"];
 
 
-                if (isMeshUpToDate(ref cache))
+                if (MeshHashesUnchanged(ref cache))
                     return;
 
                 // update hashes
@@ -305,10 +305,10 @@ namespace bella_rhino
                     // Each hash is stored in the input's "_hash" meta so the next pass can detect
                     // unchanged data. WriteBox removes these, which forces a rewrite if the same
                     // id turns back into a mesh.
-                    cache.polygonsInput.meta().createInput("_hash", AttrType.uint8).set(cache.polygonsHash);
-                    cache.pointsInput.meta().createInput("_hash", AttrType.uint8).set(cache.pointsHash);
-                    cache.normalsInput.meta().createInput("_hash", AttrType.uint8).set(cache.normalsHash);
-                    cache.uvsInput.meta().createInput("_hash", AttrType.uint8).set(cache.uvsHash);
+                    cache.polygonsInput.meta().createInput("_hash", AttrType.UInt).set(cache.polygonsHash);
+                    cache.pointsInput.meta().createInput("_hash", AttrType.UInt).set(cache.pointsHash);
+                    cache.normalsInput.meta().createInput("_hash", AttrType.UInt).set(cache.normalsHash);
+                    cache.uvsInput.meta().createInput("_hash", AttrType.UInt).set(cache.uvsHash);
                 }
 
                 // update uv channels
