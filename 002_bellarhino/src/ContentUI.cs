@@ -57,7 +57,7 @@ namespace bella_rhino
     public List<RenderContent> Selection(bool forWrite, bool autoChangeBracket)
     {
       var ret = new List<RenderContent>();
-      var data = ViewModel.GetData(DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as RenderContentCollection;
+      var data = ViewModel.GetData(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as RenderContentCollection;
       if (data == null) return ret;
       // filter by type here, or else a longer RenderContentCollection causes updaing of controls when switching to other layers
       // whose controls list is shorter
@@ -74,7 +74,7 @@ namespace bella_rhino
 
     public RenderContentCollection ContentSelection(bool forWrite, bool autoChangeBracket)
     {
-      var data = ViewModel.GetData(DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as RenderContentCollection;
+      var data = ViewModel.GetData(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as RenderContentCollection;
       return data;
     }
 
@@ -83,7 +83,7 @@ namespace bella_rhino
       if (ViewModel == null)
         return false;
 
-      var data = ViewModel.GetData(DataSource.ProviderIds.ContentSelection, true, false) as RenderContentCollection;
+      var data = ViewModel.GetData(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection, true, false) as RenderContentCollection;
       if (data == null)
         return false;
 
@@ -91,7 +91,7 @@ namespace bella_rhino
       if (collection?.Count() > 0)
         data.Add(collection);
 
-      ViewModel.Commit(DataSource.ProviderIds.ContentSelection);
+      ViewModel.Commit(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection);
 
       return true;
     }

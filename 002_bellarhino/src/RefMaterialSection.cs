@@ -33,7 +33,7 @@ namespace bella_rhino
 		public List<Rhino.Render.RenderContent> Selection(bool forWrite, bool autoChangeBracket)
 		{
 			var selection = new List<Rhino.Render.RenderContent>();
-			var collection = ViewModel.GetData(DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as Rhino.Render.RenderContentCollection;
+			var collection = ViewModel.GetData(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as Rhino.Render.RenderContentCollection;
 			if (collection == null)
 				return selection;
 			foreach (var item in collection)
@@ -46,7 +46,7 @@ namespace bella_rhino
 
 		public Rhino.Render.RenderContentCollection ContentSelection(bool forWrite, bool autoChangeBracket)
 		{
-			return ViewModel.GetData(DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as Rhino.Render.RenderContentCollection;
+			return ViewModel.GetData(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection, forWrite, autoChangeBracket) as Rhino.Render.RenderContentCollection;
 		}
 
 		/// <summary>
@@ -57,13 +57,13 @@ namespace bella_rhino
 		{
 			if (ViewModel == null)
 				return false;
-			var current = ViewModel.GetData(DataSource.ProviderIds.ContentSelection, true, false) as Rhino.Render.RenderContentCollection;
+			var current = ViewModel.GetData(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection, true, false) as Rhino.Render.RenderContentCollection;
 			if (current == null)
 				return false;
 			current.Clear();
 			if (collection?.Count() > 0)
 				current.Add(collection);
-			ViewModel.Commit(DataSource.ProviderIds.ContentSelection);
+			ViewModel.Commit(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection);
 			return true;
 		}
 
@@ -214,7 +214,7 @@ namespace bella_rhino
 		/// Syncs the node link, external file path and previews flag from the first selected item,
 		/// clearing all of them when there is no item or it has no fields.
 		/// </summary>
-		void OnDataChanged(object sender, DataSource.EventArgs e)
+		void OnDataChanged(object sender, Rhino.UI.Controls.DataSource.EventArgs e)
 		{
 			var item = Selection(false)?.FirstOrDefault();
 
