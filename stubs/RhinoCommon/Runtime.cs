@@ -16,6 +16,7 @@ namespace Rhino.Runtime
     public ArchivableDictionary UserDictionary => _userDictionary ?? (_userDictionary = new ArchivableDictionary());
     internal void CopyUserDictionaryFrom(CommonObject other) =>
       _userDictionary = other._userDictionary?.Clone();
+    internal void ShareUserDictionary(ArchivableDictionary dictionary) => _userDictionary = dictionary;
 
     public bool Disposed { get; private set; }
     public virtual bool IsValid => true;

@@ -266,6 +266,10 @@ namespace Rhino.Geometry
       return true;
     }
 
+    /// <summary>The coordinates the last SetTextureCoordinates computed for that mapping, or null.</summary>
+    public Render.CachedTextureCoordinates GetCachedTextureCoordinates(Guid textureMappingId) =>
+      CachedUvw.TryGetValue(textureMappingId, out var uvw) ? new Render.CachedTextureCoordinates(textureMappingId, uvw) : null;
+
     static double Angle(Vector3d a, Vector3d b)
     {
       double l = a.Length * b.Length;
