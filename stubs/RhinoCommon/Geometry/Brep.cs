@@ -19,6 +19,8 @@ namespace Rhino.Geometry
     internal List<BrepLoop> LoopItems = new List<BrepLoop>();
 
     public Brep() { }
+    internal IReadOnlyList<Point3d> CornerPoints => _pts;
+    internal IReadOnlyList<int[]> FaceLoopIndices => _faceLoops;
 
     /// <summary>A brep from corner points and one outer vertex loop per planar face (counter-clockwise from outside).</summary>
     internal Brep(IEnumerable<Point3d> points, IEnumerable<int[]> faceLoops)
