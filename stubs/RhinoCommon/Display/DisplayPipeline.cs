@@ -42,7 +42,7 @@ namespace Rhino.Display
             return d;
         }
 
-        static DisplayModeDescription Add(DisplayModeDescription d) { lock (s_modes) s_modes.Add(d); return d; }
+        internal static DisplayModeDescription Add(DisplayModeDescription d) { lock (s_modes) s_modes.Add(d); return d; }
 
         public static DisplayModeDescription GetDisplayMode(Guid id)
         {

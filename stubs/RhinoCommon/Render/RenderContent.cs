@@ -384,7 +384,7 @@ namespace Rhino.Render
             public AutomaticSection(string caption, int id, RenderContent owner) { _caption = caption; SectionId = id; Owner = owner; }
             public int SectionId { get; }
             public RenderContent Owner { get; }
-            public override LocalizeStringPair Caption => new LocalizeStringPair(_caption, _caption);
+            public override Rhino.UI.LocalizeStringPair Caption => new Rhino.UI.LocalizeStringPair(_caption, _caption);
             public override int SectionHeight => 0;
         }
 

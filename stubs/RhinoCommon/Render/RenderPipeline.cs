@@ -54,7 +54,7 @@ namespace Rhino.Render
         {
             if (_window == null)
             {
-                _window = RenderWindow.Create(_size);
+                _window = Rhino.Render.RenderWindow.Create(_size);
                 _window.AddChannel(_channels);
             }
             return _window;

@@ -18,5 +18,6 @@ namespace Rhino
         public RenderEnvironmentTable RenderEnvironments { get; private set; }
         public ICurrentEnvironment CurrentEnvironment { get; } = new CurrentEnvironment();
         public RenderSettings RenderSettings { get; set; } = new RenderSettings();
+        public GroundPlane GroundPlane { get; } = new GroundPlane();
     }
 }

@@ -1,0 +1,90 @@
+// Stand-in for the host's Eto set-up (Rhino.UI.RhinoEtoApp, EtoExtensions, DrawingUtilities): the host starts Eto for
+// its plug-ins with a headless platform — one DispatchProxy handler per Eto handler interface that keeps property
+// values — so that Eto controls can be created and read back without a screen.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Rhino.UI
+{
+    /// <summary>An Eto handler that stores what is set on it and gives it back; other calls return defaults.</summary>
+    public class HeadlessHandlerProxy : DispatchProxy
+    {
+        readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            var rt = method.ReturnType;
+            if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v))
+                return v;
+            if (method.Name.StartsWith("set_", StringComparison.Ordinal) && args.Length == 1)
+            {
+                _properties[method.Name.Substring(4)] = args[0];
+                return null;
+            }
+            return rt.IsValueType && rt != typeof(void) ? Activator.CreateInstance(rt) : null;
+        }
+    }
+
+    /// <summary>A headless Eto platform: every handler interface named by a [Handler] attribute in Eto gets a proxy.</summary>
+    public class HeadlessEtoPlatform : Eto.Platform
+    {
+        public override string ID => "headless";
+        public override bool IsDesktop => true;
+
+        public HeadlessEtoPlatform()
+        {
+            var create = typeof(DispatchProxy).GetMethod("Create", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
+            var handlers = typeof(Eto.Platform).Assembly.GetTypes()
+                .SelectMany(t => t.GetCustomAttributes(typeof(Eto.HandlerAttribute), false).Cast<Eto.HandlerAttribute>())
+                .Select(a => a.Type).Where(t => t != null && t.IsInterface).Distinct();
+            foreach (var h in handlers)
+            {
+                var make = create.MakeGenericMethod(h, typeof(HeadlessHandlerProxy));
+                Add(h, () => make.Invoke(null, null));
+            }
+        }
+    }
+
+    public static class RhinoEtoApp
+    {
+        static readonly object s_sync = new object();
+        static Eto.Forms.Window s_mainWindow;
+
+        /// <summary>Host side: starts Eto with the headless platform (once), as the host does before loading plug-ins.</summary>
+        public static void Initialize()
+        {
+            lock (s_sync)
+            {
+                if (Eto.Platform.Instance != null) return;
+                var platform = new HeadlessEtoPlatform();
+                Eto.Platform.Initialize(platform);
+                if (Eto.Forms.Application.Instance == null) new Eto.Forms.Application(platform);
+            }
+        }
+
+        /// <summary>The host's main window (an Eto form on the headless platform).</summary>
+        public static Eto.Forms.Window MainWindow
+        {
+            get
+            {
+                Initialize();
+                lock (s_sync) return s_mainWindow ?? (s_mainWindow = new Eto.Forms.Form { Title = "Host" });
+            }
+        }
+    }
+
+    public static class EtoExtensions
+    {
+        /// <summary>Applies the host's look to a control; the headless host has no styles, so only the control's style
+        /// name is set.</summary>
+        public static void UseRhinoStyle(this Eto.Forms.Control control)
+        {
+            if (control != null) control.Style = "rhino";
+        }
+    }
+
+    /// <summary>The host's drawing helpers (the built plug-in files use none of them).</summary>
+    public static class DrawingUtilities { }
+}
