@@ -20,7 +20,7 @@ namespace Rhino.Render
     public enum RenderContentStyles
     {
         None = 0, TextureSummary = 1, QuickPreview = 2, PreviewCache = 4, ProgressivePreview = 8,
-        LocalTextureMapping = 16, GraphDisplay = 32, Adjustment = 64, Fields = 128, DynamicFields = 256,
+        LocalTextureMapping = 16, GraphDisplay = 32, Adjustment = 64, Fields = 128, DynamicFields = 256, TextureSynthesis = 512,
     }
 
     public enum DynamicIconUsage { General, TreeControl, SubnodeControl, ContentControl }
@@ -407,13 +407,14 @@ namespace Rhino.Render
         public static RenderContent NewContentFromTypeId(Guid typeId, RhinoDoc doc) => RenderContent.NewFromType(typeId);
     }
 
-    public class RenderContentCollection : IEnumerable<object>
+    public class RenderContentCollection : IEnumerable<object>, IDisposable
     {
         readonly List<RenderContent> _items = new List<RenderContent>();
         public void Clear() => _items.Clear();
         public int Count() => _items.Count;
         public void Add(RenderContentCollection collection) { if (collection != null) _items.AddRange(collection._items); }
         public void Append(RenderContent content) { if (content != null) _items.Add(content); }
+        public void Dispose() { }
         public IEnumerator<object> GetEnumerator() => _items.Cast<object>().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
