@@ -32,6 +32,8 @@ namespace Rhino
     public static Version Version { get; } = new Version(8, 0, 0, 0);
     public static string SchemeName { get; } = "Default";
     public static bool IsClosing { get; private set; }
+    /// <summary>The toolbar files the application has open.</summary>
+    public static UI.ToolbarFileCollection ToolbarFiles { get; } = new UI.ToolbarFileCollection();
 
     public static event EventHandler Idle;
     public static event EventHandler Closing;

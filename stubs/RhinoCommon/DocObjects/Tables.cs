@@ -202,6 +202,7 @@ namespace Rhino.DocObjects.Tables
       return true;
     }
     public bool Select(ObjRef objref, bool select) => objref != null && Select(objref.ObjectId, select);
+    public int Select(IEnumerable<Guid> objectIds) => Select(objectIds, true);
     public int Select(IEnumerable<Guid> objectIds, bool select) => Select(objectIds.Select(FindId), select);
     public int Select(IEnumerable<ObjRef> objRefs, bool select) => Select(objRefs.Select(r => r?.Object()), select);
     int Select(IEnumerable<RhinoObject> objs, bool select)

@@ -3,12 +3,17 @@ using System;
 
 namespace Rhino.Geometry
 {
-  public struct Point2d
+  public struct Point2d : IComparable<Point2d>, IEquatable<Point2d>
   {
     public Point2d(double x, double y) { X = x; Y = y; }
     public double X { get; set; }
     public double Y { get; set; }
     public override string ToString() => $"{X},{Y}";
+    /// <summary>Compares X, then Y.</summary>
+    public int CompareTo(Point2d other) { int c = X.CompareTo(other.X); return c != 0 ? c : Y.CompareTo(other.Y); }
+    public bool Equals(Point2d other) => X == other.X && Y == other.Y;
+    public override bool Equals(object obj) => obj is Point2d o && Equals(o);
+    public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
   }
 
   public struct Point2f
@@ -19,12 +24,17 @@ namespace Rhino.Geometry
     public float Y { get; set; }
   }
 
-  public struct Vector2d
+  public struct Vector2d : IComparable<Vector2d>, IEquatable<Vector2d>
   {
     public Vector2d(double x, double y) { X = x; Y = y; }
     public double X { get; set; }
     public double Y { get; set; }
     public override string ToString() => $"{X},{Y}";
+    /// <summary>Compares X, then Y.</summary>
+    public int CompareTo(Vector2d other) { int c = X.CompareTo(other.X); return c != 0 ? c : Y.CompareTo(other.Y); }
+    public bool Equals(Vector2d other) => X == other.X && Y == other.Y;
+    public override bool Equals(object obj) => obj is Vector2d o && Equals(o);
+    public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397);
   }
 
   public struct Vector2f
@@ -50,7 +60,7 @@ namespace Rhino.Geometry
     public float Z { get; set; }
   }
 
-  public struct Point3d : IEquatable<Point3d>
+  public struct Point3d : IEquatable<Point3d>, IComparable<Point3d>
   {
     public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     public Point3d(Vector3d v) { X = v.X; Y = v.Y; Z = v.Z; }
@@ -85,12 +95,19 @@ namespace Rhino.Geometry
 
     public void Transform(Transform xform) { this = xform * this; }
     public bool Equals(Point3d other) => this == other;
+    /// <summary>Compares X, then Y, then Z.</summary>
+    public int CompareTo(Point3d other)
+    {
+      int c = X.CompareTo(other.X);
+      if (c == 0) c = Y.CompareTo(other.Y);
+      return c != 0 ? c : Z.CompareTo(other.Z);
+    }
     public override bool Equals(object obj) => obj is Point3d p && this == p;
     public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
     public override string ToString() => $"{X},{Y},{Z}";
   }
 
-  public struct Vector3d : IEquatable<Vector3d>
+  public struct Vector3d : IEquatable<Vector3d>, IComparable<Vector3d>
   {
     public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     public Vector3d(Point3d p) { X = p.X; Y = p.Y; Z = p.Z; }
@@ -150,6 +167,13 @@ namespace Rhino.Geometry
     public static implicit operator Vector3d(Vector3f v) => new Vector3d(v.X, v.Y, v.Z);
 
     public bool Equals(Vector3d other) => this == other;
+    /// <summary>Compares X, then Y, then Z.</summary>
+    public int CompareTo(Vector3d other)
+    {
+      int c = X.CompareTo(other.X);
+      if (c == 0) c = Y.CompareTo(other.Y);
+      return c != 0 ? c : Z.CompareTo(other.Z);
+    }
     public override bool Equals(object obj) => obj is Vector3d v && this == v;
     public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
     public override string ToString() => $"{X},{Y},{Z}";
