@@ -238,7 +238,7 @@ internal sealed class NativeEngine {
   }
 }
 
-internal static partial class PInvoke {
+internal partial class PInvoke {
   internal static IntPtr new_Engine() => Ref(new NativeEngine());
   internal static void delete_Engine(HandleRef self) { Obj<NativeEngine>(self)?.Delete(); Drop(self); }
   internal static IntPtr Engine_scene(HandleRef self) => Wrap(Obj<NativeEngine>(self)?.Scene);

@@ -9,7 +9,7 @@ using IOPath = System.IO.Path;
 
 namespace bella {
 
-internal static partial class PInvoke {
+internal partial class PInvoke {
   // The user folder: "bella" in the user's application-data folder (the temp folder without one).
   internal static string fs_UserDir(bool create) {
     var root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);

@@ -15,7 +15,7 @@ internal sealed class NativeVersion {
   internal ulong[] Parts = new ulong[4];
 }
 
-internal static partial class PInvoke {
+internal partial class PInvoke {
   const string ApiVersion = "24.1.0.0";
   static readonly object logSync = new object();
   static bella.SwigDelegateLog_0 logCallback;

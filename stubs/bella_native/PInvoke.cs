@@ -10,7 +10,11 @@ using System.Text;
 
 namespace bella {
 
-internal static partial class PInvoke {
+internal partial class PInvoke {
+  // Not static only so that bella.bella.PInvoke can derive from it: inside namespace bella the name
+  // `bella` means the class bella.bella, so the binding's `bella.PInvoke.X` reaches these members
+  // through that nested class. Never instantiated.
+  protected PInvoke() { }
   static readonly object handleLock = new object();
   static readonly Dictionary<long, object> handleObjects = new Dictionary<long, object>();
   static readonly ConditionalWeakTable<object, object> handleIds = new ConditionalWeakTable<object, object>();
