@@ -43,7 +43,7 @@ public class Engine : IDisposable {
 
   /// <summary>The engine's own scene; every call returns a view of the same scene.</summary>
   public Scene scene() {
-    return new Scene(PInvoke.Engine_scene(swigCPtr), false);
+    return new Scene(PInvoke.Engine_scene(swigCPtr), true);
   }
 
   /// <summary>Starts rendering the scene; false (and failed() true) when the scene cannot be rendered.</summary>
