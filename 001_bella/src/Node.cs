@@ -99,6 +99,11 @@ public class Node : IDisposable {
     return bella.PInvoke.Utf8.FromNative(bella.PInvoke.Node_name(swigCPtr));
   }
 
+  /// <summary>The node's path in the scene text: its name.</summary>
+  public virtual string path() {
+    return name();
+  }
+
   public virtual string id() {
     return bella.PInvoke.Utf8.FromNative(bella.PInvoke.Node_name(swigCPtr));
   }
@@ -265,8 +270,9 @@ public class Node : IDisposable {
     return bella.PInvoke.Node_nodePrep(swigCPtr);
   }
 
-  public virtual bool checkMesh() {
-    return bella.PInvoke.Node_checkMesh(swigCPtr);
+  /// <summary>An error message for a mesh node whose data is incomplete; empty when it is fine.</summary>
+  public virtual string checkMesh() {
+    return bella.PInvoke.Utf8.FromNative(bella.PInvoke.Node_checkMesh(swigCPtr));
   }
 
   public virtual BufRef pointCloud(double detail, int maxPoints) {

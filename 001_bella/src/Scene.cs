@@ -115,6 +115,11 @@ public class Scene : IDisposable {
     return node;
   }
 
+  /// <summary>Defines a node type (if new) and returns its definition node; inputs created on it join the type.</summary>
+  public virtual Node defineNode(string type) {
+    return new Node(bella.PInvoke.Scene_defineNode(swigCPtr, new PInvoke.Utf8(type).handleRef), true);
+  }
+
   public virtual Node findNode(string name) {
     return new Node(bella.PInvoke.Scene_findNode(swigCPtr, new PInvoke.Utf8(name).handleRef), true);
   }
@@ -173,6 +178,11 @@ public class Scene : IDisposable {
 
   public virtual bool reconnect(Node from, Node to) {
     return bella.PInvoke.Scene_reconnect(swigCPtr, Node.getCPtr(from), Node.getCPtr(to));
+  }
+
+  /// <summary>Sets the input at inputPath (as node["input"]) to the node named nodeName.</summary>
+  public virtual bool reconnect(string nodeName, string inputPath) {
+    return bella.PInvoke.Scene_reconnectPath(swigCPtr, new PInvoke.Utf8(nodeName).handleRef, new PInvoke.Utf8(inputPath).handleRef);
   }
 
   // well-known nodes

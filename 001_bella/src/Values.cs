@@ -39,6 +39,7 @@ public struct Vec3 : IEquatable<Vec3> {
   public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.x - b.x, a.y - b.y, a.z - b.z);
   public static Vec3 operator *(Vec3 a, double s) => new Vec3(a.x * s, a.y * s, a.z * s);
   public static Vec3 operator *(double s, Vec3 a) => a * s;
+  public static Vec3 operator *(Vec3 a, Vec3 b) => new Vec3(a.x * b.x, a.y * b.y, a.z * b.z);
   public static Vec3 operator /(Vec3 a, double s) => new Vec3(a.x / s, a.y / s, a.z / s);
   public static Vec3 operator /(double s, Vec3 a) => new Vec3(s / a.x, s / a.y, s / a.z);
   public static explicit operator Vec3(Vec4 v) => new Vec3(v.x, v.y, v.z);
@@ -196,20 +197,31 @@ public struct Mat3 : IEquatable<Mat3> {
 /// <summary>Row-major 4x4 matrix, points as row vectors: rows v0..v2 are the axes, v3 the translation.</summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct Mat4 : IEquatable<Mat4> {
-  public double m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
+  public Vec4 v0, v1, v2, v3;
   public Mat4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13,
               double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33) {
-    this.m00 = m00; this.m01 = m01; this.m02 = m02; this.m03 = m03; this.m10 = m10; this.m11 = m11; this.m12 = m12; this.m13 = m13;
-    this.m20 = m20; this.m21 = m21; this.m22 = m22; this.m23 = m23; this.m30 = m30; this.m31 = m31; this.m32 = m32; this.m33 = m33;
+    v0 = new Vec4(m00, m01, m02, m03); v1 = new Vec4(m10, m11, m12, m13); v2 = new Vec4(m20, m21, m22, m23); v3 = new Vec4(m30, m31, m32, m33);
   }
   /// <summary>Translation t, rotation r, scale s.</summary>
   public Mat4(Pos3 t, Mat3 r, Vec3 s) : this(r.m00 * s.x, r.m01 * s.x, r.m02 * s.x, 0, r.m10 * s.y, r.m11 * s.y, r.m12 * s.y, 0,
                                              r.m20 * s.z, r.m21 * s.z, r.m22 * s.z, 0, t.x, t.y, t.z, 1) { }
+  public double m00 { get => v0.x; set => v0.x = value; }
+  public double m01 { get => v0.y; set => v0.y = value; }
+  public double m02 { get => v0.z; set => v0.z = value; }
+  public double m03 { get => v0.w; set => v0.w = value; }
+  public double m10 { get => v1.x; set => v1.x = value; }
+  public double m11 { get => v1.y; set => v1.y = value; }
+  public double m12 { get => v1.z; set => v1.z = value; }
+  public double m13 { get => v1.w; set => v1.w = value; }
+  public double m20 { get => v2.x; set => v2.x = value; }
+  public double m21 { get => v2.y; set => v2.y = value; }
+  public double m22 { get => v2.z; set => v2.z = value; }
+  public double m23 { get => v2.w; set => v2.w = value; }
+  public double m30 { get => v3.x; set => v3.x = value; }
+  public double m31 { get => v3.y; set => v3.y = value; }
+  public double m32 { get => v3.z; set => v3.z = value; }
+  public double m33 { get => v3.w; set => v3.w = value; }
   public static Mat4 Identity => new Mat4(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1);
-  public Vec4 v0 { get => new Vec4(m00, m01, m02, m03); set { m00 = value.x; m01 = value.y; m02 = value.z; m03 = value.w; } }
-  public Vec4 v1 { get => new Vec4(m10, m11, m12, m13); set { m10 = value.x; m11 = value.y; m12 = value.z; m13 = value.w; } }
-  public Vec4 v2 { get => new Vec4(m20, m21, m22, m23); set { m20 = value.x; m21 = value.y; m22 = value.z; m23 = value.w; } }
-  public Vec4 v3 { get => new Vec4(m30, m31, m32, m33); set { m30 = value.x; m31 = value.y; m32 = value.z; m33 = value.w; } }
   public Vec3 translation() => new Vec3(m30, m31, m32);
   public Vec3 scale() => new Vec3(((Vec3)v0).length(), ((Vec3)v1).length(), ((Vec3)v2).length());
   public Mat3 rotation() {
@@ -222,6 +234,7 @@ public struct Mat4 : IEquatable<Mat4> {
     for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) for (int k = 0; k < 4; k++) r[i * 4 + j] += x[i * 4 + k] * y[k * 4 + j];
     return FromArray(r);
   }
+  public static Mat4 operator *(Mat4 a, double s) => FromArray(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(a.ToArray(), x => x * s)));
   internal double[] ToArray() => new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
   internal static Mat4 FromArray(double[] r) => new Mat4(r[0], r[1], r[2], r[3], r[4], r[5], r[6], r[7], r[8], r[9], r[10], r[11], r[12], r[13], r[14], r[15]);
   public bool Equals(Mat4 o) => System.Linq.Enumerable.SequenceEqual(ToArray(), o.ToArray());

@@ -574,6 +574,7 @@ internal sealed class NativeNode {
   internal NativeScene Scene;
   internal string Type, Name, DisplayName = "";
   internal NativeNodeDef Def;
+  internal bool IsDefinition;   // made by Scene.defineNode: createInput adds to the type
   internal List<NativeInput> Inputs = new List<NativeInput>();
   internal List<NativeOutput> Outputs = new List<NativeOutput>();
   internal List<NativeObserver> Observers = new List<NativeObserver>();

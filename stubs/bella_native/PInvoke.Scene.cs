@@ -72,6 +72,16 @@ internal partial class PInvoke {
     return Wrap<NativeNode>(n);
   }
 
+  internal static IntPtr Scene_defineNode(HandleRef self, HandleRef type) {
+    var s = Sc(self); var t = S(type);
+    if (s == null || string.IsNullOrEmpty(t)) return Wrap<NativeNode>(null);
+    var d = s.Defs.Get(t);
+    if (d == null) { d = new NativeNodeDef { Type = t }; s.Defs.Types.Add(d); }
+    var n = new NativeNode { Type = t, Name = t, Def = d, IsDefinition = true };
+    foreach (var a in s.Defs.AllInputs(t)) n.Inputs.Add(NativeInput.Make(a, n, null));
+    return Wrap(n);
+  }
+
   internal static IntPtr Scene_findNode(HandleRef self, HandleRef name) => Wrap<NativeNode>(Sc(self)?.Find(S(name)));
   internal static IntPtr Scene_restoreNode(HandleRef self, HandleRef name) => Wrap<NativeNode>(Sc(self)?.Restore(S(name)));
 
@@ -172,6 +182,13 @@ internal partial class PInvoke {
       else if (i.Link?.Node == a) i.Connect(b?.Output(i.Link.Name));
     }
     return true;
+  }
+
+  internal static bool Scene_reconnectPath(HandleRef self, HandleRef nodeName, HandleRef inputPath) {
+    var s = Sc(self);
+    var m = System.Text.RegularExpressions.Regex.Match(S(inputPath) ?? "", "^([^\\[]+)\\[\"([^\"]+)\"\\]$");
+    var input = m.Success ? s?.Find(m.Groups[1].Value)?.ByPath(m.Groups[2].Value) : null;
+    return input != null && input.Set(s.Find(S(nodeName)));
   }
 
   internal static IntPtr Scene_global(HandleRef self, bool create) => Wrap<NativeNode>(Sc(self)?.Global(create));
@@ -336,7 +353,8 @@ internal partial class PInvoke {
     var i = n.Input(S(name));
     if (i != null) return Wrap(i);
     i = NativeInput.Make(new NativeAttrDef { Name = S(name), Type = (AttrType)type }, n, null);
-    i.Dynamic = true;
+    i.Dynamic = !n.IsDefinition;
+    if (n.IsDefinition) n.Def.Inputs.Add(i.Def);
     n.Inputs.Add(i);
     n.Scene?.FireInput(NativeScene.Ev.InputAdded, i);
     return Wrap(i);
@@ -404,10 +422,14 @@ internal partial class PInvoke {
     var p = Utf8.FromNative(Node_asPath(self));
     return p != "" && System.IO.File.Exists(p);
   }
-  internal static bool Node_checkMesh(HandleRef self) {
+  internal static IntPtr Node_checkMesh(HandleRef self) {
     var n = Nd(self);
-    var st = n?.Input("steps")?.Element(0);
-    return st?.Member("points")?.Value is NativeBuffer b && b.Count > 0 && n.Input("polygons")?.Value is NativeBuffer p && p.Count > 0;
+    if (n == null) return Str("empty node");
+    if (!n.IsTypeOf("mesh")) return Str("");
+    var st = n.Input("steps")?.Element(0);
+    if (!(st?.Member("points")?.Value is NativeBuffer b) || b.Count == 0) return Str($"mesh '{n.Name}' has no points");
+    if (!(n.Input("polygons")?.Value is NativeBuffer p) || p.Count == 0) return Str($"mesh '{n.Name}' has no polygons");
+    return Str("");
   }
 
   /// <summary>Points of the node's mesh data (steps[0].points), at most maxPoints, as a pos3f buffer that the node keeps.</summary>
