@@ -129,7 +129,7 @@ internal sealed class NativeEngine {
       lock (sync) { image?.Free(); image = img; }
       Call(Image, passName, img);
       PInvoke.Drop(new HandleRef(null, PInvoke.Ref(img)));
-      Save(pass, img);
+      if (!Interactive) Save(pass, img); // interactive (preview, viewport) renders write no files
     }
     PInvoke.Log(LogType.LogProg, PInvoke.ProgressMessage("end", 1, "rendering " + passName));
     Call(Stopping, passName);
@@ -174,7 +174,7 @@ internal sealed class NativeEngine {
     var settings = Scene.Settings(false);
     if (pass == null || settings == null) return;
     var save = pass.Input("saveImage")?.Value;
-    if (save != null && Convert.ToDouble(save) < 0) return;
+    if (save is bool on ? !on : save != null && Convert.ToDouble(save) < 0) return;
     var dir = pass.Input("outputDir")?.Value as string;
     if (string.IsNullOrEmpty(dir)) dir = settings.Input("outputDir")?.Value as string;
     var name = settings.Input("outputName")?.Value as string;
