@@ -88,9 +88,9 @@ internal partial class PInvoke {
   internal static long os_execV__SWIG_1(HandleRef path, HandleRef args, bool wait) => os_execV__SWIG_0(path, args, wait, new HandleRef(null, IntPtr.Zero));
 
   internal static long os_execV__SWIG_0(HandleRef path, HandleRef args, bool wait, HandleRef env) {
-    // Arguments are passed as given, except that one with a space and no quote is quoted.
+    // Each argument reaches the program unchanged (as execv passes it): quoted and escaped for the command line.
     var psi = new ProcessStartInfo(Str(path) ?? "") { UseShellExecute = false };
-    psi.Arguments = string.Join(" ", StringsOf(args).Select(a => a.Contains(" ") && !a.Contains("\"") ? "\"" + a + "\"" : a));
+    psi.Arguments = string.Join(" ", StringsOf(args).Select(QuoteArg));
     foreach (var kv in StringsOf(env)) {
       int eq = kv.IndexOf('=');
       if (eq > 0) psi.EnvironmentVariables[kv.Substring(0, eq)] = kv.Substring(eq + 1);
@@ -105,6 +105,19 @@ internal partial class PInvoke {
       Log(LogType.LogError, "execV: cannot start " + psi.FileName + ": " + e.Message);
       return -1;
     }
+  }
+
+  static string QuoteArg(string a) {
+    if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return a;
+    var sb = new System.Text.StringBuilder("\"");
+    for (int i = 0, bs = 0; i <= a.Length; i++) {
+      if (i < a.Length && a[i] == '\\') { bs++; continue; }
+      // backslashes are doubled before a quote (and before the closing quote), kept as they are elsewhere
+      sb.Append('\\', i == a.Length || a[i] == '"' ? bs * 2 : bs);
+      bs = 0;
+      if (i < a.Length) sb.Append(a[i] == '"' ? "\\\"" : a[i].ToString());
+    }
+    return sb.Append('"').ToString();
   }
 
   // Shared libraries through the system loader (libdl on Unix, kernel32 on Windows).
