@@ -142,10 +142,10 @@ public class Scene : IDisposable {
     return removeNode(findNode(name));
   }
 
-  public virtual bool removeNodes(StringVector names) {
-    bool ok = true;
-    foreach (var n in names) ok &= removeNode(n);
-    return ok;
+  public virtual StringVector removeNodes(StringVector names) {
+    var removed = new System.Collections.Generic.List<string>();
+    foreach (var n in names) if (removeNode(n)) removed.Add(n);
+    return StringVector.From(removed);
   }
 
   public virtual void clearNodes(bool keepDefs) {

@@ -59,9 +59,9 @@ public class fs {
       return file(path, false, false);
     }
 
-    /// <summary>The extension, with its leading dot when withDot is true.</summary>
-    public static string ext(string path, bool withDot) {
-      return PInvoke.Utf8.FromNative(PInvoke.fs_Path_ext(new PInvoke.Utf8(path).handleRef, withDot));
+    /// <summary>The extension, with its leading dot when with_dot is true.</summary>
+    public static string ext(string path, bool with_dot) {
+      return PInvoke.Utf8.FromNative(PInvoke.fs_Path_ext(new PInvoke.Utf8(path).handleRef, with_dot));
     }
 
     public static string ext(string path) {

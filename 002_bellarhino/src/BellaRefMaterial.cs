@@ -439,7 +439,7 @@ namespace bella_rhino
             }
             catch (System.Exception e)
             {
-                bella.bella.logError($"{e}");
+                global::bella.bella.logError($"{e}");
             }
         }
 

@@ -292,7 +292,7 @@ namespace bella_rhino
             var isIC = String.Compare(renderAs, "infinityCove", true) == 0;
             // A box or infinity cove is only written as a box node if the geometry really is
             // box-like; otherwise it falls through to the mesh path.
-            var simpleBox = (isBoxlike || isIC) && this.IsBoxlike(rhinoObject, out useEdgeRadius, out edgeRadius, out originalGuid);
+            var simpleBox = (isBoxlike || isIC) && IsBoxlike(rhinoObject, out useEdgeRadius, out edgeRadius, out originalGuid);
             if (simpleBox)
             {
               // Bring radius out of edge

@@ -201,7 +201,7 @@ namespace bella_rhino
       return key;
     }
 
-    public static string ContentKey(bella.Input input)
+    public static string ContentKey(this bella.Input input)
     {
       // Gets key used to keep content in RhinoContent
       string path = input.path();
@@ -214,7 +214,7 @@ namespace bella_rhino
       return s_stepRegex.Replace(path.Substring(i + 1), "");
     }
 
-    public static string UserStringKey(bella.Input input)
+    public static string UserStringKey(this bella.Input input)
     {
       return "bella." + input.node().type() + "." + Types.ContentKey(input);
     }

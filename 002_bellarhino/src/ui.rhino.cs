@@ -13,6 +13,7 @@ using System.Text;
 namespace bella_rhino
 {
     using static UI.AttrUI;
+    using LibInfo = bella.LibInfo;
 
     internal static partial class UI
     {
