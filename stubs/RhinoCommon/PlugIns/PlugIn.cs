@@ -1,8 +1,9 @@
 // Stand-in for the host's plug-in base (Rhino.PlugIns.PlugIn, LoadReturnCode, PlugInLoadTime) and
 // Rhino.PersistentSettings. Host-side entry point: PlugIn.LoadPlugInAssembly(path) loads an assembly,
 // creates its PlugIn subclass, registers its Command subclasses (Rhino.Commands.Command.Register), calls
-// OnLoad, and then asks it for its object properties pages. The document file (RhinoDoc.Write3dmFile /
-// RhinoDoc.Open) gives every loaded plug-in its own chunk through WriteDocument / ReadDocument.
+// OnLoad, registers a render plug-in's render contents and makes it the current renderer, and then asks
+// it for its object properties pages. The document file (RhinoDoc.Write3dmFile / RhinoDoc.Open) gives
+// every loaded plug-in its own chunk through WriteDocument / ReadDocument.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -81,6 +82,11 @@ namespace Rhino.PlugIns
         RhinoApp.WriteLine($"Plug-in {plugIn.Name} failed to load: {message}");
         _loaded.Remove(plugIn);
         return null;
+      }
+      if (plugIn is RenderPlugIn renderPlugIn)
+      {
+        Render.RenderContent.RegisterContent(asm, plugIn.Id);
+        renderPlugIn.MakeCurrent();
       }
       var pages = new List<UI.ObjectPropertiesPage>();
       plugIn.ObjectPropertiesPages(pages);

@@ -16,18 +16,30 @@ namespace Rhino.UI
         protected override object Invoke(MethodInfo method, object[] args)
         {
             var rt = method.ReturnType;
-            if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v))
+            if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v) && rt.IsInstanceOfType(v))
                 return v;
             if (method.Name.StartsWith("set_", StringComparison.Ordinal) && args.Length == 1)
             {
                 _properties[method.Name.Substring(4)] = args[0];
                 return null;
             }
+            if (method.Name == "Create")
+            {
+                // A handler made from values (a font from its family and size, …) gives them back.
+                var ps = method.GetParameters();
+                for (int i = 0; i < ps.Length; i++)
+                {
+                    if (args[i] == null) continue;
+                    _properties[char.ToUpperInvariant(ps[i].Name[0]) + ps[i].Name.Substring(1)] = args[i];
+                    if (ps[i].Name == "familyName") _properties["Name"] = args[i];
+                    if (args[i] is Eto.Drawing.FontFamily family) _properties["FamilyName"] = family.Name;
+                }
+            }
             return rt.IsValueType && rt != typeof(void) ? Activator.CreateInstance(rt) : null;
         }
     }
 
-    /// <summary>A headless Eto platform: every handler interface named by a [Handler] attribute in Eto gets a proxy.</summary>
+    /// <summary>A headless Eto platform: every handler interface of Eto (named by a [Handler] attribute, or a nested IHandler such as the brushes' shared ones) gets a proxy.</summary>
     public class HeadlessEtoPlatform : Eto.Platform
     {
         public override string ID => "headless";
@@ -38,7 +50,9 @@ namespace Rhino.UI
             var create = typeof(DispatchProxy).GetMethod("Create", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
             var handlers = typeof(Eto.Platform).Assembly.GetTypes()
                 .SelectMany(t => t.GetCustomAttributes(typeof(Eto.HandlerAttribute), false).Cast<Eto.HandlerAttribute>())
-                .Select(a => a.Type).Where(t => t != null && t.IsInterface).Distinct();
+                .Select(a => a.Type)
+                .Concat(typeof(Eto.Platform).Assembly.GetTypes().Where(t => t.Name == "IHandler" && t.IsNestedPublic))
+                .Where(t => t != null && t.IsInterface).Distinct();
             foreach (var h in handlers)
             {
                 var make = create.MakeGenericMethod(h, typeof(HeadlessHandlerProxy));
