@@ -2041,6 +2041,7 @@ namespace bella_rhino
                     ConsoleWriteError(errorMessage);
                     return LoadReturnCode.ErrorShowDialog;
                 }
+                Rhino.Render.RealtimeDisplayMode.RegisterDisplayModes(Assembly, Id);
 
                 // register the nodes panel
 

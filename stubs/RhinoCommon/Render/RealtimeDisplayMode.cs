@@ -62,6 +62,7 @@ namespace Rhino.Render
             var window = RenderWindow.Create(vp.Size);
             mode.ClassInfo = info;
             mode.RenderWindow = window;
+            mode._doc = doc;
             if (!mode.StartRenderer(vp.Size.Width, vp.Size.Height, doc, viewInfo, viewInfo.Viewport, false, window))
             {
                 mode.Dispose();
@@ -86,6 +87,7 @@ namespace Rhino.Render
 
         bool _started;
         bool _paused;
+        RhinoDoc _doc;
 
         public RealtimeDisplayModeClassInfo ClassInfo { get; private set; }
         public RenderWindow RenderWindow { get; private set; }
@@ -94,6 +96,9 @@ namespace Rhino.Render
         public abstract void ShutdownRenderer();
 
         public bool IsRendererStarted() => _started;
+
+        /// <summary>The mode has a new image for its view: the host redraws the document's views.</summary>
+        public void SignalRedraw() => _doc?.Views.Redraw();
         public virtual bool IsPaused() => _paused;
         public virtual void PauseRender() => _paused = true;
         public virtual void ResumeRender() => _paused = false;

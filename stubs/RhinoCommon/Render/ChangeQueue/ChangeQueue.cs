@@ -1,7 +1,8 @@
 // Stand-in for the host's change queue (Rhino.Render.ChangeQueue.ChangeQueue): it walks a document (or a preview scene)
 // — view, render settings and linear workflow, environments, meshes and their instances (blocks included), materials,
 // lights, sun, skylight, ground plane, display attributes — and hands what is new or changed since the last Flush to
-// the plug-in's Apply… overrides, between NotifyBeginUpdates and NotifyEndUpdates.
+// the plug-in's Apply… overrides, between NotifyBeginUpdates and NotifyEndUpdates. A queue made with notifyChanges
+// flushes by itself on the next RhinoApp idle after its document changed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -47,6 +48,31 @@ namespace Rhino.Render.ChangeQueue
             _docSerial = docRuntimeSerialNumber;
             _view = viewinfo;
             _attributes = attributes;
+            if (notifyChanges) Watch(true);
+        }
+
+        // ---- a queue made with notifyChanges follows its document: after a change, the next idle flushes it ----
+        bool _dirty, _watching;
+        void OnDocChanged(object sender, EventArgs e) { if (sender is RhinoDoc d && d.RuntimeSerialNumber == _docSerial) _dirty = true; }
+        void OnIdle(object sender, EventArgs e) { if (_dirty && !_disposed) { _dirty = false; Flush(); } }
+        void Watch(bool on)
+        {
+            if (on == _watching) return;
+            _watching = on;
+            if (on)
+            {
+                RhinoDoc.AddRhinoObject += OnDocChanged; RhinoDoc.DeleteRhinoObject += OnDocChanged; RhinoDoc.UndeleteRhinoObject += OnDocChanged;
+                RhinoDoc.ReplaceRhinoObject += OnDocChanged; RhinoDoc.ModifyObjectAttributes += OnDocChanged;
+                RhinoDoc.MaterialTableEvent += OnDocChanged; RhinoDoc.LayerTableEvent += OnDocChanged; RhinoDoc.LightTableEvent += OnDocChanged;
+                RhinoApp.Idle += OnIdle;
+            }
+            else
+            {
+                RhinoDoc.AddRhinoObject -= OnDocChanged; RhinoDoc.DeleteRhinoObject -= OnDocChanged; RhinoDoc.UndeleteRhinoObject -= OnDocChanged;
+                RhinoDoc.ReplaceRhinoObject -= OnDocChanged; RhinoDoc.ModifyObjectAttributes -= OnDocChanged;
+                RhinoDoc.MaterialTableEvent -= OnDocChanged; RhinoDoc.LayerTableEvent -= OnDocChanged; RhinoDoc.LightTableEvent -= OnDocChanged;
+                RhinoApp.Idle -= OnIdle;
+            }
         }
 
         protected ChangeQueue(Guid pluginId, CreatePreviewEventArgs createPreviewEventArgs)
@@ -364,6 +390,6 @@ namespace Rhino.Render.ChangeQueue
         protected virtual BakingFunctions BakeFor() => BakingFunctions.None;
 
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
-        protected virtual void Dispose(bool isDisposing) { _disposed = true; }
+        protected virtual void Dispose(bool isDisposing) { _disposed = true; Watch(false); }
     }
 }
