@@ -1,7 +1,7 @@
 // Stand-in for the host's plug-in base (Rhino.PlugIns.PlugIn, LoadReturnCode, PlugInLoadTime) and
 // Rhino.PersistentSettings. Host-side entry point: PlugIn.LoadPlugInAssembly(path) loads an assembly,
-// creates its PlugIn subclass, registers its Command subclasses (Rhino.Commands.Command.Register), calls
-// OnLoad, and then asks it for its object properties pages. The document file (RhinoDoc.Write3dmFile /
+// creates its PlugIn subclass, registers its Command subclasses (Rhino.Commands.Command.Register) and calls
+// OnLoad; its object properties pages are asked for when first shown (PropertiesPages). The document file (RhinoDoc.Write3dmFile /
 // RhinoDoc.Open) gives every loaded plug-in its own chunk through WriteDocument / ReadDocument.
 using System;
 using System.Collections.Generic;
@@ -39,8 +39,16 @@ namespace Rhino.PlugIns
     public PersistentSettings Settings => _settings ?? (_settings = new PersistentSettings());
     public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
 
-    /// <summary>The pages the plug-in gave in ObjectPropertiesPages when it was loaded.</summary>
-    public IReadOnlyList<UI.ObjectPropertiesPage> PropertiesPages { get; private set; } = new UI.ObjectPropertiesPage[0];
+    /// <summary>The pages the plug-in gives in ObjectPropertiesPages, asked for when the host first shows them.</summary>
+    public IReadOnlyList<UI.ObjectPropertiesPage> PropertiesPages
+    {
+      get
+      {
+        if (_pages == null) { var pages = new List<UI.ObjectPropertiesPage>(); ObjectPropertiesPages(pages); _pages = pages.ToArray(); }
+        return _pages;
+      }
+    }
+    UI.ObjectPropertiesPage[] _pages;
 
     protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
     protected virtual void OnShutdown() { }
@@ -57,8 +65,7 @@ namespace Rhino.PlugIns
 
     /// <summary>
     /// Host-side: loads the plug-in assembly at path (once), creates its PlugIn subclass, registers its
-    /// Command subclasses, runs OnLoad (a failure is written to the console and gives null) and collects
-    /// its object properties pages.
+    /// Command subclasses and runs OnLoad (a failure is written to the console and gives null).
     /// </summary>
     public static PlugIn LoadPlugInAssembly(string path)
     {
@@ -82,9 +89,6 @@ namespace Rhino.PlugIns
         _loaded.Remove(plugIn);
         return null;
       }
-      var pages = new List<UI.ObjectPropertiesPage>();
-      plugIn.ObjectPropertiesPages(pages);
-      plugIn.PropertiesPages = pages.ToArray();
       return plugIn;
     }
 

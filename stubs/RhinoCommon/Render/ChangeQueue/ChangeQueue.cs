@@ -125,14 +125,14 @@ namespace Rhino.Render.ChangeQueue
                 var live = doc.Views.Find(_view.Viewport.Id)?.ActiveViewport;
                 if (live != null) { var now = new ViewInfo(live); if (ViewHash(now) != ViewHash(_view)) _view = now; }
             }
-            if (_view != null && Changed(ref _viewHash, ViewHash(_view))) ApplyViewChange(_view);
+            if (_view != null && Changed(ref _viewHash, ViewHash(_view))) Host(() => ApplyViewChange(_view));
 
             // render settings
             var rs = GetQueueRenderSettings();
             if (rs != null && Changed(ref _settingsHash, SettingsHash(rs)))
             {
-                ApplyLinearWorkflowChanges(rs.LinearWorkflow);
-                ApplyRenderSettingsChanges(rs);
+                Host(() => ApplyLinearWorkflowChanges(rs.LinearWorkflow));
+                Host(() => ApplyRenderSettingsChanges(rs));
             }
 
             // environments
@@ -140,7 +140,7 @@ namespace Rhino.Render.ChangeQueue
             {
                 var env = EnvironmentForid(EnvironmentIdForUsage(usage));
                 int h = env == null ? 0 : (int)env.RenderHash ^ env.Id.GetHashCode();
-                if (!_envHashes.TryGetValue(usage, out var old) || old != h) { _envHashes[usage] = h; ApplyEnvironmentChanges(usage); }
+                if (!_envHashes.TryGetValue(usage, out var old) || old != h) { _envHashes[usage] = h; Host(() => ApplyEnvironmentChanges(usage)); }
             }
 
             // meshes and instances
@@ -156,7 +156,7 @@ namespace Rhino.Render.ChangeQueue
                 if (!_meshHashes.TryGetValue(kv.Key, out var old) || old != h) { _meshHashes[kv.Key] = h; addedMeshes.Add(kv.Value); }
             }
             foreach (var id in deletedMeshes) _meshHashes.Remove(id);
-            if (deletedMeshes.Length > 0 || addedMeshes.Count > 0) ApplyMeshChanges(deletedMeshes, addedMeshes);
+            if (deletedMeshes.Length > 0 || addedMeshes.Count > 0) Host(() => ApplyMeshChanges(deletedMeshes, addedMeshes));
 
             var deletedInstances = _instanceHashes.Keys.Where(k => !instances.ContainsKey(k)).ToList();
             var changedInstances = new List<MeshInstance>();
@@ -174,8 +174,8 @@ namespace Rhino.Render.ChangeQueue
             }
             foreach (var id in deletedInstances) _instanceHashes.Remove(id);
             _currentInstances = instances;
-            if (deletedInstances.Count > 0 || changedInstances.Count > 0) ApplyMeshInstanceChanges(deletedInstances, changedInstances);
-            if (changedMaterials.Count > 0) ApplyMaterialChanges(changedMaterials);
+            if (deletedInstances.Count > 0 || changedInstances.Count > 0) Host(() => ApplyMeshInstanceChanges(deletedInstances, changedInstances));
+            if (changedMaterials.Count > 0) Host(() => ApplyMaterialChanges(changedMaterials));
 
             // lights
             var lightChanges = new List<Light>();
@@ -196,17 +196,25 @@ namespace Rhino.Render.ChangeQueue
                 lightChanges.Add(new Light(_lights[id].Item2, Light.Event.Deleted));
                 _lights.Remove(id);
             }
-            if (lightChanges.Count > 0) ApplyLightChanges(lightChanges);
+            if (lightChanges.Count > 0) Host(() => ApplyLightChanges(lightChanges));
 
             // sun, skylight, ground plane
             var sun = doc?.Lights.Sun;
-            if (sun != null && Changed(ref _sunHash, SunHash(sun))) ApplySunChanges(sun.Light);
+            if (sun != null && Changed(ref _sunHash, SunHash(sun))) Host(() => ApplySunChanges(sun.Light));
             var sky = GetQueueSkylight();
-            if (sky != null && Changed(ref _skyHash, sky.Enabled ? 1 : 0)) ApplySkylightChanges(sky);
+            if (sky != null && Changed(ref _skyHash, sky.Enabled ? 1 : 0)) Host(() => ApplySkylightChanges(sky));
             var gp = doc?.GroundPlane;
-            if (gp != null && Changed(ref _groundHash, GroundHash(gp))) ApplyGroundPlaneChanges(new GroundPlane(gp, MaterialId(gp.Material)));
+            if (gp != null && Changed(ref _groundHash, GroundHash(gp))) Host(() => ApplyGroundPlaneChanges(new GroundPlane(gp, MaterialId(gp.Material))));
 
-            if (_attributes != null && !_attributesSent) { _attributesSent = true; ApplyDisplayPipelineAttributesChanges(_attributes); }
+            if (_attributes != null && !_attributesSent) { _attributesSent = true; Host(() => ApplyDisplayPipelineAttributesChanges(_attributes)); }
+        }
+
+        /// <summary>The host calls each override on its own: an exception thrown by one is reported on the console and
+        /// the flush goes on.</summary>
+        static void Host(Action call)
+        {
+            try { call(); }
+            catch (Exception e) { RhinoApp.WriteLine("change queue: " + e.GetType().Name + ": " + e.Message); }
         }
 
         static bool Changed(ref int? last, int now)
