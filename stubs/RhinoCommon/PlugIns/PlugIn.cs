@@ -1,9 +1,10 @@
 // Stand-in for the host's plug-in base (Rhino.PlugIns.PlugIn, LoadReturnCode, PlugInLoadTime) and
 // Rhino.PersistentSettings. Host-side entry point: PlugIn.LoadPlugInAssembly(path) loads an assembly,
 // creates its PlugIn subclass, registers its Command subclasses (Rhino.Commands.Command.Register), calls
-// OnLoad, registers a render plug-in's render contents and makes it the current renderer, and then asks
-// it for its object properties pages. The document file (RhinoDoc.Write3dmFile / RhinoDoc.Open) gives
-// every loaded plug-in its own chunk through WriteDocument / ReadDocument.
+// OnLoad, registers a render plug-in's render contents and makes it the current renderer; its object
+// properties pages are asked for when first shown (PropertiesPages). The document file
+// (RhinoDoc.Write3dmFile / RhinoDoc.Open) gives every loaded plug-in its own chunk through WriteDocument /
+// ReadDocument.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,8 +41,16 @@ namespace Rhino.PlugIns
     public PersistentSettings Settings => _settings ?? (_settings = new PersistentSettings());
     public virtual PlugInLoadTime LoadTime => PlugInLoadTime.WhenNeeded;
 
-    /// <summary>The pages the plug-in gave in ObjectPropertiesPages when it was loaded.</summary>
-    public IReadOnlyList<UI.ObjectPropertiesPage> PropertiesPages { get; private set; } = new UI.ObjectPropertiesPage[0];
+    /// <summary>The pages the plug-in gives in ObjectPropertiesPages, asked for when the host first shows them.</summary>
+    public IReadOnlyList<UI.ObjectPropertiesPage> PropertiesPages
+    {
+      get
+      {
+        if (_pages == null) { var pages = new List<UI.ObjectPropertiesPage>(); ObjectPropertiesPages(pages); _pages = pages.ToArray(); }
+        return _pages;
+      }
+    }
+    UI.ObjectPropertiesPage[] _pages;
 
     protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
     protected virtual void OnShutdown() { }
@@ -58,8 +67,8 @@ namespace Rhino.PlugIns
 
     /// <summary>
     /// Host-side: loads the plug-in assembly at path (once), creates its PlugIn subclass, registers its
-    /// Command subclasses, runs OnLoad (a failure is written to the console and gives null) and collects
-    /// its object properties pages.
+    /// Command subclasses, runs OnLoad (a failure is written to the console and gives null) and registers
+    /// a render plug-in's contents.
     /// </summary>
     public static PlugIn LoadPlugInAssembly(string path)
     {
@@ -88,9 +97,6 @@ namespace Rhino.PlugIns
         Render.RenderContent.RegisterContent(asm, plugIn.Id);
         renderPlugIn.MakeCurrent();
       }
-      var pages = new List<UI.ObjectPropertiesPage>();
-      plugIn.ObjectPropertiesPages(pages);
-      plugIn.PropertiesPages = pages.ToArray();
       return plugIn;
     }
 
