@@ -169,12 +169,12 @@ internal sealed class NativeEngine {
     return img;
   }
 
-  /// <summary>Writes the image to outputDir (the pass's, else the settings') / settings.outputName + the pass's outputExt, unless saveImage is false or negative or no output is set.</summary>
+  /// <summary>Writes the image to outputDir (the pass's, else the settings') / settings.outputName + the pass's outputExt, unless saveImage is false or 0 or less or no output is set.</summary>
   void Save(NativeNode pass, NativeImage img) {
     var settings = Scene.Settings(false);
     if (pass == null || settings == null) return;
     var save = pass.Input("saveImage")?.Value;
-    if (save is bool on ? !on : save != null && Convert.ToDouble(save) < 0) return;
+    if (save is bool on ? !on : save != null && Convert.ToDouble(save) <= 0) return;
     var dir = pass.Input("outputDir")?.Value as string;
     if (string.IsNullOrEmpty(dir)) dir = settings.Input("outputDir")?.Value as string;
     var name = settings.Input("outputName")?.Value as string;
