@@ -10,16 +10,25 @@ using Rhino.Geometry;
 using Rhino.PlugIns;
 using Rhino.Render;
 
-static class Program
+public static class Program
 {
   static int Main(string[] args)
+  {
+    if (Start() == null) return 1;
+    var ok = args.Length == 0 || RhinoApp.RunScript(string.Join(" ", args), true);
+    RhinoApp.RaiseIdle();
+    return ok ? 0 : 2;
+  }
+
+  /// <summary>The host's part: the plug-in loaded (once) and a new active document with its objects selected; null when loading fails.</summary>
+  public static RhinoDoc Start()
   {
     Rhino.UI.RhinoEtoApp.Initialize();
     var doc = RhinoDoc.Create(null);
     doc.Views.Add("Perspective", new System.Drawing.Size(640, 480));
 
     var plugIn = PlugIn.LoadPlugInAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bella_rhino.dll"));
-    if (plugIn == null) return 1;
+    if (plugIn == null) return null;
 
     var box = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(new Point3d(-1, -1, 0), new Point3d(1, 1, 2)), 1, 1, 1));
     var sphere = doc.Objects.AddMesh(Mesh.CreateFromSphere(new Sphere(new Point3d(3, 0, 1), 1), 16, 16));
@@ -34,9 +43,6 @@ static class Program
       doc.Objects.ModifyAttributes(box, attributes, true);
     }
     doc.Objects.Select(doc.Objects.Select(o => o.Id).ToList());
-
-    var ok = args.Length == 0 || RhinoApp.RunScript(string.Join(" ", args), true);
-    RhinoApp.RaiseIdle();
-    return ok ? 0 : 2;
+    return doc;
   }
 }

@@ -122,7 +122,7 @@ namespace bella_rhino
 			_settings["bevel"],
 			_settings["displacement"],
 			_settings["subdivLevel"],
-			_settings["iprSubdivlevel"],
+			_settings["iprSubdivLevel"],
 			_settings["maxSubdivLevel"],
 			bella.Input.Empty,
 			// light multipliers
