@@ -3,7 +3,7 @@
 // OptionInteger, OptionColor, list options and valued options. There is no interactive command line: every
 // prompt takes the next token of the running macro (MacroInput):
 //   name=value or name value   picks the option 'name' and gives it 'value' (a toggle alone flips it;
-//                              an option with a shown value alone keeps that value)
+//                              an option with a shown value takes only name=value: alone it keeps that value)
 //   Enter                      accepts nothing (cancels where nothing is not accepted)
 //   a number / x,y,z / text    a number, a point or a string where the prompt accepts one
 //   anything else, or no token left: the prompt is cancelled.
@@ -284,8 +284,8 @@ namespace Rhino.Input.Custom
         case CommandLineOption.Kind.Plain:
           return value == null;
         case CommandLineOption.Kind.Valued:
-          if (NextValue(t => !t.TrimStart('_').Equals("Enter", StringComparison.OrdinalIgnoreCase) && !_options.Any(o => t.TrimStart('_').StartsWith(o.EnglishName + "=", StringComparison.OrdinalIgnoreCase))))
-            opt.StringOptionValue = value;
+          // only 'name=value' gives it a value: after 'name' alone the next token answers the command's next prompt
+          if (value != null) opt.StringOptionValue = value;
           return true;
         case CommandLineOption.Kind.Toggle:
         {
