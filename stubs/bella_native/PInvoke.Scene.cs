@@ -113,12 +113,13 @@ internal partial class PInvoke {
     return true;
   }
 
-  internal static void Scene_clearNodes(HandleRef self, bool keepDefs) {
+  // Callers: clearNodes() empties a scene for reuse; clearNodes(true), after a change queue has built the scene,
+  // only frees the removed nodes kept for restoreNode, leaving the built scene intact.
+  internal static void Scene_clearNodes(HandleRef self, bool removedOnly) {
     var s = Sc(self);
     if (s == null) return;
-    foreach (var n in s.Nodes.ToList()) s.Remove(n);
+    if (!removedOnly) foreach (var n in s.Nodes.ToList()) s.Remove(n);
     s.Removed.Clear();
-    if (!keepDefs) s.Defs.Types.Clear();
   }
 
   internal static ulong Scene_nodeCount(HandleRef self) => (ulong)(Sc(self)?.Nodes.Count ?? 0);
@@ -321,7 +322,7 @@ internal partial class PInvoke {
   }
   internal static bool Node_setPath__SWIG_0(HandleRef self, HandleRef path) {
     var p = S(path) ?? "";
-    return Node_setPath(Nd(self), System.IO.Path.GetDirectoryName(p) ?? "", System.IO.Path.GetFileNameWithoutExtension(p), System.IO.Path.GetExtension(p));
+    return Node_setPath(Nd(self), p == "" ? "" : System.IO.Path.GetDirectoryName(p) ?? "", System.IO.Path.GetFileNameWithoutExtension(p), System.IO.Path.GetExtension(p)); // "" clears the path
   }
   internal static bool Node_setPath__SWIG_1(HandleRef self, HandleRef dir, HandleRef file, HandleRef ext) => Node_setPath(Nd(self), S(dir), S(file), S(ext));
   static bool Node_setPath(NativeNode n, string dir, string file, string ext) {

@@ -119,8 +119,8 @@ internal static class NativeSceneFile {
     if (a.StartsWith("@")) return names.TryGetValue(a.Substring(1), out var n) ? n : throw new FormatException($"line {k + 1}: no node '{a.Substring(1)}'");
     if (a.StartsWith("buf ")) {
       var p = a.Split(' ');
-      if (p.Length != 5) throw new FormatException($"line {k + 1}: bad buffer");
-      return new NativeBuffer { Type = (DataType)int.Parse(p[1]), Stride = int.Parse(p[2]), Count = ulong.Parse(p[3]), Data = Convert.FromBase64String(p[4]) };
+      if (p.Length != 5 && p.Length != 4) throw new FormatException($"line {k + 1}: bad buffer"); // an empty buffer's data is "" (the line is trimmed)
+      return new NativeBuffer { Type = (DataType)int.Parse(p[1]), Stride = int.Parse(p[2]), Count = ulong.Parse(p[3]), Data = Convert.FromBase64String(p.Length > 4 ? p[4] : "") };
     }
     if (a == "true" || a == "false") return a == "true";
     var nums = a.Split(' ').Select(x => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : throw new FormatException($"line {k + 1}: bad number '{x}'")).ToArray();
