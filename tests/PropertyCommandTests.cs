@@ -38,7 +38,7 @@ public class PropertyCommandTests {
     var doc = Program.Start();
     Run("-BellaCameraProperties focusMode=manual -BellaCameraProperties focusDist=2.5 -BellaCameraProperties ev=12" +
         " -BellaCameraProperties lensType=thick -BellaCameraProperties fStop=8 -BellaCameraProperties iso=400" +
-        " -BellaCameraProperties tonemapping=aces -BellaCameraProperties regionEnabled=Yes -BellaCameraProperties regionWidth=50");
+        " -BellaCameraProperties tonemapping=aces -BellaCameraProperties regionEnabled=Yes -BellaCameraProperties regionWidth=50 -BellaCameraProperties regionHeight=25");
     var dict = new ViewInfo(doc.Views.ActiveView.ActiveViewport).Viewport.UserDictionary;
     Assert.Equal("manual", dict.GetString("bella.camera.focusMode", null));
     Assert.Equal(2.5, dict.GetDouble("bella.camera.focusDist", 0));
@@ -50,6 +50,17 @@ public class PropertyCommandTests {
     Assert.True(dict.GetBool("bella.camera.regionEnabled", false));
     Assert.Equal(50, dict.GetDouble("bella.camera.regionWidth", 0));
     Assert.True(doc.Modified);
+    Run("-BellaCameraProperties ev=99", false); // beyond the input's limits: cancelled, nothing written
+    Assert.Equal(12, dict.GetDouble("bella.camera.ev", 0));
+
+    var camera = Export("camera").camera();
+    var lens = camera["lens"].asNode();
+    Assert.True(lens.isTypeOf("thickLens"));
+    Assert.Equal(8, lens["steps"][0]["fStop"].asReal());
+    Assert.True(lens["steps"][0]["focusDist"].asReal() > 0);
+    Assert.Equal(400, camera["sensor"].asNode()["iso"].asReal());
+    Assert.True(camera["sensor"].asNode()["tonemapping"].output().node().isTypeOf("aces"));
+    Assert.Equal(new bella.Vec2 { x = 320, y = 120 }, camera["region"].asNode()["size"].asVec2());
   }
 
   [Fact]
@@ -62,6 +73,10 @@ public class PropertyCommandTests {
     Assert.Equal("6", UserString(light, "bella.light.sides"));
     Assert.Equal("scaleByArea", UserString(light, "bella.light.output"));
     Assert.Equal("/tmp/lamp.ies", UserString(light, "bella.light.iesPath"));
+
+    var lamp = Export("light").nodes().Single(n => n.isTypeOf("pointLight"));
+    Assert.Equal(2, lamp["multiplier"].asReal());
+    Assert.Equal(0.5, lamp["radius"].asReal());
   }
 
   [Fact]
@@ -85,6 +100,15 @@ public class PropertyCommandTests {
     Assert.Equal("abc", UserString(sphere, "bella.mesh.grass"));
     Assert.NotNull(UserString(sphere, "bella.renderFlags.visibleInReflection"));
     Assert.False(sphere.Attributes.CastsShadows);
+    Run("BellaObjectProperties subdivisionLevel=65 Enter", false); // above 64: cancelled, nothing written
+    Assert.Equal("2", UserString(sphere, "bella.mesh.subdivisionLevel"));
+
+    var mesh = Export("object").nodes().Single(n => n.isTypeOf("mesh") && n["renderAs"].asString() == "sphere");
+    Assert.Equal("flat", mesh["normals"].asString());
+    Assert.Equal(2, mesh["subdivision"]["level"].asInt());
+    var flags = Export("object").nodes().Single(n => n.isTypeOf("renderFlags") && n["boolean"].asString() == "cut");
+    Assert.False(flags["visibleInReflection"].asBool());
+    Assert.False(flags["castShadows"].asBool());
   }
 
   [Fact]
@@ -106,6 +130,53 @@ public class PropertyCommandTests {
     Assert.Equal(4, dict.GetInteger("bella.settings.threads", 0));
     Assert.Equal(2.0, dict.GetDouble("bella.beautyPass.allMultiplier", 0));
     Assert.True(dict.GetBool("bella.passes.albedo", false));
+    Run("-BellaRenderSettings threads=2000", false); // above the input's limit: cancelled, nothing written
+    Assert.Equal(4, dict.GetInteger("bella.settings.threads", 0));
+
+    var scene = Export("settings");
+    Assert.Equal("shot", scene.settings()["outputName"].asString());
+    Assert.Equal(4, scene.settings()["threads"].asInt());
+    Assert.Equal("saturn", scene.beautyPass()["solver"].asString());
+    Assert.Equal(2, scene.beautyPass()["allMultiplier"].asReal());
+    Assert.True(scene.settings()["extraPasses"][0].asNode().isTypeOf("albedoPass"));
+  }
+  // Runs macro, then the host keeps the plug-in's settings (written to a file), another macro changes
+  // them in memory and the next session reads the file back; the settings from before are restored after.
+  static void KeptAcrossReload(string macro, string otherMacro, Action check) {
+    var plugIn = Rhino.PlugIns.PlugIn.LoadedPlugIns.Single(p => p is bella_rhino.PlugIn);
+    string before = Path.GetTempFileName(), kept = Path.GetTempFileName();
+    plugIn.SaveSettings(before);
+    try {
+      Run(macro);
+      plugIn.SaveSettings(kept);
+      Run(otherMacro);
+      plugIn.LoadSettings(kept);
+      check();
+    } finally {
+      plugIn.LoadSettings(before);
+      File.Delete(before);
+      File.Delete(kept);
+    }
+  }
+
+  [Fact]
+  public void PreviewsChangeThePlugInSettings() {
+    Program.Start();
+    var textures = Rhino.PlugIns.PlugIn.LoadedPlugIns.Single(p => p is bella_rhino.PlugIn).Settings.GetBool("TexturePreviews", true);
+    KeptAcrossReload("BellaPreviews Materials=Disabled Textures=Toggle MinSize=64 Enter", "BellaPreviews EnableBoth MinSize=150 Enter", () =>
+    {
+      Assert.Contains($"MaterialPreviews=Disabled, TexturePreviews={(textures ? "Disabled" : "Enabled")}, MaterialPreviewMinSize=64", Run("BellaPreviews Enter"));
+      Assert.Contains("MaterialPreviewMinSize=0", Run("BellaPreviews MinSize=-5 Enter")); // a negative size is clamped to 0
+    });
+  }
+
+  [Fact]
+  public void ToggleSupportRenderContentUndoFlipsThePlugInSetting() {
+    Program.Start();
+    var settings = Rhino.PlugIns.PlugIn.LoadedPlugIns.Single(p => p is bella_rhino.PlugIn).Settings;
+    var undo = settings.GetBool("SupportRenderContentUndo", false);
+    KeptAcrossReload("BellaToggleSupportRenderContentUndo", "BellaToggleSupportRenderContentUndo", () =>
+      Assert.Equal(!undo, settings.GetBool("SupportRenderContentUndo", undo)));
   }
 }
 }

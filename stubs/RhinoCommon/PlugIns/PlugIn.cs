@@ -7,6 +7,7 @@
 // ReadDocument.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -100,6 +101,10 @@ namespace Rhino.PlugIns
       return plugIn;
     }
 
+    /// <summary>Host-side: the host keeps a plug-in's settings between sessions: writes them to a file, and reads them back in place of the values in memory.</summary>
+    public void SaveSettings(string path) => Settings.Write(path);
+    public void LoadSettings(string path) => Settings.Read(path);
+
     /// <summary>Host-side: runs OnShutdown of every loaded plug-in.</summary>
     public static void ShutdownAll()
     {
@@ -114,7 +119,7 @@ namespace Rhino.PlugIns
 
 namespace Rhino
 {
-  /// <summary>Settings of a plug-in, kept in memory: values set, and defaults used when no value is set.</summary>
+  /// <summary>Settings of a plug-in: values set, and defaults used when no value is set; the host writes and reads them (PlugIn.SaveSettings/LoadSettings).</summary>
   public class PersistentSettings
   {
     readonly Dictionary<string, object> _values = new Dictionary<string, object>();
@@ -150,6 +155,20 @@ namespace Rhino
     public bool TryGetBool(string key, out bool value) => TryGet(key, out value);
     public bool TryGetString(string key, out string value) => TryGet(key, out value);
     public bool TryGetColor(string key, out System.Drawing.Color value) => TryGet(key, out value);
+
+    /// <summary>One value a line: key, type, value (escaped); defaults are the plug-in's own and are not written.</summary>
+    internal void Write(string path) =>
+      File.WriteAllLines(path, _values.Select(kv => kv.Key + "\t" + kv.Value.GetType().Name + "\t" + Uri.EscapeDataString(
+        kv.Value is System.Drawing.Color c ? c.ToArgb().ToString() : kv.Value is double d ? d.ToString("R", CultureInfo.InvariantCulture) : Convert.ToString(kv.Value, CultureInfo.InvariantCulture))));
+    internal void Read(string path)
+    {
+      _values.Clear();
+      foreach (var p in File.ReadAllLines(path).Select(l => l.Split('\t')).Where(p => p.Length == 3))
+      {
+        var v = Uri.UnescapeDataString(p[2]);
+        _values[p[0]] = p[1] == "Color" ? System.Drawing.Color.FromArgb(int.Parse(v)) : Convert.ChangeType(v, Type.GetType("System." + p[1]), CultureInfo.InvariantCulture);
+      }
+    }
 
     public int GetInteger(string key, int defaultValue) => TryGetInteger(key, out var v) ? v : defaultValue;
     public double GetDouble(string key, double defaultValue) => TryGetDouble(key, out var v) ? v : defaultValue;
