@@ -103,10 +103,11 @@ public class PropertyCommandTests {
     Run("BellaObjectProperties subdivisionLevel=65 Enter", false); // above 64: cancelled, nothing written
     Assert.Equal("2", UserString(sphere, "bella.mesh.subdivisionLevel"));
 
-    var mesh = Export("object").nodes().Single(n => n.isTypeOf("mesh") && n["renderAs"].asString() == "sphere");
+    var nodes = Export("object").nodes();
+    var mesh = nodes.Single(n => n.isTypeOf("mesh") && n["renderAs"].asString() == "sphere");
     Assert.Equal("flat", mesh["normals"].asString());
     Assert.Equal(2, mesh["subdivision"]["level"].asInt());
-    var flags = Export("object").nodes().Single(n => n.isTypeOf("renderFlags") && n["boolean"].asString() == "cut");
+    var flags = nodes.Single(n => n.isTypeOf("renderFlags") && n["boolean"].asString() == "cut");
     Assert.False(flags["visibleInReflection"].asBool());
     Assert.False(flags["castShadows"].asBool());
   }
