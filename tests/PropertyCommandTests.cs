@@ -53,7 +53,8 @@ public class PropertyCommandTests {
     Run("-BellaCameraProperties ev=99", false); // beyond the input's limits: cancelled, nothing written
     Assert.Equal(12, dict.GetDouble("bella.camera.ev", 0));
 
-    var camera = Export("camera").camera();
+    var scene = Export("camera");
+    var camera = scene.camera();
     var lens = camera["lens"].asNode();
     Assert.True(lens.isTypeOf("thickLens"));
     Assert.Equal(8, lens["steps"][0]["fStop"].asReal());
@@ -74,7 +75,8 @@ public class PropertyCommandTests {
     Assert.Equal("scaleByArea", UserString(light, "bella.light.output"));
     Assert.Equal("/tmp/lamp.ies", UserString(light, "bella.light.iesPath"));
 
-    var lamp = Export("light").nodes().Single(n => n.isTypeOf("pointLight"));
+    var scene = Export("light");
+    var lamp = scene.nodes().Single(n => n.isTypeOf("pointLight"));
     Assert.Equal(2, lamp["multiplier"].asReal());
     Assert.Equal(0.5, lamp["radius"].asReal());
   }
@@ -103,7 +105,8 @@ public class PropertyCommandTests {
     Run("BellaObjectProperties subdivisionLevel=65 Enter", false); // above 64: cancelled, nothing written
     Assert.Equal("2", UserString(sphere, "bella.mesh.subdivisionLevel"));
 
-    var nodes = Export("object").nodes();
+    var scene = Export("object");
+    var nodes = scene.nodes();
     var mesh = nodes.Single(n => n.isTypeOf("mesh") && n["renderAs"].asString() == "sphere");
     Assert.Equal("flat", mesh["normals"].asString());
     Assert.Equal(2, mesh["subdivision"]["level"].asInt());
