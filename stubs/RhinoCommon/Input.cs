@@ -3,7 +3,8 @@
 // OptionInteger, OptionColor, list options and valued options. There is no interactive command line: every
 // prompt takes the next token of the running macro (MacroInput):
 //   name=value or name value   picks the option 'name' and gives it 'value' (a toggle alone flips it;
-//                              an option with a shown value alone keeps that value)
+//                              an option with a shown value alone keeps that value); a string option's
+//                              value also answers the command's next string prompt
 //   Enter                      accepts nothing (cancels where nothing is not accepted)
 //   a number / x,y,z / text    a number, a point or a string where the prompt accepts one
 //   anything else, or no token left: the prompt is cancelled.
@@ -92,6 +93,9 @@ namespace Rhino.Input.Custom
     public static MacroInput Current => _stack.Count > 0 ? _stack.Peek() : new MacroInput(new string[0]);
     internal static MacroInput Push(string macro) { var m = new MacroInput(Tokenize(macro)); _stack.Push(m); return m; }
     internal static void Pop() { if (_stack.Count > 0) _stack.Pop(); }
+
+    /// <summary>The value of the last 'name=value' string option: the command's next string prompt takes it as its answer.</summary>
+    internal string OptionValue;
 
     public int Remaining => _tokens.Count;
     public bool TryNext(out string token)
@@ -247,6 +251,9 @@ namespace Rhino.Input.Custom
     {
       _option = null;
       var input = MacroInput.Current;
+      var optionValue = input.OptionValue;
+      input.OptionValue = null;
+      if (optionValue != null && AcceptsString) { _string = optionValue; return Set(GetResult.String); }
       if (!input.TryNext(out var tok)) return Set(GetResult.Cancel);
       var bare = tok.TrimStart('_');
       if (bare.Equals("Enter", StringComparison.OrdinalIgnoreCase))
@@ -285,7 +292,7 @@ namespace Rhino.Input.Custom
           return value == null;
         case CommandLineOption.Kind.Valued:
           if (NextValue(t => !t.TrimStart('_').Equals("Enter", StringComparison.OrdinalIgnoreCase) && !_options.Any(o => t.TrimStart('_').StartsWith(o.EnglishName + "=", StringComparison.OrdinalIgnoreCase))))
-            opt.StringOptionValue = value;
+            opt.StringOptionValue = input.OptionValue = value;
           return true;
         case CommandLineOption.Kind.Toggle:
         {

@@ -3,7 +3,8 @@
 //
 // Main members (for the other stand-in files, e.g. the engine):
 //   NativeHandle       one per wrapper: PInvoke.Wrap(target) makes a handle, PInvoke.Target<T>(HandleRef|IntPtr)
-//                      reads it back, delete_X drops it. Counts of live handles give X.instanceCount().
+//                      reads it back, delete_X drops it. X.instanceCount() counts the scenes that live handles
+//                      (wrappers, engines) hold, and their nodes, inputs and outputs.
 //   NativeDefs         node type definitions (JSON as Scene.parseDefs takes it; nodes.txt is the built-in set):
 //                      Get(type), IsTypeOf(type, base), Types.
 //   NativeScene        Nodes (in creation order), Find(name), Create(type, name, displayName), Remove(node),
@@ -25,15 +26,9 @@ namespace bella {
 
 /// <summary>What a handle stands for: one per wrapper, so disposing one wrapper leaves the others valid.</summary>
 internal sealed class NativeHandle {
-  static readonly Dictionary<Type, long> live = new Dictionary<Type, long>();
   internal readonly object Target;
   internal readonly Type Kind;
-  internal NativeHandle(object target, Type kind) {
-    Target = target; Kind = kind;
-    lock (live) live[kind] = Count(kind) + 1;
-  }
-  internal void Release() { lock (live) live[Kind] = Count(Kind) - 1; }
-  internal static long Count(Type kind) { lock (live) return live.TryGetValue(kind, out var n) ? n : 0; }
+  internal NativeHandle(object target, Type kind) { Target = target; Kind = kind; }
 }
 
 internal sealed class NativeBuffer {

@@ -58,7 +58,7 @@ internal partial class PInvoke {
   internal static IntPtr new_Input() => Wrap<NativeInput>(null);
   internal static void delete_Input(HandleRef self) => Release(self);
   internal static IntPtr Input_SWIGUpcast(IntPtr p) => p;
-  internal static ulong Input_instanceCount() => (ulong)NativeHandle.Count(typeof(NativeInput));
+  internal static ulong Input_instanceCount() => (ulong)LiveScenes().Sum(s => s.Nodes.Sum(n => NativeScene.All(n).Count()));
   internal static bool Input_isNull(HandleRef self) => In(self) == null;
   internal static bool Input_op_EqualTo(HandleRef a, HandleRef b) => In(a) == In(b);
   internal static int Input_hashCode(HandleRef a) => In(a)?.GetHashCode() ?? 0;
@@ -209,7 +209,7 @@ internal partial class PInvoke {
   internal static IntPtr new_Output() => Wrap<NativeOutput>(null);
   internal static void delete_Output(HandleRef self) => Release(self);
   internal static IntPtr Output_SWIGUpcast(IntPtr p) => p;
-  internal static ulong Output_instanceCount() => (ulong)NativeHandle.Count(typeof(NativeOutput));
+  internal static ulong Output_instanceCount() => (ulong)LiveScenes().Sum(s => s.Nodes.Sum(n => n.Outputs.Count));
   internal static bool Output_isNull(HandleRef self) => Target<NativeOutput>(self) == null;
   internal static bool Output_op_EqualTo(HandleRef a, HandleRef b) => Target<NativeOutput>(a) == Target<NativeOutput>(b);
   internal static int Output_hashCode(HandleRef a) => Target<NativeOutput>(a)?.GetHashCode() ?? 0;

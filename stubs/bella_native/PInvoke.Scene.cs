@@ -14,7 +14,11 @@ internal partial class PInvoke {
   internal static IntPtr Wrap(object target) => target == null ? IntPtr.Zero : Ref(new NativeHandle(target, target.GetType()));
   internal static T Target<T>(HandleRef h) where T : class => Obj<NativeHandle>(h)?.Target as T;
   internal static T Target<T>(IntPtr h) where T : class => Obj<NativeHandle>(h)?.Target as T;
-  static void Release(HandleRef h) { Obj<NativeHandle>(h)?.Release(); Drop(h); }
+  static void Release(HandleRef h) => Drop(h);
+
+  // Instance counts: the scenes that a live wrapper or engine holds, and the nodes, inputs (with their
+  // members and elements) and outputs in them.
+  static List<NativeScene> LiveScenes() => Live().Select(o => o as NativeScene ?? (o as NativeEngine)?.Scene).Where(s => s != null).Distinct().ToList();
 
   static NativeScene Sc(HandleRef h) => Target<NativeScene>(h);
   static NativeNode Nd(HandleRef h) => Target<NativeNode>(h);
@@ -24,7 +28,7 @@ internal partial class PInvoke {
   // ---- Scene ----
   internal static IntPtr new_Scene() => Wrap(new NativeScene());
   internal static void delete_Scene(HandleRef self) => Release(self);
-  internal static ulong Scene_instanceCount() => (ulong)NativeHandle.Count(typeof(NativeScene));
+  internal static ulong Scene_instanceCount() => (ulong)LiveScenes().Count;
   internal static bool Scene_op_EqualTo(HandleRef a, HandleRef b) => Sc(a) == Sc(b);
   internal static int Scene_hashCode(HandleRef a) => Sc(a)?.GetHashCode() ?? 0;
 
@@ -272,7 +276,7 @@ internal partial class PInvoke {
   // ---- Node ----
   internal static IntPtr new_Node() => Wrap<NativeNode>(null);
   internal static void delete_Node(HandleRef self) => Release(self);
-  internal static ulong Node_instanceCount() => (ulong)NativeHandle.Count(typeof(NativeNode));
+  internal static ulong Node_instanceCount() => (ulong)LiveScenes().Sum(s => s.Nodes.Count);
   internal static bool Node_isNull(HandleRef self) => Nd(self) == null;
   internal static bool Node_op_EqualTo(HandleRef a, HandleRef b) => Nd(a) == Nd(b);
   internal static int Node_hashCode(HandleRef a) => Nd(a)?.GetHashCode() ?? 0;
@@ -311,13 +315,13 @@ internal partial class PInvoke {
 
   // nodes with dir/file/ext inputs (types based on "inputPath") name a file
   internal static bool Node_isPath(HandleRef self) { var n = Nd(self); return n != null && n.Input("dir") != null && n.Input("file") != null && n.Input("ext") != null; }
-  internal static IntPtr Node_asPath(HandleRef self) {
-    var n = Nd(self);
-    if (n == null || !Node_isPath(self)) return Str("");
+  internal static IntPtr Node_asPath(HandleRef self) => Str(PathOf(Nd(self)));
+  static string PathOf(NativeNode n) {
+    if (n?.Input("dir") == null || n.Input("file") == null || n.Input("ext") == null) return "";
     string dir = n.Input("dir").Value as string ?? "", file = n.Input("file").Value as string ?? "", ext = n.Input("ext").Value as string ?? "";
-    if (file == "") return Str("");
+    if (file == "") return "";
     if (ext != "" && !ext.StartsWith(".")) ext = "." + ext;
-    return Str(dir == "" ? file + ext : System.IO.Path.Combine(dir, file + ext));
+    return dir == "" ? file + ext : System.IO.Path.Combine(dir, file + ext);
   }
   internal static bool Node_setPath__SWIG_0(HandleRef self, HandleRef path) {
     var p = S(path) ?? "";
@@ -432,12 +436,14 @@ internal partial class PInvoke {
     return Str("");
   }
 
-  /// <summary>Points of the node's mesh data (steps[0].points), at most maxPoints, as a pos3f buffer that the node keeps.</summary>
+  /// <summary>Points of the node's mesh data (steps[0].points), or of a reference's scene file (ReferencePoints); the
+  /// share `detail` (0-1) of them, at most maxPoints, as a pos3f buffer that the node keeps.</summary>
   internal static BufRef Node_pointCloud(HandleRef self, double detail, int maxPoints) {
     var n = Nd(self);
-    var pts = n?.Input("steps")?.Element(0)?.Member("points")?.Value as NativeBuffer;
+    var pts = n?.IsTypeOf("reference") == true ? ReferencePoints(n) : n?.Input("steps")?.Element(0)?.Member("points")?.Value as NativeBuffer;
     if (pts == null || pts.Count == 0) return new BufRef(IntPtr.Zero, DataType.pos3f, 0, 12);
-    ulong count = maxPoints > 0 ? Math.Min(pts.Count, (ulong)maxPoints) : pts.Count;
+    ulong count = (ulong)Math.Max(1, Math.Ceiling(pts.Count * Math.Min(1, Math.Max(0, detail))));
+    if (maxPoints > 0) count = Math.Min(count, (ulong)maxPoints);
     ulong stride = (ulong)pts.Stride, step = Math.Max(1, pts.Count / Math.Max(1, count));
     var data = new byte[count * 12];
     for (ulong k = 0; k < count; k++) Array.Copy(pts.Data, (long)(k * step * stride), data, (long)(k * 12), 12);
@@ -446,6 +452,30 @@ internal partial class PInvoke {
     pinnedClouds.Remove(keep);
     pinnedClouds.Add(keep, new PinnedCloud { handle = h });
     return new BufRef(h.AddrOfPinnedObject(), DataType.pos3f, count, 12);
+  }
+  /// <summary>The points of every mesh in the scene file that a reference names, placed by the xforms above it (from world).</summary>
+  static NativeBuffer ReferencePoints(NativeNode n) {
+    var path = PathOf(n);
+    if (!System.IO.File.Exists(path)) return null;
+    var s = new NativeScene();
+    try { NativeSceneFile.Parse(s, NativeSceneFile.ReadText(path), false); } catch (FormatException) { return null; }
+    var data = new List<byte>();
+    void Walk(NativeNode x, Mat4 m) {
+      if (x.IsTypeOf("xform")) {
+        m = (x.Input("steps")?.Element(0)?.Member("xform")?.Value is Mat4 t ? t : Mat4.Identity) * m;
+        foreach (var c in x.Input("children").Children) if (c.AsNode() != null) Walk(c.AsNode(), m);
+      } else if (x.IsTypeOf("mesh") && x.Input("steps")?.Element(0)?.Member("points")?.Value is NativeBuffer b) {
+        for (ulong k = 0; k < b.Count; k++) {
+          int o = (int)k * b.Stride;
+          double px = BitConverter.ToSingle(b.Data, o), py = BitConverter.ToSingle(b.Data, o + 4), pz = BitConverter.ToSingle(b.Data, o + 8);
+          foreach (var v in new[] { px * m.m00 + py * m.m10 + pz * m.m20 + m.m30, px * m.m01 + py * m.m11 + pz * m.m21 + m.m31, px * m.m02 + py * m.m12 + pz * m.m22 + m.m32 })
+            data.AddRange(BitConverter.GetBytes((float)v));
+        }
+      }
+    }
+    var world = s.World(false);
+    if (world != null) Walk(world, Mat4.Identity);
+    return new NativeBuffer { Type = DataType.pos3f, Stride = 12, Count = (ulong)data.Count / 12, Data = data.ToArray() };
   }
   sealed class PinnedCloud { internal GCHandle handle; ~PinnedCloud() { if (handle.IsAllocated) handle.Free(); } }
   static readonly System.Runtime.CompilerServices.ConditionalWeakTable<NativeNode, PinnedCloud> pinnedClouds = new System.Runtime.CompilerServices.ConditionalWeakTable<NativeNode, PinnedCloud>();

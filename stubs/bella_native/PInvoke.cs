@@ -42,6 +42,15 @@ internal partial class PInvoke {
 
   internal static T Obj<T>(HandleRef h) where T : class => Obj<T>(h.Handle);
 
+  /// <summary>The objects behind the live handles: a wrapper's target, or an object held directly (an engine).</summary>
+  internal static List<object> Live() {
+    lock (handleLock) {
+      var res = new List<object>();
+      foreach (var o in handleObjects.Values) res.Add(o is NativeHandle h ? h.Target : o);
+      return res;
+    }
+  }
+
   /// <summary>Forgets a handle (the delete_X entry points of objects that a wrapper owns alone).</summary>
   internal static void Drop(HandleRef h) {
     lock (handleLock) {

@@ -124,7 +124,7 @@ namespace bella_rhino.Commands
                             ref_node.setPath(refPath);
                             ref_node.nodePrep();
 
-                            bella_rhino.util.UpdatePointCloud(doc, scene.world(), def, optDetail.CurrentValue, optMaxPoints.CurrentValue);
+                            bella_rhino.util.UpdatePointCloud(doc, ref_node, def, optDetail.CurrentValue, optMaxPoints.CurrentValue);
                         }
                     }
                 }

@@ -158,7 +158,7 @@ namespace bella_rhino.Commands
                         ref_node.setPath(refPath);
                         ref_node.nodePrep();
 
-                        bella_rhino.util.UpdatePointCloud(doc, scene.world(), iDef, optDetail.CurrentValue, optMaxPoints.CurrentValue);
+                        bella_rhino.util.UpdatePointCloud(doc, ref_node, iDef, optDetail.CurrentValue, optMaxPoints.CurrentValue);
                     }
                 }
 
