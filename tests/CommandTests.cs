@@ -74,12 +74,26 @@ public class CommandTests {
     var box = Assert.Single(doc.Objects.OfType<bella_rhino.BellaBox>());
     var bb = box.Geometry.GetBoundingBox(true);
     Assert.Equal(2.0, bb.Max.X - bb.Min.X, 6);
+
+    // the export shows a box node of that size
+    var dir = Path.Combine(Path.GetTempPath(), "bella_box_" + Guid.NewGuid().ToString("N"));
+    Assert.Contains("BellaExport: Success", Run($"BellaExport dir={dir} name=box ext=.bsa startGUI=No Enter"));
+    using (var scene = new bella.Scene()) {
+      scene.loadDefs();
+      Assert.True(scene.read(Path.Combine(dir, "box.bsa")));
+      var node = Assert.Single(scene.nodes().Cast<bella.Node>(), n => n.type() == "box");
+      Assert.Equal(2.0, node["sizeX"].asReal(), 6);
+      Assert.Equal(2.0, node["sizeZ"].asReal(), 6);
+    }
+    Directory.Delete(dir, true);
   }
 
   [Fact]
   public void CreateReferenceMakesAPointCloudBlockAndInstancePropertiesRebuildsIt() {
     var doc = Program.Start();
-    var file = "/tmp/j14ref.bsa";
+    var dir = Path.Combine(Path.GetTempPath(), "bella_ref_" + Guid.NewGuid().ToString("N"));
+    var file = Path.Combine(dir, "scene.bsa");
+    Assert.Contains("BellaExport: Success", Run($"BellaExport dir={dir} name=scene ext=.bsa startGUI=No Enter"));
     Assert.Contains("BellaCreateReference: Success", Run($"BellaCreateReference referencePath={file} Enter"));
     var def = doc.InstanceDefinitions.Single();
     Assert.Equal(file, def.UserDictionary["bella.reference.path"]);
@@ -97,6 +111,7 @@ public class CommandTests {
 
     Assert.Contains("BellaCreateReference: Failure", Run("BellaCreateReference referencePath=/tmp/no_such_file.bsa Enter"));
     Assert.Single(doc.InstanceDefinitions);
+    Directory.Delete(dir, true);
   }
 
   [Fact]
