@@ -113,6 +113,7 @@ namespace Rhino.Commands
             return false;
           }
           if (echo) RhinoApp.WriteLine("Command: " + cmd.EnglishName);
+          input.OptionValue = null; // an option's value answers only its own command's next prompt
           var result = cmd.Run(RhinoDoc.ActiveDoc, scripted ? RunMode.Scripted : RunMode.Interactive);
           if (echo || result == Result.Cancel || result == Result.Failure)
             RhinoApp.WriteLine($"{cmd.EnglishName}: {result}");
