@@ -131,6 +131,7 @@ namespace Rhino.Collections
         case Guid g: w.Write("guid"); w.Write(g.ToByteArray()); break;
         case DateTime t: w.Write("datetime"); w.Write(t.ToBinary()); break;
         case Color c: w.Write("color"); w.Write(c.ToArgb()); break;
+        case Rhino.Display.Color4f c: w.Write("color4f"); w.Write(c.R); w.Write(c.G); w.Write(c.B); w.Write(c.A); break;
         case byte[] bytes: w.Write("bytes"); w.Write(bytes.Length); w.Write(bytes); break;
         case Point2d p: w.Write("point2d"); w.Write(p.X); w.Write(p.Y); break;
         case Vector2d p: w.Write("vector2d"); w.Write(p.X); w.Write(p.Y); break;
@@ -162,6 +163,7 @@ namespace Rhino.Collections
         case "guid": return new Guid(r.ReadBytes(16));
         case "datetime": return DateTime.FromBinary(r.ReadInt64());
         case "color": return Color.FromArgb(r.ReadInt32());
+        case "color4f": return new Rhino.Display.Color4f(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         case "bytes": return r.ReadBytes(r.ReadInt32());
         case "point2d": return new Point2d(r.ReadDouble(), r.ReadDouble());
         case "vector2d": return new Vector2d(r.ReadDouble(), r.ReadDouble());

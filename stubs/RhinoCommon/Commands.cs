@@ -3,6 +3,8 @@
 // RhinoApp.RunScript (Command.RunMacro): the macro's first token names a registered command by its
 // English name (a leading '_', '-' or '!' is ignored, '-' runs it as Scripted); the tokens after it answer
 // the command's prompts in order (see Rhino.Input.Custom.MacroInput); tokens left over start the next command.
+// One command of the host's own is built in: NamedView <name> restores that named view (camera and user data)
+// in the active viewport.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,7 +43,7 @@ namespace Rhino.Commands
 
   public abstract class Command
   {
-    static readonly List<Command> _registered = new List<Command>();
+    static readonly List<Command> _registered = new List<Command> { new NamedViewCommand() };
 
     protected Command() { }
 
@@ -121,6 +123,28 @@ namespace Rhino.Commands
         return ok;
       }
       finally { MacroInput.Pop(); }
+    }
+  }
+
+  /// <summary>The host's NamedView command: the next token names the view to restore in the active viewport.</summary>
+  [System.Runtime.InteropServices.Guid("0D3A3F37-6C55-4E43-9D2B-6E3F7E0B6A51")]
+  sealed class NamedViewCommand : Command
+  {
+    public override string EnglishName => "NamedView";
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+      var vp = doc?.Views.ActiveView?.ActiveViewport;
+      if (vp == null || !MacroInput.Current.TryNext(out string name)) return Result.Cancel;
+      int index = doc.NamedViews.FindByName(name.TrimStart('_'));
+      if (index < 0) return Result.Failure;
+      var saved = doc.NamedViews[index].Viewport;
+      vp.IsPerspectiveProjection = saved.IsPerspectiveProjection; vp.IsTwoPointPerspectiveProjection = saved.IsTwoPointPerspectiveProjection;
+      vp.CameraLocation = saved.CameraLocation; vp.CameraTarget = saved.TargetPoint; vp.CameraUp = saved.CameraUp;
+      vp.Camera35mmLensLength = saved.Camera35mmLensLength;
+      var data = new DocObjects.ViewportInfo(vp).UserDictionary;
+      data.Clear();
+      foreach (var kv in saved.UserDictionary) data[kv.Key] = kv.Value;
+      return Result.Success;
     }
   }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the host's document file (what the host writes when it saves a model): the stand-in's own
 // binary form, written by RhinoDoc.Write3dmFile and read by RhinoDoc.Open. It holds notes, strings, layers,
 // materials, objects with attributes (custom mesh objects as plain meshes), instance definitions, named
-// views, the render settings' user dictionary, and one chunk per plug-in that wrote document data.
-// Render contents (materials, textures, environments of the render tables) are not part of the file.
+// views, the render settings' user dictionary, the render contents (materials, textures, environments: type, id,
+// name, fields, children) and one chunk per plug-in that wrote document data. Read merges into a document
+// (RhinoDoc.Import) when asked: layers and materials are appended, the document's own settings stay.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -14,6 +15,7 @@ using Rhino.DocObjects.Custom;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.PlugIns;
+using Rhino.Render;
 
 namespace Rhino
 {
@@ -69,10 +71,14 @@ namespace Rhino
 
         WriteDict(w, doc.RenderSettings?.UserDictionary ?? new ArchivableDictionary());
 
+        var contents = doc.RenderMaterials.Cast<RenderContent>().Concat(doc.RenderTextures).Concat(doc.RenderEnvironments).ToList();
+        w.Write(contents.Count);
+        foreach (var c in contents) WriteContent(w, c);
+
         var chunks = new List<(Guid, byte[])>();
         foreach (var p in PlugIn.LoadedPlugIns)
         {
-          if (!p.CallShouldWrite(options)) continue;
+          if (!options.WriteUserData || !p.CallShouldWrite(options)) continue; // no user data: no plug-in chunks
           using (var ms = new MemoryStream())
           {
             using (var cw = new BinaryWriter(ms, System.Text.Encoding.UTF8, true))
@@ -86,32 +92,37 @@ namespace Rhino
       return true;
     }
 
-    public static bool Read(RhinoDoc doc, string path)
+    public static bool Read(RhinoDoc doc, string path, bool merge = false)
     {
       using (var fs = File.OpenRead(path))
       using (var r = new BinaryReader(fs))
       {
         if (r.ReadString() != Magic) return false;
-        doc.Notes = r.ReadString();
-        doc.ModelUnitSystem = (UnitSystem)r.ReadInt32();
+        var notes = r.ReadString();
+        var units = (UnitSystem)r.ReadInt32();
+        if (!merge) { doc.Notes = notes; doc.ModelUnitSystem = units; }
         int ns = r.ReadInt32();
         for (int i = 0; i < ns; i++) doc.Strings.SetString(r.ReadString(), r.ReadString());
 
         int nl = r.ReadInt32();
+        var layerMap = new List<int>();
         for (int i = 0; i < nl; i++)
         {
           var l = new Layer { Id = ReadGuid(r), Name = r.ReadString(), Color = Color.FromArgb(r.ReadInt32()), IsVisible = r.ReadBoolean(), IsLocked = r.ReadBoolean(), ParentLayerId = ReadGuid(r), RenderMaterialIndex = r.ReadInt32() };
-          if (i == 0 && doc.Layers.Count > 0)
+          if (i == 0 && doc.Layers.Count > 0 && !merge)
           {
             var first = doc.Layers[0];
             first.Id = l.Id;
             doc.Layers.Modify(l, 0, true);
+            layerMap.Add(0);
           }
-          else doc.Layers.Add(l);
+          else layerMap.Add(doc.Layers.Add(l));
         }
-        doc.Layers.CurrentLayerIndex = r.ReadInt32();
+        int current = r.ReadInt32();
+        if (!merge) doc.Layers.CurrentLayerIndex = current;
 
         int nm = r.ReadInt32();
+        var materialMap = new List<int>();
         for (int i = 0; i < nm; i++)
         {
           var m = new Material { Id = ReadGuid(r), Name = r.ReadString() };
@@ -123,7 +134,7 @@ namespace Rhino
           var bt = r.ReadString(); if (bt.Length > 0) m.SetBitmapTexture(bt);
           var tt = r.ReadString(); if (tt.Length > 0) m.SetTransparencyTexture(tt);
           m.RenderMaterialInstanceId = ReadGuid(r);
-          doc.Materials.Add(m);
+          materialMap.Add(doc.Materials.Add(m));
         }
 
         int nd = r.ReadInt32();
@@ -140,6 +151,8 @@ namespace Rhino
 
         foreach (var (g, a) in ReadObjects(r))
         {
+          if (a.LayerIndex >= 0 && a.LayerIndex < layerMap.Count) a.LayerIndex = layerMap[a.LayerIndex];
+          if (a.MaterialIndex >= 0 && a.MaterialIndex < materialMap.Count) a.MaterialIndex = materialMap[a.MaterialIndex];
           if (g is Light light) doc.Lights.Add(light, a);
           else if (g is InstanceReferenceGeometry ir)
           {
@@ -157,10 +170,17 @@ namespace Rhino
         }
 
         var rsDict = ReadDict(r);
-        if (doc.RenderSettings != null) foreach (var kv in rsDict) SetAny(doc.RenderSettings.UserDictionary, kv.Key, kv.Value);
+        if (doc.RenderSettings != null && !merge) foreach (var kv in rsDict) SetAny(doc.RenderSettings.UserDictionary, kv.Key, kv.Value);
+
+        int ncontents = r.ReadInt32();
+        for (int i = 0; i < ncontents; i++)
+        {
+          var c = ReadContent(r);
+          if (c != null) RenderContent.AddToDocument(c, doc);
+        }
 
         int nc = r.ReadInt32();
-        var readOptions = new FileReadOptions { OpenMode = true };
+        var readOptions = new FileReadOptions { OpenMode = !merge, ImportMode = merge };
         for (int i = 0; i < nc; i++)
         {
           var id = ReadGuid(r);
@@ -173,6 +193,33 @@ namespace Rhino
         }
       }
       return true;
+    }
+
+    static void WriteContent(BinaryWriter w, RenderContent c)
+    {
+      WriteGuid(w, c.TypeId); WriteGuid(w, c.Id); w.Write(c.Name ?? "");
+      var fields = new ArchivableDictionary();
+      foreach (var f in c.Fields) fields[f.Name] = f.Value;
+      WriteDict(w, fields);
+      var children = new List<RenderContent>();
+      for (var ch = c.FirstChild; ch != null; ch = ch.NextSibling) children.Add(ch);
+      w.Write(children.Count);
+      foreach (var ch in children) { w.Write(ch.ChildSlotName); WriteContent(w, ch); }
+    }
+    // A content of a type no loaded plug-in registers is skipped (its children are read and dropped).
+    static RenderContent ReadContent(BinaryReader r)
+    {
+      var c = RenderContent.NewFromType(ReadGuid(r));
+      var id = ReadGuid(r); var name = r.ReadString();
+      var fields = ReadDict(r);
+      if (c != null)
+      {
+        c.Id = id; c.Name = name;
+        foreach (var kv in fields) c.Fields.SetValue(kv.Key, kv.Value);
+      }
+      int n = r.ReadInt32();
+      for (int i = 0; i < n; i++) { var slot = r.ReadString(); var ch = ReadContent(r); if (ch != null) c?.SetChild(ch, slot); }
+      return c;
     }
 
     static void SetAny(ArchivableDictionary d, string key, object value) => d[key] = value;

@@ -4,6 +4,7 @@
 //   RhinoDoc.Create(null)          new empty document, made the active one
 //   RhinoDoc.Open(path, out bool)  read a document file written by Write3dmFile (plug-ins' ReadDocument run)
 //   doc.Write3dmFile(path, opts)   write the document file (plug-ins' WriteDocument run)
+//   doc.Import(path)               merge a document file into this document (plug-ins' ReadDocument run)
 //   doc.Dispose()                  close the document (CloseDocument raised)
 //   RhinoApp.RaiseIdle()           raise RhinoApp.Idle once
 //   RhinoApp.Exit()                raise RhinoApp.Closing
@@ -163,6 +164,22 @@ namespace Rhino
       doc.Modified = false;
       EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs(doc, full, false, false));
       return ok ? doc : null;
+    }
+
+    /// <summary>
+    /// Host-side: merges a document file written by Write3dmFile into this document; raises BeginOpenDocument
+    /// and EndOpenDocument (Merge set), and each plug-in's ReadDocument reads its own chunk in import mode.
+    /// </summary>
+    public bool Import(string filePath)
+    {
+      var full = System.IO.Path.GetFullPath(filePath);
+      if (!File.Exists(full)) return false;
+      BeginOpenDocument?.Invoke(null, new DocumentOpenEventArgs(this, full, true, false));
+      bool ok;
+      try { ok = DocumentFile.Read(this, full, true); }
+      catch (Exception ex) { RhinoApp.WriteLine("Cannot read " + full + ": " + ex.Message); ok = false; }
+      EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs(this, full, true, false));
+      return ok;
     }
 
     /// <summary>

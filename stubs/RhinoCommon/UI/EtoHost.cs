@@ -18,6 +18,8 @@ namespace Rhino.UI
             var rt = method.ReturnType;
             if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v) && rt.IsInstanceOfType(v))
                 return v;
+            if (method.Name == "get_Font" && rt == typeof(Eto.Drawing.Font)) // a control shows the default font until one is set
+                return _properties["Font"] = new Eto.Drawing.Font(Eto.Drawing.SystemFont.Default);
             if (method.Name.StartsWith("set_", StringComparison.Ordinal) && args.Length == 1)
             {
                 _properties[method.Name.Substring(4)] = args[0];
