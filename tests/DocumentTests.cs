@@ -134,7 +134,7 @@ public class DocumentTests {
   public void SaveOpenAndCloseHandlers() {
     var doc = Program.Start();
     var scene = bella_rhino.PlugIn.GetScene(doc);
-    scene.createNode("orenNayar", "saved");
+    scene.createNode("uber", "saved")["base"]["color"] = new bella.Rgba(1, 0, 0, 1);
     var rm = RefMaterial(doc, "saved");
 
     // save: the reference material carries its node's text in the file only
@@ -149,7 +149,9 @@ public class DocumentTests {
 
     // open: the stored node text comes back; this document's views keep their data
     var opened = RhinoDoc.Open(path, out _);
-    Assert.Contains("saved", opened.RenderMaterials.Single(m => m is bella_rhino.BellaRefMaterial).Fields.GetField("nodeBsa").Value as string);
+    var reopened = opened.RenderMaterials.Single(m => m is bella_rhino.BellaRefMaterial);
+    Assert.Contains("saved", reopened.Fields.GetField("nodeBsa").Value as string);
+    Assert.Equal(255, reopened.SimulateMaterial(false).DiffuseColor.R); // it finds its node in the new scene
     opened.Views.Add("Perspective", new System.Drawing.Size(64, 48));
     RhinoApp.RaiseIdle();
     Assert.Empty(new Rhino.DocObjects.ViewportInfo(opened.Views.ActiveView.ActiveViewport).UserDictionary.Keys);

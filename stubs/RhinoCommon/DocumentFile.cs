@@ -172,12 +172,13 @@ namespace Rhino
         var rsDict = ReadDict(r);
         if (doc.RenderSettings != null && !merge) foreach (var kv in rsDict) SetAny(doc.RenderSettings.UserDictionary, kv.Key, kv.Value);
 
+        // A merge makes the contents before the plug-ins read their data (they see what the merge brings); an open
+        // makes them after (a plug-in sets up its document data first).
+        var contents = new List<Func<RenderContent>>();
         int ncontents = r.ReadInt32();
-        for (int i = 0; i < ncontents; i++)
-        {
-          var c = ReadContent(r);
-          if (c != null) RenderContent.AddToDocument(c, doc);
-        }
+        for (int i = 0; i < ncontents; i++) contents.Add(ReadContent(r));
+        void AddContents() { foreach (var make in contents) { var c = make(); if (c != null) RenderContent.AddToDocument(c, doc); } }
+        if (merge) AddContents();
 
         int nc = r.ReadInt32();
         var readOptions = new FileReadOptions { OpenMode = !merge, ImportMode = merge };
@@ -191,6 +192,7 @@ namespace Rhino
           using (var cr = new BinaryReader(ms))
             p.CallRead(doc, new BinaryArchiveReader(cr), readOptions);
         }
+        if (!merge) AddContents();
       }
       return true;
     }
@@ -206,20 +208,23 @@ namespace Rhino
       w.Write(children.Count);
       foreach (var ch in children) { w.Write(ch.ChildSlotName); WriteContent(w, ch); }
     }
-    // A content of a type no loaded plug-in registers is skipped (its children are read and dropped).
-    static RenderContent ReadContent(BinaryReader r)
+    // Reads a content; the returned function makes it (null for a type no loaded plug-in registers).
+    static Func<RenderContent> ReadContent(BinaryReader r)
     {
-      var c = RenderContent.NewFromType(ReadGuid(r));
-      var id = ReadGuid(r); var name = r.ReadString();
+      var type = ReadGuid(r); var id = ReadGuid(r); var name = r.ReadString();
       var fields = ReadDict(r);
-      if (c != null)
+      var children = new List<(string slot, Func<RenderContent> make)>();
+      int n = r.ReadInt32();
+      for (int i = 0; i < n; i++) children.Add((r.ReadString(), ReadContent(r)));
+      return () =>
       {
+        var c = RenderContent.NewFromType(type);
+        if (c == null) return null;
         c.Id = id; c.Name = name;
         foreach (var kv in fields) c.Fields.SetValue(kv.Key, kv.Value);
-      }
-      int n = r.ReadInt32();
-      for (int i = 0; i < n; i++) { var slot = r.ReadString(); var ch = ReadContent(r); if (ch != null) c?.SetChild(ch, slot); }
-      return c;
+        foreach (var (slot, make) in children) { var ch = make(); if (ch != null) c.SetChild(ch, slot); }
+        return c;
+      };
     }
 
     static void SetAny(ArchivableDictionary d, string key, object value) => d[key] = value;
