@@ -148,11 +148,11 @@ public class Scene : IDisposable {
     return StringVector.From(removed);
   }
 
-  public virtual void clearNodes(bool keepDefs) {
-    bella.PInvoke.Scene_clearNodes(swigCPtr, keepDefs);
+  public virtual void clearNodes(bool removedOnly) {
+    bella.PInvoke.Scene_clearNodes(swigCPtr, removedOnly);
   }
 
-  public virtual void clearNodes() { clearNodes(true); }
+  public virtual void clearNodes() { clearNodes(false); }
 
   public virtual ulong nodeCount() { return bella.PInvoke.Scene_nodeCount(swigCPtr); }
 

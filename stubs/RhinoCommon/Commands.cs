@@ -3,6 +3,7 @@
 // RhinoApp.RunScript (Command.RunMacro): the macro's first token names a registered command by its
 // English name (a leading '_', '-' or '!' is ignored, '-' runs it as Scripted); the tokens after it answer
 // the command's prompts in order (see Rhino.Input.Custom.MacroInput); tokens left over start the next command.
+// The host's own Render command runs the current render plug-in's Render.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,7 +42,7 @@ namespace Rhino.Commands
 
   public abstract class Command
   {
-    static readonly List<Command> _registered = new List<Command>();
+    static readonly List<Command> _registered = new List<Command> { new RenderCommand() };
 
     protected Command() { }
 
@@ -122,5 +123,13 @@ namespace Rhino.Commands
       }
       finally { MacroInput.Pop(); }
     }
+  }
+
+  /// <summary>The host's Render: renders the active document with the current render plug-in.</summary>
+  sealed class RenderCommand : Command
+  {
+    public override string EnglishName => "Render";
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode) =>
+      Rhino.PlugIns.RenderPlugIn.Current?.RunRender(doc, mode, false) ?? Result.Failure;
   }
 }

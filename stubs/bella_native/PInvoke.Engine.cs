@@ -1,7 +1,9 @@
 // Stand-in for the renderer's native library (not the real one): the engine, its observers, images,
 // progress and licence. No ray tracing: a render runs on a thread, reports progress steps and fills
 // an image of the camera's resolution with the scene's background colour, and writes it where the
-// scene's output settings ask. The engine is never licensed and accepts no licence text.
+// scene's output settings ask; each of the settings' extraPasses gets the same image (also as 3 floats a
+// pixel), written with the beauty image as <outputName>_<pass type><its outputExt>. The engine is never
+// licensed and accepts no licence text.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -27,12 +29,14 @@ internal sealed class NativeProgress {
 
 internal sealed class NativeImage {
   internal ulong Width, Height;
-  internal IntPtr Rgba8;
+  internal IntPtr Rgba8, Rgbf;
   internal Image.Region Region;
 
   internal void Free() {
     if (Rgba8 != IntPtr.Zero) Marshal.FreeHGlobal(Rgba8);
     Rgba8 = IntPtr.Zero;
+    if (Rgbf != IntPtr.Zero) Marshal.FreeHGlobal(Rgbf);
+    Rgbf = IntPtr.Zero;
   }
 }
 
@@ -129,7 +133,14 @@ internal sealed class NativeEngine {
       lock (sync) { image?.Free(); image = img; }
       Call(Image, passName, img);
       PInvoke.Drop(new HandleRef(null, PInvoke.Ref(img)));
-      if (!Interactive) Save(pass, img); // interactive (preview, viewport) renders write no files
+      var saved = !Interactive && Save(pass, img); // interactive (preview, viewport) renders write no files
+      foreach (var extra in (Scene.Settings(false)?.Input("extraPasses")?.Children ?? new List<NativeInput>()).Select(i => i.AsNode()).Where(n => n != null).ToList()) {
+        var passImg = PassImage(img);
+        Call(Image, extra.Type, passImg);
+        PInvoke.Drop(new HandleRef(null, PInvoke.Ref(passImg)));
+        if (saved) Save(extra, passImg, "_" + extra.Type); // written along with the beauty image
+        passImg.Free();
+      }
     }
     PInvoke.Log(LogType.LogProg, PInvoke.ProgressMessage("end", 1, "rendering " + passName));
     Call(Stopping, passName);
@@ -169,24 +180,38 @@ internal sealed class NativeEngine {
     return img;
   }
 
-  /// <summary>Writes the image to outputDir (the pass's, else the settings') / settings.outputName + the pass's outputExt, unless saveImage is false or 0 or less or no output is set.</summary>
-  void Save(NativeNode pass, NativeImage img) {
+  /// <summary>An extra pass's image: the beauty's pixels, also as 3 floats a pixel (what the float passes read).</summary>
+  static NativeImage PassImage(NativeImage beauty) {
+    int n = (int)(beauty.Width * beauty.Height);
+    var bytes = new byte[n * 4];
+    Marshal.Copy(beauty.Rgba8, bytes, 0, bytes.Length);
+    var floats = new float[n * 3];
+    for (int i = 0; i < n; i++) for (int k = 0; k < 3; k++) floats[i * 3 + k] = bytes[i * 4 + k] / 255f;
+    var img = new NativeImage { Width = beauty.Width, Height = beauty.Height, Region = beauty.Region,
+      Rgba8 = Marshal.AllocHGlobal(bytes.Length), Rgbf = Marshal.AllocHGlobal(floats.Length * sizeof(float)) };
+    Marshal.Copy(bytes, 0, img.Rgba8, bytes.Length);
+    Marshal.Copy(floats, 0, img.Rgbf, floats.Length);
+    return img;
+  }
+
+  /// <summary>Writes the image to outputDir (the pass's, else the settings') / settings.outputName + suffix + the pass's outputExt (true when written), unless saveImage is false or 0 or less or no output is set.</summary>
+  bool Save(NativeNode pass, NativeImage img, string suffix = "") {
     var settings = Scene.Settings(false);
-    if (pass == null || settings == null) return;
+    if (pass == null || settings == null) return false;
     var save = pass.Input("saveImage")?.Value;
-    if (save is bool on ? !on : save != null && Convert.ToDouble(save) <= 0) return;
+    if (save is bool on ? !on : save != null && Convert.ToDouble(save) <= 0) return false;
     var dir = pass.Input("outputDir")?.Value as string;
     if (string.IsNullOrEmpty(dir)) dir = settings.Input("outputDir")?.Value as string;
     var name = settings.Input("outputName")?.Value as string;
-    if (string.IsNullOrEmpty(dir) || string.IsNullOrEmpty(name)) return;
+    if (string.IsNullOrEmpty(dir) || string.IsNullOrEmpty(name)) return false;
     var ext = (pass.Input("outputExt")?.Value as string ?? "").Trim().ToLowerInvariant();
     if (ext == "") ext = ".png";
     if (!ext.StartsWith(".")) ext = "." + ext;
     var format = ext == ".png" ? ImageFormat.Png : ext == ".jpg" || ext == ".jpeg" ? ImageFormat.Jpeg : ext == ".bmp" ? ImageFormat.Bmp : ext == ".tif" || ext == ".tiff" ? ImageFormat.Tiff : null;
-    var path = IOPath.Combine(dir, name + ext);
+    var path = IOPath.Combine(dir, name + suffix + ext);
     if (format == null) {
       Call(Error, pass.Type, "cannot write " + ext + " images: " + path);
-      return;
+      return false;
     }
     try {
       Directory.CreateDirectory(dir);
@@ -202,8 +227,10 @@ internal sealed class NativeEngine {
         bmp.Save(path, format);
       }
       PInvoke.Log(LogType.LogInfo, "saved " + path);
+      return true;
     } catch (Exception e) {
       Call(Error, pass.Type, "failed to write " + path + ": " + e.Message);
+      return false;
     }
   }
 
@@ -335,7 +362,7 @@ internal partial class PInvoke {
   internal static ulong Image_width(HandleRef self) => Obj<NativeImage>(self)?.Width ?? 0;
   internal static ulong Image_height(HandleRef self) => Obj<NativeImage>(self)?.Height ?? 0;
   internal static IntPtr Image_rgba8(HandleRef self) => Obj<NativeImage>(self)?.Rgba8 ?? IntPtr.Zero;
-  internal static IntPtr Image_rgbf(HandleRef self) => IntPtr.Zero;
+  internal static IntPtr Image_rgbf(HandleRef self) => Obj<NativeImage>(self)?.Rgbf ?? IntPtr.Zero;
   internal static Image.Region Image_region(HandleRef self) => Obj<NativeImage>(self)?.Region ?? default(Image.Region);
 
   internal static void delete_Progress(HandleRef self) { }

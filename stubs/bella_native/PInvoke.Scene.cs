@@ -113,12 +113,13 @@ internal partial class PInvoke {
     return true;
   }
 
-  internal static void Scene_clearNodes(HandleRef self, bool keepDefs) {
+  // Callers: clearNodes() empties a scene for reuse; clearNodes(true), after a change queue has built the scene,
+  // only frees the removed nodes kept for restoreNode, leaving the built scene intact.
+  internal static void Scene_clearNodes(HandleRef self, bool removedOnly) {
     var s = Sc(self);
     if (s == null) return;
-    foreach (var n in s.Nodes.ToList()) s.Remove(n);
+    if (!removedOnly) foreach (var n in s.Nodes.ToList()) s.Remove(n);
     s.Removed.Clear();
-    if (!keepDefs) s.Defs.Types.Clear();
   }
 
   internal static ulong Scene_nodeCount(HandleRef self) => (ulong)(Sc(self)?.Nodes.Count ?? 0);
