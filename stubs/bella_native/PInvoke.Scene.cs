@@ -322,7 +322,7 @@ internal partial class PInvoke {
   }
   internal static bool Node_setPath__SWIG_0(HandleRef self, HandleRef path) {
     var p = S(path) ?? "";
-    return Node_setPath(Nd(self), System.IO.Path.GetDirectoryName(p) ?? "", System.IO.Path.GetFileNameWithoutExtension(p), System.IO.Path.GetExtension(p));
+    return Node_setPath(Nd(self), p == "" ? "" : System.IO.Path.GetDirectoryName(p) ?? "", System.IO.Path.GetFileNameWithoutExtension(p), System.IO.Path.GetExtension(p)); // "" clears the path
   }
   internal static bool Node_setPath__SWIG_1(HandleRef self, HandleRef dir, HandleRef file, HandleRef ext) => Node_setPath(Nd(self), S(dir), S(file), S(ext));
   static bool Node_setPath(NativeNode n, string dir, string file, string ext) {
