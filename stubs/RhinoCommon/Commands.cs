@@ -3,8 +3,8 @@
 // RhinoApp.RunScript (Command.RunMacro): the macro's first token names a registered command by its
 // English name (a leading '_', '-' or '!' is ignored, '-' runs it as Scripted); the tokens after it answer
 // the command's prompts in order (see Rhino.Input.Custom.MacroInput); tokens left over start the next command.
-// One command of the host's own is built in: NamedView <name> restores that named view (camera and user data)
-// in the active viewport.
+// Two commands of the host's own are built in: NamedView <name> restores that named view (camera and user
+// data) in the active viewport, and Render runs the current render plug-in's Render.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,7 +43,7 @@ namespace Rhino.Commands
 
   public abstract class Command
   {
-    static readonly List<Command> _registered = new List<Command> { new NamedViewCommand() };
+    static readonly List<Command> _registered = new List<Command> { new NamedViewCommand(), new RenderCommand() };
 
     protected Command() { }
 
@@ -147,5 +147,13 @@ namespace Rhino.Commands
       foreach (var kv in saved.UserDictionary) data[kv.Key] = kv.Value;
       return Result.Success;
     }
+  }
+
+  /// <summary>The host's Render: renders the active document with the current render plug-in.</summary>
+  sealed class RenderCommand : Command
+  {
+    public override string EnglishName => "Render";
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode) =>
+      Rhino.PlugIns.RenderPlugIn.Current?.RunRender(doc, mode, false) ?? Result.Failure;
   }
 }
