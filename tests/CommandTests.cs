@@ -57,9 +57,14 @@ public class CommandTests {
     GC.Collect();
     GC.WaitForPendingFinalizers();
     ulong[] Counts() => Regex.Matches(Run("BellaStats Enter"), @"(Scenes|Nodes|Inputs|Outputs):\s+(\d+)").Cast<Match>().Select(m => ulong.Parse(m.Groups[2].Value)).ToArray();
-    var before = Counts();
-    var light = bella_rhino.PlugIn.GetScene(doc).createNode("pointLight");
-    var after = Counts();
+    // Scenes of earlier tests may be collected meanwhile, which changes the totals: measure again then.
+    ulong[] before = null, after = null;
+    bella.Node light = null;
+    for (int attempt = 0; attempt < 3 && (after == null || after[1] != before[1] + 1); attempt++) {
+      before = Counts();
+      light = bella_rhino.PlugIn.GetScene(doc).createNode("pointLight");
+      after = Counts();
+    }
     Assert.Equal(4, after.Length);
     Assert.Equal(before[1] + 1, after[1]);
     Assert.True(after[2] >= before[2] + light.inputCount() && light.inputCount() > 0);
