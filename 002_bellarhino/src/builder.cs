@@ -187,6 +187,7 @@ namespace bella_rhino
 
       switch (layout.type()) {
         case bella.LayoutType.invalid:
+        case bella.LayoutType.attribute:
           bella.bella.logError("invalid layout type.");
           break;
         case bella.LayoutType.block:
@@ -212,7 +213,7 @@ namespace bella_rhino
             AddInput(rc, excludes, true, node.input("viewportShader"), ui);
 
           break;
-        case bella.LayoutType.attribute:
+        case bella.LayoutType.attributedBlock:
           switch (input.type()) {
             case bella.AttrType.Object:
               // Records an element count of 1 under "<name>.count"; CopyToInput later reads this
@@ -250,7 +251,7 @@ namespace bella_rhino
           }
 
           break;
-        case bella.LayoutType.attributedBlock:
+        case bella.LayoutType.columns:
           Header(ui, layout.label(), layout.expand());
           for (ulong i = 0; i < layout.layoutCount(); i++) {
             var l = layout.layout(i);

@@ -41,7 +41,8 @@ namespace Rhino.Commands
 
   public abstract class Command
   {
-    static readonly List<Command> _registered = new List<Command>();
+    // the host's own scripted commands first; plug-ins add theirs
+    static readonly List<Command> _registered = new List<Command> { new Render.RenderAssignMaterialToObjectsCommand(), new Render.RenderAssignMaterialToLayerCommand() };
 
     protected Command() { }
 

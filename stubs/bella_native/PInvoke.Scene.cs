@@ -285,7 +285,7 @@ internal partial class PInvoke {
     if (n.Scene != null) n.Scene.Rename(n, S(name)); else n.Name = S(name);
     return true;
   }
-  internal static IntPtr Node_displayName(HandleRef self) => Str(Nd(self)?.DisplayName ?? "");
+  internal static IntPtr Node_displayName(HandleRef self) => Str(Nd(self) is NativeNode n ? (n.DisplayName != "" ? n.DisplayName : n.Name) : ""); // none set: the name
   internal static bool Node_setDisplayName(HandleRef self, HandleRef name) {
     var n = Nd(self);
     if (n == null) return false;

@@ -18,11 +18,21 @@ namespace Rhino.UI
             var rt = method.ReturnType;
             if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v) && rt.IsInstanceOfType(v))
                 return v;
+            if (method.Name == "get_RecurseToChildren")
+                return true; // a container loads its children with it
+            if (method.Name == "get_VisualControls")
+                return (_properties.TryGetValue("Widget", out var w) ? (w as Eto.Forms.Container)?.Controls : null) ?? Enumerable.Empty<Eto.Forms.Control>();
+            if (method.Name == "get_Font" && rt == typeof(Eto.Drawing.Font))
+                return _properties["Font"] = new Eto.Drawing.Font(Eto.Drawing.SystemFont.Default); // a control has the system font until one is set
             if (method.Name.StartsWith("set_", StringComparison.Ordinal) && args.Length == 1)
             {
                 _properties[method.Name.Substring(4)] = args[0];
                 return null;
             }
+            if (method.Name == "Show" && method.DeclaringType == typeof(Eto.Forms.ContextMenu.IHandler) && _properties.TryGetValue("Widget", out var menu))
+                HeadlessEtoPlatform.ShownMenu = (Eto.Forms.ContextMenu)menu; // the user now picks from it
+            if ((method.Name == "Invoke" || method.Name == "AsyncInvoke") && args.Length == 1 && args[0] is Action action)
+                action(); // the application's UI-thread calls run at once (there is one thread)
             if (method.Name == "Create")
             {
                 // A handler made from values (a font from its family and size, …) gives them back.
@@ -44,6 +54,9 @@ namespace Rhino.UI
     {
         public override string ID => "headless";
         public override bool IsDesktop => true;
+
+        /// <summary>The context menu shown last (a user picks its items with PerformClick).</summary>
+        public static Eto.Forms.ContextMenu ShownMenu { get; internal set; }
 
         public HeadlessEtoPlatform()
         {
@@ -75,6 +88,8 @@ namespace Rhino.UI
                 var platform = new HeadlessEtoPlatform();
                 Eto.Platform.Initialize(platform);
                 if (Eto.Forms.Application.Instance == null) new Eto.Forms.Application(platform);
+                // InvokeOnUiThread runs on the calling thread (see RhinoApp): no thread check on UI objects.
+                Eto.Forms.Application.Instance.UIThreadCheckMode = Eto.Forms.UIThreadCheckMode.None;
             }
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the host's dock panels (Rhino.UI.Panels, PanelType): plug-ins register panel classes; opening a panel
-// makes one instance per document (or one in all), which GetPanel returns.
+// makes one instance per document (or one in all), which GetPanel returns; an Eto panel is then shown (loaded).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -75,6 +75,7 @@ namespace Rhino.UI
                 ? Activator.CreateInstance(r.Type, doc?.RuntimeSerialNumber ?? 0u)
                 : Activator.CreateInstance(r.Type);
             lock (s_open) s_open[key] = panel;
+            (panel as Eto.Forms.Control)?.AttachNative(); // shown in the host's dock: PreLoad, Load, LoadComplete
             return panel;
         }
     }
