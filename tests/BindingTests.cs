@@ -74,7 +74,7 @@ public class BindingTests {
       scene.enableEvents();
       scene.removeNode(light);
       Assert.Equal(new[] { "added lamp", "added tex", "begin", "changed lamp.intensity", "connected lamp.color", "end", "removed lamp2" }, sceneEvents.Seen);
-      Assert.Equal(new[] { "changed intensity", "renamed from lamp", "removed" }, nodeEvents.Seen);
+      Assert.Equal(new[] { "changed intensity", "renamed from lamp", "changed radius", "removed" }, nodeEvents.Seen);
     }
   }
 

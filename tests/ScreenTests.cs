@@ -78,5 +78,116 @@ public class ScreenTests {
     Callback<Control.ICallback>(metallic).OnLostFocus(metallic, EventArgs.Empty);
     Assert.Equal(0.75, node["base"]["metallic"].asReal());
   }
+
+  static Rhino.PlugIns.RenderPlugIn PlugIn => (Rhino.PlugIns.RenderPlugIn)Rhino.PlugIns.PlugIn.LoadedPlugIns.Single(p => p is bella_rhino.PlugIn);
+  static ObjectPropertiesPage Page(string type) => PlugIn.PropertiesPages.Single(p => p.GetType().Name == type);
+
+  static void Edit(NumericStepper stepper, double value) {
+    stepper.Value = value;
+    Callback<Control.ICallback>(stepper).OnLostFocus(stepper, EventArgs.Empty);
+  }
+  static void Edit(CheckBox check, bool value) {
+    check.Checked = value;
+    Callback<CheckBox.ICallback>(check).OnCheckedChanged(check, EventArgs.Empty);
+  }
+
+  static string UserString(Rhino.DocObjects.RhinoObject o, string key) => o.Attributes.GetUserString(key);
+
+  [Fact]
+  public void LightPageShowsThePointLightAndScriptsAnEdit() {
+    var doc = Program.Start();
+    var light = doc.Objects.Single(o => o.ObjectType == Rhino.DocObjects.ObjectType.Light);
+    var page = Page("LightPropsPage");
+    Assert.True(page.ShowFor(doc, new[] { light }));
+    var section = (Container)page.PageControl;
+    Assert.True(After<Control>(section, "Radius").Visible);   // a point light has a radius, no size
+    Assert.False(After<Control>(section, "Size").Visible);
+    var multiplier = After<NumericStepper>(section, "Multiplier");
+    Assert.Equal(1, multiplier.Value);
+    Edit(multiplier, 2.5);
+    Assert.Equal("2.5", UserString(light, ".bella.light.multiplier"));
+  }
+
+  [Fact]
+  public void CameraPageShowsTheViewAndWritesItsDictionary() {
+    var doc = Program.Start();
+    var page = Page("CameraPropsPage");
+    Assert.True(page.ShowFor(doc, new Rhino.DocObjects.RhinoObject[0], doc.Views.ActiveView));
+    var ev = After<NumericStepper>((Container)page.PageControl, "EV");
+    Assert.Equal(15, ev.Value);
+    Edit(ev, 12);
+    Assert.Equal(12.0, new Rhino.DocObjects.ViewportInfo(doc.Views.ActiveView.ActiveViewport).UserDictionary["bella.camera.ev"]);
+  }
+
+  [Fact]
+  public void ObjectPageShowsTheMeshAndScriptsAnEdit() {
+    var doc = Program.Start();
+    var box = doc.Objects.First(o => o.ObjectType == Rhino.DocObjects.ObjectType.Mesh);
+    var page = Page("ObjPropsPage");
+    Assert.True(page.ShowFor(doc, new[] { box }));
+    var visible = After<CheckBox>((Container)page.PageControl, "Visible to Camera");
+    Assert.True(visible.Checked);
+    Edit(visible, false);
+    Assert.Equal("false", UserString(box, ".bella.renderFlags.visibleToCamera"));
+  }
+
+  [Fact]
+  public void InstancePageShowsTheBlockAndScriptsAnEdit() {
+    var doc = Program.Start();
+    var box = doc.Objects.First(o => o.ObjectType == Rhino.DocObjects.ObjectType.Mesh);
+    int idef = doc.InstanceDefinitions.Add("block", "", Rhino.Geometry.Point3d.Origin, new[] { box.Geometry });
+    var instance = doc.Objects.FindId(doc.Objects.AddInstanceObject(idef, Rhino.Geometry.Transform.Identity));
+    doc.Objects.Select(doc.Objects.Select(o => o.Id).ToList(), false);
+    doc.Objects.Select(instance.Id);
+    var page = Page("InstancePropsPage");
+    Assert.True(page.ShowFor(doc, new[] { instance }));
+    var detail = After<NumericStepper>((Container)page.PageControl, "Detail");
+    Assert.Equal(1, detail.Value);
+    Edit(detail, 0.5);
+    Assert.Equal(0.5, doc.InstanceDefinitions[idef].UserDictionary["bella.reference.detail"]);
+  }
+
+  static Rhino.UI.Controls.EtoCollapsibleSection Section(RhinoDoc doc, string caption) {
+    var section = PlugIn.GetSunCustomSections().Concat(PlugIn.GetRenderSettingsCustomSections())
+      .Cast<Rhino.UI.Controls.EtoCollapsibleSection>().Single(s => s.Caption.English == caption);
+    section.Activate(new Rhino.UI.Controls.DocumentViewModel(doc));
+    return section;
+  }
+
+  [Fact]
+  public void SunSectionShowsTheSizeAndWritesIt() {
+    var doc = Program.Start();
+    var size = After<NumericStepper>(Section(doc, "Bella Sun"), "Size");
+    Assert.Equal(0.533, size.Value);
+    Edit(size, 2);
+    Assert.Equal(2.0, doc.RenderSettings.UserDictionary["bella.sun.size"]);
+  }
+
+  [Fact]
+  public void SettingsSectionShowsTheSolverAndWritesIt() {
+    var doc = Program.Start();
+    var level = After<NumericStepper>(Section(doc, "Settings"), "Target Level");
+    Assert.Equal(20, level.Value);
+    Edit(level, 30);
+    Assert.Equal(30, doc.RenderSettings.UserDictionary["bella.beautyPass.targetLevel"]);
+  }
+
+  [Fact]
+  public void PassesSectionShowsThePassesAndWritesOne() {
+    var doc = Program.Start();
+    var albedo = After<CheckBox>(Section(doc, "Passes"), "Albedo");
+    Assert.False(albedo.Checked);
+    Edit(albedo, true);
+    Assert.Equal(true, doc.RenderSettings.UserDictionary["bella.passes.albedo"]);
+  }
+
+  [Fact]
+  public void LiveLightsSectionShowsAndWritesTheLiveLights() {
+    var doc = Program.Start();
+    var enabled = After<CheckBox>(Section(doc, "Live Lights"), "Enabled");
+    Assert.False(enabled.Checked);
+    Edit(enabled, true);
+    Assert.Contains("liveLights", doc.RenderSettings.UserDictionary["bella.settings.liveLights"] as string);
+  }
 }
 }

@@ -355,6 +355,7 @@ namespace bella_rhino
                     else bella.bella.logError("expected {0} to be a CheckBox.", key);
                     break;
                 case AttrType.Int:
+                case AttrType.UInt:
                     // Int and Enum inputs share this path. isEnum picks a dropdown over a slider.
                     if (input.isEnum())
                     {
@@ -602,6 +603,7 @@ namespace bella_rhino
                         changed = dict.Set(key, (ulong)value != 0);
                     break;
                 case AttrType.Int:
+                case AttrType.UInt:
                     // Each integral type keeps its own width, except ulong, which is stored as
                     // Int64. Convert.ToInt64 throws OverflowException for a ulong above
                     // long.MaxValue. Any other value type changes nothing.

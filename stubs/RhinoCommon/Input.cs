@@ -290,7 +290,7 @@ namespace Rhino.Input.Custom
         case CommandLineOption.Kind.Toggle:
         {
           bool Is(string t, string name) => string.Equals(t.TrimStart('_'), name, StringComparison.OrdinalIgnoreCase);
-          if (!NextValue(t => Is(t, opt.Toggle.OffValue) || Is(t, opt.Toggle.OnValue)))
+          if (!NextValue(t => Is(t, opt.Toggle.OffValue) || Is(t, opt.Toggle.OnValue) || Is(t, "true") || Is(t, "false")))
           {
             opt.Toggle.CurrentValue = !opt.Toggle.CurrentValue;
             return true;

@@ -597,8 +597,7 @@ internal sealed class NativeNode {
     return cur;
   }
 
-  internal void FireInput(Ev e, NativeInput i) {
-    if (Scene != null && Scene.EventsDisabled > 0) return;
+  internal void FireInput(Ev e, NativeInput i) { // a node's own observers hear its inputs even while the scene's events are off
     foreach (var o in Observers.ToArray()) o.Call((int)e, i);
   }
   internal void Fire(Ev e, object arg = null) {

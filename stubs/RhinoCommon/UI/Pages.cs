@@ -59,6 +59,7 @@ namespace Rhino.UI
             var e = new ObjectPropertiesPageEventArgs(this, doc, objs, view ?? doc?.Views?.ActiveView);
             if (!ShouldDisplay(e)) return false;
             _selected = objs;
+            (PageControl as Eto.Forms.Control)?.AttachNative(); // shown in the host's properties panel (loaded once)
             UpdatePage(e);
             return true;
         }

@@ -75,6 +75,7 @@ namespace Rhino.UI.Controls
             ViewModel = viewModel;
             (viewModel as DocumentViewModel)?.Attach(this);
             ViewModelActivated?.Invoke(this, System.EventArgs.Empty);
+            AttachNative(); // shown (loaded once)
         }
 
         internal void RaiseDataChanged(Guid dataType) => DataChanged?.Invoke(this, new Rhino.UI.Controls.DataSource.EventArgs(dataType));
