@@ -22,8 +22,8 @@ namespace Rhino.UI
                 return true; // a container loads its children with it
             if (method.Name == "get_VisualControls")
                 return (_properties.TryGetValue("Widget", out var w) ? (w as Eto.Forms.Container)?.Controls : null) ?? Enumerable.Empty<Eto.Forms.Control>();
-            if (method.Name == "get_Font" && rt == typeof(Eto.Drawing.Font))
-                return _properties["Font"] = new Eto.Drawing.Font(Eto.Drawing.SystemFont.Default); // a control has the system font until one is set
+            if (method.Name == "get_Font" && rt == typeof(Eto.Drawing.Font)) // a control shows the default font until one is set
+                return _properties["Font"] = new Eto.Drawing.Font(Eto.Drawing.SystemFont.Default);
             if (method.Name.StartsWith("set_", StringComparison.Ordinal) && args.Length == 1)
             {
                 _properties[method.Name.Substring(4)] = args[0];
