@@ -89,6 +89,7 @@ public class CommandTests {
       var node = Assert.Single(scene.nodes().Cast<bella.Node>(), n => n.type() == "box");
       Assert.Equal(2.0, node["sizeX"].asReal(), 6);
       Assert.Equal(2.0, node["sizeZ"].asReal(), 6);
+      Assert.Equal(0.1, node["radius"].asReal(), 6);
     }
     Directory.Delete(dir, true);
   }

@@ -27,6 +27,7 @@ namespace bella_rhino.Commands
 
       var b = new bella_rhino.BellaBox(bbox, "relative", radius, "on");
       doc.Objects.AddRhinoObject(b, b.MeshGeometry);
+      UI.OnApplyChangeToModel(b, "bella.mesh.radius", radius);
       doc.Views.Redraw();
 
       return Result.Success;
