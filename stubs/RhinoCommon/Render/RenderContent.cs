@@ -68,6 +68,8 @@ namespace Rhino.Render
                                        && t.GetConstructor(Type.EmptyTypes) != null).ToArray();
             lock (s_types)
                 foreach (var t in types) { s_types[t.GUID] = t; s_typePlugIns[t.GUID] = pluginId; }
+            // the host readies each registered class (its static constructor runs now, not at its first use)
+            foreach (var t in types) System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(t.TypeHandle);
             return types;
         }
 
