@@ -78,5 +78,68 @@ public class ContentTests {
     Assert.Equal(1.0, texture["color1"].asRgba().r);
     Assert.Equal(0.0, texture["color1"].asRgba().g);
   }
+  [Fact]
+  public void MaterialSectionAssignsPbrTexturesAndTheExportLinksThem() {
+    var doc = Program.Start();
+    var dir = TempDir("pbr");
+    foreach (var map in new[] { "color", "normal", "roughness" }) File.WriteAllBytes(Path.Combine(dir, "wood_" + map + ".png"), new byte[] { 1 });
+
+    // the uber's section shows its attributes and "Assign PBR textures" fills its slots from the set
+    var uber = (RenderMaterial)Create(doc, "BellaUber");
+    var section = Section(doc, uber);
+    Assert.Equal(20, After<NumericStepper>(section, "Roughness").Value);
+    var assign = section.Children.OfType<LinkButton>().Single(b => b.Text == "Assign PBR textures");
+    Rhino.UI.OpenFileDialog.ScriptedFileName = Path.Combine(dir, "wood_color.png");
+    Callback<LinkButton.ICallback>(assign).OnClick(assign, EventArgs.Empty);
+    Assert.Equal("wood_color", uber.FindChild("base.color").Fields.GetField("file").Value);
+    Assert.Equal("wood_roughness", uber.FindChild("specular.roughness").Fields.GetField("file").Value);
+    Assert.Equal("BellaNormalMap", uber.FindChild("normal").GetType().Name);
+
+    // the host's material shows the colour map
+    var simulated = new Rhino.DocObjects.Material();
+    uber.SimulateMaterial(ref simulated, false);
+    Assert.Equal(Path.Combine(dir, "wood_color.png"), simulated.GetBitmapTexture().FileName);
+
+    // a pbr material given the set's path embeds the set's files
+    var pbr = (RenderMaterial)Create(doc, "BellaPbr");
+    var path = After<TextBox>(Section(doc, pbr), "Path");
+    path.Text = Path.Combine(dir, "wood_color.png");
+    Callback<TextControl.ICallback>(path).OnTextChanged(path, EventArgs.Empty);
+    Assert.Equal(Directory.GetFiles(dir).OrderBy(f => f), pbr.FilesToEmbed.OrderBy(f => f));
+
+    AssignToBox(doc, uber);
+    var texture = Single(Export(doc), "uber")["base"]["color"].output().node();
+    Assert.Equal("fileTexture", texture.type());
+    Assert.Equal(Path.Combine(dir, "wood_color.png"), texture.asPath());
+  }
+
+  [Fact]
+  public void TexturePreviewsAndEmbedsItsFileAndReachesTheExport() {
+    var doc = Program.Start();
+    var dir = TempDir("texture");
+    File.WriteAllBytes(Path.Combine(dir, "stone.png"), new byte[] { 1 });
+    var texture = (RenderTexture)Create(doc, "BellaFileTexture");
+    Edit(texture, () => {
+      texture.Fields.Set("dir", dir); texture.Fields.Set("file", "stone"); texture.Fields.Set("ext", ".png");
+      texture.Fields.Set("borderColor", new Rhino.Display.Color4f(0, 1, 0, 1));
+    });
+    Assert.Equal(new[] { Path.Combine(dir, "stone.png") }, texture.FilesToEmbed);
+
+    // the viewport evaluator samples the node; none while texture previews are off
+    var evaluator = texture.CreateEvaluator(RenderTexture.TextureEvaluatorFlags.Normal);
+    Assert.Equal(1f, evaluator.GetColor(new Rhino.Geometry.Point3d(0.5, 0.5, 0), default(Rhino.Geometry.Vector3d), default(Rhino.Geometry.Vector3d)).G);
+    try {
+      Assert.True(RhinoApp.RunScript("BellaPreviews Textures=Disabled Enter", true));
+      Assert.Null(texture.CreateEvaluator(RenderTexture.TextureEvaluatorFlags.Normal));
+    } finally {
+      RhinoApp.RunScript("BellaPreviews Textures=Enabled Enter", true);
+    }
+
+    var material = (RenderMaterial)Create(doc, "BellaOrenNayar");
+    Edit(material, () => material.SetChild(texture, "reflectance"));
+    AssignToBox(doc, material);
+    var node = Single(Export(doc), "orenNayar")["reflectance"].output().node();
+    Assert.Equal(Path.Combine(dir, "stone.png"), node.asPath());
+  }
 }
 }
