@@ -141,5 +141,23 @@ public class ContentTests {
     var node = Single(Export(doc), "orenNayar")["reflectance"].output().node();
     Assert.Equal(Path.Combine(dir, "stone.png"), node.asPath());
   }
+  [Fact]
+  public void SkyDomeEnvironmentExportsItsTurbidityAlbedoAndLowerDome() {
+    var doc = Program.Start();
+    var sky = (RenderEnvironment)Create(doc, "BellaSkyDome");
+    Edit(sky, () => {
+      sky.Fields.Set("turbidity", 7.5);
+      sky.Fields.Set("groundAlbedo", new Rhino.Display.Color4f(0.25f, 0.5f, 0.75f, 1));
+      sky.Fields.Set("lowerDome", 2);
+    });
+    doc.CurrentEnvironment.ForBackground = doc.CurrentEnvironment.ForReflectionAndRefraction = sky;
+    doc.RenderSettings.BackgroundStyle = Rhino.Display.BackgroundStyle.Environment;
+
+    var environment = Export(doc).settings()["environment"].asNode()["overrides"]["background"].asNode();
+    Assert.Equal("skyDome", environment.type());
+    Assert.Equal(7.5, environment["turbidity"].asReal());
+    Assert.Equal(0.5, environment["groundAlbedo"].asRgba().g, 6);
+    Assert.Equal("extend", environment["lowerDome"].asString());
+  }
 }
 }
