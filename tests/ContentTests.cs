@@ -159,5 +159,43 @@ public class ContentTests {
     Assert.Equal(0.5, environment["groundAlbedo"].asRgba().g, 6);
     Assert.Equal("extend", environment["lowerDome"].asString());
   }
+  [Fact]
+  public void RefMaterialFollowsItsSceneNodeAndRefersToAFile() {
+    var doc = Program.Start();
+    var uber = bella_rhino.PlugIn.GetScene(doc).createNode("uber", "brass");
+    uber.setDisplayName("Brass");
+    var rm = (RenderMaterial)Create(doc, "BellaRefMaterial");
+    var section = Section(doc, rm);
+
+    // the node is picked from the section's menu; its NodePanel then shows the node's attributes
+    var browse = section.Children.SkipWhile(c => Text(c) != "Node").First(c => c.GetType().Name == "BrowseButton");
+    Callback<Control.ICallback>(browse).OnMouseDown(browse, new MouseEventArgs(MouseButtons.Primary, Keys.None, new Eto.Drawing.PointF(2, 2)));
+    Rhino.UI.HeadlessEtoPlatform.ShownMenu.Items.Single(i => i.Text == "Brass").PerformClick();
+    Assert.Equal("brass", rm.Fields.GetField("node").Value);
+    Assert.Equal("ref [Brass]", rm.Name);
+    ((Rhino.UI.Controls.DocumentViewModel)section.ViewModel).Commit(Rhino.UI.Controls.DataSource.ProviderIds.ContentSelection);
+    Assert.Equal(0, After<NumericStepper>(section, "Metallic").Value);
+
+    // renaming the node renames the material (the scene observer reports on another thread)
+    uber.setDisplayName("Gold");
+    for (int k = 0; k < 300 && rm.Name != "ref [Gold]"; k++) System.Threading.Thread.Sleep(10);
+    Assert.Equal("ref [Gold]", rm.Name);
+
+    // a path typed in the section refers to a node of a scene file, which is embedded
+    var file = Path.Combine(TempDir("ref"), "library.bsa");
+    var library = new bella.Scene();
+    library.loadDefs();
+    library.createNode("uber", "libraryUber");
+    Assert.True(library.write(file));
+    var path = After<TextBox>(section, "Path");
+    path.Text = file;
+    Callback<TextControl.ICallback>(path).OnTextChanged(path, EventArgs.Empty);
+    Assert.Equal(new[] { file }, rm.FilesToEmbed);
+
+    AssignToBox(doc, rm);
+    var node = Single(Export(doc), "refMaterial");
+    Assert.Equal("Gold", node["node"].asNode().displayName());
+    Assert.Equal(file, node.asPath());
+  }
 }
 }

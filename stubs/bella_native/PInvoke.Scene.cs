@@ -294,7 +294,9 @@ internal partial class PInvoke {
   internal static bool Node_setDisplayName(HandleRef self, HandleRef name) {
     var n = Nd(self);
     if (n == null) return false;
+    if (n.DisplayName == (S(name) ?? "")) return true;
     n.DisplayName = S(name) ?? "";
+    n.Input("name")?.Set(n.DisplayName); // kept in the node's "name" input too: its observers hear the rename
     return true;
   }
   internal static IntPtr Node_label(HandleRef self) {

@@ -87,6 +87,7 @@ namespace Rhino.Render
         {
             var rc = NewFromType(type);
             if (rc == null) return null;
+            rc.Name = rc.TypeName; // a new content is named after its type
             if (doc != null) AddToDocument(rc, doc);
             return rc;
         }

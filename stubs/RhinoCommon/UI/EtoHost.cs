@@ -18,6 +18,10 @@ namespace Rhino.UI
             var rt = method.ReturnType;
             if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v) && rt.IsInstanceOfType(v))
                 return v;
+            if (method.Name == "get_Enabled" && rt == typeof(bool))
+                return true; // a control is enabled until it is disabled
+            if (method.Name == "get_ClientSize" && rt == typeof(Eto.Drawing.Size)) // no layout: the client area is the size asked for
+                return new Eto.Drawing.Size(_properties.TryGetValue("Width", out var w) ? (int)w : 0, _properties.TryGetValue("Height", out var h) ? (int)h : 0);
             if (method.Name == "get_RecurseToChildren")
                 return true; // a container loads its children with it
             if (method.Name == "get_VisualControls")
