@@ -197,5 +197,25 @@ public class ContentTests {
     Assert.Equal("Gold", node["node"].asNode().displayName());
     Assert.Equal(file, node.asPath());
   }
+  [Fact]
+  public void BoxObjectMeshFollowsItsSizeAndRoundingThroughATransform() {
+    var doc = Program.Start();
+    Assert.True(RhinoApp.RunScript("BellaBox 0.5 2 Enter", true));
+    var box = doc.Objects.OfType<bella_rhino.BellaBox>().Single();
+    Rhino.Geometry.BoundingBox Bounds(Rhino.DocObjects.RhinoObject o) => o.GetMeshes(Rhino.Geometry.MeshType.Render)[0].GetBoundingBox(true);
+    Assert.Equal(2.0, Bounds(box).Max.Z - Bounds(box).Min.Z, 6);
+
+    // scaled and moved, the box keeps its kind and rounding, and its mesh the new size and place
+    var id = doc.Objects.Transform(box.Id, Rhino.Geometry.Transform.Translation(10, 0, 0) * Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, 2), true);
+    var moved = Assert.IsType<bella_rhino.BellaBox>(doc.Objects.FindId(id));
+    Assert.Equal(4.0, Bounds(moved).Max.X - Bounds(moved).Min.X, 6);
+    Assert.Equal(10.0, Bounds(moved).Center.X, 6);
+    Assert.Equal("0.5", moved.Attributes.GetUserString(".bella.mesh.radius"));
+
+    var node = Single(Export(doc), "box");
+    Assert.Equal(4.0, node["sizeX"].asReal(), 6);
+    Assert.Equal(4.0, node["sizeZ"].asReal(), 6);
+    Assert.Equal(0.5, node["radius"].asReal(), 6);
+  }
 }
 }
