@@ -33,7 +33,7 @@ public static class Program
     var box = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(new Point3d(-1, -1, 0), new Point3d(1, 1, 2)), 1, 1, 1));
     var sphere = doc.Objects.AddMesh(Mesh.CreateFromSphere(new Sphere(new Point3d(3, 0, 1), 1), 16, 16));
     doc.Lights.Add(new Light { LightStyle = LightStyle.WorldPoint, Location = new Point3d(0, -4, 5) });
-    var materialType = RenderContent.RegisteredTypes.FirstOrDefault(t => typeof(RenderMaterial).IsAssignableFrom(t));
+    var materialType = RenderContent.RegisteredTypes.FirstOrDefault(t => t.Name == "BellaUber");
     if (materialType != null && RenderContent.Create(materialType.GUID, default(RenderContent.ShowContentChooserFlags), doc) is RenderMaterial material)
     {
       var index = doc.Materials.Add(new Rhino.DocObjects.Material { RenderMaterialInstanceId = material.Id });
