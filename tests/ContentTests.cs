@@ -198,6 +198,17 @@ public class ContentTests {
     Assert.Equal(file, node.asPath());
   }
   [Fact]
+  public void RefMaterialsSceneNodeIsExportedOnce() {
+    var doc = Program.Start();
+    bella_rhino.PlugIn.GetScene(doc).createNode("uber", "brass");
+    var rm = (RenderMaterial)Create(doc, "BellaRefMaterial");
+    Edit(rm, () => rm.Fields.Set("node", "brass"));
+    AssignToBox(doc, rm);
+    var scene = Export(doc);
+    Assert.Equal(new[] { "brass" }, scene.nodes("uber").Select(n => n.name()).Where(n => n.StartsWith("brass")).ToArray());
+    Assert.Equal("brass", Single(scene, "refMaterial")["node"].asNode().name());
+  }
+  [Fact]
   public void BoxObjectMeshFollowsItsSizeAndRoundingThroughATransform() {
     var doc = Program.Start();
     Assert.True(RhinoApp.RunScript("BellaBox 0.5 2 Enter", true));

@@ -45,7 +45,7 @@ internal static class NativeSceneFile {
     return sb.ToString();
   }
 
-  /// <summary>Reads scene text into s (after clearing it unless merge). Throws FormatException with the line number on bad text.</summary>
+  /// <summary>Reads scene text into s (after clearing it unless merge; merging, a node of the same name and type is updated). Throws FormatException with the line number on bad text.</summary>
   internal static void Parse(NativeScene s, string text, bool merge) {
     if (s.Defs.Types.Count == 0) s.Defs.Types.AddRange(NativeDefs.Builtin.Types);
     var lines = (text ?? "").Replace("\r", "").Split('\n');
@@ -59,7 +59,8 @@ internal static class NativeSceneFile {
       if (!l.StartsWith("node ")) continue;
       var parts = l.Split(new[] { ' ' }, 4);
       if (parts.Length < 3) throw new FormatException($"line {k + 1}: expected 'node <type> <name>'");
-      var n = s.Create(parts[1], parts[2], parts.Length > 3 ? Json.Parse(parts[3]) as string : "", true)
+      var n = merge && s.Find(parts[2]) is NativeNode same && same.Type == parts[1] ? same // merging updates the node of that name
+              : s.Create(parts[1], parts[2], parts.Length > 3 ? Json.Parse(parts[3]) as string : "", true)
               ?? throw new FormatException($"line {k + 1}: unknown node type '{parts[1]}'");
       names[parts[2]] = n;
       byLine[k] = n;
