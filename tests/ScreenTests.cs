@@ -68,6 +68,15 @@ public class ScreenTests {
   }
 
   [Fact]
+  public void NodesPanelListsEveryNodeMadeInTheSceneAfterItLoaded() {
+    var doc = Program.Start();
+    var list = OpenNodesPanelWithNewUber(doc).Children.OfType<ListBox>().Single();
+    for (int i = 0; i < 10; i++) bella_rhino.PlugIn.GetScene(doc).createNode("uber", "made" + i);
+    // the list is read on the UI thread, where the scene's events are handled
+    int shown = -1;
+    Assert.True(WaitFor(() => { RhinoApp.InvokeOnUiThread(new Action(() => shown = list.DataStore.Count(x => x.ToString().StartsWith("made")))); return shown == 10; }));
+  }
+  [Fact]
   public void NodeEditorShowsTheNodeAndAnEditReachesItsInput() {
     var doc = Program.Start();
     var panel = OpenNodesPanelWithNewUber(doc);

@@ -47,8 +47,18 @@ namespace Rhino
     public static void WriteLine(string message) { lock (_writeLock) { Console.Out.WriteLine(message); Console.Out.Flush(); } }
     public static void WriteLine(string format, params object[] args) => WriteLine(string.Format(format, args));
 
-    /// <summary>The console host has one thread of its own; the delegate runs at once on the calling thread.</summary>
-    public static void InvokeOnUiThread(Delegate method, params object[] args) => method.DynamicInvoke(args);
+    /// <summary>The console host has no UI thread of its own: the delegates are queued and run one at a time, in order, by
+    /// whichever calling thread holds the UI lock (a delegate queued meanwhile is run by that thread, and the caller returns);
+    /// called from a delegate being run, the delegate runs at once.</summary>
+    public static void InvokeOnUiThread(Delegate method, params object[] args)
+    {
+      if (Monitor.IsEntered(_uiLock)) { method.DynamicInvoke(args); return; }
+      _uiQueue.Enqueue(() => method.DynamicInvoke(args));
+      while (!_uiQueue.IsEmpty && Monitor.TryEnter(_uiLock))
+        try { while (_uiQueue.TryDequeue(out var a)) a(); } finally { Monitor.Exit(_uiLock); }
+    }
+    static readonly object _uiLock = new object();
+    static readonly System.Collections.Concurrent.ConcurrentQueue<Action> _uiQueue = new System.Collections.Concurrent.ConcurrentQueue<Action>();
 
     /// <summary>Lets other threads run for a moment (the console host has no message queue).</summary>
     public static void Wait() => Thread.Sleep(1);
