@@ -1,5 +1,5 @@
 // Stand-in for the host's document objects (Rhino.DocObjects.RhinoObject and its kinds: MeshObject,
-// BrepObject, LightObject, PointCloudObject, InstanceObject; ObjRef; Rhino.DocObjects.Custom.CustomMeshObject).
+// BrepObject, LightObject, PointCloudObject, InstanceObject, ClippingPlaneObject; ObjRef; Rhino.DocObjects.Custom.CustomMeshObject).
 // An object holds its geometry and attributes, knows its document, selection state and render meshes.
 using System;
 using System.Collections.Generic;
@@ -175,6 +175,13 @@ namespace Rhino.DocObjects
     public PointCloud PointCloudGeometry => Geometry as PointCloud;
     public override ObjectType ObjectType => ObjectType.PointSet;
     public override bool IsMeshable(MeshType meshType) => false;
+  }
+
+  public class ClippingPlaneObject : RhinoObject
+  {
+    internal ClippingPlaneObject(ClippingPlaneSurface surface) : base(surface) { }
+    public ClippingPlaneSurface ClippingPlaneGeometry => Geometry as ClippingPlaneSurface;
+    public override ObjectType ObjectType => ObjectType.ClipPlane;
   }
 
   /// <summary>The geometry of a block instance: the definition's id and the placement.</summary>

@@ -77,6 +77,9 @@ namespace Rhino.DocObjects.Tables
     public Guid AddBrep(Brep brep) => AddBrep(brep, null);
     public Guid AddBrep(Brep brep, ObjectAttributes attributes) => brep == null ? Guid.Empty : AddObject(new BrepObject((Brep)brep.Duplicate()), attributes);
     public Guid AddPointCloud(PointCloud cloud, ObjectAttributes attributes) => cloud == null ? Guid.Empty : AddObject(new PointCloudObject((PointCloud)cloud.Duplicate()), attributes);
+    /// <summary>A clipping plane of half-sizes du, dv that clips the given viewports.</summary>
+    public Guid AddClippingPlane(Plane plane, double du, double dv, IEnumerable<Guid> viewportIds) =>
+      AddObject(new ClippingPlaneObject(new ClippingPlaneSurface(plane, du, dv, viewportIds)), null);
     public Guid Add(GeometryBase geometry, ObjectAttributes attributes)
     {
       switch (geometry)

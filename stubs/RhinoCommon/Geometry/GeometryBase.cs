@@ -1,5 +1,5 @@
 // Stand-in for the host's geometry base classes (Rhino.Geometry): GeometryBase with user strings, PointCloud,
-// Curve (a polyline), Surface (a plane patch), AreaMassProperties, ComponentIndex, MeshingParameters, MeshType.
+// Curve (a polyline), Surface (a plane patch), ClippingPlaneSurface (a plane patch that clips some viewports), AreaMassProperties, ComponentIndex, MeshingParameters, MeshType.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -122,6 +122,17 @@ namespace Rhino.Geometry
       PointAt(Domain0.T0, Domain1.T0), PointAt(Domain0.T1, Domain1.T0), PointAt(Domain0.T1, Domain1.T1), PointAt(Domain0.T0, Domain1.T1)
     });
     protected override GeometryBase DuplicateGeometry() => new Surface(SurfacePlane, Domain0, Domain1);
+  }
+
+  /// <summary>The geometry of a clipping plane: its plane (moved by Transform) and the viewports it clips.</summary>
+  public class ClippingPlaneSurface : Surface
+  {
+    readonly List<Guid> _viewportIds;
+    public ClippingPlaneSurface(Plane plane, double du, double dv, IEnumerable<Guid> viewportIds)
+      : base(plane, new Interval(-du, du), new Interval(-dv, dv)) { _viewportIds = new List<Guid>(viewportIds ?? new Guid[0]); }
+    public Plane Plane => SurfacePlane;
+    public Guid[] ViewportIds() => _viewportIds.ToArray();
+    protected override GeometryBase DuplicateGeometry() => new ClippingPlaneSurface(SurfacePlane, Domain0.T1, Domain1.T1, _viewportIds);
   }
 
   public class AreaMassProperties

@@ -1,6 +1,6 @@
 // Stand-in for the host's change queue (Rhino.Render.ChangeQueue.ChangeQueue): it walks a document (or a preview scene)
 // — view, render settings and linear workflow, environments, meshes and their instances (blocks included), materials,
-// lights, sun, skylight, ground plane, display attributes — and hands what is new or changed since the last Flush to
+// lights, sun, skylight, ground plane, clipping planes, display attributes — and hands what is new or changed since the last Flush to
 // the plug-in's Apply… overrides, between NotifyBeginUpdates and NotifyEndUpdates. A queue made with notifyChanges
 // flushes by itself on the next RhinoApp idle after its document changed.
 using System;
@@ -34,6 +34,7 @@ namespace Rhino.Render.ChangeQueue
         readonly Dictionary<uint, int> _instanceHashes = new Dictionary<uint, int>();
         readonly Dictionary<Guid, Tuple<int, Rhino.Geometry.Light>> _lights = new Dictionary<Guid, Tuple<int, Rhino.Geometry.Light>>();
         readonly Dictionary<RenderEnvironment.Usage, int> _envHashes = new Dictionary<RenderEnvironment.Usage, int>();
+        readonly Dictionary<Guid, int> _clipHashes = new Dictionary<Guid, int>();
         int? _viewHash, _settingsHash, _sunHash, _skyHash, _groundHash;
         Dictionary<uint, MeshInstance> _currentInstances = new Dictionary<uint, MeshInstance>();
 
@@ -95,7 +96,7 @@ namespace Rhino.Render.ChangeQueue
         /// <summary>Forgets what was handed over, so the next Flush hands the whole world to the plug-in.</summary>
         public void CreateWorld(bool flushWhenReady)
         {
-            _meshHashes.Clear(); _instanceHashes.Clear(); _lights.Clear(); _envHashes.Clear();
+            _meshHashes.Clear(); _instanceHashes.Clear(); _lights.Clear(); _envHashes.Clear(); _clipHashes.Clear();
             _viewHash = _settingsHash = _sunHash = _skyHash = _groundHash = null;
             _attributesSent = false;
             if (flushWhenReady) Flush();
@@ -205,6 +206,22 @@ namespace Rhino.Render.ChangeQueue
             if (sky != null && Changed(ref _skyHash, sky.Enabled ? 1 : 0)) Host(() => ApplySkylightChanges(sky));
             var gp = doc?.GroundPlane;
             if (gp != null && Changed(ref _groundHash, GroundHash(gp))) Host(() => ApplyGroundPlaneChanges(new GroundPlane(gp, MaterialId(gp.Material))));
+
+            // clipping planes
+            var clips = doc?.Objects.OfType<ClippingPlaneObject>().Where(c => !c.IsHidden).ToList() ?? new List<ClippingPlaneObject>();
+            var changedClips = new List<ClippingPlane>();
+            foreach (var c in clips)
+            {
+                var g = c.ClippingPlaneGeometry;
+                int h = Mix(Mix(Mix(Mix(g.Plane.Origin.GetHashCode(), g.Plane.XAxis.GetHashCode()), g.Plane.YAxis.GetHashCode()), string.Join(",", g.ViewportIds()).GetHashCode()),
+                    string.Join(";", c.Attributes.GetUserStrings().AllKeys.Select(k => k + "=" + c.Attributes.GetUserString(k))).GetHashCode());
+                if (_clipHashes.TryGetValue(c.Id, out var old) && old == h) continue;
+                _clipHashes[c.Id] = h;
+                changedClips.Add(new ClippingPlane(c.Id, g.Plane, c.Attributes, g.ViewportIds()));
+            }
+            var deletedClips = _clipHashes.Keys.Where(k => !clips.Any(c => c.Id == k)).ToArray();
+            foreach (var id in deletedClips) _clipHashes.Remove(id);
+            if (deletedClips.Length > 0 || changedClips.Count > 0) Host(() => ApplyClippingPlaneChanges(deletedClips, changedClips));
 
             if (_attributes != null && !_attributesSent) { _attributesSent = true; Host(() => ApplyDisplayPipelineAttributesChanges(_attributes)); }
         }
