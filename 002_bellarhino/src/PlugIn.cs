@@ -3204,6 +3204,7 @@ namespace bella_rhino
                         _engine.TryDispose();
                         _engine = null;
                     }
+                    _cq?.Dispose();
                 }
 
                 public uint DocSerial => _docSerial;
