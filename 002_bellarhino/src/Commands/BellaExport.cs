@@ -44,7 +44,7 @@ namespace bella_rhino.Commands
       // collide.
       void createExportView(Rhino.DocObjects.ViewInfo viewInfo, string prefix, string type, Node viewsXform)
       {
-        var hash = bella.md5Hex(viewInfo.Name);
+        var hash = bella.hashString(viewInfo.Name);
         var xform = scene.createNode("xform", prefix + "_" + hash);
         var camera = scene.createNode("camera", prefix + "_c_" + hash);
         xform.parentTo(viewsXform);
