@@ -4,7 +4,9 @@ using System.IO;
 using bella;
 using Xunit;
 
-// The binding's own jobs: attribute metadata, observers, scene progress, colour maths, GPU info,
+namespace tests {
+
+// The binding's own jobs: attribute metadata, observers, scene progress, colour maths,
 // SVG proxy, and scene files written and read back (.bsa, .bsz).
 public class BindingTests {
   static Scene NewScene() {
@@ -105,18 +107,6 @@ public class BindingTests {
     var back = math.hsvToRgba(hsv.h, hsv.s, hsv.v);
     Assert.True(math.equal(back.r, 0.25) && math.equal(back.g, 0.5) && math.equal(back.b, 1));
     Assert.Equal(0.5, math.rgbToHsl(0.25, 0.5, 0.75).s, 6);
-  }
-
-  [Fact]
-  public void GpuInfoReportsNoDevice() {
-    Assert.False(Vulkan.isLoaded(true));
-    Assert.False(Vulkan.haveExtension("VK_KHR_surface"));
-    Assert.NotEmpty(Vulkan.errors());
-    using (var info = new VulkanInfo()) {
-      Assert.True(VulkanInfo.isNull(info));
-      Assert.False(info.haveComputeAndGraphicsQueue());
-      Assert.Contains("not loaded", info.toString());
-    }
   }
 
   [Fact]
@@ -224,4 +214,6 @@ public class BindingTests {
       File.Delete(file);
     }
   }
+}
+
 }

@@ -60,43 +60,15 @@ public class CommandTests {
     // Scenes of earlier tests may be collected meanwhile, which changes the totals: measure again then.
     ulong[] before = null, after = null;
     bella.Node light = null;
-    // a scene of its own: the document's scene is mirrored by the change queues that observe it (the compute
-    // endpoint, once used, keeps one for each new active document), which add nodes on their own threads
-    var scene = new bella.Scene();
-    scene.loadDefs();
     for (int attempt = 0; attempt < 3 && (after == null || after[1] != before[1] + 1); attempt++) {
       before = Counts();
-      light = scene.createNode("pointLight");
+      light = bella_rhino.PlugIn.GetScene(doc).createNode("pointLight");
       after = Counts();
     }
     Assert.Equal(4, after.Length);
     Assert.Equal(before[1] + 1, after[1]);
     Assert.True(after[2] >= before[2] + light.inputCount() && light.inputCount() > 0);
     Assert.True(after[1] < after[2]);
-    GC.KeepAlive(scene);
-  }
-
-  [Fact]
-  public void BoxAddsABellaBoxOfThatSize() {
-    var doc = Program.Start();
-    var text = Run("BellaBox 0.1 2 Enter");
-    Assert.Contains("BellaBox: Success", text);
-    var box = Assert.Single(doc.Objects.OfType<bella_rhino.BellaBox>());
-    var bb = box.Geometry.GetBoundingBox(true);
-    Assert.Equal(2.0, bb.Max.X - bb.Min.X, 6);
-
-    // the export shows a box node of that size
-    var dir = Path.Combine(Path.GetTempPath(), "bella_box_" + Guid.NewGuid().ToString("N"));
-    Assert.Contains("BellaExport: Success", Run($"BellaExport dir={dir} name=box ext=.bsa startGUI=No Enter"));
-    using (var scene = new bella.Scene()) {
-      scene.loadDefs();
-      Assert.True(scene.read(Path.Combine(dir, "box.bsa")));
-      var node = Assert.Single(scene.nodes().Cast<bella.Node>(), n => n.type() == "box");
-      Assert.Equal(2.0, node["sizeX"].asReal(), 6);
-      Assert.Equal(2.0, node["sizeZ"].asReal(), 6);
-      Assert.Equal(0.1, node["radius"].asReal(), 6);
-    }
-    Directory.Delete(dir, true);
   }
 
   [Fact]

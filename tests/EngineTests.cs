@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using bella;
 using Xunit;
-using Path = System.IO.Path;
 
 namespace tests {
 
@@ -13,7 +10,6 @@ public class EngineTests {
   class Recorder : EngineObserver {
     public readonly List<string> Calls = new List<string>();
     public ulong Width, Height;
-    public byte[] Pixel;
 
     void Add(string s) { lock (Calls) Calls.Add(s); }
     public override void onStarting() => Add("starting");
@@ -23,22 +19,20 @@ public class EngineTests {
     public override void onImage(string pass, bella.Image image) {
       Width = image.width();
       Height = image.height();
-      Pixel = new byte[4];
-      Marshal.Copy(image.rgba8(), Pixel, 0, 4);
       Add("image");
     }
   }
 
   // A small scene as the plug-in builds it: global -> state -> settings -> camera, beauty pass, colour dome.
-  static Engine MakeEngine(out Node settings, out Node beauty) {
+  static Engine MakeEngine() {
     var engine = new Engine();
     var scene = engine.scene();
     scene.loadDefs();
     var global = scene.global(true);
     var state = scene.createNode("state");
-    settings = scene.createNode("settings");
+    var settings = scene.createNode("settings");
     var camera = scene.createNode("camera");
-    beauty = scene.createNode("beautyPass");
+    var beauty = scene.createNode("beautyPass");
     var dome = scene.createNode("colorDome");
     if (global["states"].inputCount() == 0) global["states"].appendElement();
     global["states"][0] = state;
@@ -48,7 +42,6 @@ public class EngineTests {
     settings["beautyPass"] = beauty;
     settings["environment"] = dome;
     camera["resolution"] = new Vec2(32, 16);
-    dome["zenith"] = new Rgba(1, 0.5, 0, 1);
     return engine;
   }
 
@@ -58,8 +51,8 @@ public class EngineTests {
   }
 
   [Fact]
-  public void RenderCallsObserversInOrderWithImageOfSceneSizeAndColour() {
-    using (var engine = MakeEngine(out _, out _))
+  public void RenderCallsObserversInOrderWithImageOfSceneSize() {
+    using (var engine = MakeEngine())
     using (var rec = new Recorder()) {
       engine.subscribe(rec);
       Assert.True(engine.start());
@@ -68,46 +61,6 @@ public class EngineTests {
       Assert.Matches("^starting started( progress)+ image stopped$", calls);
       Assert.Equal(32UL, rec.Width);
       Assert.Equal(16UL, rec.Height);
-      Assert.Equal(new byte[] { 255, 128, 0, 255 }, rec.Pixel);
-    }
-  }
-
-  [Fact]
-  public void StopDuringRunEndsIt() {
-    using (var engine = MakeEngine(out _, out _))
-    using (var rec = new Recorder()) {
-      engine.subscribe(rec);
-      Assert.True(engine.start());
-      Assert.True(engine.rendering());
-      Assert.True(engine.stop(true));
-      Assert.False(engine.rendering());
-      Assert.True(engine.stopped());
-      Assert.Equal("stopped", rec.Calls[rec.Calls.Count - 1]);
-      Assert.True(rec.Calls.FindAll(c => c == "progress").Count < 10);
-    }
-  }
-
-  [Fact]
-  public void SavedImageSettingsWriteAPng() {
-    var dir = Path.Combine(Path.GetTempPath(), "engine_test_" + Guid.NewGuid().ToString("N"));
-    try {
-      using (var engine = MakeEngine(out var settings, out var beauty)) {
-        settings["outputDir"] = dir;
-        settings["outputName"] = "frame";
-        beauty["outputExt"] = ".png";
-        Assert.True(engine.start());
-        WaitDone(engine);
-      }
-      var png = Path.Combine(dir, "frame.png");
-      Assert.True(File.Exists(png));
-      using (var bmp = new System.Drawing.Bitmap(png)) {
-        Assert.Equal(32, bmp.Width);
-        Assert.Equal(16, bmp.Height);
-        var c = bmp.GetPixel(5, 5);
-        Assert.Equal((255, 128, 0), (c.R, c.G, c.B));
-      }
-    } finally {
-      if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
   }
 

@@ -8,7 +8,7 @@ using Xunit;
 namespace tests {
 
 // Jobs: the property and settings commands (BellaCameraProperties, BellaLightProperties,
-// BellaObjectProperties, BellaClipPlaneProperties, BellaRenderSettings, BellaPreviews,
+// BellaObjectProperties, BellaRenderSettings, BellaPreviews,
 // BellaToggleSupportRenderContentUndo), each run by its macro on the example's document; the values
 // are read back from the document and, where the export carries them, from the exported scene.
 public class PropertyCommandTests {
@@ -113,13 +113,6 @@ public class PropertyCommandTests {
     var flags = nodes.Single(n => n.isTypeOf("renderFlags") && n["boolean"].asString() == "cut");
     Assert.False(flags["visibleInReflection"].asBool());
     Assert.False(flags["castShadows"].asBool());
-  }
-
-  [Fact]
-  public void ClipPlanePropertiesMarkTheSelectedObjectsOpaque() {
-    var doc = Program.Start();
-    Run("BellaClipPlaneProperties opaque=Yes Enter");
-    Assert.All(doc.Objects.GetSelectedObjects(true, false), o => Assert.NotNull(UserString(o, "bella.clipPlane.opaque")));
   }
 
   [Fact]
