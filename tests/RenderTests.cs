@@ -57,8 +57,11 @@ public class RenderTests {
   public void MaterialPreviewHasTheAskedSizeAndIsCached() {
     var doc = Program.Start();
     var args = new CreatePreviewEventArgs(doc.RenderMaterials.First(), new Size(160, 160), PreviewSceneQuality.Full);
-    using (var image = PlugIn.RunCreatePreview(args))
+    using (var image = PlugIn.RunCreatePreview(args)) {
       Assert.Equal(new Size(160, 160), image.Size);
+      // the image the engine rendered, not the host's own preview in the material's simulated colour
+      Assert.NotEqual(doc.RenderMaterials.First().SimulateMaterial(true).DiffuseColor.ToArgb(), image.GetPixel(80, 80).ToArgb());
+    }
     Assert.Equal(1, args.IntermediateUpdates); // rendered by the engine
     using (var image = PlugIn.RunCreatePreview(args))
       Assert.Equal(new Size(160, 160), image.Size);

@@ -86,6 +86,9 @@ public class ScreenTests {
     metallic.Value = 0.75;
     Callback<Control.ICallback>(metallic).OnLostFocus(metallic, EventArgs.Empty);
     Assert.Equal(0.75, node["base"]["metallic"].asReal());
+    metallic.Value = 3; // beyond its maximum: the control keeps it at 1
+    Callback<Control.ICallback>(metallic).OnLostFocus(metallic, EventArgs.Empty);
+    Assert.Equal(1, node["base"]["metallic"].asReal());
   }
 
   static Rhino.PlugIns.RenderPlugIn PlugIn => (Rhino.PlugIns.RenderPlugIn)Rhino.PlugIns.PlugIn.LoadedPlugIns.Single(p => p is bella_rhino.PlugIn);

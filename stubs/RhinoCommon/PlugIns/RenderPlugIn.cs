@@ -53,10 +53,11 @@ namespace Rhino.PlugIns
 
         protected virtual PreviewRenderTypes PreviewRenderType() => PreviewRenderTypes.None;
 
-        /// <summary>The host's own preview: a plain image in the content's simulated colour, unless the plug-in set one.</summary>
+        /// <summary>The host's own preview: a plain image in the content's simulated colour, unless the plug-in set one
+        /// or skipped the host's initialisation (then the host shows what the plug-in notified).</summary>
         protected virtual void CreatePreview(CreatePreviewEventArgs args)
         {
-            if (args == null || args.PreviewImage != null || args.Cancel) return;
+            if (args == null || args.PreviewImage != null || args.Cancel || args.InitialisationSkipped) return;
             var size = args.PreviewImageSize;
             if (size.Width <= 0 || size.Height <= 0) return;
             var color = Color.Gray;

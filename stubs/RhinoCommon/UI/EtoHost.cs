@@ -16,6 +16,18 @@ namespace Rhino.UI
         protected override object Invoke(MethodInfo method, object[] args)
         {
             var rt = method.ReturnType;
+            var slider = method.DeclaringType == typeof(Eto.Forms.Slider.IHandler);
+            if ((slider || method.DeclaringType == typeof(Eto.Forms.NumericStepper.IHandler)) && method.Name.EndsWith("Value", StringComparison.Ordinal))
+            {
+                // A stepper or slider keeps its value within its limits (Eto's until set: any value, a slider's 0 to 100),
+                // also when the limits change, as Eto's handlers do.
+                if (method.Name.StartsWith("set_", StringComparison.Ordinal)) _properties[method.Name.Substring(4)] = args[0];
+                var min = _properties.TryGetValue("MinValue", out var lo) ? Convert.ToDouble(lo) : slider ? 0 : double.MinValue;
+                var max = _properties.TryGetValue("MaxValue", out var hi) ? Convert.ToDouble(hi) : slider ? 100 : double.MaxValue;
+                var value = Math.Max(min, Math.Min(max, _properties.TryGetValue("Value", out var val) ? Convert.ToDouble(val) : 0));
+                _properties["Value"] = Convert.ChangeType(value, slider ? typeof(int) : typeof(double));
+                return rt == typeof(void) ? null : Convert.ChangeType(method.Name == "get_MinValue" ? min : method.Name == "get_MaxValue" ? max : value, rt);
+            }
             if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v) && rt.IsInstanceOfType(v))
                 return v;
             if (method.Name == "get_Enabled" && rt == typeof(bool))
