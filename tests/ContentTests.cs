@@ -68,6 +68,11 @@ public class ContentTests {
     var checker = (RenderTexture)Create(doc, "BellaChecker");
     Edit(uber, () => { uber.Fields.Set("specular.roughness", 55.0); uber.SetChild(checker, "base.color"); });
     Edit(checker, () => checker.Fields.Set("color1", new Rhino.Display.Color4f(1, 0, 0, 1)));
+    // a UInt input edited in the texture's section reaches its field
+    var tiles = After<NumericStepper>(Section(doc, checker), "Tiles");
+    tiles.Value = 5;
+    Callback<Control.ICallback>(tiles).OnLostFocus(tiles, EventArgs.Empty);
+    Assert.Equal(5, checker.Fields.GetField("tiles").Value);
     AssignToBox(doc, uber);
 
     var scene = Export(doc);
@@ -77,6 +82,7 @@ public class ContentTests {
     Assert.Equal("checker", texture.type());
     Assert.Equal(1.0, texture["color1"].asRgba().r);
     Assert.Equal(0.0, texture["color1"].asRgba().g);
+    Assert.Equal(5ul, texture["tiles"].asUInt());
   }
   [Fact]
   public void MaterialSectionAssignsPbrTexturesAndTheExportLinksThem() {

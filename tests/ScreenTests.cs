@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Eto.Forms;
 using Rhino;
@@ -29,15 +30,15 @@ public class ScreenTests {
   static T After<T>(Container root, string label) where T : Control =>
     root.Children.SkipWhile(c => Text(c) != label).OfType<T>().First();
 
-  static bella_rhino.NodesPanel OpenNodesPanelWithNewUber(RhinoDoc doc) {
+  static bella_rhino.NodesPanel OpenNodesPanelWithNew(RhinoDoc doc, string item = "Uber", string name = "uber") {
     Assert.True(Panels.OpenPanel(bella_rhino.NodesPanel.PanelId));
     var panel = Panels.GetPanel<bella_rhino.NodesPanel>(doc);
     var create = panel.Children.OfType<Button>().First();
     Callback<Control.ICallback>(create).OnMouseDown(create, new MouseEventArgs(MouseButtons.Primary, Keys.None, default(Eto.Drawing.PointF)));
-    Item(HeadlessEtoPlatform.ShownMenu.Items, "Material", "Uber").PerformClick();
+    Item(HeadlessEtoPlatform.ShownMenu.Items, "Material", item).PerformClick();
     var list = panel.Children.OfType<ListBox>().Single();
-    Assert.True(WaitFor(() => list.DataStore.Cast<object>().Select(x => x.ToString()).Contains("uber")));
-    list.SelectedIndex = 0;
+    Assert.True(WaitFor(() => list.DataStore.Cast<object>().Select(x => x.ToString()).Contains(name)));
+    list.SelectedIndex = list.DataStore.Cast<object>().Select(x => x.ToString()).ToList().IndexOf(name);
     Callback<ListControl.ICallback>(list).OnSelectedIndexChanged(list, EventArgs.Empty);
     return panel;
   }
@@ -45,7 +46,7 @@ public class ScreenTests {
   [Fact]
   public void NodesPanelCreatesAMaterialNodeAndAssignsItToTheSelectedObjects() {
     var doc = Program.Start();
-    var panel = OpenNodesPanelWithNewUber(doc);
+    var panel = OpenNodesPanelWithNew(doc);
     var node = bella_rhino.PlugIn.GetScene(doc).findNode("uber");
     Assert.Equal("uber", node.type());
 
@@ -70,7 +71,7 @@ public class ScreenTests {
   [Fact]
   public void NodesPanelListsEveryNodeMadeInTheSceneAfterItLoaded() {
     var doc = Program.Start();
-    var list = OpenNodesPanelWithNewUber(doc).Children.OfType<ListBox>().Single();
+    var list = OpenNodesPanelWithNew(doc).Children.OfType<ListBox>().Single();
     for (int i = 0; i < 10; i++) bella_rhino.PlugIn.GetScene(doc).createNode("uber", "made" + i);
     // the list is read on the UI thread, where the scene's events are handled
     int shown = -1;
@@ -79,13 +80,17 @@ public class ScreenTests {
   [Fact]
   public void NodeEditorShowsTheNodeAndAnEditReachesItsInput() {
     var doc = Program.Start();
-    var panel = OpenNodesPanelWithNewUber(doc);
+    var panel = OpenNodesPanelWithNew(doc);
     var node = bella_rhino.PlugIn.GetScene(doc).findNode("uber");
     var metallic = After<NumericStepper>(panel, "Metallic");
     Assert.Equal(0, metallic.Value);
     metallic.Value = 0.75;
     Callback<Control.ICallback>(metallic).OnLostFocus(metallic, EventArgs.Empty);
     Assert.Equal(0.75, node["base"]["metallic"].asReal());
+
+    // a type without a layout shows a control for each of its inputs
+    panel = OpenNodesPanelWithNew(doc, "Oren Nayar", "orenNayar");
+    Assert.Equal(50, After<NumericStepper>(panel, "Roughness").Value);
   }
 
   static Rhino.PlugIns.RenderPlugIn PlugIn => (Rhino.PlugIns.RenderPlugIn)Rhino.PlugIns.PlugIn.LoadedPlugIns.Single(p => p is bella_rhino.PlugIn);
@@ -197,6 +202,18 @@ public class ScreenTests {
     Assert.False(enabled.Checked);
     Edit(enabled, true);
     Assert.Contains("liveLights", doc.RenderSettings.UserDictionary["bella.settings.liveLights"] as string);
+
+    // a group added and its multiplier set reach the exported settings
+    var section = Section(doc, "Live Lights");
+    var add = section.Children.OfType<Button>().Single(b => b.Text == "Add Group");
+    Callback<Button.ICallback>(add).OnClick(add, EventArgs.Empty);
+    Edit(After<NumericStepper>(section, "Multiplier"), 2.5);
+    var dir = Path.Combine(Path.GetTempPath(), "bella_ll_" + Guid.NewGuid().ToString("N"));
+    Assert.True(RhinoApp.RunScript($"BellaExport dir={dir} name=ll ext=.bsa startGUI=No Enter", true));
+    var scene = new bella.Scene();
+    scene.loadDefs();
+    Assert.True(scene.read(Path.Combine(dir, "ll.bsa")));
+    Assert.Equal(2.5, scene.settings()["liveLights"].asNode()["groups"][0]["multiplier"].asReal());
   }
 }
 }

@@ -661,8 +661,8 @@ namespace bella_rhino
             if (rs?.UserDictionary is Rhino.Collections.ArchivableDictionary d)
                 if (d.TryGetString("bella.settings.liveLights", out string bsa))
                     if (!string.IsNullOrWhiteSpace(bsa))
-                        using (var scene = new bella.Scene())
                         {
+                            var scene = new bella.Scene();
                             scene.parseDefs(@"
         {
             ""node"": {
@@ -706,8 +706,9 @@ namespace bella_rhino
                 ]
             }
         }");
+                            var liveLights = scene.rhCreateNode("liveLights");
                             scene.parse(bsa);
-                            return scene.rhCreateNode("liveLights");
+                            return liveLights;
                         }
 
             return bella.Node.Empty;

@@ -782,6 +782,7 @@ namespace bella_rhino
       else
       {
         var inputs = node.inputs();
+        Header(node.label(), true);
         foreach (var input in inputs)
           if (!excludes.Contains(input.name()))
             AddInput(excludes, true, input);
@@ -1266,8 +1267,7 @@ namespace bella_rhino
       if (input.isNode())
         attrUI.LinkTo(input.asNode());
 
-      // Controls go into the most recently added expander. With no expander, the control is
-      // registered but not shown.
+      // Controls go into the most recently added expander; every path opens one before its inputs.
       _currentExpander?.CurrentRows?.Add(attrUI.Row);
       _attrUIs[input] = attrUI;
     }

@@ -161,6 +161,9 @@ namespace bella_rhino
                     case AttrType.Int:
                         changed |= SetField(rc, key, (int)value, commit, () => rc.Fields.SetValue(key, (int)value));
                         break;
+                    case AttrType.UInt:
+                        changed |= SetField(rc, key, Convert.ToInt32(value), commit, () => rc.Fields.SetValue(key, Convert.ToInt32(value)));
+                        break;
                     case AttrType.Real:
                         changed |= SetField(rc, key, (double)value, commit, () => rc.Fields.SetValue(key, (double)value));
                         break;
@@ -276,6 +279,9 @@ namespace bella_rhino
                     break;
                 case AttrType.Int:
                     if (dict.TryGetInteger(key, out int i)) return i;
+                    break;
+                case AttrType.UInt:
+                    if (dict.TryGetInteger(key, out int e)) return e;
                     break;
                 case AttrType.Real:
                     if (dict.TryGetDouble(key, out double d)) return d;
