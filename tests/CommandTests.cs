@@ -60,15 +60,20 @@ public class CommandTests {
     // Scenes of earlier tests may be collected meanwhile, which changes the totals: measure again then.
     ulong[] before = null, after = null;
     bella.Node light = null;
+    // a scene of its own: the document's scene is mirrored by the change queue of the compute endpoint's
+    // renderer (made anew for each active document), which adds nodes on its own thread
+    var scene = new bella.Scene();
+    scene.loadDefs();
     for (int attempt = 0; attempt < 3 && (after == null || after[1] != before[1] + 1); attempt++) {
       before = Counts();
-      light = bella_rhino.PlugIn.GetScene(doc).createNode("pointLight");
+      light = scene.createNode("pointLight");
       after = Counts();
     }
     Assert.Equal(4, after.Length);
     Assert.Equal(before[1] + 1, after[1]);
     Assert.True(after[2] >= before[2] + light.inputCount() && light.inputCount() > 0);
     Assert.True(after[1] < after[2]);
+    GC.KeepAlive(scene);
   }
 
   [Fact]
