@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Rhino;
 using Rhino.Geometry;
@@ -14,6 +16,16 @@ public class RealtimeDisplayModeTests {
     return done();
   }
 
+  // The view's scene: the xform that the plug-in made for an object's instance, and the first point of its mesh node.
+  static bella.Node XformOf(bella.Scene scene, Guid id) =>
+    scene.nodes().First(n => n.type() == "xform" && n.hasInput("_objectID") && n["_objectID"].asString().StartsWith(id.ToString()));
+  static float[] FirstPoint(bella.Scene scene, Guid id) {
+    var points = scene.findNode("id_" + id.ToString().Replace("-", "_"))["steps"][0]["points"].asBuffer();
+    var p = new float[3];
+    System.Runtime.InteropServices.Marshal.Copy(points.ptr, p, 0, 3);
+    return p;
+  }
+
   [Fact]
   public void ViewportModeRendersRerendersOnChangesAndPauses() {
     Rhino.UI.RhinoEtoApp.Initialize();
@@ -24,6 +36,7 @@ public class RealtimeDisplayModeTests {
 
     var mode = Rhino.Render.RealtimeDisplayMode.StartInView(view, new Guid("712A43C1-B668-4FB6-B4B4-9C87DBB9DC64"), doc);
     Assert.IsType<bella_rhino.RealtimeDisplayMode>(mode);
+    var scene = ((bella.Engine)typeof(bella_rhino.RealtimeDisplayMode).GetField("_engine", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mode)).scene();
     try {
       // The image arrives in the view's render window (opaque in the viewport) and the view is redrawn.
       var window = mode.RenderWindow;
@@ -35,6 +48,7 @@ public class RealtimeDisplayModeTests {
       doc.Objects.Transform(box, Transform.Translation(1, 0, 0), true);
       RhinoApp.RaiseIdle();
       Assert.True(WaitFor(() => window.InvalidateCount > images));
+      Assert.Equal(new[] { 0f, -1f, -1f }, FirstPoint(scene, box));
 
       // Paused: a change waits; resumed: it is rendered.
       mode.PauseRender();
@@ -47,6 +61,17 @@ public class RealtimeDisplayModeTests {
       mode.ResumeRender();
       Assert.False(mode.IsPaused());
       Assert.True(WaitFor(() => window.InvalidateCount > images));
+      Assert.Equal(new[] { 0f, 0f, -1f }, FirstPoint(scene, box));
+
+      // An object on a layer switched off leaves the view's scene: its xform is hidden.
+      var layer = doc.Layers.Add("off", Color.Black);
+      var attributes = doc.Objects.FindId(box).Attributes.Duplicate();
+      attributes.LayerIndex = layer;
+      doc.Objects.ModifyAttributes(box, attributes, true);
+      doc.Layers[layer].IsVisible = false;
+      doc.Layers.Modify(doc.Layers[layer], layer, true);
+      RhinoApp.RaiseIdle();
+      Assert.Equal("hidden", XformOf(scene, box)["visibility"].asString());
     } finally {
       Rhino.Render.RealtimeDisplayMode.StopInView(view);
     }

@@ -54,7 +54,13 @@ namespace Rhino.Render.ChangeQueue
 
         // ---- a queue made with notifyChanges follows its document: after a change, the next idle flushes it ----
         bool _dirty, _watching;
-        void OnDocChanged(object sender, EventArgs e) { if (sender is RhinoDoc d && d.RuntimeSerialNumber == _docSerial) _dirty = true; }
+        readonly HashSet<Guid> _attributesChanged = new HashSet<Guid>();   // objects whose attributes changed: their instances are handed again
+        void OnDocChanged(object sender, EventArgs e)
+        {
+            if (!(sender is RhinoDoc d) || d.RuntimeSerialNumber != _docSerial) return;
+            _dirty = true;
+            if (e is RhinoModifyObjectAttributesEventArgs a && a.RhinoObject != null) _attributesChanged.Add(a.RhinoObject.Id);
+        }
         void OnIdle(object sender, EventArgs e) { if (_dirty && !_disposed) { _dirty = false; Flush(); } }
         void Watch(bool on)
         {
@@ -166,15 +172,18 @@ namespace Rhino.Render.ChangeQueue
             {
                 var mi = kv.Value;
                 int h = mi.MeshId.GetHashCode() ^ (mi.Transform.GetHashCode() * 31) ^ (int)(mi.RenderMaterial?.RenderHash ?? 0);
-                if (_instanceHashes.TryGetValue(kv.Key, out var old) && old == h) continue;
-                bool geometryOrPlace = !_instanceHashes.ContainsKey(kv.Key) || !_currentInstances.TryGetValue(kv.Key, out var prev)
-                                       || prev.MeshId != mi.MeshId || prev.Transform != mi.Transform || _meshHashes.ContainsKey(mi.MeshId) && addedMeshes.Any(m => m.Id() == mi.MeshId);
+                // an instance of a replaced mesh (a moved object) or of an object with changed attributes is handed again
+                bool replaced = addedMeshes.Any(m => m.Id() == mi.MeshId) || _attributesChanged.Contains(mi.MeshId);
+                if (_instanceHashes.TryGetValue(kv.Key, out var old) && old == h && !replaced) continue;
+                bool geometryOrPlace = replaced || !_instanceHashes.ContainsKey(kv.Key) || !_currentInstances.TryGetValue(kv.Key, out var prev)
+                                       || prev.MeshId != mi.MeshId || prev.Transform != mi.Transform;
                 _instanceHashes[kv.Key] = h;
                 if (geometryOrPlace) changedInstances.Add(mi);
                 changedMaterials.Add(new Material(MaterialId(mi.RenderMaterial), mi.InstanceId));
             }
             foreach (var id in deletedInstances) _instanceHashes.Remove(id);
             _currentInstances = instances;
+            _attributesChanged.Clear();
             if (deletedInstances.Count > 0 || changedInstances.Count > 0) Host(() => ApplyMeshInstanceChanges(deletedInstances, changedInstances));
             if (changedMaterials.Count > 0) Host(() => ApplyMaterialChanges(changedMaterials));
 
@@ -255,7 +264,7 @@ namespace Rhino.Render.ChangeQueue
             if (doc == null) return;
             foreach (var obj in doc.Objects)
             {
-                if (obj == null || obj.IsDeleted || obj.IsHidden) continue;
+                if (obj == null || !obj.Visible) continue;   // deleted, hidden, or on a layer switched off
                 AddObject(obj, Transform.Identity, obj.Id, meshes, instances, 0);
             }
         }
