@@ -178,13 +178,13 @@ namespace bella_rhino
             if (string.IsNullOrWhiteSpace(svg))
                 return GetImageFromResources(id, size);
 
-            img = GetImageFromSvg(svg, s_nodeImageSize);
+            img = GetImageFromSvg(svg, size);
 
             if (img?.Width > 0 && img?.Height > 0)
                 return SetCachedImage(id, size, img);
 
             // not sure what could cause us to get here, but just in case...
-            return GetImageFromResources(id, s_nodeImageSize);
+            return GetImageFromResources(id, size);
         }
 
         /// <summary>
@@ -200,12 +200,12 @@ namespace bella_rhino
             if (GetCachedImage(node?.type(), size, out Eto.Drawing.Image img))
                 return img;
 
-            img = GetImageFromSvg(node?.svgIcon(), s_nodeImageSize);
+            img = GetImageFromSvg(node?.svgIcon(), size);
 
             if (img?.Width > 0 && img?.Height > 0)
                 return SetCachedImage(node?.type(), size, img);
 
-            return GetImageFromResources(node?.type(), s_nodeImageSize);
+            return GetImageFromResources(node?.type(), size);
 
         }
     }
