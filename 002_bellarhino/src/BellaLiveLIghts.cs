@@ -124,6 +124,7 @@ namespace bella_rhino {
                 _panel = null;
                 _layout = null;
             }
+            base.Dispose(disposing);
         }
 
         /// <summary>
@@ -140,6 +141,8 @@ namespace bella_rhino {
 
             var remove = new Button { Text = $"Remove", Tag = arr };
             remove.Click += (s, e) => {
+                if (arr.inputCount() == 0)
+                    return;
                 arr.removeInput(arr.inputCount() - 1);
                 ApplyChangeToModel(arr, null);
             };
