@@ -422,8 +422,8 @@ namespace bella_rhino
                                     return;
                                 }
                     }
-                    else
-                        Update();
+
+                    Update();
                 }
         }
 
