@@ -228,12 +228,9 @@ namespace bella_rhino
               channel = RenderWindow.ChannelId(RenderWindow.StandardChannels.MaterialIds);
               break;
             case "normal":
-              // The normal pass asks for distance and all three normal components as one combined
-              // channel id.
-              channel = RenderWindow.ChannelId(RenderWindow.StandardChannels.DistanceFromCamera
-                | RenderWindow.StandardChannels.NormalX
-                | RenderWindow.StandardChannels.NormalY
-                | RenderWindow.StandardChannels.NormalZ);
+              // The normal pass asks for the standard channel that holds all three normal
+              // components.
+              channel = RenderWindow.ChannelId(RenderWindow.StandardChannels.NormalXYZ);
               break;
             case "object":
               channel = RenderWindow.ChannelId(RenderWindow.StandardChannels.ObjectIds);
