@@ -27,6 +27,7 @@ namespace bella_rhino
         static readonly Scene _protoScene = new Scene();
         static readonly object _protoSync = new object();
         private Node _proto = null;
+        private static Node s_sharedProto = null;
 
         private const int s_menuItemImageSize = 32;
 
@@ -148,11 +149,15 @@ namespace bella_rhino
             };
 
             // The prototype scene is shared by every instance, so it is cleared under the lock
-            // before a new prototype node is made. Only the most recent prototype is kept in it.
+            // before the single prototype node is made, and that node is shared by all instances.
             lock (_protoSync)
             {
-                _protoScene?.clearNodes();
-                _proto = _protoScene?.createNode(s_nodeType);
+                if (s_sharedProto == null)
+                {
+                    _protoScene?.clearNodes();
+                    s_sharedProto = _protoScene?.createNode(s_nodeType);
+                }
+                _proto = s_sharedProto;
             }
 
             base.ModifyRenderContentStyles(
