@@ -28,6 +28,16 @@ namespace bella_rhino {
       public int iEnabled = -1;
     }
 
+    private static string PromptString(string prompt, string current) {
+      var gs = new GetString();
+      gs.SetCommandPrompt(prompt);
+      gs.SetDefaultString(current);
+      gs.AcceptNothing(true);
+      if (gs.Get() == Rhino.Input.GetResult.String)
+        return gs.StringResult();
+      return current;
+    }
+
     protected override Result RunCommand(RhinoDoc doc, RunMode mode) {
       GetOption go = new GetOption();
       go.SetCommandPrompt("Render Options");
@@ -110,10 +120,10 @@ namespace bella_rhino {
           break;
 
         if (getOption.Index == dirOption) {
-          dir = getOption.StringOptionValue;
+          dir = PromptString("Output directory", dir);
           continue;
         } else if (getOption.Index == nameOption) {
-          name = getOption.StringOptionValue;
+          name = PromptString("Output name", name);
           continue;
         } else if (getOption.Index == extOption) {
           extIndex = go.Option().CurrentListOptionIndex;
