@@ -93,6 +93,7 @@ namespace bella_rhino
                 _panel = null;
                 _layout = null;
             }
+            base.Dispose(disposing);
         }
 
         /// <summary>
