@@ -29,7 +29,9 @@ namespace bella_rhino
         {
             double hyperfocalDist = computeHyperfocalDist(filmWidth, filmHeight, focalLength, fStop);
             // The denominator is zero when focus sits at the hyperfocal distance and negative
-            // beyond it.
+            // beyond it, so the far limit is then unbounded.
+            if (focusDistance >= hyperfocalDist)
+                return double.PositiveInfinity;
             return ((hyperfocalDist - focalLength * 0.001) * focusDistance) / (hyperfocalDist - focusDistance);
         }
 
@@ -51,9 +53,8 @@ namespace bella_rhino
                 dof = (focalLength * 0.5f);
 
             double c = computeCircleOfConfusion(sensorSize.x, sensorSize.y);
-            // The divisor is clamped to 1 to 1000, so the result lies between focal length squared
-            // over 1000 and focal length squared.
-            return ((Math.Pow(focalLength, 2)) / (dof * c).Clamp(1, 1000)); // 1000 is a cap fstop we never hit anyway
+            // The f-stop is clamped to 1 to 1000.
+            return ((Math.Pow(focalLength, 2)) / (dof * c)).Clamp(1, 1000); // 1000 is a cap fstop we never hit anyway
         }
     }
 }
