@@ -739,7 +739,7 @@ namespace bella_rhino
       int numUVChannels = 0;
       usesMeshUVs = false;
       if (cqMesh == null) return 0;
-      if (cqMesh.Mapping == null || cqMesh.Mapping.Count == 0) return 0;
+      bool hasMapping = !(cqMesh.Mapping == null || cqMesh.Mapping.Count == 0);
 
       Rhino.Geometry.Mesh[] renderMeshes = cqMesh.GetMeshes();
       if (renderMeshes == null || renderMeshes.Length == 0) return 0;
@@ -749,7 +749,7 @@ namespace bella_rhino
 
         // Mapping Channel UVs
         List<CachedTextureCoordinates> mcUVs = new List<CachedTextureCoordinates>();
-        foreach (MappingChannel mc in cqMesh.Mapping.Channels) {
+        if (hasMapping) foreach (MappingChannel mc in cqMesh.Mapping.Channels) {
           CachedTextureCoordinates uv = renderMesh.GetCachedTextureCoordinates(mc.Mapping.Id);
           if (uv != null) {
             if (uv.Count != nV) {
