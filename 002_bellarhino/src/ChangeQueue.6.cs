@@ -391,13 +391,15 @@ namespace bella_rhino
           var mh = $"{instanceId}_{samp}";
 
           var mchild_name = util.NameFromHash(meshID);
+          var mchild_prev = _scene.findNode(mchild_name);
+          var mchild_existed = mchild_prev != null && (bool)mchild_prev;
           var mchild = _initialGeoDone ? this.FindOrCreateNode("xform", mchild_name, "") : _scene.createNode("xform", mchild_name);
           mchild.createInput("_objectID", bella.AttrType.String).set(mh);
           mchild["visibility"].set("inherit");
           // The box's unit transform is applied before the instance transform;
           // ApplyDynamicObjectTransforms repeats this order.
           mchild["steps"][0uL]["xform"].set(xform * najInstance.Transform.ToMat4());
-          mchild["children"].appendElement().set(bellaMesh);
+          if (!mchild_existed) mchild["children"].appendElement().set(bellaMesh);
           if (this.ForExport)
           {
             mchild.setDisplayName(bellaMeshName);
@@ -408,8 +410,11 @@ namespace bella_rhino
           {
             instancesToXformNames[meshID] = mchild_name;
           }
-          if (node_layer) node_layer["children"].appendElement().set(mchild);
-          else wchildren.appendElement().set(mchild);
+          if (!mchild_existed)
+          {
+            if (node_layer) node_layer["children"].appendElement().set(mchild);
+            else wchildren.appendElement().set(mchild);
+          }
           // Existing channels are cleared so a reused xform does not keep stale entries.
           if (mchild.hasInput("channels")) mchild["channels"].clearInputs();
           if (material != null)
