@@ -285,14 +285,16 @@ namespace bella_rhino
             texNode["colorSpace"] = (realTex ?? tex)?.IsLinear() == true ? "linear" : hasRdk ? "sRGB" : "auto";
             ApplyRhinoTex(texNode, tex, rgbxformName);
 
+            bella.Node colorNode = texNode;
             if (greyScale)
             {
                 bella.Node rgbXformNode = FindOrCreateNode("rgbXform", satXformName);
                 rgbXformNode["saturation"] = -1.0;
                 rgbXformNode.input("map").connect(texNode.output("outColor"));
-                // The greyscale path sends colour through a desaturate node. The connection is
-                // replaced again below by the blend or plain texture output.
+                // The greyscale path sends colour through a desaturate node, which also feeds the
+                // blend or plain connection below.
                 input.connect(rgbXformNode.output("outColor"));
+                colorNode = rgbXformNode;
             }
             else
                 input.connect(texNode.output("outColor"));
@@ -309,7 +311,7 @@ namespace bella_rhino
                     cBlendNode["colors"].appendElement();
                 cBlendNode["colors"][0U]["blendMode"] = "normal";
                 cBlendNode["colors"][0U]["opacity"] = amt;
-                cBlendNode["colors"][0U]["color"].connect(texNode.output("outColor"));
+                cBlendNode["colors"][0U]["color"].connect(colorNode.output("outColor"));
                 cBlendNode["colors"][1U]["blendMode"] = "normal";
                 cBlendNode["colors"][1U]["opacity"] = 1.0;
                 // The base layer takes the input's own current colour, read before the input is
@@ -321,7 +323,7 @@ namespace bella_rhino
             }
 			else
             {
-                input.connect(texNode.output("outColor"));
+                input.connect(colorNode.output("outColor"));
             }
 
             int channel = (tex != null) ? tex.GetMappingChannel() : 1;
