@@ -23,7 +23,7 @@ namespace bella_rhino.Commands
         size = 0.25;
 
       // Uniform scale transform; a size of 2 doubles the box on every axis.
-      var bbox = new Transform(size);
+      var bbox = Transform.Scale(Point3d.Origin, size);
 
       var b = new bella_rhino.BellaBox(bbox, "relative", radius, "on");
       doc.Objects.AddRhinoObject(b, b.MeshGeometry);
