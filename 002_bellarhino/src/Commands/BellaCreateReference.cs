@@ -96,6 +96,8 @@ namespace bella_rhino.Commands
                 else if (opt == iMaxPoints)
                     continue;
             }
+            if (go.CommandResult() != Result.Success)
+                return go.CommandResult();
 
             if (bPathValid)
             {
