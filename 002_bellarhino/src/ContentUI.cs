@@ -659,6 +659,8 @@ namespace bella_rhino
 
         using (var contents = ContentSelection(forWrite: true, autoChangeBracket: false))
         {
+          if (contents == null)
+            return;
           var sel = ToList(contents);
 
           using (var uh = new util.OptionalUndoHelper())
@@ -736,6 +738,8 @@ namespace bella_rhino
     {
       using (var rc = ContentSelection(forWrite: true, autoChangeBracket: false))
       {
+        if (rc == null)
+          return;
         var sel0 = ToList(rc);
 
         using (var uh = new util.OptionalUndoHelper())
