@@ -461,18 +461,18 @@ namespace bella_rhino
                     {
                         forEachNS(() =>
                         {
-                            *d++ = 0.05f + *s++;
-                            *d++ = 0.15f + *s++;
-                            *d++ = 0.25f + *s++;
+                            *d++ = *s++;
+                            *d++ = *s++;
+                            *d++ = *s++;
                         });
                     }
                     else
                     {
                         forEach(3, 3, (rgbaId, pixId) =>
                         {
-                            *(d + pixId + 0) = 0.05f + *(s + rgbaId + 0);
-                            *(d + pixId + 1) = 0.15f + *(s + rgbaId + 1);
-                            *(d + pixId + 2) = 0.25f + *(s + rgbaId + 2);
+                            *(d + pixId + 0) = *(s + rgbaId + 0);
+                            *(d + pixId + 1) = *(s + rgbaId + 1);
+                            *(d + pixId + 2) = *(s + rgbaId + 2);
                         });
                     }
 
@@ -480,7 +480,7 @@ namespace bella_rhino
                     {
                         if (!shutDown)
                         {
-                            using (var drawChannel = window?.OpenChannel(RenderWindow.StandardChannels.DistanceFromCamera | RenderWindow.StandardChannels.NormalX | RenderWindow.StandardChannels.NormalY | RenderWindow.StandardChannels.NormalZ))
+                            using (var drawChannel = window?.OpenChannel(RenderWindow.StandardChannels.NormalX | RenderWindow.StandardChannels.NormalY | RenderWindow.StandardChannels.NormalZ))
                             {
                                 drawChannel?.SetValues(winR, winSize, new PixelBuffer(new IntPtr(buf)));
                             }
