@@ -91,6 +91,13 @@ namespace bella_rhino
                     // Non-public factory that wraps the native pointer returned by the native
                     // call; it is looked up by name, so a host without it leaves this null.
                     RenderContent_FromPointer = typeof(Rhino.Render.RenderContent).GetMethod("FromPointer", BindingFlags.Static | BindingFlags.NonPublic);
+                    if (RenderContent_FromPointer == null)
+                    {
+                        RenderContent_MakeGroupInstance = null;
+                        s_RdkLoadFailed = true;
+                        bella.bella.logError("failed to locate RenderContent.FromPointer method.");
+                        return rc;
+                    }
 
                     // Recurses once; the delegate is now set, so the first branch handles the
                     // call.
