@@ -312,7 +312,7 @@ namespace bella_rhino
         void EnableControls()
         {
             // Nothing to lay out with an empty selection or after disposal.
-            if (_disposed || _lights?.Count < 1 || _section == null) return;
+            if (_disposed || (_lights?.Count ?? 0) < 1 || _section == null) return;
 
             var status = _section.FindControlRow("status");
             var colorUI = _section.FindAttrUI(_light["color"]);
