@@ -283,7 +283,7 @@ namespace bella_rhino
           attrUI.OnInputChanged();
         // Changing the type of a quick material changes which expander is shown, so the table is
         // rebuilt.
-        if (input.name() == "type" && input.node().isTypeOf("quickMaterial"))
+        if (input.name() == "type" && input.node().isTypeOf("quickMaterial") && input.node() == _selectedNode)
           UpdateQuick(input.node());
         if (input.isNode())
           UpdateRelated(input.asNode());
