@@ -109,6 +109,7 @@ namespace bella_rhino
                     if (page != null && !PageDisposing)
                         page.RemakeSection(true);
                 }
+                base.Dispose(disposing);
             }
         }
 
