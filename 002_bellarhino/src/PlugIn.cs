@@ -3003,14 +3003,14 @@ namespace bella_rhino
             public static string Image(string dummyArgBecauseOtherwiseRhinoMakesTwoIdentialEndpoints)
             {
                 // This blocks until the renderer produces a different image from the last one
-                // returned, polling every 100 ms. It holds the lock while waiting, so concurrent
-                // callers are served one at a time.
+                // returned, polling every 100 ms, and returns at once when there is no renderer.
+                // The lock is released between polls, so other callers are not held up.
                 lock (_prevBase64Lock)
                 {
                     string base64 = _renderer?.OutputBase64();
-                    while (base64 == _prevBase64)
+                    while (_renderer != null && base64 == _prevBase64)
                     {
-                        System.Threading.Thread.Sleep(_imagePollInterval);
+                        Monitor.Wait(_prevBase64Lock, _imagePollInterval);
                         base64 = _renderer?.OutputBase64();
                     }
                     _prevBase64 = base64;
