@@ -201,6 +201,7 @@ namespace bella_rhino
 					AttrUIs.Clear();
 				}
 			}
+			base.Dispose(disposing);
 		}
 
 		public void UpdateNodeUI()
