@@ -6,6 +6,18 @@ namespace bella_rhino
 {
     internal static partial class UI
     {
+        /// <summary>
+        /// Runs update whenever the application settings change while the control is loaded. The
+        /// handler is added on load, after one more update, and removed on unload, so the static
+        /// event does not keep a closed control alive.
+        /// </summary>
+        internal static void FollowAppSettings(Control control, System.Action update)
+        {
+            System.EventHandler handler = (s, e) => update();
+            control.Load += (s, e) => { update(); RhinoApp.AppSettingsChanged += handler; };
+            control.UnLoad += (s, e) => RhinoApp.AppSettingsChanged -= handler;
+        }
+
         // label that acts as clickable link
         internal class LinkUI : Drawable
         {
@@ -35,10 +47,7 @@ namespace bella_rhino
                 UpdateSettings();
 
                 // Re-reads the theme colours and font whenever the application settings change.
-                RhinoApp.AppSettingsChanged += (s, e) =>
-                {
-                    UpdateSettings();
-                };
+                FollowAppSettings(this, UpdateSettings);
             }
 
             private void UpdateSettings()
