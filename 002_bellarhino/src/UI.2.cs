@@ -274,9 +274,9 @@ namespace bella_rhino
       var v = GetValue(ss, key, type);
       if (v != null)
       {
-        // Vector types come back as Vec2, Pos3 and so on, and colours as an Eto colour. T must
-        // match those types exactly, or this direct cast throws.
-        value = (T)v;
+        // Vector types come back as Vec2, Pos3 and so on, and colours as an Eto colour. Numbers
+        // and colours are converted to T when the stored type differs.
+        value = ConvertValue<T>(v);
         return true;
       }
 
@@ -302,11 +302,19 @@ namespace bella_rhino
       var v = GetValue(dict, key, type);
       if (v != null)
       {
-        value = (T)v;
+        value = ConvertValue<T>(v);
         return true;
       }
 
       return false;
+    }
+
+    private static T ConvertValue<T>(object v)
+    {
+      if (v is T t) return t;
+      if (v is Eto.Drawing.Color c && typeof(T) == typeof(Rgba))
+        return (T)(object)new Color4f(c.R, c.G, c.B, c.A).ToRgba();
+      return (T)Convert.ChangeType(v, typeof(T));
     }
 
     internal static T GetValue<T>(RhinoObject o, string key, T fallback = default)
@@ -732,9 +740,8 @@ namespace bella_rhino
         case AttrType.Int:
           return ss.SetUserString(key, ((int)value).Serialize());
         case AttrType.UInt:
-          // UInt values are unboxed as int, so the boxed value has to be an int, not a uint, or
-          // the cast throws.
-          return ss.SetUserString(key, ((int)value).Serialize());
+          // UInt values are stored in the int form, so the boxed value is converted to int.
+          return ss.SetUserString(key, Convert.ToInt32(value).Serialize());
         case AttrType.Real:
           return ss.SetUserString(key, ((double)value).Serialize());
         case AttrType.Vec2:
