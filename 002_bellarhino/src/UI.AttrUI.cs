@@ -138,9 +138,9 @@ namespace bella_rhino
                             {
                                 var scene = PlugIn.GetScene(_doc);
 
-                                // The new node is attached to this input through a path such as
+                                // The chosen node is attached to this input through a path such as
                                 // node["input"], built below.
-                                scene.createNode(item, out var mnode);
+                                var mnode = scene.findNode(item);
 
                                 _link.Text = mnode.displayName();
                                 _link.Tag = mnode.id();
@@ -334,7 +334,7 @@ namespace bella_rhino
                         undo.BeginUIChange(linked);
                         try
                         {
-                            linked.TopLevelParent.Replace(copy);
+                            linked.TopLevelParent.Replace(copy.TopLevelParent ?? copy);
                         }
                         catch (Exception ex)
                         {
