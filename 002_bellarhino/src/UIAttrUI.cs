@@ -443,6 +443,13 @@ namespace bella_rhino
                   ns1.Value = _input.asInt();
                 return true;
               }
+              else if (_ctrl is DropDown dd1)
+              {
+                int index1 = matchingEnumIndex();
+                if (index1 > -1 && dd1.SelectedIndex != index1)
+                  dd1.SelectedIndex = index1;
+                return true;
+              }
               break;
             case bella.AttrType.UInt:
               if (_ctrl is NumericSlider ns2)
@@ -451,12 +458,26 @@ namespace bella_rhino
                   ns2.Value = _input.asUInt();
                 return true;
               }
+              else if (_ctrl is DropDown dd2)
+              {
+                int index2 = matchingEnumIndex();
+                if (index2 > -1 && dd2.SelectedIndex != index2)
+                  dd2.SelectedIndex = index2;
+                return true;
+              }
               break;
             case bella.AttrType.Real:
               if (_ctrl is NumericSlider ns3)
               {
                 if (ns3.Value != _input.asReal())
                   ns3.Value = _input.asReal();
+                return true;
+              }
+              else if (_ctrl is DropDown dd3)
+              {
+                int index3 = matchingEnumIndex();
+                if (index3 > -1 && dd3.SelectedIndex != index3)
+                  dd3.SelectedIndex = index3;
                 return true;
               }
               break;
@@ -571,9 +592,9 @@ namespace bella_rhino
               else if (_ctrl is DropDown combo)
               {
                 string str = _input.asString();
-                // The matching enum item's intValue is taken as the dropdown index. A value below
+                // The matching enum item's position is taken as the dropdown index. A value below
                 // zero means no item matched, and the current selection is then left as it is.
-                int index = (int)_input.findEnumItem(str).intValue();
+                int index = matchingEnumIndex();
                 if (index > -1)
                   if (combo.SelectedIndex != index)
                     combo.SelectedIndex = (int)index;
@@ -586,6 +607,32 @@ namespace bella_rhino
 
           return false;
         }
+      }
+
+      int matchingEnumIndex()
+      {
+        for (uint i = 0; i < _input.enumItemCount(); ++i)
+        {
+          var item = _input.enumItem(i);
+          switch (_input.type())
+          {
+            case bella.AttrType.Int:
+              if (item.intValue() == _input.asInt()) return (int)i;
+              break;
+            case bella.AttrType.UInt:
+              if (item.intValue() == (long)_input.asUInt()) return (int)i;
+              break;
+            case bella.AttrType.Real:
+              if (item.realValue() == _input.asReal()) return (int)i;
+              break;
+            case bella.AttrType.String:
+              if (item.strValue() == _input.asString()) return (int)i;
+              break;
+            default:
+              break;
+          }
+        }
+        return -1;
       }
 
       bool hasPeer() => _input.isNode() && (bool)_input.asNode();
