@@ -433,10 +433,10 @@ namespace bella_rhino
             if (doc != null)
             {
                 // If found by Rhino, that path is valid.
-                path = doc.FindFile(path);
-                if (bella.fs.Path.isFile(path))
+                string found = doc.FindFile(path);
+                if (!string.IsNullOrEmpty(found) && bella.fs.Path.isFile(found))
                 {
-                    return path;
+                    return found;
                 }
 
                 // Check embedded and relative directories relative to the Rhino document.
