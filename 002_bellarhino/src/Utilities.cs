@@ -83,7 +83,7 @@ namespace bella_rhino
             using (Stream s = GetResStream(id, fallback))
             {
                 try
-                { if (s != null) bmp = new Bitmap(s); }
+                { if (s != null) using (var tmp = new Bitmap(s)) bmp = new Bitmap(tmp); }
                 catch (Exception ex)
                 { bella.bella.logError($"{ex}"); }
                 finally
@@ -250,9 +250,9 @@ namespace bella_rhino
                 if (bb.Area < 1e-6)
                     bb = new Rhino.Geometry.BoundingBox(new Rhino.Geometry.Point3d(-0.5, -0.5, -0.5), new Rhino.Geometry.Point3d(0.5, 0.5, 0.5));
 
-                // The plane is world-aligned at the box centre, so the brep spans the same extents
+                // The plane is the world XY plane, so the brep spans the same extents
                 // as the bounding box.
-                Rhino.Geometry.Plane plane = new Rhino.Geometry.Plane(bb.Center, Rhino.Geometry.Vector3d.ZAxis);
+                Rhino.Geometry.Plane plane = Rhino.Geometry.Plane.WorldXY;
                 Rhino.Geometry.Box box = new Rhino.Geometry.Box(plane, bb);
 
                 var obatts = new Rhino.DocObjects.ObjectAttributes();
@@ -550,6 +550,7 @@ namespace bella_rhino
             static object recordingUndoSync = new object();
 
             uint undoID = uint.MaxValue;
+            bool begun = false;
             public OptionalUndoHelper()
             { }
 
@@ -558,6 +559,7 @@ namespace bella_rhino
                 lock (recordingUndoSync)
                 {
                     ++recordingUndo;
+                    begun = true;
                     if (PlugIn.SupportRenderContentUndo)
                         undoID = RhinoDoc.ActiveDoc?.BeginUndoRecord(msg) ?? 0;
                 }
@@ -571,7 +573,7 @@ namespace bella_rhino
                         if (undoID != uint.MaxValue)
                             RhinoDoc.ActiveDoc?.EndUndoRecord(undoID);
                     }
-                    --recordingUndo;
+                    if (begun) { --recordingUndo; begun = false; }
                 }
             }
 
