@@ -126,6 +126,7 @@ namespace bella_gui
                             page.RemakeSection();
                     }
                 }
+                base.Dispose(disposing);
             }
 
             public override void UpdateHeight()
