@@ -216,10 +216,10 @@ namespace bella_rhino
         case bella.LayoutType.attributedBlock:
           switch (input.type()) {
             case bella.AttrType.Object:
-              // Records an element count of 1 under "<name>.count"; CopyToInput later reads this
-              // to size the array.
+              // Records an element count of 1 under "<name>.count" when absent; CopyToInput later
+              // reads this to size the array.
               string key = input.name() + ".count";
-              rc?.Fields.Add(key, 1);
+              if (rc != null && !rc.Fields.ContainsField(key)) rc.Fields.Add(key, 1);
               while (input.inputCount() < BELLA_MAX_BLEND_ELEMENTS) input.appendElement();
               if (!(input.arrayType() == bella.AttrType.Node))
                 Header(ui, input.label(), layout.expand());
@@ -270,7 +270,7 @@ namespace bella_rhino
             // Same count field and padding as for object items, so each blend element can hold a
             // stored value.
             string key = input.name() + ".count";
-            rc?.Fields.Add(key, 1);
+            if (rc != null && !rc.Fields.ContainsField(key)) rc.Fields.Add(key, 1);
 
             while (input.inputCount() < BELLA_MAX_BLEND_ELEMENTS) input.appendElement();
 
