@@ -852,7 +852,9 @@ namespace bella_rhino
       // uint and ulongs seem to be stored as int
       if ((val is uint || val is long || val is ulong) && fd.TryGetValue(key, out int intVal))
       {
-        val = (T)(object)intVal;
+        if (val is uint) val = (T)(object)unchecked((uint)intVal);
+        else if (val is long) val = (T)(object)(long)intVal;
+        else val = (T)(object)unchecked((ulong)intVal);
         return true;
       }
       else if (fd.TryGetValue(key, out val))
