@@ -49,6 +49,7 @@ namespace bella_rhino.types.objects {
       if (!Disposed) {
         if (disposing != false) {
         }
+        base.Dispose(disposing);
         return;
       }
     }
@@ -97,13 +98,13 @@ namespace bella_rhino.types.objects {
       if (Disposed) return false;
       bool changed = false;
       string topFace;
-      if (!UI.GetValue(this, "bella.box.topFace", out topFace, "on") || topFace != _topFace)
+      if (!UI.GetValue(this, "bella.box.topFace", out topFace, _topFace) || topFace != _topFace)
         changed = true;
       string rounding;
-      if (!UI.GetValue(this, "bella.mesh.rounding", out rounding, "relative") || rounding != _rounding)
+      if (!UI.GetValue(this, "bella.mesh.rounding", out rounding, _rounding) || rounding != _rounding)
         changed = true;
       double radius;
-      if (!UI.GetValue(this, "bella.mesh.radius", out radius, 0.0) || radius != _radius)
+      if (!UI.GetValue(this, "bella.mesh.radius", out radius, _radius) || radius != _radius)
         changed = true;
 
       // Edge-softening mode is stored as "absolute", taking the object's softening distance as the
