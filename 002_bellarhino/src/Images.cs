@@ -141,8 +141,7 @@ namespace bella_rhino {
         else
           return GetImageFromSvg("missing", size);
       }
-      // The blank image is always at the default node size here, not at the requested size.
-      return GetNullImage(s_nodeImageSize);
+      return GetNullImage(size);
     }
 
     /// <summary>
@@ -170,7 +169,7 @@ namespace bella_rhino {
         else
           return GetImageForID("node", size, "missing");
       }
-      return GetNullImage(s_nodeImageSize);
+      return GetNullImage(size);
     }
 
     static Dictionary<string, Dictionary<int, Image>> _imagesByID = new();
