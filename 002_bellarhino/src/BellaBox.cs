@@ -51,6 +51,7 @@ namespace bella_rhino
         if (disposing)
         {
         }
+        base.Dispose(disposing);
       }
     }
 
@@ -129,9 +130,9 @@ namespace bella_rhino
 
       // Rounding parameters.
       bool change = false;
-      if (!UI.GetValue(this, "bella.box.topFace", out string topFace, "on") || topFace != this._topFace) change = true;
-      if (!UI.GetValue(this, "bella.mesh.rounding", out string rounding, "relative") || rounding != this._rounding) change = true;
-      if (!UI.GetValue(this, "bella.mesh.radius", out double radius, 0) || radius != this._radius) change = true;
+      if (!UI.GetValue(this, "bella.box.topFace", out string topFace, this._topFace) || topFace != this._topFace) change = true;
+      if (!UI.GetValue(this, "bella.mesh.rounding", out string rounding, this._rounding) || rounding != this._rounding) change = true;
+      if (!UI.GetValue(this, "bella.mesh.radius", out double radius, this._radius) || radius != this._radius) change = true;
 
       // Edge-softening mode is built as absolute rounding, taking its radius from the stored
       // softening setting when softening is on, otherwise keeping the radius read from the UI.
