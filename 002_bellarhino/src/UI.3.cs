@@ -172,7 +172,7 @@ namespace bella_rhino
                 UpdateSettings();
                 // Repainting when the host application settings change keeps the control in line
                 // with the host's appearance.
-                Rhino.RhinoApp.AppSettingsChanged += (s,e)=>{ UpdateSettings(); };
+                FollowAppSettings(this, UpdateSettings);
             }
 
             //----------------------------------------------------
@@ -474,7 +474,7 @@ namespace bella_rhino
                 ImagePosition = ButtonImagePosition.Overlay;
                 UpdateWidth();
                 UpdateSettings();
-                Rhino.RhinoApp.AppSettingsChanged += (s,e)=>{ UpdateSettings(); };
+                FollowAppSettings(this, UpdateSettings);
             }
 
             void UpdateSettings()
@@ -557,10 +557,7 @@ namespace bella_rhino
                 // the checkbox follows the host's theme.
                 TextColor = TextEnabledColor;
                 BackgroundColor = Colors.Transparent;
-                Rhino.RhinoApp.AppSettingsChanged += (s, e) =>
-                {
-                    TextColor = TextEnabledColor;
-                };
+                FollowAppSettings(this, () => TextColor = TextEnabledColor);
             }
             public override int Height { get { return UI.ControlHeight; } set { base.Height = value; } }
         }
@@ -741,7 +738,7 @@ namespace bella_rhino
                 CanFocus = false;
                 UpdateWidth();
                 UpdateSettings();
-                Rhino.RhinoApp.AppSettingsChanged += (s,e)=>{ UpdateSettings(); };
+                FollowAppSettings(this, UpdateSettings);
             }
 
             //----------------------------------------------------

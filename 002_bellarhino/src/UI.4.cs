@@ -380,10 +380,7 @@ namespace bella_rhino
                 UpdateWidth();
                 UpdateSettings();
                 // Repaints when host settings change.
-                RhinoApp.AppSettingsChanged += (s, e) =>
-                {
-                    UpdateSettings();
-                };
+                FollowAppSettings(this, UpdateSettings);
             }
             RectangleF ClientRect
             {
@@ -550,7 +547,7 @@ namespace bella_rhino
 
                 // Font and pens are rebuilt whenever host settings change, so colours follow the
                 // host theme.
-                RhinoApp.AppSettingsChanged += (s, e) => UpdateSettings();
+                FollowAppSettings(this, UpdateSettings);
             }
             void UpdateSettings()
             {
@@ -852,10 +849,7 @@ namespace bella_rhino
             {
                 UpdateSettings();
 
-                RhinoApp.AppSettingsChanged += (s, e) =>
-                {
-                    UpdateSettings();
-                };
+                FollowAppSettings(this, UpdateSettings);
             }
             public void UpdateSettings()
             {
@@ -919,10 +913,7 @@ namespace bella_rhino
             {
                 UpdateSettings();
 
-                RhinoApp.AppSettingsChanged += (s, e) =>
-                {
-                    UpdateSettings();
-                };
+                FollowAppSettings(this, UpdateSettings);
             }
             public void UpdateSettings()
             {
@@ -970,7 +961,7 @@ namespace bella_rhino
                 Spacing = Size.Empty;
                 Padding = Padding.Empty;
                 UpdateSettings();
-                Rhino.RhinoApp.AppSettingsChanged += (s, e) => UpdateSettings();
+                FollowAppSettings(this, UpdateSettings);
             }
 
             public virtual void UpdateSettings()

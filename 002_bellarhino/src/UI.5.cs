@@ -174,9 +174,7 @@ namespace bella_rhino
                 _font = ControlFont;
                 _backupFont = _font;
                 UpdateSettings();
-                // The handler is never removed, so each Label stays subscribed to the application
-                // settings event for as long as that event is alive.
-                RhinoApp.AppSettingsChanged += (s, e) => { UpdateSettings(); };
+                FollowAppSettings(this, UpdateSettings);
             }
 
             public Label(string label) : this()
