@@ -100,8 +100,10 @@ namespace bella_rhino.Commands
           // With AcceptNothing, pressing Enter yields no option, which finishes option editing.
           if (opt == null) break; // we're done, Exit Loop
 
-          if (opt.Index == dirOpt) dir = opt.StringOptionValue;
-          else if (opt.Index == nameOpt) fname = opt.StringOptionValue;
+          // These options only show their current value; the new one is asked for.
+          string AskString(string current) { var gs = new GetString(); return gs.Get() == GetResult.String ? gs.StringResult() : current; }
+          if (opt.Index == dirOpt) dir = AskString(dir);
+          else if (opt.Index == nameOpt) fname = AskString(fname);
           else if (opt.Index == extOpt)
           {
             extInd = go.Option().CurrentListOptionIndex;
