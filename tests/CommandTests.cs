@@ -99,6 +99,9 @@ public class CommandTests {
 
     Assert.Contains("BellaCreateReference: Failure", Run("BellaCreateReference referencePath=/tmp/no_such_file.bsa Enter"));
     Assert.Single(doc.InstanceDefinitions);
+    // a path given, then Escape: nothing is placed
+    Assert.Contains("BellaCreateReference: Cancel", Run($"BellaCreateReference referencePath={file} Escape"));
+    Assert.Single(doc.Objects.OfType<InstanceObject>());
     Directory.Delete(dir, true);
   }
 

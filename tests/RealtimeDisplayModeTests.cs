@@ -72,6 +72,12 @@ public class RealtimeDisplayModeTests {
       doc.Layers.Modify(doc.Layers[layer], layer, true);
       RhinoApp.RaiseIdle();
       Assert.Equal("hidden", XformOf(scene, box)["visibility"].asString());
+
+      // Handed again after each change, the instance's xform still holds its mesh once and stands once in the world.
+      var xform = XformOf(scene, box);
+      Assert.Equal(1ul, xform["children"].inputCount());
+      var world = scene.world()["children"];
+      Assert.Single(Enumerable.Range(0, (int)world.inputCount()), i => world[(ulong)i].asNode() == xform);
     } finally {
       Rhino.Render.RealtimeDisplayMode.StopInView(view);
     }

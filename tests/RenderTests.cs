@@ -88,6 +88,9 @@ public class RenderTests {
     using (var image = new Bitmap(new MemoryStream(Convert.FromBase64String(base64))))
       Assert.Equal(new Size(32, 24), image.Size);
     Assert.Equal("Stopped rendering.", Call("Stop"));
+    // with no renderer there is no image, and asking again does not wait for one
+    Assert.Null(Image());
+    Assert.Null(Image());
   }
 }
 }
