@@ -506,14 +506,14 @@ namespace bella_rhino
             UI.GetValue(rhinoObject, "bella.mesh.subdivisionLevel", out int subdivisionLevelValue, -1);
             UI.GetValue(rhinoObject, "bella.mesh.subdivisionIprLevel", out int subdivisionIPRLevelValue, -1);
             UI.GetValue(rhinoObject, "bella.mesh.subdivisionScheme", out string subdivisionSchemeValue, "catmark");
-            UI.GetValue(rhinoObject, "bella.mesh.subdivisionVtxBoundaryInterp", out string subdivisionBoundayValue, "edgesAndCorners");
+            UI.GetValue(rhinoObject, "bella.mesh.subdivisionVtxBoundaryInterp", out string subdivisionBoundaryValue, "edgesAndCorners");
             UI.GetValue(rhinoObject, "bella.mesh.subdivisionFvarLinearInterp", out string subdivisionFvarLinearValue, "cornersPlus2");
             UI.GetValue(rhinoObject, "bella.mesh.subdivisionTriSubdiv", out string subdivisionTriSubdivValue, "smooth");
             UI.GetValue(rhinoObject, "bella.mesh.subdivisionMaxMemory", out int subdivisionMaxMemoryValue, 128);
             sdGroup["level"].set(subdivisionLevelValue);
             sdGroup["iprLevel"].set(subdivisionIPRLevelValue);
             sdGroup["scheme"].set(subdivisionSchemeValue);
-            sdGroup["vtxBoundaryInterp"].set(subdivisionBoundayValue);
+            sdGroup["vtxBoundaryInterp"].set(subdivisionBoundaryValue);
             sdGroup["fvarLinearInterp"].set(subdivisionFvarLinearValue);
             sdGroup["triSubdiv"].set(subdivisionTriSubdivValue);
             // maxMemory is stored unsigned, so a negative value would wrap.

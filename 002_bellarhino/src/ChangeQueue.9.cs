@@ -556,7 +556,7 @@ namespace bella_rhino
 
               var have_transmission		= HaveTexture(rm, pbr_opacity);
               var have_transmission_ior	= HaveTexture(rm, pbr_opacity_ior);
-              var have_transmission_roug	= HaveTexture(rm, pbr_opacity_roughness);
+              var have_transmission_roughness	= HaveTexture(rm, pbr_opacity_roughness);
 
               var have_alpha				= HaveTexture(rm, pbr_alpha);
 

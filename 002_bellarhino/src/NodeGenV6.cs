@@ -31,10 +31,10 @@ namespace bella_rhino
           // The provider is created and invoked through reflection rather than called directly, so
           // a missing or failing compiler surfaces as an exception caught below instead of a hard
           // link-time dependency.
-          var provideType = typeof(Microsoft.CSharp.CSharpCodeProvider);
-          object codeProvider = Activator.CreateInstance(provideType);
+          var providerType = typeof(Microsoft.CSharp.CSharpCodeProvider);
+          object codeProvider = Activator.CreateInstance(providerType);
           PlugIn.ConsoleWriteLine("CSharpCodeProvider -> {0}", codeProvider);
-          var csc = provideType.GetMethod("CompileAssemblyFromSource", new[] { typeof(CompilerParameters), typeof(string[]) });
+          var csc = providerType.GetMethod("CompileAssemblyFromSource", new[] { typeof(CompilerParameters), typeof(string[]) });
           PlugIn.ConsoleWriteLine("CSharpCodeProvider.CompileAssemblyFromSource");
           var cr = csc.Invoke(codeProvider, new object[] { cp, new string[] { code } }) as CompilerResults;
 

@@ -42,7 +42,7 @@ namespace bella_rhino
             /// <summary>
             /// Disabled takes priority over hover, so a disabled button never shows the hover pen.
             /// </summary>
-            private Pen CurrrentPen { get => Enabled ? _isMouseOver ? PenHover : PenNormal : PenDisabled; }
+            private Pen CurrentPen { get => Enabled ? _isMouseOver ? PenHover : PenNormal : PenDisabled; }
             protected override void OnPaint(PaintEventArgs e)
             {
                 base.OnPaint(e);
@@ -53,12 +53,12 @@ namespace bella_rhino
                 {
                     // The folder icon is filled rather than stroked, using the pen's brush, and is
                     // drawn 2 px below centre.
-                    e.Graphics.FillPath(CurrrentPen.Brush, GenFolderPath(cx, cy + 2, r));
+                    e.Graphics.FillPath(CurrentPen.Brush, GenFolderPath(cx, cy + 2, r));
                 }
                 else
                 {
                     // The browse glyph is drawn at 0.8 of the base radius, so r = 4.8.
-                    e.Graphics.DrawPath(CurrrentPen, GenBrowsePath(cx, cy, r * .8f));
+                    e.Graphics.DrawPath(CurrentPen, GenBrowsePath(cx, cy, r * .8f));
                 }
             }
         }

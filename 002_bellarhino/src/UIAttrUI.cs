@@ -643,8 +643,8 @@ namespace bella_rhino
       /// disabled case the name comes from disabledOutput, because output() is read only when the
       /// input is connected.
       /// </summary>
-      bool hasOuput() => _input.connected() || _input.outputDisabled();
-      string outputName() => hasOuput() ? _input.outputDisabled() ? _input.disabledOutput().node().displayName() + " : " + _input.disabledOutput().label() :
+      bool hasOutput() => _input.connected() || _input.outputDisabled();
+      string outputName() => hasOutput() ? _input.outputDisabled() ? _input.disabledOutput().node().displayName() + " : " + _input.disabledOutput().label() :
                          _input.output().node().displayName() + " : " + _input.output().label() : "select output";
 
       bool hasOutputLink() => _input.connected() || _input.outputDisabled();

@@ -748,14 +748,14 @@ namespace bella_rhino
                                     if (ext == ".")
                                         ext = "";
 
-                                    bool shudDir = ShouldUpdateUI(selection, Types.ContentKey("dir"), dir, out string newDir);
-                                    bool shudFile = ShouldUpdateUI(selection, Types.ContentKey("file"), file, out string newFile);
-                                    bool shudExt = ShouldUpdateUI(selection, Types.ContentKey("ext"), ext, out string newExt);
+                                    bool shouldUpdateDir = ShouldUpdateUI(selection, Types.ContentKey("dir"), dir, out string newDir);
+                                    bool shouldUpdateFile = ShouldUpdateUI(selection, Types.ContentKey("file"), file, out string newFile);
+                                    bool shouldUpdateExt = ShouldUpdateUI(selection, Types.ContentKey("ext"), ext, out string newExt);
 
-                                    if (shudDir || shudFile || shudExt) {
-                                        if (shudDir) dir = newDir;
-                                        if (shudFile) file = newFile;
-                                        if (shudExt) ext = newExt;
+                                    if (shouldUpdateDir || shouldUpdateFile || shouldUpdateExt) {
+                                        if (shouldUpdateDir) dir = newDir;
+                                        if (shouldUpdateFile) file = newFile;
+                                        if (shouldUpdateExt) ext = newExt;
 
                                         if (string.IsNullOrEmpty(dir)) dir = "";
                                         if (string.IsNullOrEmpty(file)) file = "";

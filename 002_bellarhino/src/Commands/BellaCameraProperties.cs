@@ -55,7 +55,7 @@ namespace bella_rhino.Commands
 
 				var focusMode    = go.CreateOptionList(dict, CameraPropsPage.Camera["focusMode"]);
 				var focusDist    = go.CreateOptionReal(dict, CameraPropsPage.Camera["focusDist"]);
-				var selectFocuDist = go.AddOption("selectFocusDist");
+				var selectFocusDist = go.AddOption("selectFocusDist");
 				var focusObjects = go.CreateOptionString(dict, CameraPropsPage.Camera["focusObjects"]);
 				var selectFocusObjects = go.AddOption("selectFocusObjects");
 				var exposureMode = go.CreateOptionList(dict, CameraPropsPage.Camera["exposureMode"]);
@@ -125,7 +125,7 @@ namespace bella_rhino.Commands
 				if (rc != Result.Success)
 					return rc;
 
-				if (opt.Index == selectFocuDist)
+				if (opt.Index == selectFocusDist)
 				{
 					var gp = new GetPoint();
 					gp.SetCommandPrompt("Select a point to focus");

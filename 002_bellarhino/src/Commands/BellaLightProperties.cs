@@ -47,7 +47,7 @@ namespace bella_rhino.Commands
 			// The multiplier has a lower bound of 0. Sides have a lower bound of 2, and size is
 			// limited to the range 0 to 120.
 			var mOption        = new OptionDouble(multiplier, true, 0.0);
-			var changeMutliply = false;
+			var changeMultiplier = false;
 
 			var shapes     = new List<string> { "rectangle", "disk", "polygon" };
 			// The stored shape string must be one of the entries in this list.
@@ -105,7 +105,7 @@ namespace bella_rhino.Commands
 				// These flags record which settings were touched, so that only those settings are
 				// written. Other settings on the lights keep their own values.
 				if (opt.Index == mOpt)
-					changeMutliply = true;
+					changeMultiplier = true;
 				else
 				if (opt.Index == shapeOpt)
 				{
@@ -144,14 +144,14 @@ namespace bella_rhino.Commands
 				}
 			}
 
-			var changedSomething = changeMutliply || changeShape || changeSides || changeSize || changeRadius || changeOutput || changeIesPath;
+			var changedSomething = changeMultiplier || changeShape || changeSides || changeSize || changeRadius || changeOutput || changeIesPath;
 			if (changedSomething)
 			{
 				// Each changed setting is written to every selected light, not only to the first
 				// one.
 				foreach (var light2 in lights)
 				{
-					if (changeMutliply) UI.OnApplyChangeToModel(light2, "bella.light.multiplier", mOption.CurrentValue, 1.0);
+					if (changeMultiplier) UI.OnApplyChangeToModel(light2, "bella.light.multiplier", mOption.CurrentValue, 1.0);
 					if (changeShape)    UI.OnApplyChangeToModel(light2, "bella.light.shape",      shapeStr,          "rectangle");
 					if (changeSides)    UI.OnApplyChangeToModel(light2, "bella.light.sides",      sidesOption.CurrentValue, 4);
 					if (changeSize)     UI.OnApplyChangeToModel(light2, "bella.light.size",       sizeOption.CurrentValue, 1.0);
