@@ -541,7 +541,7 @@ namespace bella_rhino
       // Reject bad meshes.
       var bad_nodes = new List<Tuple<bella.Node, string>>();
       var bad_node_names = new List<Guid>();
-      var abad_nodes = new bella.NodeVector();
+      var good_nodes = new bella.NodeVector();
       // checkMesh returns an empty string for a good mesh.
       for (var i = 0; i < domes.Count; i++)
       {
@@ -553,7 +553,7 @@ namespace bella_rhino
         }
         else
         {
-          abad_nodes.Add(node);
+          good_nodes.Add(node);
         }
       }
       foreach (var node in bad_nodes)
@@ -590,7 +590,7 @@ namespace bella_rhino
       }
 
       // Only meshes that passed checkMesh are optimized.
-      bella.Engine.optimizeMeshes(abad_nodes);
+      bella.Engine.optimizeMeshes(good_nodes);
       // From here on, later updates find and reuse existing nodes instead of creating them.
       _initialGeoDone = true;
     }

@@ -302,17 +302,17 @@ namespace bella_rhino
             // The pass kind comes from a case-insensitive substring of the pass name. Beauty takes
             // precedence over the others in the branches below.
             var isBeautyPass = pass.ContainsNoCase("beautyPass");
-            var isCrpytoPass = pass.ContainsNoCase("normalPass") || pass.ContainsNoCase("albedoPass");
+            var isNormalOrAlbedoPass = pass.ContainsNoCase("normalPass") || pass.ContainsNoCase("albedoPass");
             var isMaterialPass = pass.ContainsNoCase("materialPass") || pass.ContainsNoCase("objectPass") || pass.ContainsNoCase("zPass") || pass.ContainsNoCase("alphaPass");
 
             // An unrecognised pass name falls back to whichever buffer the image has, preferring
             // 8-bit RGBA over float RGB. With neither buffer, nothing is drawn.
-            if (!isBeautyPass && !isCrpytoPass && !isMaterialPass)
+            if (!isBeautyPass && !isNormalOrAlbedoPass && !isMaterialPass)
             {
                 if (image.rgba8() != IntPtr.Zero)
                     isBeautyPass = true;
                 else if (image.rgbf() != IntPtr.Zero)
-                    isCrpytoPass = true;
+                    isNormalOrAlbedoPass = true;
                 else
                     return false;
             }
@@ -321,7 +321,7 @@ namespace bella_rhino
             // false and raises no ImageUpdated.
             if (isBeautyPass && (image.rgba8() == IntPtr.Zero))
                 return false;
-            if ((isCrpytoPass || isMaterialPass) && (image.rgbf() == IntPtr.Zero))
+            if ((isNormalOrAlbedoPass || isMaterialPass) && (image.rgbf() == IntPtr.Zero))
                 return false;
 
             var winSize = window?.Size() ?? new Size();
@@ -447,7 +447,7 @@ namespace bella_rhino
                         window?.Invalidate();
                 }
             }
-            else if (isCrpytoPass)
+            else if (isNormalOrAlbedoPass)
             {
                 // Normal and albedo passes get a fresh 3-float-per-pixel buffer on every call.
                 float[] buff3 = new float[(winSize.Width * winSize.Height * 3)];

@@ -34,9 +34,9 @@ namespace bella_rhino
           var providerType = typeof(Microsoft.CSharp.CSharpCodeProvider);
           object codeProvider = Activator.CreateInstance(providerType);
           PlugIn.ConsoleWriteLine("CSharpCodeProvider -> {0}", codeProvider);
-          var csc = providerType.GetMethod("CompileAssemblyFromSource", new[] { typeof(CompilerParameters), typeof(string[]) });
+          var compileMethod = providerType.GetMethod("CompileAssemblyFromSource", new[] { typeof(CompilerParameters), typeof(string[]) });
           PlugIn.ConsoleWriteLine("CSharpCodeProvider.CompileAssemblyFromSource");
-          var cr = csc.Invoke(codeProvider, new object[] { cp, new string[] { code } }) as CompilerResults;
+          var cr = compileMethod.Invoke(codeProvider, new object[] { cp, new string[] { code } }) as CompilerResults;
 
           Assembly ca = null;
           // CompiledAssembly can throw when compilation produced errors, so the throw is swallowed

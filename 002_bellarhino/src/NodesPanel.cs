@@ -516,7 +516,7 @@ namespace bella_rhino
             // Fixed filters: abstract defs are always dropped and internal defs are always
             // dropped.
             bool notAbstract = true;
-            bool notInternal = false;
+            bool includeInternal = false;
             var categories = scene.defCategories();
             var defmap = new Dictionary<string, List<Node>>();
             foreach (string category in categories)
@@ -524,7 +524,7 @@ namespace bella_rhino
                 var defs = scene.defs(category).ToList();
                 if (notAbstract)
                     defs = defs.Where(x => !x.isAbstract()).ToList();
-                if (!notInternal)
+                if (!includeInternal)
                     defs = defs.Where(x => !x.isInternal()).ToList();
                 defmap[category] = defs;
             }
