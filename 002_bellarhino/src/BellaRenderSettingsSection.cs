@@ -150,45 +150,45 @@ namespace bella_rhino
 
 			outputUI = new UIExpander("Output") { IsExpanded = IsExpanded };
 			_layout.Rows.Add(outputUI);
-			nj(outputUI, _settings["outputName"]);
-			nj(outputUI, _beautyPass["outputExt"]);
-			nj(outputUI, _beautyPass["outputDepth"]);
-			nj(outputUI, _beautyPass["colorSpace"]);
-			nj(outputUI, _beautyPass["alpha"]);
+			AddAttrUI(outputUI, _settings["outputName"]);
+			AddAttrUI(outputUI, _beautyPass["outputExt"]);
+			AddAttrUI(outputUI, _beautyPass["outputDepth"]);
+			AddAttrUI(outputUI, _beautyPass["colorSpace"]);
+			AddAttrUI(outputUI, _beautyPass["alpha"]);
 			outputUI.AddSeparator();
-			nj(outputUI, _beautyPass["denoiseImage"]);
-			nj(outputUI, _beautyPass["startRendering"]);
-			nj(outputUI, _settings["strictExport"]);
+			AddAttrUI(outputUI, _beautyPass["denoiseImage"]);
+			AddAttrUI(outputUI, _beautyPass["startRendering"]);
+			AddAttrUI(outputUI, _settings["strictExport"]);
 
 			solverUI = new UIExpander("Solver") { IsExpanded = IsExpanded };
 			_layout.Rows.Add(solverUI);
-			nj(solverUI, _beautyPass["solver"]);
-			nj(solverUI, _beautyPass["targetLevel"]);
-			nj(solverUI, _beautyPass["targetNoise"]);
-			nj(solverUI, _beautyPass["timeLimit"]);
-			nj(solverUI, _settings["threads"]);
-			nj(solverUI, _settings["useGpu"]);
+			AddAttrUI(solverUI, _beautyPass["solver"]);
+			AddAttrUI(solverUI, _beautyPass["targetLevel"]);
+			AddAttrUI(solverUI, _beautyPass["targetNoise"]);
+			AddAttrUI(solverUI, _beautyPass["timeLimit"]);
+			AddAttrUI(solverUI, _settings["threads"]);
+			AddAttrUI(solverUI, _settings["useGpu"]);
 
 			overridesUI = new UIExpander("Defaults & Overrides") { IsExpanded = IsExpanded };
 			_layout.Rows.Add(overridesUI);
-			nj(overridesUI, _settings["overrideMaterial"]);
+			AddAttrUI(overridesUI, _settings["overrideMaterial"]);
 			overridesUI.AddSeparator();
-			nj(overridesUI, _settings["subdivLevel"]);
-			nj(overridesUI, _settings["iprSubdivLevel"]);
-			nj(overridesUI, _settings["maxSubdivLevel"]);
+			AddAttrUI(overridesUI, _settings["subdivLevel"]);
+			AddAttrUI(overridesUI, _settings["iprSubdivLevel"]);
+			AddAttrUI(overridesUI, _settings["maxSubdivLevel"]);
 			overridesUI.AddSeparator();
-			nj(overridesUI, _settings["bevel"]);
-			nj(overridesUI, _settings["displacement"]);
+			AddAttrUI(overridesUI, _settings["bevel"]);
+			AddAttrUI(overridesUI, _settings["displacement"]);
 
 			// The light group starts in the opposite state to the other groups: collapsed on Rhino
 			// 8 and later, expanded before.
 			lightsUI = new UIExpander("Light Multipliers") { IsExpanded = !IsExpanded };
 			_layout.Rows.Add(lightsUI);
-			nj(lightsUI, _beautyPass["allMultiplier"]);
-			nj(lightsUI, _beautyPass["areaMultiplier"]);
-			nj(lightsUI, _beautyPass["spotMultiplier"]);
-			nj(lightsUI, _beautyPass["pointMultiplier"]);
-			nj(lightsUI, _beautyPass["directionalMultiplier"]);
+			AddAttrUI(lightsUI, _beautyPass["allMultiplier"]);
+			AddAttrUI(lightsUI, _beautyPass["areaMultiplier"]);
+			AddAttrUI(lightsUI, _beautyPass["spotMultiplier"]);
+			AddAttrUI(lightsUI, _beautyPass["pointMultiplier"]);
+			AddAttrUI(lightsUI, _beautyPass["directionalMultiplier"]);
 
 			_layout.Rows.Add(new Label());
 
@@ -303,7 +303,7 @@ namespace bella_rhino
 		}
 		
 		/// <summary>
-		/// Relies on the order of the nj calls for solverUI: row 0 is solver, row 1 targetLevel,
+		/// Relies on the order of the AddAttrUI calls for solverUI: row 0 is solver, row 1 targetLevel,
 		/// row 2 targetNoise. Reordering those calls shows or hides the wrong control. When the
 		/// rows are absent, a detached Label is returned, so the visibility change has no effect.
 		/// </summary>
@@ -501,7 +501,7 @@ namespace bella_rhino
 		/// Wraps an input in UI.AttrUI, registers the control
 		/// and adds its row to the expander.
 		/// </summary>
-		private void nj(UIExpander expander, bella.Input input, Action<UIAttrUI> onBrowse = null)
+		private void AddAttrUI(UIExpander expander, bella.Input input, Action<UIAttrUI> onBrowse = null)
 		{
 			// Every control goes into _ctrls. OnDataChanged, ApplyChangeToModel and the height
 			// calculation all walk that list.

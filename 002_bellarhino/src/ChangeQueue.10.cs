@@ -424,7 +424,7 @@ namespace bella_rhino
             return TryReadTag(doubleTag, 1.0, ref val, xml) || TryReadTag(floatTag, 1.0 / 100.0, ref val, xml);
         }
 
-        private static bool TryReadTag(string tag, double factor, ref double tmp, string xml)
+        private static bool TryReadTag(string tag, double factor, ref double result, string xml)
         {
             try
             {
@@ -442,7 +442,7 @@ namespace bella_rhino
                 // same under any system locale.
                 if (double.TryParse(valueString, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
-                    tmp = value * factor;
+                    result = value * factor;
                     return true;
                 }
             }

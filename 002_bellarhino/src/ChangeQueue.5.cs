@@ -156,11 +156,11 @@ namespace bella_rhino
                 }
             }
 
-            var pc = CheckMeshes(meshes, out statuses);
-            var pols = GetPolys(meshes, out polys);
-            var pts = GetPoints(meshes, out points);
-            var nivs = GetNorms(meshes, out norms);
-            var uions = GetUVs(meshes, mappingChannels, mapType, out nUVChannels, out usesMeshUVs, out uvs);
+            var badMeshCount = CheckMeshes(meshes, out statuses);
+            var polyCount = GetPolys(meshes, out polys);
+            var pointCount = GetPoints(meshes, out points);
+            var normCount = GetNorms(meshes, out norms);
+            var uvCount = GetUVs(meshes, mappingChannels, mapType, out nUVChannels, out usesMeshUVs, out uvs);
 
             // This always returns true. Problems found by CheckMeshes come back only through
             // statuses.

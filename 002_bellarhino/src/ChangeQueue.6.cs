@@ -370,8 +370,8 @@ namespace bella_rhino
           if (!bellaMesh) continue;
 
           // Create separate Xforms nodes for each Rhino Instance (containing a common geometry node).
-          var najInstance = instances[0];
-          var meshID = najInstance.InstanceId;
+          var firstInstance = instances[0];
+          var meshID = firstInstance.InstanceId;
           
           if (has_non_default_xform)
           {
@@ -398,7 +398,7 @@ namespace bella_rhino
           mchild["visibility"].set("inherit");
           // The box's unit transform is applied before the instance transform;
           // ApplyDynamicObjectTransforms repeats this order.
-          mchild["steps"][0uL]["xform"].set(xform * najInstance.Transform.ToMat4());
+          mchild["steps"][0uL]["xform"].set(xform * firstInstance.Transform.ToMat4());
           if (!mchild_existed) mchild["children"].appendElement().set(bellaMesh);
           if (this.ForExport)
           {
@@ -605,18 +605,18 @@ namespace bella_rhino
       // NOTE: We need to Apply changes even if the scene is not in a changes group.
       //       ChangeQueue will send xform updates as they happen instead of
       //       during 'end changes', etc.
-      foreach (var dyno in dynamicObjectTransforms)
+      foreach (var dynamicTransform in dynamicObjectTransforms)
       {
-        var xform_name = util.NameFromHash(dyno.MeshInstanceId);
+        var xform_name = util.NameFromHash(dynamicTransform.MeshInstanceId);
         var xform = _scene.findNode(xform_name);
         // Transforms for instances without an xform node are ignored.
         if (xform)
         {
-          var mat = Extensions.ToMat4(dyno.Transform);
-          if (this.instancesToNonMeshes.TryGetValue(dyno.MeshInstanceId, out var objId))
+          var mat = Extensions.ToMat4(dynamicTransform.Transform);
+          if (this.instancesToNonMeshes.TryGetValue(dynamicTransform.MeshInstanceId, out var objId))
           {
-            if (this._doc?.Objects?.FindId(objId) is BellaBox bob)
-              mat = bob.GetUnitXformScaled(1.0) * mat;
+            if (this._doc?.Objects?.FindId(objId) is BellaBox bellaBox)
+              mat = bellaBox.GetUnitXformScaled(1.0) * mat;
           }
           xform["steps"][0uL]["xform"].set(mat);
         }

@@ -102,15 +102,15 @@ namespace bella_rhino
         public static bool RenderingInViewport => ActiveChangeQueues.Count > 0;
         /// <summary>
         /// Every queue action runs under the shared lock and skips disposed queues. Callers should
-        /// keep foo short and must not call back into ExecuteOnActiveQueues from inside it.
+        /// keep action short and must not call back into ExecuteOnActiveQueues from inside it.
         /// </summary>
-        public static void ExecuteOnActiveQueues(System.Action<ChangeQueue> foo)
+        public static void ExecuteOnActiveQueues(System.Action<ChangeQueue> action)
         {
             lock (_lock)
             {
                 foreach (var cq in ActiveChangeQueues)
                 {
-                    if (!cq._disposed) foo(cq);
+                    if (!cq._disposed) action(cq);
                 }
             }
         }

@@ -91,54 +91,54 @@ namespace bella_rhino
               // Reflection needs the exact parameter list of this overload. Null options and
               // encoding take Roslyn's defaults, and the empty path means the tree has no file
               // name.
-              dynamic sI = csharpSyntaxTreeType.GetMethod("ParseText", new Type[] { typeof(string), csharpParseOptionsType, typeof(string), typeof(System.Text.Encoding), typeof(System.Threading.CancellationToken)}).Invoke(null, new object[] { code, null, String.Empty, null, new System.Threading.CancellationToken() });
+              dynamic syntaxTree = csharpSyntaxTreeType.GetMethod("ParseText", new Type[] { typeof(string), csharpParseOptionsType, typeof(string), typeof(System.Text.Encoding), typeof(System.Threading.CancellationToken)}).Invoke(null, new object[] { code, null, String.Empty, null, new System.Threading.CancellationToken() });
 
               PlugIn.ConsoleWriteLine("MetadataReference.CreateFromFile 0");
               // References are the running core library, RhinoCommon and this plug-in, so the
               // generated code can use types from all three.
-              dynamic mR0 = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { typeof(object).Assembly.Location, null, null });
+              dynamic coreLibReference = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { typeof(object).Assembly.Location, null, null });
 
               PlugIn.ConsoleWriteLine("MetadataReference.CreateFromFile 1");
-              dynamic mR1 = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { typeof(Rhino.RhinoDoc).Assembly.Location, null, null });
+              dynamic rhinoCommonReference = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { typeof(Rhino.RhinoDoc).Assembly.Location, null, null });
 
               PlugIn.ConsoleWriteLine("MetadataReference.CreateFromFile 2");
-              dynamic mR2 = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { Assembly.GetExecutingAssembly().Location, null, null });
+              dynamic pluginReference = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { Assembly.GetExecutingAssembly().Location, null, null });
 
-              dynamic mrD0 = null;
-              dynamic mrD1 = null;
+              dynamic mscorlibReference = null;
+              dynamic systemRuntimeReference = null;
 
               if (!string.IsNullOrWhiteSpace(mscorlibPath) && !string.IsNullOrWhiteSpace(systemRuntimePath))
               {
                 PlugIn.ConsoleWriteLine("MetadataReference.CreateFromFile 3");
-                mrD0 = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { mscorlibPath, null, null });
+                mscorlibReference = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { mscorlibPath, null, null });
                 PlugIn.ConsoleWriteLine("MetadataReference.CreateFromFile 4");
-                mrD1 = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { systemRuntimePath, null, null });
+                systemRuntimeReference = metadataReferenceType.GetMethod("CreateFromFile", new Type[] { typeof(string), metadataReferencePropertiesType, documentationProviderType }).Invoke(null, new object[] { systemRuntimePath, null, null });
               }
 
               PlugIn.ConsoleWriteLine("Array.CreateInstance SyntaxTree[]");
               // The array is built with the runtime SyntaxTree type because Create needs a typed
               // SyntaxTree[], not object[].
-              dynamic a0 = Array.CreateInstance(syntaxTreeType, 1);
-              a0.SetValue(sI, 0);
+              dynamic syntaxTrees = Array.CreateInstance(syntaxTreeType, 1);
+              syntaxTrees.SetValue(syntaxTree, 0);
 
               PlugIn.ConsoleWriteLine("Array.CreateInstance MetadataReference[]");
               // Three fixed references plus one slot per optional core reference. Both optional
               // ones are set together (the check before them requires both paths), so the length
               // is 3 on .NET Framework and 5 otherwise.
-              dynamic a1 = Array.CreateInstance(metadataReferenceType, 3 + (mrD0 == null ? 0 : 1) + (mrD1 == null ? 0 : 1));
-              a1.SetValue(mR0, 0);
-              a1.SetValue(mR1, 1);
-              a1.SetValue(mR2, 2);
+              dynamic references = Array.CreateInstance(metadataReferenceType, 3 + (mscorlibReference == null ? 0 : 1) + (systemRuntimeReference == null ? 0 : 1));
+              references.SetValue(coreLibReference, 0);
+              references.SetValue(rhinoCommonReference, 1);
+              references.SetValue(pluginReference, 2);
 
-              if (mrD0 != null)
+              if (mscorlibReference != null)
               {
-                a1.SetValue(mrD0, 3);
+                references.SetValue(mscorlibReference, 3);
               }
-              if (mrD1 != null)
+              if (systemRuntimeReference != null)
               {
-                // Index 4 relies on mrD0 having taken index 3, which the shared condition
+                // Index 4 relies on mscorlibReference having taken index 3, which the shared condition
                 // guarantees.
-                a1.SetValue(mrD1, 4);
+                references.SetValue(systemRuntimeReference, 4);
               }
 
               // A fresh GUID gives each compilation a distinct assembly name, so repeated calls in
@@ -148,7 +148,7 @@ namespace bella_rhino
 
               // Arguments are positional and must match one constructor's parameter order and
               // count exactly, or Activator throws.
-              dynamic aCS = Activator.CreateInstance(
+              dynamic compilationOptions = Activator.CreateInstance(
                               csharpCompilationOptionsType,
                               Enum.ToObject(outputKindType, 2), // outputKind: DynamicallyLinkedLibrary
                               false,            // reportSuppressedDiagnostics
@@ -180,13 +180,13 @@ namespace bella_rhino
               PlugIn.ConsoleWriteLine("CSharpCompilation.Create");
               // Only this four-argument overload is looked up. If its signature changes, GetMethod
               // returns null and the call throws into the inner catch.
-              dynamic cC = csharpCompilationType.GetMethod("Create", new Type[] { typeof(string), syntaxTreeType.MakeArrayType(), metadataReferenceType.MakeArrayType(), csharpCompilationOptionsType }).Invoke(null, new object[] { name, a0, a1, aCS });
+              dynamic compilation = csharpCompilationType.GetMethod("Create", new Type[] { typeof(string), syntaxTreeType.MakeArrayType(), metadataReferenceType.MakeArrayType(), csharpCompilationOptionsType }).Invoke(null, new object[] { name, syntaxTrees, references, compilationOptions });
 
               using (MemoryStream memStream = new MemoryStream())
               {
                 // Bound at run time by the dynamic binder, because the compilation's type is
                 // unknown at compile time.
-                dynamic emitResult = cC.Emit(memStream);
+                dynamic emitResult = compilation.Emit(memStream);
 
                 memStream.Seek(0, SeekOrigin.Begin);  // reset stream
 

@@ -1427,10 +1427,10 @@ namespace bella_rhino
                         Padding = new Eto.Drawing.Padding(12),
                         Content = text,
                     };
-                    text.KeyUp += (sss, eee) => {
+                    text.KeyUp += (s, e) => {
                         if (_disposed)
                             return;
-                        switch (eee.Key)
+                        switch (e.Key)
                         {
                             case Keys.Escape: ok = false; dlg.Close(); break;
                             case Keys.Tab:

@@ -4,7 +4,7 @@
 //    and UI.2.cs are the built form (UI.cs now also makes the BellaMaterial.SetPbrPath call of
 //    PathSetter.Set).
 // 2) UIAttrUI.cs (former lines 117-118, 129-130, 140-141): the TupleUI, ColorSlider and MatUI
-//    handlers of AttrUI.CreateCtrl; the built form is AttrUI.jk, ColorSliderChange and MatChange
+//    handlers of AttrUI.CreateCtrl; the built form is AttrUI.TupleChange, ColorSliderChange and MatChange
 //    in UI.7.cs, which those lines now use.
 using Eto.Drawing;
 using Eto.Forms;

@@ -122,10 +122,10 @@ namespace bella_rhino
 
         internal partial class AttrUI: IDisposable
         {
-            internal sealed partial class jk
+            internal sealed partial class TupleChange
             {
-                public UI.AttrUI awd;
-                public UI.TupleUI c;
+                public UI.AttrUI attr;
+                public UI.TupleUI tupleUI;
 
                 /// <summary>
                 /// Pushes the edited value in three steps: the bella input, then the render model,
@@ -136,38 +136,38 @@ namespace bella_rhino
                 {
                     // Only vector, point and quaternion types are handled; any other input type
                     // leaves everything unchanged.
-                    switch (awd._input.type())
+                    switch (attr._input.type())
                     {
                         case AttrType.Vec2:
-                            awd._input.setVec2(c.Vec2);
-                            awd.ApplyChangeToModel(c.Vec2.ToVector2d(), commit);
-                            if (commit) awd._onChange?.Invoke(awd);
+                            attr._input.setVec2(tupleUI.Vec2);
+                            attr.ApplyChangeToModel(tupleUI.Vec2.ToVector2d(), commit);
+                            if (commit) attr._onChange?.Invoke(attr);
                             break;
                         case AttrType.Pos2:
-                            awd._input.setPos2(c.Pos2);
-                            awd.ApplyChangeToModel(c.Pos2.ToPoint2d(), commit);
-                            if (commit) awd._onChange?.Invoke(awd);
+                            attr._input.setPos2(tupleUI.Pos2);
+                            attr.ApplyChangeToModel(tupleUI.Pos2.ToPoint2d(), commit);
+                            if (commit) attr._onChange?.Invoke(attr);
                             break;
                         case AttrType.Vec3:
-                            awd._input.setVec3(c.Vec3);
-                            awd.ApplyChangeToModel(c.Vec3.ToVector3d(), commit);
-                            if (commit) awd._onChange?.Invoke(awd);
+                            attr._input.setVec3(tupleUI.Vec3);
+                            attr.ApplyChangeToModel(tupleUI.Vec3.ToVector3d(), commit);
+                            if (commit) attr._onChange?.Invoke(attr);
                             break;
                         case AttrType.Pos3:
-                            awd._input.setPos3(c.Pos3);
-                            awd.ApplyChangeToModel(c.Pos3.ToPoint3d(), commit);
-                            if (commit) awd._onChange?.Invoke(awd);
+                            attr._input.setPos3(tupleUI.Pos3);
+                            attr.ApplyChangeToModel(tupleUI.Pos3.ToPoint3d(), commit);
+                            if (commit) attr._onChange?.Invoke(attr);
                             break;
                         // Both four-component vectors and quaternions reach the model as Point4d.
                         case AttrType.Vec4:
-                            awd._input.setVec4(c.Vec4);
-                            awd.ApplyChangeToModel(c.Vec4.ToPoint4d(), commit);
-                            if (commit) awd._onChange?.Invoke(awd);
+                            attr._input.setVec4(tupleUI.Vec4);
+                            attr.ApplyChangeToModel(tupleUI.Vec4.ToPoint4d(), commit);
+                            if (commit) attr._onChange?.Invoke(attr);
                             break;
                         case AttrType.Quat:
-                            awd._input.setQuat(c.Quat);
-                            awd.ApplyChangeToModel(c.Quat.ToPoint4d(), commit);
-                            if (commit) awd._onChange?.Invoke(awd);
+                            attr._input.setQuat(tupleUI.Quat);
+                            attr.ApplyChangeToModel(tupleUI.Quat.ToPoint4d(), commit);
+                            if (commit) attr._onChange?.Invoke(attr);
                             break;
                     }
                 }

@@ -237,10 +237,10 @@ namespace bella_rhino
                         }
                         else if(_isDisp)
                         {
-                            var rhinoSffs = RhinoDoc.ActiveDoc?.RenderTextures;
-                            if (rhinoSffs != null && rhinoSffs?.Count > 0)
+                            var renderTextures = RhinoDoc.ActiveDoc?.RenderTextures;
+                            if (renderTextures != null && renderTextures?.Count > 0)
                             {
-                                foreach (var item in rhinoSffs)
+                                foreach (var item in renderTextures)
                                 {
                                     if (item.TypeId == Types.TypeIDFor("displacementMap"))
                                         lb2.Items.Add(item.Name, item.Id.ToString());

@@ -515,9 +515,9 @@ namespace bella_rhino
                         if (ctrl is DropDown dd)
                         {
                             // A string enum is matched by its text to find the dropdown index.
-                            if (!dict.TryGetString(key, out string fu))
-                                fu = input.defaultVal("");
-                            int itemIndex = (int)input.findEnumItem(fu).index();
+                            if (!dict.TryGetString(key, out string itemName))
+                                itemName = input.defaultVal("");
+                            int itemIndex = (int)input.findEnumItem(itemName).index();
                             if (dd.SelectedIndex != itemIndex)
                                 dd.SelectedIndex = itemIndex;
                         }

@@ -114,8 +114,8 @@ namespace bella_rhino
             else
             {
               _ctrl = new TupleUI(_input);
-              var tj = new jk { awd = this, c = (TupleUI)_ctrl };
-              ((TupleUI)_ctrl).ValueChanging += tj.OnChanging; ((TupleUI)_ctrl).ValueChanged += tj.OnCommit;
+              var tc = new TupleChange { tupleUI = (TupleUI)_ctrl, attr = this };
+              ((TupleUI)_ctrl).ValueChanging += tc.OnChanging; ((TupleUI)_ctrl).ValueChanged += tc.OnCommit;
             }
 
             _clear.MouseDown += (s, e) => { ClearContent(); };

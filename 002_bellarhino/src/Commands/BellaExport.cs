@@ -121,10 +121,10 @@ namespace bella_rhino.Commands
             };
             // With three extensions the summary reads *.bsx,*.bsa,*.bsz and the pattern reads
             // *.bsx;*.bsa;*.bsz.
-            var ast = string.Join(",*", xs.ToArray());
-            var obl = string.Join(";*", xs.ToArray());
+            var extSummary = string.Join(",*", xs.ToArray());
+            var extPattern = string.Join(";*", xs.ToArray());
             var sfd = new SaveFileDialog();
-            sfd.Filter = $"All (*{ast})|*{obl}|" + string.Join("|", filters.ToArray());
+            sfd.Filter = $"All (*{extSummary})|*{extPattern}|" + string.Join("|", filters.ToArray());
             sfd.FileName = fname + ext;
             if (sfd.ShowSaveDialog())
             {
