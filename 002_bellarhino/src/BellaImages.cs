@@ -62,7 +62,7 @@ namespace bella_rhino
         /// render, leaving the fallback to the caller. The size is raised to at least 10, e.g. 4
         /// becomes 10.
         /// </summary>
-        public static Eto.Drawing.Image GetImageFromSvg(string svg, int size = 22)
+        public static Eto.Drawing.Image GetImageFromSvg(string svg, int size = s_nodeImageSize)
         {
             size = Math.Max(10, size);
 
@@ -116,7 +116,7 @@ namespace bella_rhino
             return null;
         }
 
-        public static Eto.Drawing.Image GetImageFromResources(string id, int size = 22)
+        public static Eto.Drawing.Image GetImageFromResources(string id, int size = s_nodeImageSize)
         {
             size = Math.Max(10, size);
 
@@ -164,7 +164,7 @@ namespace bella_rhino
         /// <summary>
         /// Checks the cache first, then the scene's svg, then the built-in pictures.
         /// </summary>
-        public static Eto.Drawing.Image GetImageForID(string id, int size = 22)
+        public static Eto.Drawing.Image GetImageForID(string id, int size = s_nodeImageSize)
         {
             size = Math.Max(10, size);
 
@@ -190,7 +190,7 @@ namespace bella_rhino
         /// <summary>
         /// The node's type is the cache key, so all nodes of one type share one icon per size.
         /// </summary>
-        public static Eto.Drawing.Image GetImageForNode(bella.Node node, int size = 22)
+        public static Eto.Drawing.Image GetImageForNode(bella.Node node, int size = s_nodeImageSize)
         {
             size = Math.Max(10, size);
 
