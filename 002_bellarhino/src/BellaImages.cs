@@ -155,7 +155,7 @@ namespace bella_rhino
                 bmp.Save(m, System.Drawing.Imaging.ImageFormat.Png);
 
                 Eto.Drawing.Bitmap eto_img = new Eto.Drawing.Bitmap(m);
-                Eto.Drawing.Bitmap scaled_img = new Eto.Drawing.Bitmap((Eto.Drawing.Image)eto_img, size, size, ImageInterpolation.Default);
+                Eto.Drawing.Bitmap scaled_img = new Eto.Drawing.Bitmap(eto_img, size, size, ImageInterpolation.Default);
 
                 return SetCachedImage(id, size, scaled_img);
             }

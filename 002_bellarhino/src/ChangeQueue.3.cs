@@ -646,7 +646,7 @@ internal partial class ChangeQueue : Rhino.Render.ChangeQueue.ChangeQueue
             // back to no gamma.
             if (GetPostProcessGammaOn(lw)) {
                 // Rhino docs say lw.PostProcessGamma This is a display gamma, not a file gamma.  It should be something like 2.2, not 0.45 
-                gamma = (float)lw.PostProcessGamma;
+                gamma = lw.PostProcessGamma;
             } else
                 gamma = 1; //disable gamma correction
             // Listeners get 1 when gamma is off; any exception in this handler is swallowed.

@@ -584,7 +584,7 @@ namespace bella_rhino
                                 defMatNode = defM;
                         }
                     }
-                if (!defMatNode && defMatRM != null) defMatNode = TranslateMaterial(defMatRM) as bella.Node;
+                if (!defMatNode && defMatRM != null) defMatNode = TranslateMaterial(defMatRM);
                 settings["defaultMaterial"].setNode(defMatNode);
 
                 var ovrMatNode = bella.Node.Empty;
@@ -604,7 +604,7 @@ namespace bella_rhino
                                 ovrMatNode = ovrM;
                         }
                     }
-                if (!ovrMatNode && ovrMatRM != null) ovrMatNode = TranslateMaterial(ovrMatRM) as bella.Node;
+                if (!ovrMatNode && ovrMatRM != null) ovrMatNode = TranslateMaterial(ovrMatRM);
                 settings["overrideMaterial"].setNode(ovrMatNode);
             }
             catch (System.Exception) { }

@@ -29,7 +29,7 @@ namespace bella_rhino
             if (rm.CppPointer != IntPtr.Zero)
             {
                 ret.on = rm.GetTextureOnFromUsage(textureType);
-                ret.rtex = rm.GetTextureFromUsage(textureType) as RenderTexture;
+                ret.rtex = rm.GetTextureFromUsage(textureType);
             }
             else
             {
@@ -482,23 +482,23 @@ namespace bella_rhino
             public bool UsesBellaDiffTex(RenderMaterial rm)
         {
             // The material is checked directly first, then the resolved underlying one.
-            RenderTexture tex = rm.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Diffuse) as RenderTexture;
+            RenderTexture tex = rm.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Diffuse);
             if (tex is BellaTexture)
                 return true;
 
             rm = BellaMaterial.FindRenderMaterial(rm, true, _doc);
-            tex = rm?.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Diffuse) as RenderTexture;
+            tex = rm?.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Diffuse);
             return tex is BellaTexture;
         }
 
         public bool UsesBellaBumpTex(RenderMaterial rm)
         {
-            RenderTexture tex = rm.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Bump) as RenderTexture;
+            RenderTexture tex = rm.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Bump);
             if (tex is BellaTexture)
                 return true;
 
             rm = BellaMaterial.FindRenderMaterial(rm, true, _doc);
-            tex = rm?.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Bump) as RenderTexture;
+            tex = rm?.GetTextureFromUsage(RenderMaterial.StandardChildSlots.Bump);
             return tex is BellaTexture;
         }
 

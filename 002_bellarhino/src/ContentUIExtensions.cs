@@ -26,7 +26,7 @@ namespace bella_rhino
         public static void AddChannelUI(this IContentUI ui, Node prototype) 
         {
             // Slider for channels 1 to 16 in whole steps.
-            var channelUI = new UI.NumericSlider((double)1, (double)1, (double)16, (double)1, 8, (double)1, (int)0);
+            var channelUI = new UI.NumericSlider(1, 1, 16, 1, 8, 1, 0);
             channelUI.ValueChanged += (s, e) =>
             { 
                 if (_updating) return;
@@ -93,7 +93,7 @@ namespace bella_rhino
             // The slider is shown only for texture and pbr prototypes, though the handler is
             // attached in either case.
             if(prototype.isTypeOf(new StringVector() { "texture", "pbr"})) 
-                ui.AppendCustomUI(ChannelLabel, (UI.NumericSlider)channelUI);
+                ui.AppendCustomUI(ChannelLabel, channelUI);
         }
         /// <summary>
         /// Called in UpdateCustomUI of every texture; updates the UV Channel slider widget.

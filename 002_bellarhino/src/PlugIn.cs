@@ -3075,7 +3075,7 @@ namespace bella_rhino
                         // The engine pixels are RGBA, while a 32bpp GDI bitmap stores BGR(x). Red
                         // and blue are swapped as each pixel is copied. This loop assumes each row
                         // is exactly width * 4 bytes.
-                        byte* rgba = (byte*)(void*)(IntPtr)image.rgba8();
+                        byte* rgba = (byte*)(void*)image.rgba8();
                         byte* scan0 = (byte*)(void*)data.Scan0;
 
                         for (int y = 0; y < height; ++y)

@@ -48,7 +48,7 @@ namespace bella_rhino
     public static Type TypeFor(Guid contentTypeID)
     {
       Type type;
-      return Types.s_typesByContentID.TryGetValue(contentTypeID, out type) ? type : (Type)null;
+      return Types.s_typesByContentID.TryGetValue(contentTypeID, out type) ? type : null;
     }
     public static string NodeTypeFor(Guid contentTypeID)
     {

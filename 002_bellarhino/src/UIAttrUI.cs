@@ -597,7 +597,7 @@ namespace bella_rhino
                 int index = matchingEnumIndex();
                 if (index > -1)
                   if (combo.SelectedIndex != index)
-                    combo.SelectedIndex = (int)index;
+                    combo.SelectedIndex = index;
                 return true;
               }
               break;
