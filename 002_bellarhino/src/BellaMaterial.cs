@@ -1889,14 +1889,12 @@ namespace bella_rhino
 
 		internal static BellaMaterial FindBellaMaterial(RenderContent rc, RhinoDoc doc = null)
 		{
-			var bm = FindRenderMaterial(rc, true, doc);
-			return bm as BellaMaterial;
+			return FindRenderMaterial(rc, true, doc) as BellaMaterial;
 		}
 
 		internal static bool IsBellaMaterial(RenderContent rc, RhinoDoc doc = null)
 		{
-			var bm = FindRenderMaterial(rc, true, doc);
-			return bm is BellaMaterial;
+			return FindRenderMaterial(rc, true, doc) is BellaMaterial;
 		}
 
 		internal static BellaMaterial FindBellaMaterialRelated(RenderContent rc, RhinoDoc doc = null)

@@ -27,8 +27,7 @@ namespace bella_rhino
         {
             // The panel is opened by the GUID of the RenderPanel type, so that type's Guid
             // attribute must match the id the panel was registered under.
-            var id = typeof(RenderPanel).GUID;
-            Rhino.UI.Panels.OpenPanel(id);
+            Rhino.UI.Panels.OpenPanel(typeof(RenderPanel).GUID);
             return Result.Success;
         }
     }

@@ -377,8 +377,7 @@ namespace bella_rhino
                         return textures.First();
                     else if (textures.Count > 1)
                     {
-                        var ti = textures.FirstOrDefault((x) => x.RenderHashWithoutLocalMapping == rt.RenderHashWithoutLocalMapping);
-                        return ti ?? textures.FirstOrDefault();
+                        return textures.FirstOrDefault((x) => x.RenderHashWithoutLocalMapping == rt.RenderHashWithoutLocalMapping) ?? textures.FirstOrDefault();
                     }
                 }
 
@@ -410,8 +409,7 @@ namespace bella_rhino
 
         internal static BellaTexture FindBellaTexture(RenderContent rc, RhinoDoc doc = null)
         {
-            var rt = FindRenderTexture(rc, true, doc);
-            return rt as BellaTexture;
+            return FindRenderTexture(rc, true, doc) as BellaTexture;
         }
 
         internal static bool IsBellaTexture(RenderContent rc, RhinoDoc doc = null) { return rc is BellaTexture || FindRenderTexture(rc, true, doc) is BellaTexture; }

@@ -64,8 +64,7 @@ namespace bella_rhino
         public override Icon PageIcon(Size sizeInPixels)
         {
             var bitmap = new Bitmap(bella_rhino.Properties.Resources.b512, sizeInPixels);
-            var icon = Icon.FromHandle(bitmap.GetHicon());
-            return icon;
+            return Icon.FromHandle(bitmap.GetHicon());
         }
 
         // Add our nice UI panel
@@ -78,8 +77,7 @@ namespace bella_rhino
         {
             // An empty selection hides the page before any type test.
             if (0 == e.ObjectCount) return false;
-            var type = ObjectType.ClipPlane;
-            if (e.IncludesObjectsType(type)) return true;
+            if (e.IncludesObjectsType(ObjectType.ClipPlane)) return true;
             return false;
         }
 

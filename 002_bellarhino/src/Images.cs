@@ -64,8 +64,7 @@ namespace bella_rhino {
         // GetHicon returns a handle value that is never null; the null check only covers a null
         // bitmap from the fallback conversion.
         if (!(hicon is null || hicon == System.IntPtr.Zero)) {
-          var icon = System.Drawing.Icon.FromHandle(bmp!.GetHicon());
-          return icon;
+          return System.Drawing.Icon.FromHandle(bmp!.GetHicon());
         }
       } catch (Exception e) {
         bella.bella.logError($"{e}");

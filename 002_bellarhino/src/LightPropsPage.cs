@@ -564,8 +564,7 @@ namespace bella_rhino
                 // line, and the "-" form runs the command without a dialog. _Enter ends the option
                 // prompt. Underscores keep command and option names independent of the interface
                 // language.
-                var runner = $"!_NoEcho -{type} {adjName} {val} _Enter";
-                RhinoApp.RunScript(runner, false);
+                RhinoApp.RunScript($"!_NoEcho -{type} {adjName} {val} _Enter", false);
 
                 // Most changes won't cause more to be enabled/disabled, but,
                 // going from point->rectangular selections can

@@ -183,8 +183,7 @@ namespace bella_rhino
       }
       else
       {
-        var guid = FormatGuid(bella.bella.md5Hex(type + hardcodedSuffixForBackwardsCompat));
-        return guid;
+        return FormatGuid(bella.bella.md5Hex(type + hardcodedSuffixForBackwardsCompat));
       }
     }
 

@@ -959,8 +959,7 @@ namespace bella_rhino
         {
             if (_disposed)
                 return;
-            string str = _prefsScene.serialize();
-            PlugIn.NodesPanelPrefs = str;
+            PlugIn.NodesPanelPrefs = _prefsScene.serialize();
         }
 
 

@@ -3030,8 +3030,7 @@ namespace bella_rhino
             /// <param name="adjuster">an arbitrary double</param>
             public static double AdjustedArea(Rhino.Geometry.Curve curve, double adjuster)
             {
-                var areaMassProperties = Rhino.Geometry.AreaMassProperties.Compute(curve);
-                return areaMassProperties.Area * adjuster;
+                return Rhino.Geometry.AreaMassProperties.Compute(curve).Area * adjuster;
             }
 
             class Observer : bella.EngineObserver

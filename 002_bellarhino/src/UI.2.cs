@@ -329,8 +329,7 @@ namespace bella_rhino
     internal static object GetValue(IStringStorage ent, AttrUI ui)
     {
       if (ent == null || ui == null) return null;
-      var key = ui.Input.UserStringKey();
-      return GetValue(ent, key, ui.Input.type(), ui.Input);
+      return GetValue(ent, ui.Input.UserStringKey(), ui.Input.type(), ui.Input);
     }
     internal static object GetValue(RhinoObject obj, AttrUI ui)
     {
@@ -712,8 +711,7 @@ namespace bella_rhino
     internal static void OnDataChanged(RhinoObject obj, Control ctrl, string key, AttrType type)
     {
       if (obj == null || ctrl == null) return;
-      var data = obj.Attributes.GetUserString(key);
-      SetValue(ctrl, type, data);
+      SetValue(ctrl, type, obj.Attributes.GetUserString(key));
     }
 
     /// <summary>

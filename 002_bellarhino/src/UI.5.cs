@@ -583,8 +583,7 @@ namespace bella_rhino
                     // that eulers() decomposes with, or a value set and read back would drift.
                     var rx = Mat3.makeRotation(_rotX.Value.D2R(), _rotY.Value.D2R(), _rotZ.Value.D2R(), "zyx");
                     var scale = new Vec3(_scaX.Value, _scaY.Value, _scaZ.Value);
-                    var mat3 = new Mat3(rx, scale);
-                    return mat3;
+                    return new Mat3(rx, scale);
                 }
                 set
                 {
@@ -614,8 +613,7 @@ namespace bella_rhino
                     var t = new Pos3(_posX.Value, _posY.Value, _posZ.Value);
                     var r = Mat3.makeRotation(_rotX.Value.D2R(), _rotY.Value.D2R(), _rotZ.Value.D2R(), "zyx");
                     var s = new Vec3(_scaX.Value, _scaY.Value, _scaZ.Value);
-                    var mat4 = new Mat4(t, r, s);
-                    return mat4;
+                    return new Mat4(t, r, s);
                 }
                 set
                 {

@@ -673,8 +673,7 @@ namespace bella_rhino
                 return false;
 
             string key = Types.UserStringKey(input);
-            AttrType type = input.type();
-            return OnApplyChangeToModel(dict, key, type, value);
+            return OnApplyChangeToModel(dict, key, input.type(), value);
         }
 
         // UpgradeViewportData

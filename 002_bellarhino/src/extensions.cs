@@ -1123,8 +1123,7 @@ namespace bella_rhino
       // color) when the constant falloff is left unchanged. The other types already change the
       // result in some subtle way, therefore sensibly scaling to match between Rhino units and
       // Bella units is less of a risk.
-      var fo = light.Falloff();
-      return !(fo == FalloffType.Constant);
+      return !(light.Falloff() == FalloffType.Constant);
     }
 
     public static double IntensityScale(this Light light, RhinoDoc doc)

@@ -34,8 +34,7 @@ namespace bella_rhino.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            var guid = typeof(NodesPanel).GUID;
-            Panels.OpenPanel(guid);
+            Panels.OpenPanel(typeof(NodesPanel).GUID);
 
             return Result.Success;
         }

@@ -61,8 +61,7 @@ namespace bella_rhino.Commands
             var op_p_depths = new List<string>() { "auto" }.Union(output_depths).ToList();
             foreach (var passName in BellaPassesSection.PassNames)
             {
-                var pass = new PassInfo { name = passName };
-                passes.Add(pass);
+                passes.Add(new PassInfo { name = passName });
             }
 
             while (true)
@@ -107,14 +106,12 @@ namespace bella_rhino.Commands
                 }
                 else if (opt.Index == iExt)
                 {
-                    var index = go.Option().CurrentListOptionIndex;
-                    current_ext_index = index;
+                    current_ext_index = go.Option().CurrentListOptionIndex;
                     current_ext_value = output_exts[current_ext_index];
                 }
                 else if (opt.Index == iDepth)
                 {
-                    var index = go.Option().CurrentListOptionIndex;
-                    current_depth_index = index;
+                    current_depth_index = go.Option().CurrentListOptionIndex;
                     current_depth_value = output_depths[current_depth_index];
                 }
                 else if (opt.Index == iRead)
