@@ -6,7 +6,7 @@ using Xunit;
 
 namespace tests {
 
-// The binding's own jobs: attribute metadata, observers, scene progress, colour maths,
+// The binding's own parts: attribute metadata, observers, scene progress, colour maths,
 // SVG proxy, and scene files written and read back (.bsa, .bsz).
 public class BindingTests {
   static Scene NewScene() {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace tests {
 
-// Job: clipping planes (issue #6): a clip plane of the document reaches the export through the change
+// Clipping planes: a clip plane of the document reaches the export through the change
 // queue, BellaClipPlaneProperties marks it opaque, and its object properties page reads and edits it.
 public class ClipPlaneTests {
   static Rhino.DocObjects.RhinoObject AddClipPlane(RhinoDoc doc) {

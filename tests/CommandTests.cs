@@ -10,8 +10,8 @@ using Xunit;
 
 namespace tests {
 
-// Jobs: the info, box, reference, display-mode, toolbar and panel commands, each run from the start
-// with its macro as in the README (issue #14).
+// The info, box, reference, display-mode, toolbar and panel commands, each run from the start
+// with its macro as in the README.
 public class CommandTests {
   static string Run(string macro) {
     var old = Console.Out;

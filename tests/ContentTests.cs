@@ -8,7 +8,7 @@ using Xunit;
 
 namespace tests {
 
-// Jobs: the render content types (issue #15): created in the example's document, a value changed,
+// The render content types: created in the example's document, a value changed,
 // and found in the scene that BellaExport writes.
 public class ContentTests {
   static T Callback<T>(Control c) => (T)((Eto.ICallbackSource)c).Callback;

@@ -9,8 +9,8 @@ using Xunit;
 
 namespace tests {
 
-// Jobs: the plug-in's data in the document (WriteDocument/ReadDocument through the host's save, open and
-// merge) and the document and object event handlers that OnLoad subscribes (issue #12).
+// The plug-in's data in the document (WriteDocument/ReadDocument through the host's save, open and
+// merge) and the document and object event handlers that OnLoad subscribes.
 public class DocumentTests {
   static string TempFile(string name) => Path.Combine(Path.GetTempPath(), "bella_doc_" + Guid.NewGuid().ToString("N") + name);
 

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace tests {
 
-// Job: BellaExport (issue #10) writes the document's scene to a file, run as a user runs it.
+// BellaExport writes the document's scene to a file, run as a user runs it.
 public class ExportTests {
   static string Name(Guid id) => "id_" + id.ToString().Replace('-', '_');
   static string Dir() => Path.Combine(Path.GetTempPath(), "bella_export_" + Guid.NewGuid().ToString("N"));

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace tests {
 
-// Jobs: the property and settings commands (BellaCameraProperties, BellaLightProperties,
+// The property and settings commands (BellaCameraProperties, BellaLightProperties,
 // BellaObjectProperties, BellaRenderSettings, BellaPreviews,
 // BellaToggleSupportRenderContentUndo), each run by its macro on the example's document; the values
 // are read back from the document and, where the export carries them, from the exported scene.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace tests {
 
-// Job: the "Bella" realtime viewport mode (issue #9) started by the host in a view of a small document.
+// The "Bella" realtime viewport mode started by the host in a view of a small document.
 public class RealtimeDisplayModeTests {
   static bool WaitFor(Func<bool> done) {
     for (int k = 0; k < 500 && !done(); k++) Thread.Sleep(10);

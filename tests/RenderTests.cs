@@ -10,8 +10,8 @@ using Xunit;
 
 namespace tests {
 
-// Jobs: the host's Render reaching the plug-in's ModalRenderPipeline, BellaRender with its output options,
-// material previews, and the compute endpoints (issue #11).
+// The host's Render reaching the plug-in's ModalRenderPipeline, BellaRender with its output options,
+// material previews, and the compute endpoints.
 public class RenderTests {
   static Rhino.PlugIns.RenderPlugIn PlugIn => Rhino.PlugIns.RenderPlugIn.RenderPlugIns.Single(p => p is bella_rhino.PlugIn);
 

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace tests {
 
-// Jobs: the plug-in's screens (issue #16), created for the example's document as the host shows
+// The plug-in's screens, created for the example's document as the host shows
 // them, read back, and edited by driving the handlers that the platform's events would call.
 public class ScreenTests {
   static bool WaitFor(Func<bool> done) {

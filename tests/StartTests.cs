@@ -6,7 +6,7 @@ using Xunit;
 
 namespace tests {
 
-// Job: the start. The plug-in loads through the example host's path: OnLoad runs, its commands are
+// The start. The plug-in loads through the example host's path: OnLoad runs, its commands are
 // registered, the node types are generated and registered as render contents, its pages are found.
 public class StartTests {
   [Fact]
