@@ -42,16 +42,16 @@ namespace bella_rhino {
       svg = null!;
       if (string.IsNullOrWhiteSpace(id)) return false;
       if (size < 1) return false;
-      if (!_sgsByID.ContainsKey(id)) return false;
-      if (!_sgsByID[id].ContainsKey(size)) return false;
-      svg = _sgsByID[id][size];
+      if (!_svgsByID.ContainsKey(id)) return false;
+      if (!_svgsByID[id].ContainsKey(size)) return false;
+      svg = _svgsByID[id][size];
       return true;
     }
 
     private static bella.Svg SetCachedSvg(string id, int size, bella.Svg svg) {
       if (string.IsNullOrWhiteSpace(id) || size < 1) return svg;
-      if (!_sgsByID.ContainsKey(id)) _sgsByID[id] = new();
-      _sgsByID[id][size] = svg;
+      if (!_svgsByID.ContainsKey(id)) _svgsByID[id] = new();
+      _svgsByID[id][size] = svg;
       return svg;
     }
 
@@ -172,7 +172,7 @@ namespace bella_rhino {
     }
 
     static Dictionary<string, Dictionary<int, Image>> _imagesByID = new();
-    static Dictionary<string, Dictionary<int, bella.Svg>> _sgsByID = new();
+    static Dictionary<string, Dictionary<int, bella.Svg>> _svgsByID = new();
     static HashSet<string> s_sceneSvgNames = bella.Scene.svgIconNames().ToHashSet();
     static Dictionary<int, Image> s_nullImages = new();
   }
