@@ -1,11 +1,11 @@
 // OUT OF THE BUILD. Second copy of code that is built elsewhere, kept here verbatim.
-// 1) UI.7.cs (former lines 256-470): decompiled closure classes of the field setters in
-//    UI.OnApplyChangeToModel (UI.cs) and of the texture-name lookup in UI.2.cs; the lambdas in UI.cs
-//    and UI.2.cs are the built form (UI.cs now also makes the BellaMaterial.SetPbrPath call of
-//    PathSetter.Set).
-// 2) UIAttrUI.cs (former lines 117-118, 129-130, 140-141): the TupleUI, ColorSlider and MatUI
-//    handlers of AttrUI.CreateCtrl; the built form is AttrUI.TupleChange, ColorSliderChange and MatChange
-//    in UI.7.cs, which those lines now use.
+// 1) UI.StorageAndChangeHandlers.cs, once UI.7.cs (former lines 256-470): decompiled closure classes
+//    of the field setters in UI.OnApplyChangeToModel (UI.cs) and of the texture-name lookup in
+//    UI.ObjectValues.cs; the lambdas in UI.cs and UI.ObjectValues.cs are the built form (UI.cs now
+//    also makes the BellaMaterial.SetPbrPath call of PathSetter.Set).
+// 2) UI.AttrUI.Controls.cs, once UIAttrUI.cs (former lines 117-118, 129-130, 140-141): the TupleUI,
+//    ColorSlider and MatUI handlers of AttrUI.CreateCtrl; the built form is AttrUI.TupleChange,
+//    ColorSliderChange and MatChange in UI.StorageAndChangeHandlers.cs, which those lines now use.
 using Eto.Drawing;
 using Eto.Forms;
 using Rhino.DocObjects;
@@ -238,7 +238,7 @@ namespace bella_rhino
     }
 }
 
-#if UIATTRUI_LAMBDAS // UIAttrUI.cs, inside AttrUI.CreateCtrl
+#if UIATTRUI_LAMBDAS // UI.AttrUI.Controls.cs (once UIAttrUI.cs), inside AttrUI.CreateCtrl
               ((TupleUI)_ctrl).ValueChanging += (s, e) => { ApplyChangeToModel(((TupleUI)_ctrl).Value, commit: false); _onChange?.Invoke(this); };
               ((TupleUI)_ctrl).ValueChanged  += (s, e) => { ApplyChangeToModel(((TupleUI)_ctrl).Value, commit: true ); _onChange?.Invoke(this); };
             ((ColorSlider)_ctrl).ValueChanging += (s, e) => { _input.setRgba(((ColorSlider)_ctrl).Value.SrgbToLinear()); ApplyChangeToModel(true, commit: false); _onChange?.Invoke(this); };
