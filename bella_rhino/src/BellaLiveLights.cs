@@ -11,7 +11,7 @@ namespace bella_rhino {
     /// "bella.settings.liveLights" in the render settings user dictionary, and the panel is rebuilt
     /// from that node.
     /// </summary>
-    public class BellaLiveLIghts : CustomSection, IRenderSettingsUI
+    public class BellaLiveLights : CustomSection, IRenderSettingsUI
     {
         Observer _observer = null;
 
@@ -86,7 +86,7 @@ namespace bella_rhino {
 
         bool _disposed = false;
 
-        public BellaLiveLIghts()
+        public BellaLiveLights()
         {
             _scene = new bella.Scene();
             _scene.parseDefs(defs);
@@ -302,8 +302,8 @@ namespace bella_rhino {
         }
 
         public class Observer : bella.NodeObserver {
-            BellaLiveLIghts _ll = null;
-            public Observer(BellaLiveLIghts ll) {
+            BellaLiveLights _ll = null;
+            public Observer(BellaLiveLights ll) {
                 _ll = ll;
             }
 
