@@ -108,6 +108,8 @@ public class ContentTests {
 
     // a pbr material given the set's path embeds the set's files
     var pbr = (RenderMaterial)Create(doc, "BellaPbr");
+    var uberProto = ((bella_rhino.BellaMaterial)uber).Prototype; // a second material leaves the first one's node in the shared scene
+    Assert.True(uberProto.scene().findNode(uberProto.name()));
     var path = After<TextBox>(Section(doc, pbr), "Path");
     path.Text = Path.Combine(dir, "wood_color.png");
     Callback<TextControl.ICallback>(path).OnTextChanged(path, EventArgs.Empty);
@@ -130,6 +132,9 @@ public class ContentTests {
       texture.Fields.Set("borderColor", new Rhino.Display.Color4f(0, 1, 0, 1));
     });
     Assert.Equal(new[] { Path.Combine(dir, "stone.png") }, texture.FilesToEmbed);
+    var proto = ((bella_rhino.BellaTexture)texture).Prototype; // a second texture leaves the first one's node in the shared scene
+    Create(doc, "BellaChecker");
+    Assert.True(proto.scene().findNode(proto.name()));
 
     // the viewport evaluator samples the node; none while texture previews are off
     var evaluator = texture.CreateEvaluator(RenderTexture.TextureEvaluatorFlags.Normal);

@@ -98,7 +98,7 @@ namespace bella_rhino
 
             lock (_sync)
             {
-                _scene?.clearNodes();
+                _scene?.clearNodes(true);
                 _proto = _scene?.createNode(this._nodeType);
                 _proto.createInput("viewportShader", bella.AttrType.Node);
                 _pbrProto = _scene?.createNode("pbr");

@@ -81,9 +81,9 @@ namespace bella_rhino
            
             lock (_sync)
             {
-                // Clearing first avoids name clashes in the shared scene; it also drops every node
-                // other textures created there.
-                _scene.clearNodes();
+                // Only the removed nodes are freed: the prototypes and scratch nodes of other
+                // textures stay in the shared scene.
+                _scene.clearNodes(true);
                 _proto = _scene.createNode(_nodeType);
             }
 
