@@ -129,6 +129,8 @@ public class PropertyCommandTests {
     Assert.True(dict.GetBool("bella.passes.albedo", false));
     Run("-BellaRenderSettings threads=2000", false); // above the input's limit: cancelled, nothing written
     Assert.Equal(4, dict.GetInteger("bella.settings.threads", 0));
+    Run("BellaRenderSettings outputName Enter", false); // the text option picked with no value typed keeps its text
+    Assert.Equal("shot", dict.GetString("bella.settings.outputName", null));
 
     var scene = Export("settings");
     Assert.Equal("shot", scene.settings()["outputName"].asString());

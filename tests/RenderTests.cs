@@ -48,6 +48,9 @@ public class RenderTests {
       using (var image = new Bitmap(Path.Combine(dir, "box.jpg")))
         Assert.Equal(RenderWindow.Last.Size(), image.Size);
       Assert.NotNull(RenderWindow.Last.GetChannelValues(RenderWindow.StandardChannels.AlbedoRGB)); // the pass reached its channel
+      // the dir option picked again with no value typed keeps the directory
+      Assert.True(RhinoApp.RunScript($"BellaRender dir={dir} name=again dir ext=.png writeToDisk=Yes Enter", true));
+      Assert.True(File.Exists(Path.Combine(dir, "again.png")));
     } finally {
       if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }

@@ -438,10 +438,11 @@ namespace bella_rhino
                 {
                     string v = this.Go.Option()?.StringOptionValue;
                     // Spaces and quote characters are trimmed from both ends so quoted script
-                    // input such as "abc" stores abc. A null or blank value is kept as it is.
+                    // input such as "abc" stores abc. A blank value is kept as it is; no value
+                    // (the option picked without typing one) keeps the stored text.
                     if (!string.IsNullOrWhiteSpace(v))
                         v = v.Trim(' ', '"', '\'');
-                    this.Value = v;
+                    this.Value = v ?? this.Value;
                 }
             }
 

@@ -222,8 +222,9 @@ namespace Rhino.Input.Custom
       return o.Index;
     }
     public int AddOption(string englishOption) => Add(new CommandLineOption { EnglishName = englishOption, OptionKind = CommandLineOption.Kind.Plain });
+    // the value is only shown: StringOptionValue is assigned by Get when an answer gives one ('name=value')
     public int AddOption(string englishOption, string englishOptionValue) =>
-      Add(new CommandLineOption { EnglishName = englishOption, StringOptionValue = englishOptionValue, OptionKind = CommandLineOption.Kind.Valued });
+      Add(new CommandLineOption { EnglishName = englishOption, OptionKind = CommandLineOption.Kind.Valued });
     public int AddOptionToggle(string englishName, ref OptionToggle toggleValue) =>
       Add(new CommandLineOption { EnglishName = englishName, Toggle = toggleValue, OptionKind = CommandLineOption.Kind.Toggle });
     public int AddOptionDouble(string englishName, ref OptionDouble numberValue) =>

@@ -98,11 +98,11 @@ namespace bella_rhino.Commands
                 }
                 else if (opt.Index == iFile)
                 {
-                    dir = opt.StringOptionValue;
+                    dir = opt.StringOptionValue ?? dir;
                 }
                 else if (opt.Index == iDir)
                 {
-                    file = opt.StringOptionValue;
+                    file = opt.StringOptionValue ?? file;
                 }
                 else if (opt.Index == iExt)
                 {
