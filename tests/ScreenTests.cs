@@ -96,6 +96,27 @@ public class ScreenTests {
     Assert.Equal(50, After<NumericStepper>(panel, "Roughness").Value);
   }
 
+  [Fact]
+  public void NodeEditorShowsAMatrixInDegreesWithItsScale() {
+    var doc = Program.Start();
+    var panel = OpenNodesPanelWithNew(doc);
+    var dome = bella_rhino.PlugIn.GetScene(doc).createNode("imageDome", "dome");
+    dome["xform"].setMat3(new bella.Mat3(bella.Mat3.makeRotation(0, 0, Math.PI / 4, "zyx"), new bella.Vec3 { x = 2, y = 2, z = 2 }));
+    var list = panel.Children.OfType<ListBox>().Single();
+    Assert.True(WaitFor(() => list.DataStore.Cast<object>().Any(x => x.ToString() == "dome")));
+    list.SelectedIndex = list.DataStore.Cast<object>().Select(x => x.ToString()).ToList().IndexOf("dome");
+    Callback<ListControl.ICallback>(list).OnSelectedIndexChanged(list, EventArgs.Empty);
+    // a 3x3 matrix: rotation in degrees (no 0..1 limits of its own) and scale, no position
+    var matrix = panel.Children.OfType<TableLayout>().Single(c => c.GetType().Name == "MatUI");
+    Assert.Equal(new[] { "R", "S", "" }, matrix.Children.Where(c => c is Drawable).Select(Text));
+    Assert.Equal(45, matrix.Children.SkipWhile(c => Text(c) != "R").OfType<NumericStepper>().ElementAt(2).Value, 6);
+    Assert.Equal(2, After<NumericStepper>(matrix, "S").Value, 6);
+    // the row labels keep the small font given to them
+    var small = typeof(bella_rhino.PlugIn).Assembly.GetType("bella_rhino.UI").GetField("ControlFontSmall").GetValue(null);
+    var scale = matrix.Children.First(c => Text(c) == "S");
+    Assert.Same(small, scale.GetType().GetProperty("Font").GetValue(scale));
+  }
+
   static Rhino.PlugIns.RenderPlugIn PlugIn => (Rhino.PlugIns.RenderPlugIn)Rhino.PlugIns.PlugIn.LoadedPlugIns.Single(p => p is bella_rhino.PlugIn);
   static ObjectPropertiesPage Page(string type) => PlugIn.PropertiesPages.Single(p => p.GetType().Name == type);
 

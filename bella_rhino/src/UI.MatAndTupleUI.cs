@@ -155,9 +155,9 @@ namespace bella_rhino
                 set
                 {
                     _font = value;
-                    // Any font assigned explicitly, even null, changes the _useAutoFont flag.
-                    // UpdateSettings restores the backup font only while that flag is set.
-                    _useAutoFont = value != null;
+                    // A font assigned explicitly is kept; assigning null goes back to the backup
+                    // font, which UpdateSettings restores only while _useAutoFont is set.
+                    _useAutoFont = value == null;
                 }
             }
 
@@ -357,8 +357,10 @@ namespace bella_rhino
 
                 _isMat3 = input.isMat3();
                 _isMat4 = input.isMat4();
-                _hardMin = input.hardMin(0.0);
-                _hardMax = input.hardMax(1.0);
+                // A matrix without limits of its own leaves its steppers unbounded: positions and
+                // rotations in degrees go beyond 0..1.
+                _hardMin = input.hardMin(double.MinValue);
+                _hardMax = input.hardMax(double.MaxValue);
                 _step = input.step();
                 _precision = (int)input.precision();
                 if (_isMat3)
@@ -378,9 +380,9 @@ namespace bella_rhino
                 _scaY.Increment = _step;
                 _scaZ.Increment = _step;
 
-                // Position and rotation rows are built for both matrix sizes, and scale only for
-                // 4x4. The steppers list therefore holds six or nine entries, and later loops
-                // touch only those.
+                // Rotation and scale rows are shown for both matrix sizes, and position only for
+                // 4x4, as a 3x3 matrix carries no translation. The steppers list holds all nine
+                // entries either way.
                 if (input.isMat3() || input.isMat4())
                 {
                     // add the position steppers to the list of steppers...
@@ -405,7 +407,8 @@ namespace bella_rhino
                     _posRow.Cells.ToList().ForEach(x => x.ScaleWidth = x.Control is NumericStepper);
 
                     // add layout rows...
-                    _upperLayout.Rows.Add(_posRow);
+                    if (_isMat4)
+                        _upperLayout.Rows.Add(_posRow);
 
                     _steppers.AddRange(new NumericStepper[] { _rotX, _rotY, _rotZ });
                     _rotX.Width = 3;
@@ -423,7 +426,7 @@ namespace bella_rhino
                     _upperLayout.Rows.Add(_rotRow);
                 }
 
-                if (input.isMat4())
+                if (input.isMat3() || input.isMat4())
                 {
                     _steppers.AddRange(new NumericStepper[] { _scaX, _scaY, _scaZ});
                     _scaX.Width = 3;
@@ -466,8 +469,7 @@ namespace bella_rhino
                 foreach (var stepper in _steppers)
                 {
                     // Every stepper, including rotation, is clamped to the attribute's hard
-                    // limits. Any euler angle in degrees that falls outside those limits is
-                    // clamped when it is shown.
+                    // limits, where it has any.
                     stepper.MinValue = _hardMin;
                     stepper.MaxValue = _hardMax;
                     stepper.DecimalPlaces = _precision;
@@ -483,7 +485,7 @@ namespace bella_rhino
                 {
                     _loaded = true;
 
-                    // Edits are debounced. Every stepper change restarts a half-second timer, and
+                    // Edits are debounced. Every stepper edit restarts a half-second timer, and
                     // ValueChanged is raised only once the steppers have been still for that long,
                     // or at once when a stepper loses focus.
                     var timer = new UITimer();
@@ -501,6 +503,9 @@ namespace bella_rhino
                     {
                         x.ValueChanged += (s2, e2) =>
                         {
+                            // Values written from code under _block start no timer.
+                            if (_block)
+                                return;
                             timer.Stop();
                             timer.Start();
                         };
