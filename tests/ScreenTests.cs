@@ -155,6 +155,9 @@ public class ScreenTests {
     Assert.Equal(15, ev.Value);
     Edit(ev, 12);
     Assert.Equal(12.0, new Rhino.DocObjects.ViewportInfo(doc.Views.ActiveView.ActiveViewport).UserDictionary["bella.camera.ev"]);
+    // a tone mapping whose layout groups its curve in columns under a header shows and writes them
+    Edit(After<NumericStepper>((Container)page.PageControl, "Denominator"), 0.4);
+    Assert.Equal(0.4, new Rhino.DocObjects.ViewportInfo(doc.Views.ActiveView.ActiveViewport).UserDictionary["bella.filmicHable.toe.denominator"]);
   }
 
   [Fact]

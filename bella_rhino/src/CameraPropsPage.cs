@@ -401,7 +401,8 @@ namespace bella_rhino
                       ui.AddSeparator();
                       continue;
                     }
-                    Input childAttr = input.input(childLayout.name());
+                    // As in a block, children at node level are looked up on the node.
+                    Input childAttr = bella.bella.isNull(input) ? (childLayout.isHeader() ? Input.Empty : node.input(childLayout.name())) : input.input(childLayout.name());
                     AddLayoutUI(childAttr, childLayout);
                   }
                   break;
