@@ -211,6 +211,14 @@ public class ScreenTests {
     Assert.Equal(20, level.Value);
     Edit(level, 30);
     Assert.Equal(30, doc.RenderSettings.UserDictionary["bella.beautyPass.targetLevel"]);
+
+    // the override material is linked by picking the document's material in the chooser
+    var browse = Section(doc, "Settings").Children.SkipWhile(c => Text(c) != "Override Material").First(c => c.GetType().Name == "BrowseButton");
+    Callback<Control.ICallback>(browse).OnMouseDown(browse, new MouseEventArgs(MouseButtons.Primary, Keys.None, default(Eto.Drawing.PointF)));
+    var contents = HeadlessEtoPlatform.ShownDialog.Children.OfType<ListBox>().Last();
+    contents.SelectedKey = doc.RenderMaterials.First().Id.ToString();
+    Callback<ListControl.ICallback>(contents).OnSelectedIndexChanged(contents, EventArgs.Empty);
+    Assert.Equal(doc.RenderMaterials.First().Id.ToString(), doc.RenderSettings.UserDictionary["bella.settings.overrideMaterial"]);
   }
 
   [Fact]

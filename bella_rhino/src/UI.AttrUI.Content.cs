@@ -132,7 +132,7 @@ namespace bella_rhino
 
                         btn1.Click += (s, e) =>
                         {
-                            var item = lb1.SelectedValue as string;
+                            var item = lb1.SelectedKey;
 
                             if (!string.IsNullOrEmpty(item))
                             {
@@ -159,7 +159,7 @@ namespace bella_rhino
 
                         btn2.Click += (s, e) =>
                         {
-                            var item = lb2.SelectedValue as string;
+                            var item = lb2.SelectedKey;
                             Guid contentId;
 
                             // List values are the string form of content Guids, so anything else
@@ -186,14 +186,17 @@ namespace bella_rhino
                             dlg.Close();
                         };
 
+                        // The material dialog has no buttons: picking an entry links it.
                         lb1.SelectedIndexChanged += (s, e) =>
                         {
                             string item = (s as UI.ListBox).SelectedValue as string;
+                            if (_isRsMat) btn1.PerformClick();
                         };
 
                         lb2.SelectedIndexChanged += (s, e) =>
                         {
                             string item = (s as UI.ListBox).SelectedValue as string;
+                            if (_isRsMat) btn2.PerformClick();
                         };
 
                         // The material, grass and displacement lists each fill lb2 from Rhino
@@ -259,7 +262,7 @@ namespace bella_rhino
                         var btnTextInput = "Rhino render content";
 
                         // Material inputs get no Create buttons, so the dialog only offers a
-                        // choice between existing entries.
+                        // choice between existing entries, linked when picked.
                         if (_isRsMat)
                         {
                             dlg.Content = new TableLayout

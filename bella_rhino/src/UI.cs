@@ -305,7 +305,7 @@ namespace bella_rhino
                     if (dict.TryGetValue(key, out object q4)) return ((Rhino.Geometry.Point4d)q4).ToQuat();
                     break;
                 case AttrType.Rgba:
-                    if (dict.TryGetValue(key, out object rgba)) return ((Rhino.Display.Color4f)rgba).ToEto();
+                    if (dict.TryGetValue(key, out object rgba)) return ((System.Drawing.Color)rgba).ToEto();
                     break;
                 case AttrType.Mat3:
                     if (dict.TryGetValue(key, out object m3)) return ((Rhino.Geometry.Transform)m3).ToMat3();
@@ -481,7 +481,8 @@ namespace bella_rhino
                     {
                         if (!dict.TryGetValue(key, out object rgba))
                             rgba = input.defaultVal(Rgba.Black).ToColor4f();
-                        Rgba v = ((Rhino.Display.Color4f)rgba).ToRgba();
+                        // A stored colour is a System.Drawing colour (see the writer below).
+                        Rgba v = (rgba is System.Drawing.Color sc ? new Rhino.Display.Color4f(sc) : (Rhino.Display.Color4f)rgba).ToRgba();
                         if (csl.Value != v)
                             csl.Value = v;
                     }
@@ -650,6 +651,7 @@ namespace bella_rhino
                     break;
                 case AttrType.Mat4:
                     break;
+                case AttrType.Node: // the id of the content linked to it, read back as text
                 case AttrType.String:
                     // Null, empty or whitespace text removes the key instead of storing it.
                     // changed then reports whether an entry was actually removed.

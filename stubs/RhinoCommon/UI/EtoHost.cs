@@ -30,8 +30,8 @@ namespace Rhino.UI
             }
             if (method.Name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0 && _properties.TryGetValue(method.Name.Substring(4), out var v) && rt.IsInstanceOfType(v))
                 return v;
-            if (method.Name == "get_Enabled" && rt == typeof(bool))
-                return true; // a control is enabled until it is disabled
+            if ((method.Name == "get_Enabled" || method.Name == "get_Visible") && rt == typeof(bool))
+                return true; // a control is enabled and visible until it is disabled or hidden
             if (method.Name == "get_ClientSize" && rt == typeof(Eto.Drawing.Size)) // no layout: the client area is the size asked for
                 return new Eto.Drawing.Size(_properties.TryGetValue("Width", out var w) ? (int)w : 0, _properties.TryGetValue("Height", out var h) ? (int)h : 0);
             if (method.Name == "get_RecurseToChildren")
@@ -47,6 +47,8 @@ namespace Rhino.UI
             }
             if (method.Name == "Show" && method.DeclaringType == typeof(Eto.Forms.ContextMenu.IHandler) && _properties.TryGetValue("Widget", out var menu))
                 HeadlessEtoPlatform.ShownMenu = (Eto.Forms.ContextMenu)menu; // the user now picks from it
+            if (method.Name == "ShowModal" && method.DeclaringType == typeof(Eto.Forms.Dialog.IHandler) && _properties.TryGetValue("Widget", out var dialog))
+                HeadlessEtoPlatform.ShownDialog = (Eto.Forms.Dialog)dialog; // returns at once: the user picks in it afterwards
             if ((method.Name == "Invoke" || method.Name == "AsyncInvoke") && args.Length == 1 && args[0] is Action action)
                 action(); // the application's UI-thread calls run at once (there is one thread)
             if (method.Name == "Create")
@@ -73,6 +75,9 @@ namespace Rhino.UI
 
         /// <summary>The context menu shown last (a user picks its items with PerformClick).</summary>
         public static Eto.Forms.ContextMenu ShownMenu { get; internal set; }
+
+        /// <summary>The modal dialog shown last (a user works in it through its controls' callbacks).</summary>
+        public static Eto.Forms.Dialog ShownDialog { get; internal set; }
 
         public HeadlessEtoPlatform()
         {
