@@ -21,6 +21,7 @@ namespace bella_rhino
   {
     Node TranslateMaterial(Rhino.Render.RenderMaterial rm, Node xform = null)
     {
+      bool changing = false; // between BeginChange and EndChange
       try
       {
       
@@ -124,6 +125,7 @@ namespace bella_rhino
 
       // Cannot do anything while the rm is locked.
       rm.BeginChange(RenderContent.ChangeContexts.Ignore);
+      changing = true;
 
       // SimulateMaterial is called only after BeginChange, so the fields read below cannot change
       // partway through the read.
@@ -671,7 +673,8 @@ namespace bella_rhino
                 }
                 else
                 {
-                  var scalarOp = FindOrCreateNode("scalarOp", alphaIn.name() + "_so", "scalarOp");
+                  // With no opacity link the name comes from the material node, one per material.
+                  var scalarOp = FindOrCreateNode("scalarOp", node.name() + "_so", "scalarOp");
                   scalarOp["operation"] = "multiply";
                   scalarOp["valueA"]    = basealpha;
                   scalarOp["valueB"]    |= baseColorNode.output(baseColorNode.hasOutput("outValue") ? "outValue" : "outAlpha");
@@ -749,7 +752,7 @@ namespace bella_rhino
               {
               // outAverageInv is taken because PBR opacity is the inverse of transmission weight.
               UberTexture(rm, pbr_opacity, xform, "tm", trans["weight"], "outAverageInv");
-              BlendTextureScalar(trans["weight"], opacity, amt_opac);
+              BlendTextureScalar(trans["weight"], transmw, amt_opac);
             }
               else
                 trans["weight"].disconnect();
@@ -902,10 +905,8 @@ namespace bella_rhino
           }
           else //cloneable material
           {
-            string slot2 = "bitmap-texture";
-            // The cloneable branch reads the same "bitmap-texture" slot as diffuse, so the diffuse
-            // bitmap also drives opacity.
-            opacityTexture = rm?.FindChild(slot2) as RenderTexture; //bitmap-texture
+            string slot2 = "transparency-texture";
+            opacityTexture = rm?.FindChild(slot2) as RenderTexture; //transparency-texture
             opacity_on = rm?.ChildSlotOn(slot2) ?? false;
             opacity_amount = (rm?.ChildSlotAmount(slot2) ?? 100) * 0.01;
           }
@@ -1022,8 +1023,10 @@ namespace bella_rhino
       }
 
       // EndChange must pair with the BeginChange above. An exception skips it and goes to the
-      // catch, and the hash is then not stored, so the next call translates again.
+      // catch, which ends the change instead; the hash is then not stored, so the next call
+      // translates again.
       rm.EndChange();
+      changing = false;
 
       _materialHashes[rm.Id] = newHash;
       _materialNodes[rm.Id] = node.name();
@@ -1036,6 +1039,8 @@ namespace bella_rhino
       {
         // Any failure is logged and an empty node is returned instead of being thrown to the
         // change queue.
+        if (changing)
+          rm.EndChange();
         bella.bella.logError($"An unexpected error occurred: {e}");
         return Node.Empty;
       }
