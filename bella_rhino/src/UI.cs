@@ -482,7 +482,7 @@ namespace bella_rhino
                         if (!dict.TryGetValue(key, out object rgba))
                             rgba = input.defaultVal(Rgba.Black).ToColor4f();
                         // A stored colour is a System.Drawing colour (see the writer below).
-                        Rgba v = (rgba is System.Drawing.Color sc ? new Rhino.Display.Color4f(sc) : (Rhino.Display.Color4f)rgba).ToRgba();
+                        Rgba v = rgba is System.Drawing.Color sc ? sc.ToRgba() : ((Rhino.Display.Color4f)rgba).ToRgba();
                         if (csl.Value != v)
                             csl.Value = v;
                     }
